@@ -1,0 +1,13 @@
+namespace Kazoo.Core
+{
+    /// <summary>
+    /// Adds no members; all browsing behaviour comes from MediaEndpointBrowseViewModel.
+    /// </summary>
+    public class MyMusicAlbumViewModel : MediaEndpointBrowseViewModel
+    {
+        public MyMusicAlbumViewModel(IModel aModel)
+            : base(aModel)
+        {
+        }
+    }
+}

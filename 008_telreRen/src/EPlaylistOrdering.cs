@@ -1,0 +1,10 @@
+namespace telreRen
+{
+    /// <summary>
+    /// LastModified is the only ordering defined.
+    /// </summary>
+    public enum EPlaylistOrdering
+    {
+        LastModified
+    }
+}

@@ -1,0 +1,9 @@
+using CyreTro.Os.App;
+
+namespace StreamingService
+{
+    /// <summary>
+    /// Decides whether a topology group qualifies.
+    /// </summary>
+    public delegate bool CapabilitySelectionPolicyDelegate(ITopologyGroup group);
+}

@@ -1,0 +1,13 @@
+using CyreTro.MediaEndpoint.Support;
+
+namespace StreamingService.OAuth
+{
+    /// <summary>
+    /// Builds tokens from raw tokens or stored details.
+    /// </summary>
+    public interface IOAuthTokenFactory
+    {
+        IOAuthToken Create(OAuthToken token, string tokenId, string username);
+        IOAuthToken Create(OAuthTokenDetails details);
+    }
+}

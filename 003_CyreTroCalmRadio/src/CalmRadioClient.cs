@@ -178,7 +178,7 @@ namespace CyreTro.CalmRadio
                     iCancellationTokenSource.Token,
                     aCancellationToken).Token;
 
-                // throwIfFail is true, so a failed request raises instead of returning empty Data
+                // checkResponseStatus is true, so a failed request raises instead of returning empty Data
                 // that would look like "no channels".
                 var lResult = await iRestApi.Execute<ChannelsResult>(lRequest, lToken, true);
 
@@ -253,7 +253,7 @@ namespace CyreTro.CalmRadio
 
             using (var tokenSource = CreateLinkedSourceForRequest(aCancellationToken))
             {
-                var lResult = await iRestApi.Execute<ChannelsResult>(lRequest, tokenSource.Token, throwIfFail: true);
+                var lResult = await iRestApi.Execute<ChannelsResult>(lRequest, tokenSource.Token, checkResponseStatus: true);
 
                 // This returns a deferred query, but it runs over data already fetched, so
                 // enumerating it after the token source is disposed is fine. OfType drops null
@@ -294,7 +294,7 @@ namespace CyreTro.CalmRadio
             {
                 // The body is expected to deserialise straight into a list of channel id strings.
                 // These are compared with IChannel.Id in GetFavouriteChannels.
-                var lResult = await iRestApiFavourites.Execute<List<string>>(lRequest, tokenSource.Token, throwIfFail: true);
+                var lResult = await iRestApiFavourites.Execute<List<string>>(lRequest, tokenSource.Token, checkResponseStatus: true);
 
                 return lResult.Data;
             }
@@ -327,7 +327,7 @@ namespace CyreTro.CalmRadio
 
             using (var tokenSource = CreateLinkedSourceForRequest(aCancellationToken))
             {
-                var lResult = await iRestApiFavourites.Execute(r, tokenSource.Token, throwIfFail: true);
+                var lResult = await iRestApiFavourites.Execute(r, tokenSource.Token, checkResponseStatus: true);
 
                 return lResult.WasSuccess;
             }
@@ -358,7 +358,7 @@ namespace CyreTro.CalmRadio
 
             using (var tokenSource = CreateLinkedSourceForRequest(aCancellationToken))
             {
-                var lResult = await iRestApiFavourites.Execute(r, tokenSource.Token, throwIfFail: true);
+                var lResult = await iRestApiFavourites.Execute(r, tokenSource.Token, checkResponseStatus: true);
 
                 return lResult.WasSuccess;
             }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using linnSettings;
+using peldevioSettings;
 using MvvmCross.Platform.Core;
 using CyreTro.Os.App;
 using ohLog;

@@ -1,8 +1,5 @@
 using System;
 using Android.App;
-using uk.co.peldevio.kazoo.Diagnostics;
-using uk.co.peldevio.kazoo.Network.Storage;
-using ohHttpServer.Core;
 
 namespace KazooAndroid
 {

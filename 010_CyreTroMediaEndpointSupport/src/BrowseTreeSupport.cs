@@ -22,47 +22,47 @@ namespace CyreTro.MediaEndpoint.Support
         // the rest of the code a lot easier to read.
         public MediaDatum CreatePlaylist(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Playlist, IdKeyName(EDatumType.Playlist), id, additionalParams, tagManager.Playlist.Playlist);
+            return CreateDatum(parentContainer, EDatumType.playlist, IdKeyName(EDatumType.playlist), id, additionalParams, tagManager.Playlist.Playlist);
         }
 
         public MediaDatum CreateAlbum(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Album, IdKeyName(EDatumType.Album), id, additionalParams, tagManager.Audio.Album);
+            return CreateDatum(parentContainer, EDatumType.album, IdKeyName(EDatumType.album), id, additionalParams, tagManager.Audio.Album);
         }
 
         public MediaDatum CreateArtist(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Artist, IdKeyName(EDatumType.Artist), id, additionalParams, tagManager.Audio.Artist, tagManager.Audio.Album);
+            return CreateDatum(parentContainer, EDatumType.artist, IdKeyName(EDatumType.artist), id, additionalParams, tagManager.Audio.Artist, tagManager.Audio.Album);
         }
 
         public MediaDatum CreateTrack(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Track, IdKeyName(EDatumType.Track), id, additionalParams, Array.Empty<ITag>());
+            return CreateDatum(parentContainer, EDatumType.track, IdKeyName(EDatumType.track), id, additionalParams, Array.Empty<ITag>());
         }
 
         public MediaDatum CreateRadioStation(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.RadioStation, IdKeyName(EDatumType.RadioStation), id, additionalParams, tagManager.Radio.Station);
+            return CreateDatum(parentContainer, EDatumType.radioStation, IdKeyName(EDatumType.radioStation), id, additionalParams, tagManager.Radio.Station);
         }
 
         public MediaDatum CreateRadioShow(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.RadioShow, IdKeyName(EDatumType.RadioShow), id, additionalParams, tagManager.Radio.Show);
+            return CreateDatum(parentContainer, EDatumType.radioShow, IdKeyName(EDatumType.radioShow), id, additionalParams, tagManager.Radio.Show);
         }
 
         public MediaDatum CreatePodcast(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Podcast, IdKeyName(EDatumType.Podcast), id, additionalParams, tagManager.Audio.Podcast);
+            return CreateDatum(parentContainer, EDatumType.podcast, IdKeyName(EDatumType.podcast), id, additionalParams, tagManager.Audio.Podcast);
         }
 
         public MediaDatum CreateEpisode(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Episode, IdKeyName(EDatumType.Episode), id, additionalParams, tagManager.Audio.Episode);
+            return CreateDatum(parentContainer, EDatumType.episode, IdKeyName(EDatumType.episode), id, additionalParams, tagManager.Audio.Episode);
         }
 
         public MediaDatum CreateMix(IMediaDatum parentContainer, string id, Dictionary<string, string> additionalParams = null)
         {
-            return CreateDatum(parentContainer, EDatumType.Mix, IdKeyName(EDatumType.Mix), id, additionalParams, tagManager.Audio.Mix);
+            return CreateDatum(parentContainer, EDatumType.mix, IdKeyName(EDatumType.mix), id, additionalParams, tagManager.Audio.Mix);
         }
 
         public MediaDatum CreateContainer(IMediaDatum parentContainer, string pathKey, string pathValue, params ITag[] type)
@@ -72,7 +72,7 @@ namespace CyreTro.MediaEndpoint.Support
 
         public MediaDatum CreateContainer(IMediaDatum parentContainer, string pathKey, string pathValue, Dictionary<string, string> additionalParams, params ITag[] type)
         {
-            return CreateDatum(parentContainer, EDatumType.Container, pathKey, pathValue, additionalParams, type);
+            return CreateDatum(parentContainer, EDatumType.container, pathKey, pathValue, additionalParams, type);
         }
 
         public bool Supports(IMediaDatum mediaDatum)
@@ -109,9 +109,9 @@ namespace CyreTro.MediaEndpoint.Support
             Do.Assert(Supports(datum));
             
             var datumType = GetDatumType(datum);
-            Do.Assert(datumType != EDatumType.Container);
+            Do.Assert(datumType != EDatumType.container);
 
-            // The id key is derived from the type, e.g. Album gives AlbumId.
+            // The id key is derived from the type, e.g. album gives albumId.
             return Search(datum, IdKeyName(datumType));
         }
         

@@ -43,7 +43,7 @@ namespace CyreTro.MediaEndpoint.Support
                 var creds = iCredentialsSubscription.Credentials.Value;
                 
                 // Only password credentials are handled; the cast below relies on this.
-                Do.Assert(creds.Type == ECredentialsType.Password, "Invalid credentials type given.");
+                Do.Assert(creds.Type == ECredentialsType.eUsernamePassword, "Invalid credentials type given.");
                 
                 var passwordCreds = creds as IPasswordCredentials;
 

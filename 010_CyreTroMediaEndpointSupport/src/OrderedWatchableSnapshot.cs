@@ -28,7 +28,7 @@ namespace CyreTro.MediaEndpoint.Support
                 }
                 else
                 {
-                    snapshot.Read(0, snapshot.Total, (aFragment) =>
+                    snapshot.Read(0, snapshot.Total, cancellationToken, (aFragment) =>
                     {
                         // After cancellation, contents stays unset, so Total would throw on the
                         // null list.

@@ -10,7 +10,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ohLog=CyreTro.Os.Log;
+using ohLog;
 
 namespace CyreTro.MediaEndpoint.Support
 {
@@ -77,6 +77,12 @@ namespace CyreTro.MediaEndpoint.Support
             return ExecuteTaskAsync(request, cancellationToken, checkResponseStatus).ContinueWith(
                 task =>
                 {
+                    // A failed send or status faults the result with its own error, not a cancellation.
+                    if (task.IsFaulted)
+                    {
+                        throw task.Exception.GetBaseException();
+                    }
+
                     // task.Result is null when the send was canceled, so this dereference throws
                     // inside the continuation.
                     using (var responseMessage = task.Result)
@@ -85,7 +91,7 @@ namespace CyreTro.MediaEndpoint.Support
                     }
                 },
                 cancellationToken,
-                TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.NotOnFaulted,
+                TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.NotOnCanceled,
                 TaskScheduler.Default);
         }
 

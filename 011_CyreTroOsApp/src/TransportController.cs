@@ -3,7 +3,7 @@ using System.Threading;
 
 using CyreTro.Net.ControlPoint.Proxies;
 using CyreTro.Net.Core;
-using ohLog = CyreTro.Os.Log;
+using ohLog;
 
 namespace CyreTro.Os.App
 {

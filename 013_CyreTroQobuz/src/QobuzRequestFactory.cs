@@ -82,10 +82,6 @@ namespace CyreTro.Qobuz
                               .WithUrl(AppendToBaseUrl("playlist/getUserPlaylists"));
         }
 
-        /// <summary>
-        /// The URL here is relative and does not go through AppendToBaseUrl, so it carries no base
-        /// URI, unlike every other request.
-        /// </summary>
         public IRestRequest GetUserPurchases()
         {
             return RestRequest.Get()
@@ -108,9 +104,13 @@ namespace CyreTro.Qobuz
                    .AddQueryString("type", "tracks");
         }
 
+        /// <summary>
+        /// Kept relative, so the REST client resolves it against its base address, the
+        /// QobuzSessionOptions.BaseUri it was built with.
+        /// </summary>
         private string AppendToBaseUrl(string resourceUrl)
         {
-            return $"{QobuzSessionOptions.kDefaultBaseUri}{resourceUrl}";
+            return resourceUrl;
         }
     }
 }

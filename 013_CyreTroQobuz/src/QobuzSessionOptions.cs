@@ -1,8 +1,8 @@
 namespace CyreTro.Qobuz
 {
     /// <summary>
-    /// ApplicationToken is set from the constructor argument. BaseUri starts at the default, but
-    /// request building uses the constant.
+    /// ApplicationToken is set from the constructor argument. BaseUri starts at the default; the
+    /// REST client is built on it and every request URL is relative to it.
     /// </summary>
     public class QobuzSessionOptions
     {

@@ -26,7 +26,7 @@ namespace Kazoo.Core.Mocking
             iThread = aThread;
             iWatchableAvailable = new Watchable<bool>(aThread, "MockModelAutoUpdate.Available", false);
             iBetaSetting = new MockWatchableSetting<bool>(aThread);
-            iCurrentApplicationQuality = EReleaseQuality.Stable;
+            iCurrentApplicationQuality = EReleaseQuality.eRelease;
         }
 
         public void Execute(IEnumerable<string> aValue)
@@ -44,8 +44,8 @@ namespace Kazoo.Core.Mocking
                     {
                         // Optional tokens after "available true" are name, version, quality and a
                         // flag, in that order. For example "available true" alone gives "Kazoo",
-                        // "0.0.0", Stable, false.
-                        iInfo = new AutoUpdateInfo(GetValue(aValue, 2, "Kazoo"), GetValue(aValue, 3, "0.0.0"), new Uri("http://localhost"), new Uri("http://localhost"), (EReleaseQuality) Enum.Parse(typeof (EReleaseQuality), GetValue(aValue, 4, EReleaseQuality.Stable.ToString())), bool.Parse(GetValue(aValue, 5, "false")), new string[] {"Note 1", "Note2"});
+                        // "0.0.0", eRelease, false.
+                        iInfo = new AutoUpdateInfo(GetValue(aValue, 2, "Kazoo"), GetValue(aValue, 3, "0.0.0"), new Uri("http://localhost"), new Uri("http://localhost"), (EReleaseQuality) Enum.Parse(typeof (EReleaseQuality), GetValue(aValue, 4, EReleaseQuality.eRelease.ToString())), bool.Parse(GetValue(aValue, 5, "false")), new string[] {"Note 1", "Note2"});
                     }
                     else
                     {

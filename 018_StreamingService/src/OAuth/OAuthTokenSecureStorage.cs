@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using linnSettings;
+using peldevioSettings;
 
 namespace StreamingService.OAuth
 {

@@ -1,0 +1,9 @@
+namespace Ralvivel.Objects {
+
+    public enum EFormButtonType {
+        Unknown,
+        Submit,
+        Cancel,
+        Forward,
+    }
+}

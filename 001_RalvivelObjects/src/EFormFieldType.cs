@@ -1,0 +1,10 @@
+namespace Ralvivel.Objects {
+
+    public enum EFormFieldType {
+        Unknown,
+        Text,
+        Password,
+        Hidden,
+        Options,
+    }
+}

@@ -1,0 +1,341 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CyreTro.Os.App
+{
+    public interface IOrderedWatcher<T>
+    {
+        void OrderedOpen();
+        void OrderedInitialised();
+        void OrderedAdd(T aItem, uint aIndex);
+        void OrderedMove(T aItem, uint aFrom, uint aTo);
+        void OrderedRemove(T aItem, uint aIndex);
+        void OrderedClose();
+    }
+
+    /// <summary>
+    /// A list owned by a watchable thread. A new watcher is opened, given every item with its index
+    /// and told it is initialised; then it hears of each add, move and remove.
+    /// </summary>
+    public interface IWatchableOrdered<T> : IWatchableThread
+    {
+        IEnumerable<T> Values { get; }
+        void AddWatcher(IOrderedWatcher<T> aWatcher);
+        void RemoveWatcher(IOrderedWatcher<T> aWatcher);
+    }
+
+    public interface IUnorderedWatcher<T>
+    {
+        void UnorderedOpen();
+        void UnorderedInitialised();
+        void UnorderedAdd(T aItem);
+        void UnorderedRemove(T aItem);
+        void UnorderedClose();
+    }
+
+    public interface IWatchableUnordered<T> : IWatchableThread
+    {
+        IEnumerable<T> Values { get; }
+        void AddWatcher(IUnorderedWatcher<T> aWatcher);
+        void RemoveWatcher(IUnorderedWatcher<T> aWatcher);
+    }
+
+    public class WatchableOrdered<T> : WatchableBase, IWatchableOrdered<T>, IDisposable
+    {
+        private readonly List<T> iItems = new List<T>();
+        private readonly List<IOrderedWatcher<T>> iWatchers = new List<IOrderedWatcher<T>>();
+
+        public WatchableOrdered(IWatchableThread aThread) : base(aThread)
+        {
+        }
+
+        public IEnumerable<T> Values { get { return iItems.ToArray(); } }
+
+        public void Add(T aItem, uint aIndex)
+        {
+            Assert();
+            iItems.Insert((int)aIndex, aItem);
+            foreach (var watcher in iWatchers.ToArray())
+            {
+                watcher.OrderedAdd(aItem, aIndex);
+            }
+        }
+
+        public void Move(T aItem, uint aIndex)
+        {
+            Assert();
+            var from = (uint)iItems.IndexOf(aItem);
+            iItems.RemoveAt((int)from);
+            iItems.Insert((int)aIndex, aItem);
+            foreach (var watcher in iWatchers.ToArray())
+            {
+                watcher.OrderedMove(aItem, from, aIndex);
+            }
+        }
+
+        public void Remove(T aItem)
+        {
+            Assert();
+            var index = iItems.IndexOf(aItem);
+            if (index < 0)
+            {
+                return;
+            }
+            iItems.RemoveAt(index);
+            foreach (var watcher in iWatchers.ToArray())
+            {
+                watcher.OrderedRemove(aItem, (uint)index);
+            }
+        }
+
+        public void Clear()
+        {
+            Assert();
+            while (iItems.Count > 0)
+            {
+                Remove(iItems[iItems.Count - 1]);
+            }
+        }
+
+        public void AddWatcher(IOrderedWatcher<T> aWatcher)
+        {
+            Assert();
+            iWatchers.Add(aWatcher);
+            aWatcher.OrderedOpen();
+            uint index = 0;
+            foreach (var item in iItems.ToArray())
+            {
+                aWatcher.OrderedAdd(item, index++);
+            }
+            aWatcher.OrderedInitialised();
+        }
+
+        public void RemoveWatcher(IOrderedWatcher<T> aWatcher)
+        {
+            Assert();
+            if (iWatchers.Remove(aWatcher))
+            {
+                aWatcher.OrderedClose();
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            iWatchers.Clear();
+            iItems.Clear();
+        }
+    }
+
+    public class WatchableUnordered<T> : WatchableBase, IWatchableUnordered<T>, IDisposable
+    {
+        private readonly List<T> iItems = new List<T>();
+        private readonly List<IUnorderedWatcher<T>> iWatchers = new List<IUnorderedWatcher<T>>();
+
+        public WatchableUnordered(IWatchableThread aThread) : base(aThread)
+        {
+        }
+
+        public IEnumerable<T> Values { get { return iItems.ToArray(); } }
+
+        public void Add(T aItem)
+        {
+            Assert();
+            iItems.Add(aItem);
+            foreach (var watcher in iWatchers.ToArray())
+            {
+                watcher.UnorderedAdd(aItem);
+            }
+        }
+
+        public void Remove(T aItem)
+        {
+            Assert();
+            if (iItems.Remove(aItem))
+            {
+                foreach (var watcher in iWatchers.ToArray())
+                {
+                    watcher.UnorderedRemove(aItem);
+                }
+            }
+        }
+
+        public void AddWatcher(IUnorderedWatcher<T> aWatcher)
+        {
+            Assert();
+            iWatchers.Add(aWatcher);
+            aWatcher.UnorderedOpen();
+            foreach (var item in iItems.ToArray())
+            {
+                aWatcher.UnorderedAdd(item);
+            }
+            aWatcher.UnorderedInitialised();
+        }
+
+        public void RemoveWatcher(IUnorderedWatcher<T> aWatcher)
+        {
+            Assert();
+            if (iWatchers.Remove(aWatcher))
+            {
+                aWatcher.UnorderedClose();
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            iWatchers.Clear();
+            iItems.Clear();
+        }
+    }
+
+    public static class WatchableCollectionExtensions
+    {
+        /// <summary>
+        /// Calls the action with all the items once the watcher is initialised and again after each change.
+        /// </summary>
+        public static IDisposable CreateWatcher<T>(this IWatchableOrdered<T> aWatchable, Action<IEnumerable<T>> aAction)
+        {
+            return new OrderedActionWatcher<T>(aWatchable, aAction);
+        }
+
+        public static IDisposable CreateWatcher<T>(this IWatchableUnordered<T> aWatchable, Action<IEnumerable<T>> aAction)
+        {
+            return new UnorderedActionWatcher<T>(aWatchable, aAction);
+        }
+
+        public static IObservable<IEnumerable<T>> ToObservable<T>(this IWatchableOrdered<T> aWatchable)
+        {
+            return new WatchableObservable<IEnumerable<T>>(aWatchable, a => aWatchable.CreateWatcher(a));
+        }
+
+        public static IObservable<IEnumerable<T>> ToObservable<T>(this IWatchableUnordered<T> aWatchable)
+        {
+            return new WatchableObservable<IEnumerable<T>>(aWatchable, a => aWatchable.CreateWatcher(a));
+        }
+
+        private class OrderedActionWatcher<T> : IOrderedWatcher<T>, IDisposable
+        {
+            private readonly IWatchableOrdered<T> iWatchable;
+            private readonly Action<IEnumerable<T>> iAction;
+            private readonly List<T> iItems = new List<T>();
+            private bool iInitialised;
+            private bool iDisposed;
+
+            public OrderedActionWatcher(IWatchableOrdered<T> aWatchable, Action<IEnumerable<T>> aAction)
+            {
+                iWatchable = aWatchable;
+                iAction = aAction;
+                aWatchable.AddWatcher(this);
+            }
+
+            public void OrderedOpen()
+            {
+            }
+
+            public void OrderedInitialised()
+            {
+                iInitialised = true;
+                Changed();
+            }
+
+            public void OrderedAdd(T aItem, uint aIndex)
+            {
+                iItems.Insert((int)aIndex, aItem);
+                Changed();
+            }
+
+            public void OrderedMove(T aItem, uint aFrom, uint aTo)
+            {
+                iItems.RemoveAt((int)aFrom);
+                iItems.Insert((int)aTo, aItem);
+                Changed();
+            }
+
+            public void OrderedRemove(T aItem, uint aIndex)
+            {
+                iItems.RemoveAt((int)aIndex);
+                Changed();
+            }
+
+            public void OrderedClose()
+            {
+            }
+
+            private void Changed()
+            {
+                if (iInitialised)
+                {
+                    iAction(iItems.ToArray());
+                }
+            }
+
+            public void Dispose()
+            {
+                if (!iDisposed)
+                {
+                    iDisposed = true;
+                    iWatchable.RemoveWatcher(this);
+                }
+            }
+        }
+
+        private class UnorderedActionWatcher<T> : IUnorderedWatcher<T>, IDisposable
+        {
+            private readonly IWatchableUnordered<T> iWatchable;
+            private readonly Action<IEnumerable<T>> iAction;
+            private readonly List<T> iItems = new List<T>();
+            private bool iInitialised;
+            private bool iDisposed;
+
+            public UnorderedActionWatcher(IWatchableUnordered<T> aWatchable, Action<IEnumerable<T>> aAction)
+            {
+                iWatchable = aWatchable;
+                iAction = aAction;
+                aWatchable.AddWatcher(this);
+            }
+
+            public void UnorderedOpen()
+            {
+            }
+
+            public void UnorderedInitialised()
+            {
+                iInitialised = true;
+                Changed();
+            }
+
+            public void UnorderedAdd(T aItem)
+            {
+                iItems.Add(aItem);
+                Changed();
+            }
+
+            public void UnorderedRemove(T aItem)
+            {
+                iItems.Remove(aItem);
+                Changed();
+            }
+
+            public void UnorderedClose()
+            {
+            }
+
+            private void Changed()
+            {
+                if (iInitialised)
+                {
+                    iAction(iItems.ToArray());
+                }
+            }
+
+            public void Dispose()
+            {
+                if (!iDisposed)
+                {
+                    iDisposed = true;
+                    iWatchable.RemoveWatcher(this);
+                }
+            }
+        }
+    }
+}

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CyreTro.MediaEndpoint.Support;
 using CyreTro.Os.App;
 using Ralvivel.Objects;
+using Action = System.Action;
 
 namespace Ralvivel.MediaEndpoint
 {

@@ -1,4 +1,3 @@
-using Ralvivel.Cache;
 using Ralvivel.Objects;
 using CyreTro.MediaEndpoint.Support;
 using CyreTro.Os.App;
@@ -78,9 +77,9 @@ namespace Ralvivel.MediaEndpoint
             var request = currentItemAddToUrl + $"?{kPlaylistIdKey}=" + playlist.Id;
 
             var response = await client.MakePlaylistRequest(request, cancellationTokenSource.Token);
-            // Success means the service answered with a ContainerItem. Any other object type
+            // Success means the service answered with the playlist. Any other object type
             // counts as failure, and no notification is sent.
-            var success = response.Type == ERalvivelObjectType.ContainerItem;
+            var success = response.Type == ERalvivelObjectType.Playlist;
 
             if (success)
             {
@@ -118,7 +117,7 @@ namespace Ralvivel.MediaEndpoint
             // SingleOrDefault throws if the form has more than one matching field or button. It
             // returns null when there is none, and the asserts below catch that.
             var nameField = form.FormFields?.SingleOrDefault(x => x.ParameterId == kNewPlaylistNameFieldKey);
-            var addNewPlaylistButton = form.FormButtons?.SingleOrDefault(x => x.Type == EFormButtonType.FormSubmit);
+            var addNewPlaylistButton = form.FormButtons?.SingleOrDefault(x => x.Type == EFormButtonType.Submit);
             Do.Assert(nameField != null, "Unable to find a suitable field for name");
             Do.Assert(addNewPlaylistButton != null, "Unable to find suitable button to create playlist");
 
@@ -128,7 +127,7 @@ namespace Ralvivel.MediaEndpoint
 
             // Need to escape any funky characters, of which 'name' might well be one...
             var response = await client.MakePlaylistRequest(url, cancellationTokenSource.Token);
-            var success = response.Type == ERalvivelObjectType.ContainerItem;
+            var success = response.Type == ERalvivelObjectType.Playlist;
 
             if (success)
             {
@@ -156,7 +155,7 @@ namespace Ralvivel.MediaEndpoint
                 .ConfigureAwait(false);
 
             // Deletion treats any non-null reply as success, unlike add and create, which require
-            // a ContainerItem.
+            // the playlist.
             var success = result != null;
 
             if (success)
@@ -205,10 +204,10 @@ namespace Ralvivel.MediaEndpoint
 
                 var playlistTriggerField = form.FormFields?.SingleOrDefault(x => x.ParameterId == kPlaylistIdKey);
                 Do.Assert(playlistTriggerField != null, "No playlist form 'p' field for listing playlists");
-                Do.Assert(playlistTriggerField.Type == EFormFieldType.SelectionBox, "'p' field found, but was of the wrong type");
+                Do.Assert(playlistTriggerField.Type == EFormFieldType.Options, "'p' field found, but was of the wrong type");
                 Do.Assert(playlistTriggerField.Options != null, "'p' field found, but there were no options");
 
-                var addToPlaylistButton = form.FormButtons?.SingleOrDefault(x => x.Type == EFormButtonType.FormSubmit);
+                var addToPlaylistButton = form.FormButtons?.SingleOrDefault(x => x.Type == EFormButtonType.Submit);
                 Do.Assert(addToPlaylistButton != null, "No 'add to' button found as part of form");
                 Do.Assert(!string.IsNullOrEmpty(addToPlaylistButton.Url), "'AddTo' button found, but no URL present");
 

@@ -1,12 +1,12 @@
 using System;
 
-using Linn.Kazoo.Info;
-using Linn.Kazoo.Info.EchoNest;
-using Linn.Kazoo.Info.LastFm;
+using Peldevio.Kazoo.Info;
+using Peldevio.Kazoo.Info.EchoNest;
+using Peldevio.Kazoo.Info.LastFm;
 using ohLog;
 using CyreTro.Os.App;
 
-using KazooInfoOptions = Linn.Kazoo.Info.KazooInfoOptions;
+using KazooInfoOptions = Peldevio.Kazoo.Info.KazooInfoOptions;
 
 namespace Kazoo.Core
 {

@@ -13,7 +13,7 @@ using Kazoo.Core.Models;
 using Kazoo.Core.Models.Newsfeed;
 using Kazoo.Core.Pins;
 using Kazoo.Core.ViewModels.Types;
-using linnRegistration;
+using peldevioRegistration;
 using CyreTro.Os;
 using CyreTro.Os.App;
 using StreamingService;

@@ -6,7 +6,7 @@ using MvvmCross.Core.ViewModels;
 using CyreTro.Os.App;
 
 using Kazoo.Core.ViewModels.Types;
-using linnRegistration;
+using peldevioRegistration;
 
 namespace Kazoo.Core
 {

@@ -7,9 +7,9 @@ using CyreTro.Os.App;
 using CyreTro.Xen;
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
-using Linn.Ticketing;
+using peldevioTicketing;
 using ohAutoUpdate;
-using linnRegistration;
+using peldevioRegistration;
 
 namespace Kazoo.Core
 {

@@ -5,7 +5,7 @@ namespace Kazoo.Core
     using MvvmCross.Platform;
     using MvvmCross.Core.ViewModels;
 
-    using Linn.Ticketing;
+    using peldevioTicketing;
 
     using Kazoo.Core.ViewModels.Types;
     using Kazoo.Core.Models;

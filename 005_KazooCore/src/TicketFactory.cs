@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Kazoo.Core.Models;
-using Linn.Ticketing;
-using Linn.Ticketing.Interfaces;
+using peldevioTicketing;
+using peldevioTicketing.Interfaces;
 using ohLog;
 using CyreTro.Os.App;
 using CyreTro.Xen;

@@ -1,4 +1,4 @@
-using Linn.Ticketing;
+using peldevioTicketing;
 
 namespace Kazoo.Core
 {

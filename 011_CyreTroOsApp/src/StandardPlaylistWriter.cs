@@ -207,7 +207,7 @@ namespace CyreTro.Os.App
                         // startPlaying false, so only the first item can start playback.
                         await this.Insert(idTask.Result, datumList.Skip(1), false);
                     });
-                }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
+                }).Unwrap();
             }
         }
 
@@ -233,7 +233,7 @@ namespace CyreTro.Os.App
                         // than each being inserted next in turn, which would reverse them.
                         await this.Insert(idTask.Result, datumList.Skip(1), false);
                     });
-                }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
+                }).Unwrap();
             }
         }
 
@@ -263,7 +263,7 @@ namespace CyreTro.Os.App
                     {
                         await this.Insert(idTask.Result, datumList.Skip(1), false);
                     });
-                }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
+                }).Unwrap();
             }
         }
 
@@ -292,7 +292,7 @@ namespace CyreTro.Os.App
                     await this.playlistWriter.MakeRoomForInsert((uint)datums.Count()).ContinueWith(async (t) =>
                     {
                         await retry();
-                    });
+                    }).Unwrap();
                 }
             }
             else

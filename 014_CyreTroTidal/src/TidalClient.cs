@@ -266,7 +266,7 @@ namespace CyreTro.Tidal
                 .AddToRequestBody("trackIds", trackIds)
                 .AddToRequestBody("onArtifactNotFound", "FAIL");
 
-            return (await ExecuteRequest<bool>(request, cancellationToken).ConfigureAwait(false)).WasSuccess;
+            return (await ExecuteRequest(request, cancellationToken).ConfigureAwait(false)).WasSuccess;
         }
 
 
@@ -285,7 +285,7 @@ namespace CyreTro.Tidal
                 .AddUrlSegment("uuid", playlist.Uuid)
                 .AddUrlSegment("start", startingIndex)
                 .AddUrlSegment("count", count);
-            return (await ExecuteRequest<bool>(request, cancellationToken).ConfigureAwait(false)).WasSuccess;
+            return (await ExecuteRequest(request, cancellationToken).ConfigureAwait(false)).WasSuccess;
         }
 
         public Task<IPlaylist> GetPlaylist(string uuId, CancellationToken cancellationToken)

@@ -372,25 +372,25 @@ namespace CyreTro.Tidal
 					// polling continues.
 					if (error == "authorization_pending")
 					{
-						return (EPollingInstruction.CONTINUE, null);
+						return (EPollingInstruction.PollAgain, null);
 					}
 
 					// slow_down asks the caller to lengthen its polling interval.
 					if (error == "slow_down")
 					{
-						return (EPollingInstruction.SLOW_DOWN, null);
+						return (EPollingInstruction.SlowDown, null);
 					}
 
 					// Any other error ends polling. No exception is thrown for it.
-					return (EPollingInstruction.STOP, null);
+					return (EPollingInstruction.Failed, null);
 				}
 
 				var accessToken = json.Value<string>("access_token");
 				var refreshToken = json.Value<string>("refresh_token");
 				var expiresIn = json.Value<uint>("expires_in");
 
-				// A successful response means polling no longer applies and carries the token.
-				return (EPollingInstruction.NOT_APPLICABLE, new OAuthToken(accessToken, expiresIn, refreshToken));
+				// A successful response completes polling and carries the token.
+				return (EPollingInstruction.Complete, new OAuthToken(accessToken, expiresIn, refreshToken));
 			};
 
 			return ParseResponse(response, tokenDeserialiser);

@@ -595,7 +595,8 @@ namespace CyreTro.TuneIn
 						else
 							tcs.SetResult(new ListSnapshot<IBody>(new IBody[0]));
 					},
-					ex => tcs.SetException(ex));
+					ex => tcs.SetException(ex),
+					() => tcs.SetException(new SnapshotModifiedException()));
 			}, aCancellationToken,
 						TaskContinuationOptions.NotOnCanceled,
 						TaskScheduler.Default);

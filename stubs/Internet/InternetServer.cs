@@ -1,6 +1,6 @@
 // Stand-in for the web services the app calls: an HttpListener on 127.0.0.1 that hands each request
-// `/<host>/<path>` to the WebService whose Hosts name <host>. Services are found by reflection; each
-// server has its own instances, so state lives as long as the server.
+// `/<host>/<path>` to the WebServices whose Hosts name <host> (the first that answers). Services are
+// found by reflection; each server has its own instances, so state lives as long as the server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +17,7 @@ namespace Internet
     public sealed class InternetServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly Dictionary<string, WebService> services = new Dictionary<string, WebService>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, List<WebService>> services = new Dictionary<string, List<WebService>>(StringComparer.OrdinalIgnoreCase);
 
         public InternetServer(int port = 0)
         {
@@ -33,7 +33,11 @@ namespace Internet
             {
                 var service = (WebService)Activator.CreateInstance(type);
                 service.Server = this;
-                foreach (var host in service.Hosts) services[host] = service;
+                foreach (var host in service.Hosts)
+                {
+                    if (!services.TryGetValue(host, out var list)) services[host] = list = new List<WebService>();
+                    list.Add(service);
+                }
             }
             listener.Prefixes.Add(BaseUrl);
             listener.Start();
@@ -47,7 +51,7 @@ namespace Internet
         /// <summary>The stand-in's address for a real host: https://host/a/b is served at Url(host) + "a/b".</summary>
         public string Url(string host) => BaseUrl + host + "/";
 
-        public T Service<T>() where T : WebService => services.Values.OfType<T>().First();
+        public T Service<T>() where T : WebService => services.Values.SelectMany(s => s).OfType<T>().First();
 
         private async Task Loop()
         {
@@ -69,7 +73,7 @@ namespace Internet
                 var slash = path.IndexOf('/');
                 var host = slash < 0 ? path : path.Substring(0, slash);
                 var request = new WebRequest(context.Request, slash < 0 ? "/" : path.Substring(slash));
-                var reply = services.TryGetValue(host, out var service) ? service.Handle(request) : null;
+                var reply = services.TryGetValue(host, out var list) ? list.Select(s => s.Handle(request)).FirstOrDefault(r => r != null) : null;
                 reply = reply ?? WebReply.Status(404, "no route for " + context.Request.Url.AbsolutePath);
                 response.StatusCode = reply.StatusCode;
                 foreach (var header in reply.Headers) response.Headers[header.Key] = header.Value;

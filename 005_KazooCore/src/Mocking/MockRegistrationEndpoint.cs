@@ -9,7 +9,7 @@ namespace Kazoo.Core.Mocking
     /// <summary>
     /// Registration endpoint whose Post replies are queued in advance by "post" script commands.
     /// </summary>
-    class MockRegistrationEndpoint : linnRegistration.IRegistrationEndpoint, IMockable
+    class MockRegistrationEndpoint : peldevioRegistration.IRegistrationEndpoint, IMockable
     {
         private readonly IWatchableThread iThread;
         private readonly Queue<JsonValue> iQueue;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Linn.Ticketing;
-using Linn.Ticketing.Interfaces;
+using peldevioTicketing;
+using peldevioTicketing.Interfaces;
 using CyreTro.Os;
 using CyreTro.Os.App;
 

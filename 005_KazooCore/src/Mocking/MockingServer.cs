@@ -113,7 +113,7 @@ namespace Kazoo.Core.Mocking
             }
         }
 
-        public linnRegistration.IRegistrationEndpoint RegistrationEndpoint
+        public peldevioRegistration.IRegistrationEndpoint RegistrationEndpoint
         {
             get
             {

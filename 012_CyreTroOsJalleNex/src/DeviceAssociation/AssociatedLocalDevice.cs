@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CyreTro.Os.JalleNex.Authentication;
@@ -262,7 +263,7 @@ namespace CyreTro.Os.JalleNex.DeviceAssociation
                                 {
                                     if (associatedDevice != null || pendingAssociatedDevice)
                                     {
-                                        result = ECloudAssociationState.AssociatedToCurrentUser;
+                                        result |= ECloudAssociationState.ToCurrentUser;
                                     }
                                 }
 
@@ -286,7 +287,7 @@ namespace CyreTro.Os.JalleNex.DeviceAssociation
             }
             else
             {
-                return ECloudAssociationState.DeviceNotPresent;
+                return ECloudAssociationState.NotPresent;
             }
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using linnNewsfeed;
+using peldevioNewsfeed;
 using ohLog;
 using CyreTro.Os.App;
 

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+
+using CyreTro.Os.App;
+
+namespace CyreTro.Qobuz.MediaEndpoint
+{
+    /// <summary>
+    /// The Qobuz service as a media endpoint: three tabs (Discover, Purchased, My Qobuz) and search.
+    /// It owns the client its sessions share.
+    /// </summary>
+    class QobuzMediaEndpoint : IProxyMediaEndpoint
+    {
+        internal const string kId = "qobuz";
+
+        readonly ITagManager iTagManager;
+        readonly IWatchableThread iWatchableThread;
+        readonly QobuzClient iClient;
+        readonly Func<string[], ILocalisation> iLocalisation;
+
+        public QobuzMediaEndpoint(ITagManager aTagManager, IWatchableThread aWatchableThread, QobuzClient aClient, Func<string[], ILocalisation> aLocalisation)
+        {
+            iTagManager = aTagManager;
+            iWatchableThread = aWatchableThread;
+            iClient = aClient;
+            iLocalisation = aLocalisation;
+        }
+
+        public string Id => kId;
+        public string Name => "Qobuz";
+        public string ManufacturerName => "Qobuz";
+        public IEnumerable<string> Attributes => new[] { "Browse", "List", "Search", "Tabs" };
+
+        public void CreateSession(string aId, Action<IMediaEndpointSession> aCallback, string[] aLocale)
+        {
+            var session = new QobuzMediaEndpointSession(iTagManager, iWatchableThread, iClient, new QobuzMediaDatumFactory(kId, iTagManager), iLocalisation(aLocale));
+            iWatchableThread.Schedule(() => aCallback(session));
+        }
+
+        /// <summary>
+        /// Each tab is "name,tag id"; the callback runs before this returns.
+        /// </summary>
+        public void FetchTabs(Action<IEnumerable<string>> aCallback, string[] aLocale)
+        {
+            var localisation = iLocalisation(aLocale);
+            aCallback(new[]
+            {
+                localisation.DiscoverTab + "," + iTagManager.Browse.Featured.Id,
+                localisation.PurchasedTab + "," + iTagManager.Audio.Availability.Id,
+                localisation.MyQobuzTab + "," + iTagManager.Browse.Favourites.Id
+            });
+        }
+
+        public void Dispose()
+        {
+            iClient.Dispose();
+        }
+    }
+}

@@ -10,5 +10,6 @@ namespace Ralvivel.MediaEndpoint
     {
         None                = 0,
         DisableContainerPins = 0x0001,
+        eWaitForTracksInTransportState = 0x0002,
     }
 }

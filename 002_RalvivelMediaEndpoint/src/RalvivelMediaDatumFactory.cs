@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CyreTro.MediaEndpoint.Support;
 using CyreTro.Os.App;
+using Ralvivel.Objects;
 
 namespace Ralvivel.MediaEndpoint
 {

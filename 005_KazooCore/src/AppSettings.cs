@@ -598,7 +598,7 @@ namespace Kazoo.Core
 
     /// <summary>
     /// Maps the lower-camel keys used by the streaming services onto the typed settings. Each
-    /// boolean travels as the text produced by bool.ToString and is read back with bool.Parse.
+    /// boolean travels as lower-case "true" or "false", the form the services read, and is read back with bool.Parse.
     /// </summary>
     internal class StreamingServiceSettingsWrapper : IWriteableSettings
     {
@@ -627,25 +627,25 @@ namespace Kazoo.Core
             switch(key)
             {
                 case "calmRadioDefaultCredentials":
-                    return settings.CalmRadioDefaultCredentials.ToString();
+                    return settings.CalmRadioDefaultCredentials ? "true" : "false";
                 case "calmRadioUsername":
                     return settings.CalmRadioUsername;
                 case "calmRadioPassword":
                     return settings.CalmRadioPassword;
                 case "qobuzDefaultCredentials":
-                    return settings.QobuzDefaultCredentials.ToString();
+                    return settings.QobuzDefaultCredentials ? "true" : "false";
                 case "qobuzUsername":
                     return settings.QobuzUsername;
                 case "qobuzPassword":
                     return settings.QobuzPassword;
                 case "tidalDefaultCredentials":
-                    return settings.TidalDefaultCredentials.ToString();
+                    return settings.TidalDefaultCredentials ? "true" : "false";
                 case "tidalUsername":
                     return settings.TidalUsername;
                 case "tidalPassword":
                     return settings.TidalPassword;
                 case "tuneInDefaultCredentials":
-                    return settings.TuneInDefaultCredentials.ToString();
+                    return settings.TuneInDefaultCredentials ? "true" : "false";
                 case "tuneInUsername":
                     return settings.TuneInUsername;
                 case "tuneInPassword":

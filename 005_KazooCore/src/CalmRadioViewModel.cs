@@ -44,7 +44,7 @@ namespace Kazoo.Core
 
             // Each tab becomes a list view model sharing the same model, with its parameters set
             // after construction.
-            return calmRadioTabs.Select(p => new MyMusicListViewModel(m_Model) { Parameters = p });
+            return calmRadioTabs.Select(p => new MyMusicListViewModel(iModel) { Parameters = p });
         }
 
         public override bool IsRoot { get { return true; } }

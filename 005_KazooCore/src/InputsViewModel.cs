@@ -87,7 +87,7 @@ namespace Kazoo.Core
 
 			if (aModelRoom.Room != null)
 			{
-				iRoomWatcherExternal = new CyreTro.Os.App.StandardRoomWatcherExternalWithDiscNetAuxAndUpnpAv(aModelRoom.Room, arv.Log);
+				iRoomWatcherExternal = new CyreTro.Os.App.StandardRoomWatcherExternalWithDiscNetAuxAndUpnpAv(aModelRoom.Room, iModel.Log);
 
 				// Each time sources are toggled, the presets list is torn down and, only when
 				// enabled, rebuilt; when disabled the list stays disposed until enabled again.
@@ -102,7 +102,7 @@ namespace Kazoo.Core
 
 					if (enabled)
 					{
-						presetsAdapter = new SourcePresetsSnapshotAdapter(arv.WatchableThread, iRoomWatcherExternal.Unconfigured);
+						presetsAdapter = new SourcePresetsSnapshotAdapter(iModel.WatchableThread, iRoomWatcherExternal.Unconfigured);
 						UpdateSnapshot(presetsAdapter.Snapshot);
 					}
 				});
@@ -126,11 +126,11 @@ namespace Kazoo.Core
 
 			MediaPresetItems.Clear();
 
-			iSnapshot = new TrulyObservableVirtualListAdapter<MediaPresetItem, IMediaPreset>(arv.WatchableThread, aSnapshot, (s, i, p) =>
+			iSnapshot = new TrulyObservableVirtualListAdapter<MediaPresetItem, IMediaPreset>(iModel.WatchableThread, aSnapshot, (s, i, p) =>
 			{
 				// Each row is pinnable; choosing to pin opens the pins selection screen for that
 				// preset.
-				var item = new PinnableMediaPresetItem(p, arv.PinsManager, preset =>
+				var item = new PinnableMediaPresetItem(p, iModel.PinsManager, preset =>
 				{
 					ShowViewModel<PinsSelectionViewModel, PinsSelectionViewModelParams>(new PinsSelectionViewModelParams(preset));
 				});

@@ -506,7 +506,7 @@ namespace Kazoo.Core
                 ShowViewModel<RegisterNotificationViewModel>(
                         new
                         {
-                            Url = aUrl
+                            aUrl = aUrl
                         });
             }
         }

@@ -85,15 +85,15 @@ namespace Kazoo.Core
             set
             {
                 if (iServiceId == "tidalhifi.com")
-                    Model.Settings.TidalUsername = value;
+                    iModel.Settings.TidalUsername = value;
                 else if (iServiceId == "qobuz.com")
-                    Model.Settings.QobuzUsername = value;
+                    iModel.Settings.QobuzUsername = value;
                 else if (iServiceId == "tunein.com")
-                    Model.Settings.TuneInUsername = value;
+                    iModel.Settings.TuneInUsername = value;
                 else if (iServiceId == "calmradio.com")
-                    Model.Settings.CalmRadioUsername = value;
+                    iModel.Settings.CalmRadioUsername = value;
                 else if (iServiceId == "deezer.com")
-                    Model.Settings.DeezerUsername = value;
+                    iModel.Settings.DeezerUsername = value;
 
                 // CanLogin depends on both the username and the password, so views must
                 // re-evaluate it after either changes.
@@ -122,15 +122,15 @@ namespace Kazoo.Core
             set
             {
                 if (iServiceId == "tidalhifi.com")
-                    Model.Settings.TidalPassword = value;
+                    iModel.Settings.TidalPassword = value;
                 else if (iServiceId == "qobuz.com")
-                    Model.Settings.QobuzPassword = value;
+                    iModel.Settings.QobuzPassword = value;
                 else if (iServiceId == "tunein.com")
-                    Model.Settings.TuneInPassword = value;
+                    iModel.Settings.TuneInPassword = value;
                 else if (iServiceId == "calmradio.com")
-                    Model.Settings.CalmRadioPassword = value;
+                    iModel.Settings.CalmRadioPassword = value;
                 else if (iServiceId == "deezer.com")
-                    Model.Settings.DeezerPassword = value;
+                    iModel.Settings.DeezerPassword = value;
                 this.RaisePropertyChanged(() => this.CanLogin);
             }
         }
@@ -249,9 +249,9 @@ namespace Kazoo.Core
                     {
                         if (credentialsType == ECredentialsType.eUsernamePassword)
                         {
-                            var loginDetails = new { Username, Password, Persist = true };
-                            // Credentials are always persisted on a username/password login.
-                            Model.GetStreamingServiceFor(iServiceId).UsernamePasswordHandler.Login(loginDetails.Username, loginDetails.Password, loginDetails.Persist);
+                            var loginDetails = new { Username, Password };
+                            // Credentials are verified first, then always persisted on a username/password login.
+                            iModel.GetStreamingServiceFor(iServiceId).UsernamePasswordHandler.Login(loginDetails.Username, loginDetails.Password, verifyFirst: true);
                         }
                         else if (credentialsType == ECredentialsType.eOAuth)
                         {
@@ -265,7 +265,7 @@ namespace Kazoo.Core
 
                         // This records the login attempt, not its outcome. Both branches only
                         // start the login.
-                        Model.Track("StreamingServiceAction", new System.Collections.Generic.Dictionary<string, string> {{ "Action", "Login" }});
+                        iModel.Track("StreamingServiceAction", new System.Collections.Generic.Dictionary<string, string> {{ "Action", "Login" }});
                     }
                 });
             }

@@ -438,8 +438,8 @@ namespace Kazoo.Core
                     ShowViewModel<AddToViewModel>(
                         new
                         {
-                            datumsJson = iTagManager.SerializeDatums(datums),
-                            mediaEndpointId = this.iMediaEndpointId
+                            aDatumsJson = iTagManager.SerializeDatums(datums),
+                            aMediaEndpointId = this.iMediaEndpointId
                         });
                     iModel.Track("TrackAction", new Dictionary<string, string>() { { "Action", "AddTo" } });
                 });

@@ -263,7 +263,7 @@ namespace Kazoo.Core
         public void OrderedAdd(IProxyMediaEndpoint aItem, uint aIndex)
         {
             // The insert uses the source's index, so iEndpoints mirrors the source's order.
-            iEndpoints.Insert(aIndex, aItem);
+            iEndpoints.Insert((int)aIndex, aItem);
 
             // A newly seen server keeps its previously saved Selected flag, and defaults to
             // selected when none was saved.

@@ -81,7 +81,7 @@ namespace Kazoo.Core
             if(iDatum != null)
             {
                 ILocalisedTextProvider textProvider = Mvx.Resolve<ILocalisedTextProvider>();
-                KazooInfo kazooInfo = KazooInfoFactory.GetInstance(arv.WatchableThread, arv.Log, textProvider.Language);
+                KazooInfo kazooInfo = KazooInfoFactory.GetInstance(iModel.WatchableThread, iModel.Log, textProvider.Language);
                 // Subclasses choose the name, either artist or composer, falling back to the
                 // container title.
                 iBiography = kazooInfo.GetArtistBiography(GetBiographyName(iDatum));
@@ -97,9 +97,9 @@ namespace Kazoo.Core
                 iImageWatcher = KazooInfoFactory.CreateWatcher<IImage>(iBiography.ProfileImage, result =>
                     {
                         // Artwork already on the item takes priority over the biography image.
-                        if (iDatum[arv.TagManager.Container.Artwork] != null)
+                        if (iDatum[iModel.TagManager.Container.Artwork] != null)
                         {
-                            iImageUri = iDatum[arv.TagManager.Container.Artwork].Value;
+                            iImageUri = iDatum[iModel.TagManager.Container.Artwork].Value;
                         }
                         else
                         {
@@ -109,7 +109,7 @@ namespace Kazoo.Core
                             // later callback takes the branch above and keeps that URI.
                             if (!string.IsNullOrEmpty(iImageUri))
                             {
-                                (iDatum as MediaDatum).Add(arv.TagManager.Container.Artwork, iImageUri);
+                                (iDatum as MediaDatum).Add(iModel.TagManager.Container.Artwork, iImageUri);
                             }
                         }
 

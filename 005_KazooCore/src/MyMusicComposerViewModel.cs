@@ -18,12 +18,12 @@ namespace Kazoo.Core
         /// </summary>
         protected override string GetBiographyName(IMediaDatum aMediaDatum)
         {
-            if (iDatum[arv.TagManager.Audio.Composer] != null)
+            if (iDatum[iModel.TagManager.Audio.Composer] != null)
             {
-                return iDatum[arv.TagManager.Audio.Composer].Value;
+                return iDatum[iModel.TagManager.Audio.Composer].Value;
             }
 
-            return iDatum[arv.TagManager.Container.Title].Value;
+            return iDatum[iModel.TagManager.Container.Title].Value;
         }
     }
 }

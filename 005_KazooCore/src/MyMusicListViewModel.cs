@@ -104,7 +104,7 @@ namespace Kazoo.Core
         {
             // Both fields must be set before base.OnInitialised, which can create the session
             // controller that uses iTag.
-            iTag = arv.TagManager[Parameters.TagId];
+            iTag = iModel.TagManager[Parameters.TagId];
             iTitle = Parameters.Title;
 
             base.OnInitialised();
@@ -165,35 +165,35 @@ namespace Kazoo.Core
         private string DoLegacyTranslation()
         {
             Tuple<string, string> tab = Tuple.Create(string.Empty, string.Empty);
-            if (iTag.Id == arv.TagManager.Audio.Genre.Id)
+            if (iTag.Id == iModel.TagManager.Audio.Genre.Id)
             {
                 tab = Tuple.Create(kGenresTab, "Genres");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Album.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Album.Id)
             {
                 tab = Tuple.Create(kAlbumsTab, "Albums");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Artist.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Artist.Id)
             {
                 tab = Tuple.Create(kArtistsTab, "Artists");
             }
-            else if(iTag.Id == arv.TagManager.Audio.Composer.Id)
+            else if(iTag.Id == iModel.TagManager.Audio.Composer.Id)
             {
                 tab = Tuple.Create(kClassicalTab, "Classical");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Playlist.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Playlist.Id)
             {
                 tab = Tuple.Create(kPlaylistsTab, "Playlists");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Tracks.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Tracks.Id)
             {
                 tab = Tuple.Create(kAllTracksTab, "Tracks");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Book.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Book.Id)
             {
                 tab = Tuple.Create(kBooksTab, "Books");
             }
-            else if (iTag.Id == arv.TagManager.Audio.Podcast.Id)
+            else if (iTag.Id == iModel.TagManager.Audio.Podcast.Id)
             {
                 tab = Tuple.Create(kPodcastsTab, "Podcasts");
             }

@@ -32,7 +32,7 @@ namespace Kazoo.Core
 
             // Follows the search profile of this tile. Switch drops the previous tile's profile
             // stream whenever the enabled tile list changes; a missing tile emits no profile.
-            iTileSearchProfileSubscription = arv.Tiles.EnabledTiles.ToObservable()
+            iTileSearchProfileSubscription = iModel.Tiles.EnabledTiles.ToObservable()
                 .Select(tiles => tiles.SingleOrDefault(t => t.Id == Parameters.TileId))
                 .OfType<IBrowsableTile>()
                 .Select(tile => tile != null ? tile.SearchProfile.ToObservable() : Observable.Empty<ISearchProfile>())
@@ -52,7 +52,7 @@ namespace Kazoo.Core
 
             // After any new search this view is stale; the flag stops it from building tabs or
             // reporting results.
-            iWhenSearchChangesSubscription = arv.Search.WhenSearchChanges.Subscribe(_ =>
+            iWhenSearchChangesSubscription = iModel.Search.WhenSearchChanges.Subscribe(_ =>
                 {
                     iSearcHasChanged = true;
                 });
@@ -71,7 +71,7 @@ namespace Kazoo.Core
                     ShowViewModel<NoSearchResultsViewModel, NavigationParameters>(new NavigationParameters());
                 }
 
-                arv.Search.SetSearching(false);
+                iModel.Search.SetSearching(false);
             }
         }
 
@@ -112,7 +112,7 @@ namespace Kazoo.Core
 
         protected virtual ISearchTabViewModel CreateTabViewModel(MediaEndpointSearchTabbedNavigationParameters aParameters)
         {
-            return new Kazoo.Core.MyMusicSearchViewModel(arv)
+            return new Kazoo.Core.MyMusicSearchViewModel(iModel)
             {
                 Parameters = aParameters
             };

@@ -64,7 +64,7 @@ namespace Kazoo.Core
             get
             {
                 ILocalisedTextProvider localisedTextProvider = Mvx.Resolve<ILocalisedTextProvider>();
-                ITagManager tagManager = arv.TagManager; 
+                ITagManager tagManager = iModel.TagManager; 
                 Tuple<string, string> tab = Tuple.Create(string.Empty, string.Empty);
                 
                 if(Parameters.MediaEndpointType == MediaEndpointType.Device)
@@ -149,11 +149,11 @@ namespace Kazoo.Core
         {
             // These fields must be set before base.OnInitialised, which can create the search
             // controller that uses iTag and iSearch.
-            iTag = arv.TagManager[Parameters.TagId];
+            iTag = iModel.TagManager[Parameters.TagId];
             iPresentationHintSimpleView = Parameters.PresentationHintSimpleView;
             iSearch = Parameters.Search;
             // Once a newer search starts, this tab stops updating Count and TabLoaded.
-            iWhenSearchChangesSubscription = arv.Search.WhenSearchChanges.Subscribe(_ =>
+            iWhenSearchChangesSubscription = iModel.Search.WhenSearchChanges.Subscribe(_ =>
                 {
                     iSearchChanged = true;
                 });

@@ -76,7 +76,7 @@ namespace Kazoo.Core
             // The query is lazy, so each enumeration creates new view models.
             return navigationParams.Select(p =>
                 {
-                    return new Kazoo.Core.MyMusicListViewModel(arv)
+                    return new Kazoo.Core.MyMusicListViewModel(iModel)
                     {
                         Parameters = p
                     };
@@ -107,24 +107,24 @@ namespace Kazoo.Core
                 case Kazoo.Core.Models.MediaEndpointType.Itunes:
                     navigationParams = new List<MediaEndpointTabbedNavigationParameters>
                         {
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Album.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Artist.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Genre.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Composer.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Playlist.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Tracks.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Book.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Podcast.Id }
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Album.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Artist.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Genre.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Composer.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Playlist.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Tracks.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Book.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Podcast.Id }
                         };
                     break;
                 case Kazoo.Core.Models.MediaEndpointType.KazooServer:
                 case Kazoo.Core.Models.MediaEndpointType.UPnP:
                     navigationParams = new List<MediaEndpointTabbedNavigationParameters>
                         {
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Album.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Artist.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Genre.Id },
-                            new MediaEndpointTabbedNavigationParameters { TagId = arv.TagManager.Audio.Composer.Id }
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Album.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Artist.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Genre.Id },
+                            new MediaEndpointTabbedNavigationParameters { TagId = iModel.TagManager.Audio.Composer.Id }
                         };
                     break;
                 default:

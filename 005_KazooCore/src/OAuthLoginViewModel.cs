@@ -44,7 +44,7 @@ namespace Kazoo.Core
 
         private string GetLoginUrl()
         {
-            return model.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.GetLoginUrl();
+            return iModel.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.GetLoginUrl();
         }
 
         private string GetLoginTitle()
@@ -67,7 +67,7 @@ namespace Kazoo.Core
 
         private IEnumerable<string> GetCookieDomains()
         {
-            return model.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.CookieDomains;
+            return iModel.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.CookieDomains;
         }
 
         private bool DoCheckFinish(Uri uri)
@@ -79,7 +79,7 @@ namespace Kazoo.Core
                 return false;
             }
 
-            var handled = model.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.TryParseRedirectUrl(uri).Success;
+            var handled = iModel.GetStreamingServiceFor(Parameters.ServiceId).OAuthHandler.TryParseRedirectUrl(uri).Success;
 
             if (handled)
             {

@@ -116,7 +116,7 @@ namespace Kazoo.Core
 
             if (aModelRoom.Room != null)
             {
-                roomWatcher = new StandardRoomWatcherRadio(aModelRoom.Room, Model.Log, null);
+                roomWatcher = new StandardRoomWatcherRadio(aModelRoom.Room, iModel.Log, null);
 
                 enabledWatcher = roomWatcher.Enabled.CreateWatcher(enabled => {
                     // Clears the base snapshot reader before a new one is made, so toggling
@@ -145,7 +145,7 @@ namespace Kazoo.Core
                 newSnapshot.Read(0, newSnapshot.Total, fragment => {
                     // A null fragment leaves items null, and both branches below index or
                     // enumerate it.
-                    var items = fragment != null ? fragment.Data.Select(x => new PinnableMediaPresetItem(x, Model.PinsManager, preset => {
+                    var items = fragment != null ? fragment.Data.Select(x => new PinnableMediaPresetItem(x, iModel.PinsManager, preset => {
                         ShowViewModel<PinsSelectionViewModel, PinsSelectionViewModelParams>(new PinsSelectionViewModelParams(preset));
                     })).ToArray() : null;
 

@@ -96,7 +96,7 @@ namespace Kazoo.Core
                 {
                     iCommandCreateEnhancementTicket = new MvxCommand(() =>
                     {
-                        ShowViewModel<SubmitTicketViewModel>(new { ticketType = ETicketType.eEnhancement });
+                        ShowViewModel<SubmitTicketViewModel>(new { aTicketType = ETicketType.eEnhancement });
                     }, () => { return CanCreateTicket; });
                 }
 
@@ -112,7 +112,7 @@ namespace Kazoo.Core
                 {
                     iCommandCreateProblemTicket = new MvxCommand(() =>
                     {
-                        ShowViewModel<SubmitTicketViewModel>(new { ticketType = ETicketType.eProblem });
+                        ShowViewModel<SubmitTicketViewModel>(new { aTicketType = ETicketType.eProblem });
                     }, () => { return CanCreateTicket; });
                 }
 

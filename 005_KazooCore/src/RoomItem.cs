@@ -387,7 +387,7 @@ namespace Kazoo.Core
                     ShowViewModel<GroupViewModel>(
                         new
                         {
-                            name = Room.Name // only pass the name so the view model can reload the room
+                            aRoomName = Room.Name // only pass the name so the view model can reload the room
                         });
                 });
             }

@@ -1,4 +1,5 @@
 using System;
+using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
 using CyreTro.Os.App;
 

@@ -33,22 +33,22 @@ namespace Kazoo.Core
             // Each tab is paired with its key, which serves both as its displayed title and as the
             // suffix of its navigation Id.
             var tabs = new List<Tuple<string, ISettingsTabViewModel>>() {
-                new Tuple<string, ISettingsTabViewModel>(kTabAppId, new SettingsAppTabViewModel(arv) {
+                new Tuple<string, ISettingsTabViewModel>(kTabAppId, new SettingsAppTabViewModel(iModel) {
                     Parameters = new TabbedNavigationParameters {
                         Title = kTabAppId
                     }
                 }),
-                new Tuple<string, ISettingsTabViewModel>(kTabMediaServersId, new SettingsMediaEndpointsTabViewModel(arv) {
+                new Tuple<string, ISettingsTabViewModel>(kTabMediaServersId, new SettingsMediaEndpointsTabViewModel(iModel) {
                     Parameters = new TabbedNavigationParameters {
                         Title = kTabMediaServersId
                     }
                 }),
-                new Tuple<string, ISettingsTabViewModel>(kTabUpdatesId, new Configuration.DeviceUpdates.ViewModels.DeviceUpdateViewModel(arv) {
+                new Tuple<string, ISettingsTabViewModel>(kTabUpdatesId, new Configuration.DeviceUpdates.ViewModels.DeviceUpdateViewModel(iModel) {
                     Parameters = new TabbedNavigationParameters {
                         Title = kTabUpdatesId
                     }
                 }),
-                new Tuple<string, ISettingsTabViewModel>(kTabPrivacyId, new SettingsPrivacyTabViewModel(arv) {
+                new Tuple<string, ISettingsTabViewModel>(kTabPrivacyId, new SettingsPrivacyTabViewModel(iModel) {
                     Parameters = new TabbedNavigationParameters {
                         Title = kTabPrivacyId
                     }
@@ -59,7 +59,7 @@ namespace Kazoo.Core
             // count can be four or five.
             if (Mvx.Resolve<FeatureToggles>().LinnLabs)
             {
-                tabs.Add(new Tuple<string, ISettingsTabViewModel>(kTabLinnLabsId, new SettingsLinnLabsTabViewModel(arv)
+                tabs.Add(new Tuple<string, ISettingsTabViewModel>(kTabLinnLabsId, new SettingsLinnLabsTabViewModel(iModel)
                 {
                     Parameters = new TabbedNavigationParameters
                     {

@@ -31,7 +31,7 @@ namespace Kazoo.Core
 
             if (IsFakeDeviceRoot)
             {
-                iEndpointWatcher = arv.Media.MusicEndpoints.CreateWatcher(endpoints =>
+                iEndpointWatcher = iModel.Media.MusicEndpoints.CreateWatcher(endpoints =>
                 {
                     // SingleOrDefault throws if two endpoints share this Id.
                     var e = endpoints.SingleOrDefault(f => f.Id == Parameters.MediaEndpointId);

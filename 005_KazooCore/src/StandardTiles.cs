@@ -7,7 +7,7 @@ using MvvmCross.Platform;
 
 using CyreTro.Os;
 using CyreTro.Os.App;
-using ohLog = CyreTro.Os.App.Log;
+using ohLog;
 
 using Kazoo.Core.Pins;
 using StreamingService;

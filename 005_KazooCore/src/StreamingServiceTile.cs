@@ -23,6 +23,7 @@ namespace Kazoo.Core
         private EStreamingServiceState iServiceState;
         private bool iSetSearchProfile;
         private bool disposed;
+        private bool iConstructed;
         private IProxyMediaEndpoint endpoint;
 
         /// <summary>
@@ -88,6 +89,18 @@ namespace Kazoo.Core
                 {
                     endpoint = ep;
                 });
+
+            // The watchers above fire at once, before a subclass has set what its
+            // UpdateSearchProfile reads, so the busy state is first worked out once the tile is
+            // built.
+            aThread.Schedule(() =>
+            {
+                if (!disposed)
+                {
+                    iConstructed = true;
+                    UpdateBusyState();
+                }
+            });
         }
 
         public override IProxyMediaEndpoint Endpoint
@@ -124,6 +137,11 @@ namespace Kazoo.Core
 
         protected void UpdateBusyState()
         {
+            if (!iConstructed)
+            {
+                return;
+            }
+
             // Read before SetBusyState so that the change can be detected.
             EBusyState oldState = iWatchableBusyState.Value;
             EBusyState busyState = GetBusyState();

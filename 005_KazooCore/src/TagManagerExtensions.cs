@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Kazoo.Core.Interfaces;
 using CyreTro.Os.App;
 
 namespace Kazoo.Core
@@ -34,7 +33,7 @@ namespace Kazoo.Core
             {
                 // Falls back to the first non-empty audio or container artwork, passing a size of
                 // 0 to AppendSize.
-                return aTagManager.GetArtworkUri(aMediaMetadata).AppendSize(0u, false);
+                return CoreHelper.AppendSize(aTagManager.GetArtworkUri(aMediaMetadata), 0u, false);
             }
 
             return string.Empty;

@@ -52,7 +52,7 @@ namespace Kazoo.Core
             }
 
             // create child view mdoels for each of the tabs
-            return tabs.Select(p => new MyMusicListViewModel(this.arv) { Parameters = p });
+            return tabs.Select(p => new MyMusicListViewModel(this.iModel) { Parameters = p });
         }
 
         public override bool IsRoot => true;

@@ -4,7 +4,6 @@ using CyreTro.Os.App;
 using ohLog;
 using StreamingService;
 using telreRen;
-using CyreTro.Av;
 using Kazoo.Core.Pins;
 using CyreTro;
 

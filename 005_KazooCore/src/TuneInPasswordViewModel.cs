@@ -27,7 +27,7 @@ namespace Kazoo.Core
             iPasswordVerificationFailed = false;
             // Any proxy that is not an ITuneInEndpoint is stored as null, and Username then shows
             // an empty string.
-            this.endpointWatcher = arv.TuneIn.Endpoint.Subscribe(proxy =>
+            this.endpointWatcher = iModel.TuneIn.Endpoint.Subscribe(proxy =>
                 this.endpoint = proxy as ITuneInEndpoint);
         }
         
@@ -38,10 +38,10 @@ namespace Kazoo.Core
 
         public string Password
         {
-            get { return arv.Settings.TuneInPassword; }
+            get { return iModel.Settings.TuneInPassword; }
             set
             {
-                arv.Settings.TuneInPassword = value;
+                iModel.Settings.TuneInPassword = value;
                 // Editing the password clears any earlier failure message. CommandLogin is raised
                 // so bindings fetch a new command whose CanExecute sees the new password.
                 iPasswordVerificationFailed = false;
@@ -70,11 +70,11 @@ namespace Kazoo.Core
                     (endpoint as IFavouritingRequiresAuthenticationEndpoint).Verify(Password)
                         .ContinueWith(
                             t =>
-                                arv.WatchableThread.Schedule(() =>
+                                iModel.WatchableThread.Schedule(() =>
                            {
                                if (t.Result)
                                {
-                                   (endpoint as IFavouritingRequiresAuthenticationEndpoint).Password = this.arv.Settings.TuneInPassword;
+                                   (endpoint as IFavouritingRequiresAuthenticationEndpoint).Password = this.iModel.Settings.TuneInPassword;
                                    Close(this);
                                }
                                else

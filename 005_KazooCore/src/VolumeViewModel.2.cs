@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Input;
 
 using MvvmCross.Core.ViewModels;
-using CyreTro.Os.Platform.Collections;
 using CyreTro.Os.App;
 using Kazoo.Core.ViewModels.Types;
 

@@ -382,7 +382,9 @@ namespace CyreTro.MediaEndpoint.Support
             
             if (!string.IsNullOrEmpty(parameterString))
             {
-                return $"{result}?{parameterString}";
+                // A url that already has a query (a link handed out by a service) gets the
+                // parameters appended to it.
+                return $"{result}{(result.Contains("?") ? "&" : "?")}{parameterString}";
             }
 
             return result;

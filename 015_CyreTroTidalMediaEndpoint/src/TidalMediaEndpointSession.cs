@@ -207,7 +207,7 @@ namespace CyreTro.Tidal.MediaEndpoint
 
                     // Playlist tracks keep the playlist's own order, so the unsorted path is used.
                     // The tracks are also not listed in the albums collection.
-                    this.CreateSnapshot<ITrack>(() => iClient.GetPlaylistTracks(uuid: iFactory.Support.GetKeyId(aDatum),
+                    this.CreateSnapshot<ITrack>(() => iClient.GetPlaylistTracks(aPlaylistId: iFactory.Support.GetKeyId(aDatum),
                                                                                 aCancellationToken: cancellationToken),
                                                                                 (ITrack aTrack) => iFactory.CreateTrack(aDatum: aDatum,
                                                                                             aTrack: aTrack, listInAlbumsCollection: false),
@@ -237,7 +237,7 @@ namespace CyreTro.Tidal.MediaEndpoint
             // callback.
             if (aTag.Equals(iTagManager.Audio.Track))
             {
-                this.CreateSnapshot<ITrack>(() => iClient.SearchTracks(aSearch: aValue, aCancellationToken: cancellationToken),
+                this.CreateSnapshot<ITrack>(() => iClient.SearchTracks(query: aValue, cancellationToken: cancellationToken),
                                             (ITrack t) => iFactory.CreateTrack(null, t), tags, cancellationToken,
                                             aCallback: CreateSnapshotCallback(aCallback));
             }
@@ -433,7 +433,7 @@ namespace CyreTro.Tidal.MediaEndpoint
         {
             ITag[] tags = new ITag[] { iTagManager.Audio.Genre, iTagManager.System.Folder };
 
-            this.CreateSnapshot<IBrowseRoot>(() => iClient.GetBrowseRoots(aBrowseRoot: ETidalBrowseRoot.genres.ToString(), aCancellationToken: aCancellationToken),
+            this.CreateSnapshot<IBrowseRoot>(() => iClient.GetBrowseRoots(type: ETidalBrowseRoot.genres.ToString(), cancellationToken: aCancellationToken),
                                  (aBrowseRoot) =>
                                  {
                                      var artworkUri = GetArtworkUri(aBrowseRoot);
@@ -447,7 +447,7 @@ namespace CyreTro.Tidal.MediaEndpoint
         {
             ITag[] tags = new ITag[] { iTagManager.Container.Title, iTagManager.Playlist.Playlist }; 
 
-            this.CreateSnapshot<IBrowseRoot>(() => iClient.GetBrowseRoots(aBrowseRoot: ETidalBrowseRoot.moods.ToString(), aCancellationToken: aCancellationToken),
+            this.CreateSnapshot<IBrowseRoot>(() => iClient.GetBrowseRoots(type: ETidalBrowseRoot.moods.ToString(), cancellationToken: aCancellationToken),
                                  (aBrowseRoot) =>
                                  {
                                      var artworkUri = GetArtworkUri(aBrowseRoot);
@@ -599,7 +599,7 @@ namespace CyreTro.Tidal.MediaEndpoint
         {
             this.CreateSnapshot<IMediaDatum>(() =>
             {
-                return this.iClient.GetBrowseRoots(aBrowseRoot: aRoot, aCancellationToken: aCancellationToken)
+                return this.iClient.GetBrowseRoots(type: aRoot, cancellationToken: aCancellationToken)
                     .ContinueWith<ISnapshot<IMediaDatum>>((Task<ISnapshot<IBrowseRoot>> t) => 
                     {
                         if (t.IsFaulted)
@@ -698,25 +698,25 @@ namespace CyreTro.Tidal.MediaEndpoint
             {
                 case EDatumType.album:
                     ITag[] tags = new ITag[] { iTagManager.Audio.Album };
-                    this.CreateSnapshot<IAlbum>(() => iClient.BrowseAlbums(aRoot:aRoot, aPath:aPath, aToken: aToken),
+                    this.CreateSnapshot<IAlbum>(() => iClient.BrowseAlbums(rootType:aRoot, path:aPath, cancellationToken: aToken),
                                                 aItem => iFactory.CreateAlbum(aDatum, aItem), tags, aToken,
                                                 aCallback: CreateSnapshotCallback(aCallback));
                     break;
                 case EDatumType.artist:
                     tags = new ITag[] { iTagManager.Audio.Artist };
-                    this.CreateSnapshot<IArtist>(() => iClient.BrowseArtists(aRoot:aRoot, aPath:aPath, aToken: aToken),
+                    this.CreateSnapshot<IArtist>(() => iClient.BrowseArtists(rootType:aRoot, path:aPath, cancellationToken: aToken),
                                                  aItem => iFactory.CreateArtist(aDatum, aItem), tags, aToken,
                                                  aCallback: CreateSnapshotCallback(aCallback));
                     break;
                 case EDatumType.playlist:
 					tags = new ITag[] { iTagManager.Playlist.Playlist };
-					this.CreateSnapshot<IPlaylist>(() => iClient.BrowsePlaylists(aRoot:aRoot, aPath:aPath, aToken: aToken),
+					this.CreateSnapshot<IPlaylist>(() => iClient.BrowsePlaylists(rootType:aRoot, path:aPath, cancellationToken: aToken),
                                                  aItem => iFactory.CreatePlaylist(aDatum, aItem), tags, aToken,
                                                  aCallback: CreateSnapshotCallback(aCallback));
                     break;
                 case EDatumType.track:
                     tags = new ITag[] { iTagManager.Audio.Track };
-                    this.CreateSnapshot<ITrack>(() => iClient.BrowseTracks(aRoot:aRoot, aPath:aPath, aToken: aToken),
+                    this.CreateSnapshot<ITrack>(() => iClient.BrowseTracks(rootType:aRoot, path:aPath, cancellationToken: aToken),
                                                 aItem => iFactory.CreateTrack(aDatum, aItem), tags, aToken,
                                                 aCallback: CreateSnapshotCallback(aCallback));
                     break;

@@ -3,7 +3,7 @@
 // station's schedule, a show's topics, and with a user name the user's presets), Describe.ashx,
 // Search.ashx (stations, shows, or stations playing an artist), Account.ashx?c=auth (checks user
 // name and password) and Preset.ashx (list folders, add and remove presets, add, remove and rename
-// folders; each needs the user's password). Answered from data/tunein.json; the links it hands out
+// folders; the changes need the user's password). Answered from data/tunein.json; the links it hands out
 // are TuneIn's own addresses. Outlines a signed-in user has among the presets say is_preset.
 // Presets and folders change in memory. A refused call says so in the head's status and fault.
 using System;
@@ -35,6 +35,11 @@ namespace Internet
                     case "/Account.ashx":
                         return aRequest["c"] == "auth" ? Reply(SignedIn(aRequest, user) ? 200 : 401, new JArray(), "Invalid username or password") : null;
                     case "/Preset.ashx":
+                        // Folders are listed with the user name alone; changes need the password.
+                        if (user != null && aRequest["c"] == "listFolders")
+                        {
+                            return Reply(200, new JArray(user["folders"].Select(f => new JObject { ["element"] = "outline", ["type"] = "link", ["text"] = f["name"], ["guide_id"] = f["id"] })));
+                        }
                         return SignedIn(aRequest, user) ? Preset(aRequest, user) : Reply(401, new JArray(), "Invalid username or password");
                 }
                 return null;
@@ -157,8 +162,6 @@ namespace Internet
             var folder = folders.FirstOrDefault(f => (string)f["id"] == aRequest["folderId"]);
             switch (aRequest["c"])
             {
-                case "listFolders":
-                    return Reply(200, new JArray(folders.Select(f => new JObject { ["element"] = "outline", ["type"] = "link", ["text"] = f["name"], ["guide_id"] = f["id"] })));
                 case "add":
                     if (Station(aRequest["id"]) == null && Show(aRequest["id"]) == null)
                     {

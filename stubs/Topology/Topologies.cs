@@ -194,6 +194,7 @@ namespace CyreTro.Os
         private readonly Watchable<ITopologySource> iSource;
         private readonly IDisposable iSourceXmlWatcher;
         private readonly IDisposable iSourceIndexWatcher;
+        private readonly CancellationTokenSource iCancellation = new CancellationTokenSource();
 
         public TopologyGroup(IWatchableThread aThread, IProxyProduct aProduct)
         {
@@ -207,6 +208,14 @@ namespace CyreTro.Os
                 UpdateSource();
             });
             iSourceIndexWatcher = aProduct.SourceIndex.CreateWatcher(i => UpdateSource());
+            if (HasCredentialsService)
+            {
+                Device.Create<IProxyCredentials>(p => CredentialsService = p, iCancellation.Token);
+            }
+            if (HasOAuthService)
+            {
+                Device.Create<IProxyOAuth>(p => OAuthService = p, iCancellation.Token);
+            }
         }
 
         private void UpdateSource()
@@ -224,6 +233,10 @@ namespace CyreTro.Os
         IWatchable<ITopologySender> ITopologyGroup.Sender { get { return Sender; } }
         public IWatchable<IEnumerable<ITopologySource>> Sources { get { return iSources; } }
         public IWatchable<ITopologySource> GroupSource { get { return iSource; } }
+        public bool HasCredentialsService { get { return Attributes.Contains("Credentials"); } }
+        public IProxyCredentials CredentialsService { get; private set; }
+        public bool HasOAuthService { get { return Attributes.Contains("OAuth"); } }
+        public IProxyOAuth OAuthService { get; private set; }
 
         public Task SetStandby(bool aValue)
         {
@@ -237,6 +250,7 @@ namespace CyreTro.Os
 
         public void Dispose()
         {
+            iCancellation.Cancel();
             iSourceXmlWatcher.Dispose();
             iSourceIndexWatcher.Dispose();
             Sender.Dispose();
@@ -288,7 +302,6 @@ namespace CyreTro.Os
     /// </summary>
     public class Topology3 : IDisposable
     {
-        private readonly Dictionary<TopologyGroup, CancellationTokenSource> iPending = new Dictionary<TopologyGroup, CancellationTokenSource>();
         private readonly UnorderedMap<TopologyGroup> iGroups;
 
         public Topology3(Topology2 aTopology2, ILog aLog)
@@ -299,23 +312,9 @@ namespace CyreTro.Os
             {
                 if (g.Attributes.Contains("Sender"))
                 {
-                    var cancellation = new CancellationTokenSource();
-                    iPending.Add(g, cancellation);
-                    g.Device.Create<IProxySender>(s =>
-                    {
-                        s.Dispose();
-                        g.Sender.Update(new TopologySender(true, g.Device));
-                    }, cancellation.Token);
+                    g.Sender.Update(new TopologySender(true, g.Device));
                 }
-            }, g =>
-            {
-                CancellationTokenSource cancellation;
-                if (iPending.TryGetValue(g, out cancellation))
-                {
-                    cancellation.Cancel();
-                    iPending.Remove(g);
-                }
-            });
+            }, g => g.Sender.Update(new TopologySender(false, null)));
         }
 
         internal ITopologyNetwork Network { get; }

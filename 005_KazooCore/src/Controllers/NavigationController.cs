@@ -9,7 +9,6 @@ using Kazoo.Core;
 using Kazoo.Core.Helpers;
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels;
-using Kazoo.Core.ViewModels.SplitViews;
 using Kazoo.Core.ViewModels.Types;
 using MvvmCross.Core.Platform;
 using MvvmCross.Core.ViewModels;

@@ -92,7 +92,7 @@ namespace Kazoo.Core.Helpers
             return type;
         }
 
-        public static IMediaDatum ExtractParameterMetadata(INavigationParameters aParameters)
+        public static IMediaDatum ExtractParameterMetadata(this INavigationParameters aParameters)
         {
             IMediaEndpointNavigationParameters parameters = aParameters as IMediaEndpointNavigationParameters;
             if (parameters != null)

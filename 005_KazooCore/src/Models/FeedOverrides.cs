@@ -124,7 +124,7 @@ namespace Kazoo.Core.Models
 
                         if (t.IsFaulted)
                         {
-                            this.log.Write($@"{nameof(ModelCloudServiceEndpoints)}: Error downloading uri string: {this.uriString}, {t.Exception?.ToString()}");
+                            this.log.Write($@"{nameof(ModelFeedOverrides)}: Error downloading uri string: {this.uriString}, {t.Exception?.ToString()}");
                             this.watchableThread.Schedule(() =>
                             {
                                 // Checked again on the watchable thread, because cancellation or
@@ -157,7 +157,7 @@ namespace Kazoo.Core.Models
                 }
                 else
                 {
-                    this.log.Write($@"{nameof(ModelCloudServiceEndpoints)}: Error parsing uri string: {this.uriString}");
+                    this.log.Write($@"{nameof(ModelFeedOverrides)}: Error parsing uri string: {this.uriString}");
                 }
             }
             else

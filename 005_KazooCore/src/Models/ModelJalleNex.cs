@@ -6,7 +6,6 @@ using CyreTro.Os.App.HttpClients;
 using ohLog;
 using CyreTro.Os.JalleNex.Authentication;
 using CyreTro.Os.JalleNex.DeviceAssociation;
-using CyreTro.Os.JalleNex.DeviceSupport;
 
 namespace Kazoo.Core.Models
 {

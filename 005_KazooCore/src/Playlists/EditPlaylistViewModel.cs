@@ -8,6 +8,7 @@ using CyreTro.Os.App;
 using Kazoo.Core.Models;
 using telreRen;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 
 namespace Kazoo.Core.Playlists
 {
@@ -47,14 +48,14 @@ namespace Kazoo.Core.Playlists
         protected override void OnInitialised()
         {
             base.OnInitialised();
-            iPlaylist = arv.PlaylistManager.GetPlaylist(iDatum);
+            iPlaylist = iModel.PlaylistManager.GetPlaylist(iDatum);
         }
 
         public StreamingService.IMediaEndpointFavouritesManager MediaEndpointFavouritesManager
         {
             get
             {
-                return arv.FavouritesManager;
+                return iModel.FavouritesManager;
             }
         }
 
@@ -141,7 +142,7 @@ namespace Kazoo.Core.Playlists
                         {
                             // A header at position 0 means the moved tracks go to the very start,
                             // signalled to MoveTracks by a null "after" track.
-                            if (aReorderPreset.InsertAfter.Position == 0)
+                            if (((IPlaylistItem)aReorderPreset.InsertAfter).Position == 0)
                             {
                                 after = null;
                             }
@@ -150,18 +151,18 @@ namespace Kazoo.Core.Playlists
                                 // An album header's Track is one past the track that precedes the
                                 // album, so subtracting 2 gives the 0-based track to insert after,
                                 // not the album's own first track.
-                                after = iPlaylist.Tracks.ElementAt((int)aReorderPreset.InsertAfter.Track - 2);
+                                after = iPlaylist.Tracks.ElementAt((int)((IPlaylistItem)aReorderPreset.InsertAfter).Track - 2);
                             }
                         }
                         else
                         {
-                            after = iPlaylist.Tracks.ElementAt((int)aReorderPreset.InsertAfter.Track - 1);
+                            after = iPlaylist.Tracks.ElementAt((int)((IPlaylistItem)aReorderPreset.InsertAfter).Track - 1);
                         }
                     }
 
                     // On success the returned playlist replaces the held one, so later track
                     // lookups by index use the reordered order.
-                    arv.PlaylistManager.MoveTracks(iPlaylist, reorders, after, (p) =>
+                    iModel.PlaylistManager.MoveTracks(iPlaylist, reorders, after, (p) =>
                     {
                         iPlaylist = p;
                     }, (e) =>
@@ -171,7 +172,7 @@ namespace Kazoo.Core.Playlists
 
                     // The usage event is logged as soon as the request is made, before the outcome
                     // is known, and is logged whether it then succeeds or fails.
-                    arv.Track("EditPlaylistAction", new Dictionary<string, string>()
+                    iModel.Track("EditPlaylistAction", new Dictionary<string, string>()
                     {
                         {"Action", "Reorder"}
                     });
@@ -259,7 +260,7 @@ namespace Kazoo.Core.Playlists
         {
             get
             {
-                var tm = arv.TagManager;
+                var tm = iModel.TagManager;
 
                 if (iSnapshotItems.Count == 0)
                 {
@@ -339,7 +340,7 @@ namespace Kazoo.Core.Playlists
                     IsBusy = true;
                     RaisePropertyChanged(() => IsBusy);
 
-                    arv.PlaylistManager.DeletePlaylist(iPlaylist, () =>
+                    iModel.PlaylistManager.DeletePlaylist(iPlaylist, () =>
                     {
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Success, EMessageNotification.DeletePlaylistSuccess));
                         // On success navigation returns to a blank view under the parent, since
@@ -350,7 +351,7 @@ namespace Kazoo.Core.Playlists
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Error, EMessageNotification.DeletePlaylistFailed));
                     });
 
-                    arv.Track("EditPlaylistAction", new Dictionary<string, string>()
+                    iModel.Track("EditPlaylistAction", new Dictionary<string, string>()
                     {
                         {"Action", "PlaylistDelete"}
                     });
@@ -372,9 +373,9 @@ namespace Kazoo.Core.Playlists
                     {
                         var value = kvp.Value;
 
-                        if (kvp.Key == arv.TagManager.Container.Title ||
-                            kvp.Key == arv.TagManager.Playlist.PlaylistTitle ||
-                            kvp.Key == arv.TagManager.Playlist.Title)
+                        if (kvp.Key == iModel.TagManager.Container.Title ||
+                            kvp.Key == iModel.TagManager.Playlist.PlaylistTitle ||
+                            kvp.Key == iModel.TagManager.Playlist.Title)
                         {
                             value = new MediaValue(name, false);
                         }
@@ -382,7 +383,7 @@ namespace Kazoo.Core.Playlists
                         datum.Add(kvp.Key, value);
                     }
 
-                    arv.PlaylistManager.UpdatePlaylist(new Playlist(iPlaylist) { MediaDatum = datum }, (p) =>
+                    iModel.PlaylistManager.UpdatePlaylist(new Playlist(iPlaylist) { MediaDatum = datum }, (p) =>
                     {
                         iPlaylist = p;
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Success, EMessageNotification.RenamePlaylistSuccess, name));
@@ -391,7 +392,7 @@ namespace Kazoo.Core.Playlists
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Error, EMessageNotification.RenamePlaylistFailed));
                     });
 
-                    arv.Track("EditPlaylistAction", new Dictionary<string, string>()
+                    iModel.Track("EditPlaylistAction", new Dictionary<string, string>()
                     {
                         {"Action", "PlaylistRename"}
                     });
@@ -417,7 +418,7 @@ namespace Kazoo.Core.Playlists
                         tracks.Add(iPlaylist.Tracks.ElementAt((int)track.Track - 1));
                     }
 
-                    arv.PlaylistManager.DeleteTracks(iPlaylist, tracks, (p) =>
+                    iModel.PlaylistManager.DeleteTracks(iPlaylist, tracks, (p) =>
                     {
                         iPlaylist = p;
                         var msgr = Mvx.Resolve<IMvxMessenger>();
@@ -449,7 +450,7 @@ namespace Kazoo.Core.Playlists
                        }
                    });
 
-                    arv.Track("EditPlaylistAction", new Dictionary<string, string>()
+                    iModel.Track("EditPlaylistAction", new Dictionary<string, string>()
                     {
                         {"Action", "Delete"}
                     });

@@ -4,7 +4,6 @@ using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using CyreTro.Os.App;
 
-using Kazoo.Core.Utils;
 using MvvmCross.Plugins.Messenger;
 
 namespace Kazoo.Core.Playlists

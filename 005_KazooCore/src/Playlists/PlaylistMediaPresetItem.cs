@@ -3,7 +3,6 @@ using System.Windows.Input;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using CyreTro.Os.App;
-using Kazoo.Core.Utils;
 using MvvmCross.Plugins.Messenger;
 
 namespace Kazoo.Core.Playlists

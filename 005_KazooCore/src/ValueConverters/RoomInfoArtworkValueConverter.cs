@@ -2,10 +2,7 @@ using System;
 using System.Globalization;
 using MvvmCross.Platform;
 using MvvmCross.Platform.Converters;
-using NextGenSongcast;
 using CyreTro.Os.App;
-using CyreTro.MediaServer;
-using NextGenSongcast.Topology;
 using System.Text.RegularExpressions;
 
 namespace Kazoo.Core.ValueConverters

@@ -3,7 +3,6 @@ using System.Globalization;
 using MvvmCross.Platform;
 using MvvmCross.Platform.Converters;
 using CyreTro.Os.App;
-using NextGenSongcast;
 
 namespace Kazoo.Core.ValueConverters
 {

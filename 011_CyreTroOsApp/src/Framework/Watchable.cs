@@ -78,8 +78,8 @@ namespace CyreTro.Os.App
     }
 
     /// <summary>
-    /// Update tells every watcher of a new value once, in the order they were added, and returns
-    /// whether the value changed; an equal value tells no one.
+    /// Update tells every watcher of a new value once, in the order they were added (skipping one
+    /// removed meanwhile), and returns whether the value changed; an equal value tells no one.
     /// </summary>
     public class Watchable<T> : WatchableBase, IWatchable<T>, IDisposable
     {
@@ -106,7 +106,7 @@ namespace CyreTro.Os.App
             }
             var previous = iValue;
             iValue = aValue;
-            foreach (var watcher in iWatchers.ToArray())
+            foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
             {
                 watcher.ItemUpdate(iId, aValue, previous);
             }

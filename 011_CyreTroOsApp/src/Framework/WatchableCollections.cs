@@ -56,7 +56,7 @@ namespace CyreTro.Os.App
         {
             Assert();
             iItems.Insert((int)aIndex, aItem);
-            foreach (var watcher in iWatchers.ToArray())
+            foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
             {
                 watcher.OrderedAdd(aItem, aIndex);
             }
@@ -68,7 +68,7 @@ namespace CyreTro.Os.App
             var from = (uint)iItems.IndexOf(aItem);
             iItems.RemoveAt((int)from);
             iItems.Insert((int)aIndex, aItem);
-            foreach (var watcher in iWatchers.ToArray())
+            foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
             {
                 watcher.OrderedMove(aItem, from, aIndex);
             }
@@ -83,7 +83,7 @@ namespace CyreTro.Os.App
                 return;
             }
             iItems.RemoveAt(index);
-            foreach (var watcher in iWatchers.ToArray())
+            foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
             {
                 watcher.OrderedRemove(aItem, (uint)index);
             }
@@ -142,7 +142,7 @@ namespace CyreTro.Os.App
         {
             Assert();
             iItems.Add(aItem);
-            foreach (var watcher in iWatchers.ToArray())
+            foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
             {
                 watcher.UnorderedAdd(aItem);
             }
@@ -153,7 +153,7 @@ namespace CyreTro.Os.App
             Assert();
             if (iItems.Remove(aItem))
             {
-                foreach (var watcher in iWatchers.ToArray())
+                foreach (var watcher in iWatchers.ToArray().Where(iWatchers.Contains))
                 {
                     watcher.UnorderedRemove(aItem);
                 }

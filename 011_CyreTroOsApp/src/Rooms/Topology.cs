@@ -64,7 +64,8 @@ namespace CyreTro.Os.App
 
     /// <summary>
     /// One product: its device, attributes ("Info", "Time", "Volume", "Sender", "Pins", "Transport",
-    /// "ZoneReceiver" ...), standby, sources and the source it plays.
+    /// "Credentials", "OAuth", "ZoneReceiver" ...), standby, sources and the source it plays, and the
+    /// proxies of its credentials and OAuth services where it has them.
     /// </summary>
     public interface ITopologyGroup
     {
@@ -76,6 +77,10 @@ namespace CyreTro.Os.App
         IWatchable<ITopologySender> Sender { get; }
         IWatchable<IEnumerable<ITopologySource>> Sources { get; }
         IWatchable<ITopologySource> GroupSource { get; }
+        bool HasCredentialsService { get; }
+        IProxyCredentials CredentialsService { get; }
+        bool HasOAuthService { get; }
+        IProxyOAuth OAuthService { get; }
         Task SetStandby(bool aValue);
         Task SetSourceIndex(uint aIndex);
     }

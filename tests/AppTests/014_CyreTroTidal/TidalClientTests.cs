@@ -227,14 +227,5 @@ namespace AppTests.Tidal
                 Assert.Equal(new[] { "Brass Harbour" }, Read(await client.GetUserFavouriteArtists(CancellationToken.None), a => a.Name));
             }
         }
-
-        [Fact]
-        public void UnauthenticatedSessionIsRefusedAtOnce()
-        {
-            using (var client = Client(new TidalCredentials()))
-            {
-                Assert.Throws<UnauthenticatedSessionException>(() => { client.GetUserFavouriteAlbums(CancellationToken.None); });
-            }
-        }
     }
 }

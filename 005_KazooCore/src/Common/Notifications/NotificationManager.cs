@@ -37,7 +37,7 @@ namespace Kazoo.Core.Common.Notifications
                 {
                     DismissNotification(notification.Id);
                 });
-                timer.FireIn((int)notification.Expiry);
+                timer.FireIn(notification.Expiry);
 
                 var notificationAndTimer = new Tuple<INotification, SafeTimer> (notification, timer);
                 // Dictionary.Add throws if the Id is already cached, so showing an Id again needs
@@ -74,7 +74,7 @@ namespace Kazoo.Core.Common.Notifications
                     DismissNotification(updatedNotification.Id);
                 });
                 // The expiry restarts from the update rather than from the first show.
-                timer.FireIn((int)updatedNotification.Expiry);
+                timer.FireIn(updatedNotification.Expiry);
 
                 var notificationAndTimer = new Tuple<INotification, SafeTimer> (updatedNotification, timer);
                 notificationCache[updatedNotification.Id] = notificationAndTimer;

@@ -404,7 +404,7 @@ namespace Kazoo.Core.Pins.ViewModels
             // cached.
             virtualSnapshot?.Dispose();
             pager?.Dispose();
-            pager = new SnapshotPager<IMediaPreset>(arv.WatchableThread, snapshot,
+            pager = new SnapshotPager<IMediaPreset>(iModel.WatchableThread, snapshot,
                                                      kPageSize, kCacheSize,
                                                      () =>
                                                      {
@@ -413,7 +413,7 @@ namespace Kazoo.Core.Pins.ViewModels
                                                      }, _ =>
                                                      { });
 
-            virtualSnapshot = new VirtualSnapshot<IMediaPreset>(arv.WatchableThread, pager, arv.Log, _ =>
+            virtualSnapshot = new VirtualSnapshot<IMediaPreset>(iModel.WatchableThread, pager, iModel.Log, _ =>
             { });
 
             UpdateSnapshot(virtualSnapshot, null);

@@ -90,8 +90,8 @@ namespace Kazoo.Core.ViewModels.Types
         protected ISnapshotReader<T> CreateReader(Action<T> aActionCleanup)
         {
             return new SnapshotReader<T>(
-                arv.WatchableThread,
-                arv.Log,
+                iModel.WatchableThread,
+                iModel.Log,
                 SnapshotPageSize,
                 UpdateSnapshot,
                 CreateDefaultItem,
@@ -132,7 +132,7 @@ namespace Kazoo.Core.ViewModels.Types
 
             if (aSnapshot != null && ((IEnumerable<T>)aSnapshot).Count() <= kNumItemsToShowIndexList && iIndexList != null)
             {
-                arv.Log.Write($"Available AlphaMap is hidden because snapshot count of {((IEnumerable<T>)aSnapshot).Count()} <= minimum threshold of {kNumItemsToShowIndexList}");
+                iModel.Log.Write($"Available AlphaMap is hidden because snapshot count of {((IEnumerable<T>)aSnapshot).Count()} <= minimum threshold of {kNumItemsToShowIndexList}");
             }
 
             // Notifications go out only after every field is set, so a binding reading one

@@ -45,7 +45,7 @@ namespace Kazoo.Core.ViewModels.Types
             {
                 // Settings kept for this tab's id are merged before Initialise so the tab starts
                 // from them.
-                INavigationParameters navigationParameters = arv.NavigationController.FindParameters(tabVm.Parameters.Id);
+                INavigationParameters navigationParameters = iModel.NavigationController.FindParameters(tabVm.Parameters.Id);
                 if(navigationParameters != null)
                 {
                     tabVm.Parameters.Merge(navigationParameters);
@@ -81,7 +81,7 @@ namespace Kazoo.Core.ViewModels.Types
         protected override void OnResume()
         {
             base.OnResume();
-            if (iLoadCompletedOnResume != null) arv.WatchableThread.Schedule(() => { iDisposeHandler.WhenNotDisposed(() => { iLoadCompletedOnResume(); }); });
+            if (iLoadCompletedOnResume != null) iModel.WatchableThread.Schedule(() => { iDisposeHandler.WhenNotDisposed(() => { iLoadCompletedOnResume(); }); });
         }
 
         protected virtual void OnLoadCompleted() { }
@@ -170,7 +170,7 @@ namespace Kazoo.Core.ViewModels.Types
         {
             // The list is replaced inside the FetchTabs callback, so it holds the tabs only if
             // that callback runs before this returns. With no endpoint the list is empty.
-            var mediaendpoint = arv.MediaEndpointManager.MediaEndpoint(aStreamingServiceId).Value.Value;
+            var mediaendpoint = iModel.MediaEndpointManager.MediaEndpoint(aStreamingServiceId).Value.Value;
 
             var endpoints = new List<TParameter>();
 

@@ -24,7 +24,7 @@ namespace Kazoo.Core.Controllers.Kazoo.Core.Controllers
         /// </summary>
         public IMvxViewModel LoadViewModel(MvxViewModelRequest aRequest, IMvxBundle aSavedState)
         {
-            var model = iNavigationController.FindViewModel(aRequest);
+            IMvxViewModel model = iNavigationController.FindViewModel(aRequest);
 
             var foundModel = model != null;
 

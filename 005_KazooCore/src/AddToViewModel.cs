@@ -13,6 +13,7 @@ using MvvmCross.Platform;
 using MvvmCross.Plugins.Messenger;
 
 using CyreTro.Os.App;
+using ICommand = System.Windows.Input.ICommand;
 
 namespace Kazoo.Core
 {

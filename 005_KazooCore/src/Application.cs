@@ -7,8 +7,7 @@ using System.Threading.Tasks;
 using Core.Common.Configuration.DeviceUpdates;
 using Core.Common.Configuration.DeviceUpdates.Actions;
 using Core.Common.Configuration.DeviceUpdates.Store;
-using Core.Common.Notifications;
-using Core.Common.Redux;
+using Kazoo.Core.Common.Notifications;
 using quariNia;
 using teldaBex.DeviceUpdates;
 using peldevioRegistration;
@@ -54,7 +53,7 @@ namespace Kazoo.Core
         private IList<IDisposable> iDisposableServices;
         private CrashReport iCrashReport;
 
-        private Settings iPeldevioSettings;
+        private peldevioSettings.Settings iPeldevioSettings;
         private ISecureSettings iPeldevioSecureSettings;
 
         private readonly IDisposable iSendAnonymousStatisticsWatcher;
@@ -93,7 +92,7 @@ namespace Kazoo.Core
             Mvx.RegisterSingleton(iLogger.AppLog);
 
             // Secure settings wrap these plain settings, so the plain store has to exist first.
-            iPeldevioSettings = new Settings(aInitParams.FileSystem, iLogger.AppLog, 250);
+            iPeldevioSettings = new peldevioSettings.Settings(aInitParams.FileSystem, iLogger.AppLog, 250);
             iPeldevioSecureSettings = iInitParams.SecureSettingsFactory(iPeldevioSettings);
 
             iSettings = new AppSettings(iInitParams.WatchableThread, iLogger.AppLog, iPeldevioSecureSettings);
@@ -337,7 +336,7 @@ namespace Kazoo.Core
             var missingDeviceManager = new MissingDeviceManager(iThread, topologyVolkano);
 
             var hasDevicesUpdatingStream = store
-                .Select(state => state.DeviceUpdates.Devices.Values.Any(x => x.UpdateWorkerStatus == EUpdateWorkerStatus.Updating))
+                .Select(state => state.DeviceUpdates.Devices.Values.Any(x => x.UpdateWorkerStatus == EUpdateWorkerStatus.eUpdateWorkerStatus_updating))
                 .DistinctUntilChanged();
 
             var combinedObservable = hasDevicesUpdatingStream

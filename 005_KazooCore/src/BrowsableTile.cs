@@ -1,5 +1,4 @@
 using System;
-using Kazoo.Core.Interfaces;
 using CyreTro.Os.App;
 
 namespace Kazoo.Core

@@ -354,8 +354,8 @@ namespace Kazoo.Core
 
             iStandbyWatcher = aNewRoomInstance.Standby.CreateWatcher(standby =>
             {
-                // Only EStandbyOn counts as standby; any other value reads as not in standby.
-                IsStandby = standby == EStandby.EStandbyOn;
+                // Only On counts as standby; any other value reads as not in standby.
+                IsStandby = standby == EStandby.On;
                 RaisePropertyChanged(() => IsStandby);
             });
         }

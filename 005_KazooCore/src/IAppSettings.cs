@@ -18,7 +18,7 @@ namespace Kazoo.Core
         DateTime NextRegistrationContactDate { get; set; }
         bool VerboseLogging { get; set; }
         bool ShownSpotifyHelpDialog { get; set; }
-        string InstallId { get; set; }
+        string InstallId { get; }
         string FeedOverride { get; set; }
         string AccessToken { get; set; }
         bool BetaUpdates { get; set; }

@@ -193,7 +193,7 @@ namespace Kazoo.Core
                     return room.Standby.ToObservable().Select(s => (EStandby?)s);
                 }).Switch().Subscribe(standby =>
                 {
-                    this.iRoomStatus.IsStandby = standby == EStandby.EOn;
+                    this.iRoomStatus.IsStandby = standby == EStandby.On;
                     this.RaisePropertyChanged(() => RoomStatus);
                 }));
 

@@ -69,15 +69,15 @@ namespace Kazoo.Core
                 // Values come straight from settings, so whatever was entered earlier for this
                 // service reappears.
                 if (iServiceId == "tidalhifi.com")
-                    return this.Model.Settings.TidalUsername;
+                    return iModel.Settings.TidalUsername;
                 if (iServiceId == "qobuz.com")
-                    return this.Model.Settings.QobuzUsername;
+                    return iModel.Settings.QobuzUsername;
                 if (iServiceId == "tunein.com")
-                    return this.Model.Settings.TuneInUsername;
+                    return iModel.Settings.TuneInUsername;
                 if (iServiceId == "calmradio.com")
-                    return this.Model.Settings.CalmRadioUsername;
+                    return iModel.Settings.CalmRadioUsername;
                 if (iServiceId == "deezer.com")
-                    return this.Model.Settings.DeezerUsername;
+                    return iModel.Settings.DeezerUsername;
 
                 Do.Assert(false);
                 return string.Empty;
@@ -106,15 +106,15 @@ namespace Kazoo.Core
             get
             {
                 if (iServiceId == "tidalhifi.com")
-                    return this.Model.Settings.TidalPassword;
+                    return iModel.Settings.TidalPassword;
                 if (iServiceId == "qobuz.com")
-                    return this.Model.Settings.QobuzPassword;
+                    return iModel.Settings.QobuzPassword;
                 if (iServiceId == "tunein.com")
-                    return this.Model.Settings.TuneInPassword;
+                    return iModel.Settings.TuneInPassword;
                 if (iServiceId == "calmradio.com")
-                    return this.Model.Settings.CalmRadioPassword;
+                    return iModel.Settings.CalmRadioPassword;
                 if (iServiceId == "deezer.com")
-                    return this.Model.Settings.DeezerPassword;
+                    return iModel.Settings.DeezerPassword;
 
                 Do.Assert(false);
                 return string.Empty;
@@ -140,15 +140,15 @@ namespace Kazoo.Core
             get
             {
                 if (iServiceId == "tidalhifi.com")
-                    return this.Model.Settings.TidalDefaultCredentials;
+                    return iModel.Settings.TidalDefaultCredentials;
                 if (iServiceId == "qobuz.com")
-                    return this.Model.Settings.QobuzDefaultCredentials;
+                    return iModel.Settings.QobuzDefaultCredentials;
                 if (iServiceId == "tunein.com")
-                    return this.Model.Settings.TuneInDefaultCredentials;
+                    return iModel.Settings.TuneInDefaultCredentials;
                 if (iServiceId == "calmradio.com")
-                    return this.Model.Settings.CalmRadioDefaultCredentials;
+                    return iModel.Settings.CalmRadioDefaultCredentials;
                 if (iServiceId == "deezer.com")
-                    return this.Model.Settings.DeezerDefaultCredentials;
+                    return iModel.Settings.DeezerDefaultCredentials;
 
                 Do.Assert(false);
                 return false;
@@ -156,13 +156,13 @@ namespace Kazoo.Core
             set
             {
                 if (iServiceId == "tidalhifi.com")
-                    this.Model.Settings.TidalDefaultCredentials = value;
+                    iModel.Settings.TidalDefaultCredentials = value;
                 else if (iServiceId == "qobuz.com")
-                    this.Model.Settings.QobuzDefaultCredentials = value;
+                    iModel.Settings.QobuzDefaultCredentials = value;
                 else if (iServiceId == "calmradio.com")
-                    this.Model.Settings.CalmRadioDefaultCredentials = value;
+                    iModel.Settings.CalmRadioDefaultCredentials = value;
                 else if (iServiceId == "deezer.com")
-                    this.Model.Settings.DeezerDefaultCredentials = value;
+                    iModel.Settings.DeezerDefaultCredentials = value;
             }
         }
 
@@ -280,15 +280,15 @@ namespace Kazoo.Core
             // assert and reads as empty or false.
             this.iServiceId = this.Parameters.ServiceId;
 
-            var streamingService = this.Model.GetStreamingServiceFor(iServiceId);
+            var streamingService = iModel.GetStreamingServiceFor(iServiceId);
 
             if (iServiceId == "tidalhifi.com")
             {
                 // A registration is started only for this service id. Its result decides whether a
                 // sign-up banner is shown.
-                this.iTidalRegistration = new TidalRegistration(this.Model.House, base.Model.RegistrationEndpoint,
+                this.iTidalRegistration = new TidalRegistration(iModel.House, iModel.RegistrationEndpoint,
                     DateTime.Now,
-                    this.Model.Settings.InstallId, TidalRegistrationCallback, this.Model.Log, 3000);
+                    iModel.Settings.InstallId, TidalRegistrationCallback, iModel.Log, 3000);
 
                 // The registration is owned by this view model and is disposed with the
                 // subscriptions.
@@ -337,7 +337,7 @@ namespace Kazoo.Core
 
         private void TidalRegistrationCallback(bool aResult)
         {
-            this.Model.Log.Write("TidalRegistrationCallback result=" + aResult.ToString());
+            iModel.Log.Write("TidalRegistrationCallback result=" + aResult.ToString());
             // The registration can call back after this view model is disposed. The dispose
             // handler was added to the disposables in the constructor, so the banner is only
             // touched while the screen is still live.
@@ -350,12 +350,12 @@ namespace Kazoo.Core
                     // image URL. Otherwise it is cleared, so a stale banner never stays visible.
                     if (!string.IsNullOrEmpty(job.Url) && !string.IsNullOrEmpty(job.BannerUrl))
                     {
-                        this.Model.Log.Write("TidalRegistrationCallback banner URL=" + job.BannerUrl);
+                        iModel.Log.Write("TidalRegistrationCallback banner URL=" + job.BannerUrl);
                         BannerUrl = job.BannerUrl;
                     }
                     else
                     {
-                        this.Model.Log.Write("TidalRegistrationCallback banner URL=" + job.BannerUrl);
+                        iModel.Log.Write("TidalRegistrationCallback banner URL=" + job.BannerUrl);
                         BannerUrl = null;
                     }
                 }

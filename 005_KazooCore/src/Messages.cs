@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 using CyreTro.Os.App;
 using MvvmCross.Plugins.Messenger;
-using Core.Common.Notifications;
+using Kazoo.Core.Common.Notifications;
 
 namespace Kazoo.Core
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Linq;
-using Core.Common.Notifications;
+using Kazoo.Core.Common.Notifications;
 using Kazoo.Core.Controllers;
 using Kazoo.Core.Models;
 using Kazoo.Core.Models.Newsfeed;

@@ -5,7 +5,6 @@ using CyreTro.Os.App;
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
 using Kazoo.Core.Models.Newsfeed;
-using Kazoo.Core.Models.Overlay;
 
 namespace Kazoo.Core
 {

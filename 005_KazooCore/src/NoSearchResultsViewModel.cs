@@ -1,7 +1,6 @@
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
 using MvvmCross.Core.ViewModels;
-using Linn.Topology.Models;
 
 namespace Kazoo.Core
 {

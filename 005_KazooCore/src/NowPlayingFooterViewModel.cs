@@ -1,5 +1,3 @@
-using Kazoo.Core.UserControls.Authentication.ViewModel;
-using Linn.Topology.Models;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Plugins.Messenger;
 using MvvmCross.Platform;

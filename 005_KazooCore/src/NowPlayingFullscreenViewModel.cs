@@ -1,12 +1,7 @@
-using Linn.Topology.Models;
-using Linn.ProductSupport.Views.FirmwareUpdate;
-using Kazoo.Core.PluginInterfaces;
-using Kazoo.Core.Utils;
 using MvvmCross.Plugins.Messenger;
 using MvvmCross.Core.ViewModels;
 using System;
 using System.Windows.Input;
-using Kazoo.Core.Services;
 
 namespace Kazoo.Core
 {

@@ -4,7 +4,6 @@ using MvvmCross.Core.ViewModels;
 using CyreTro.Os.App;
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
-using Kazoo.Core.Models.Overlay;
 
 namespace Kazoo.Core
 {

@@ -48,7 +48,7 @@ namespace Kazoo.Core
 
             // Each tab is shown as a music list whose parameters carry the Qobuz endpoint type and
             // id set above.
-            return mediaEndpointParameters.Select(p => new MyMusicListViewModel(Model) { Parameters = p });
+            return mediaEndpointParameters.Select(p => new MyMusicListViewModel(iModel) { Parameters = p });
         }
 
         public override bool IsRoot

@@ -1,3 +1,4 @@
+using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
 
 namespace Kazoo.Core

@@ -22,7 +22,7 @@ namespace Kazoo.Core
         private bool iHasVolume;
         private IDisposable iVolumeControllersWatcher;
         private IDisposable iHasVolumeWatcher;
-        private ZoneVolumeControllers iController;
+        private IZoneVolumeControllerProvider iController;
         private IDisposable iMuteWatcher;
         private bool iMute;
         private IDisposable iVolumeWatcher;
@@ -103,8 +103,8 @@ namespace Kazoo.Core
             
             if (aModelRoom.Room != null)
             {
-                iController = new ZoneVolumeControllers(iModel.WatchableThread, aModelRoom.Room);
-                iVolumeControllersWatcher = iController.Volumes.CreateWatcher(z =>
+                iController = new ZoneVolumeControllerProvider(iModel.WatchableThread, aModelRoom.Room);
+                iVolumeControllersWatcher = iController.VolumeControllers.CreateWatcher(z =>
                 {
                     // Each new zone list starts from the empty values, and watchers bound to the
                     // previous first zone are dropped.

@@ -26,7 +26,7 @@ namespace Kazoo.Core
 
         IDisposable iVolumeControllersWatcher;
         IDisposable iHasVolumeWatcher;
-        ZoneVolumeControllers iController;
+        IZoneVolumeControllerProvider iController;
 
         IDisposable iMuteWatcher;
         bool iMute;
@@ -203,9 +203,9 @@ namespace Kazoo.Core
 
             if (aModelRoom.Room != null)
             {
-                iController = new ZoneVolumeControllers(iModel.WatchableThread, aModelRoom.Room);
+                iController = new ZoneVolumeControllerProvider(iModel.WatchableThread, aModelRoom.Room);
 
-                iVolumeControllersWatcher = iController.Volumes.CreateWatcher(
+                iVolumeControllersWatcher = iController.VolumeControllers.CreateWatcher(
                     (IEnumerable<IVolumeController> volumes) =>
                         {
                             // Runs on every change to the controller set, so the items and the

@@ -9,7 +9,7 @@ namespace CyreTro.Os.App
     /// the room's own controller when there are no listeners. Listener controllers follow from
     /// index 2.
     /// </summary>
-    internal class ZoneVolumeControllerProvider : IZoneVolumeControllerProvider, IOrderedWatcher<IStandardRoom>
+    public class ZoneVolumeControllerProvider : IZoneVolumeControllerProvider, IOrderedWatcher<IStandardRoom>
     {
         const string kMasterKey = "master-volume-controller";
         readonly IStandardRoom room;
@@ -44,9 +44,9 @@ namespace CyreTro.Os.App
                 kMasterKey, 
                 roomVolumeController);
 
-            // The room controller is added on the watchable thread; the disposed check stops a
-            // late add after Dispose has run.
-            thread.Schedule(() =>
+            // The room controller is added on the watchable thread before the sender is watched, so
+            // a master put at 0 leaves it at 1 and listeners follow from 2.
+            thread.Execute(() =>
             {
                 if (!disposed)
                     watchableVolumeControllers.Add(roomVolumeController, 0);
@@ -215,8 +215,7 @@ namespace CyreTro.Os.App
         }
 
         /// <summary>
-        /// Must run on the watchable thread. Setting disposed first stops the scheduled initial add
-        /// from running afterwards.
+        /// Must run on the watchable thread.
         /// </summary>
         public void Dispose(bool disposing)
         {
@@ -242,7 +241,7 @@ namespace CyreTro.Os.App
                     masterVolumeController.Dispose();
                 }     
 
-                // The room controller may not have been added yet if the scheduled add never ran.
+                // The room controller is removed only if it is in the list.
                 if (watchableVolumeControllers.Values.Contains(roomVolumeController))
                     watchableVolumeControllers.Remove(roomVolumeController);
 

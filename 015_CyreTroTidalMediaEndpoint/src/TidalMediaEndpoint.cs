@@ -139,6 +139,5 @@ namespace CyreTro.Tidal.MediaEndpoint
             iClient.Dispose();
             iCancellationTokenSource.Dispose();
         }
-
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for a media server on the network (a host): a media endpoint over the small catalogue in
-// data/catalogue.json (artists, their albums, the albums' tracks, the tracks' composers), which its
+// data/media-server.json (artists, their albums, the albums' tracks, the tracks' composers), which its
 // sessions browse, list, link, match and search.
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace CyreTro.Os
             : base(aThread, aUdn)
         {
             Name = aName;
-            iCatalogue = new Catalogue(Path.Combine(AppContext.BaseDirectory, "data", "catalogue.json"), aUdn);
+            iCatalogue = new Catalogue(Path.Combine(AppContext.BaseDirectory, "data", "media-server.json"), aUdn);
         }
 
         public string Name { get; }

@@ -249,7 +249,7 @@ namespace Kazoo.Core.Playlists
 
                 var grouping = new PlaylistGroupingByAlbum<IMediaPreset>(iSnapshot, GetAlbum, GetArtist);
 
-                IEnumerable<IPlaylistItem> list = grouping.GroupedItems.Select(itm =>
+                IEnumerable<IPlaylistItem> list = grouping.GroupedItems.Select<IGroupedPlaylistItem<IMediaPreset>, IPlaylistItem>(itm =>
                 {
                     int playGroupIndex = grouping.GroupIndexOf(itm);
 

@@ -100,7 +100,7 @@ namespace Kazoo.Core.SnapshotHelpers
                     // An empty folder always reports false.
                     aCallback(false);
                 });
-            }, Mvx.Resolve<ILocalisedTextProvider>().Language);
+            }, new string[] { Mvx.Resolve<ILocalisedTextProvider>().Language });
         }
     }
 }

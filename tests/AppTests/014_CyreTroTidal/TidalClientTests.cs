@@ -5,8 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using AppTests.StandIns;
 using CyreTro.MediaEndpoint.Support;
+using CyreTro.Os.App.HttpClients;
 using CyreTro.Tidal;
 using Internet;
 using Newtonsoft.Json.Linq;
@@ -28,19 +28,26 @@ namespace AppTests.Tidal
 
         internal static TidalOAuthHandler Handler(InternetServer aServer)
         {
-            var api = new RestApi(TidalSessionOptions.kDefaultAuthBaseUri, new ohLog.Log(), "TIDAL", StandInHandler.Client(aServer));
+            var api = new RestApi(TidalSessionOptions.kDefaultAuthBaseUri, new ohLog.Log(), "TIDAL", Http(aServer));
             return new TidalOAuthHandler(api, new TidalOAuthHandler.Options("test-client", "", "r_usr+w_usr", kRedirect));
         }
 
+        internal static HttpClient Http(InternetServer aServer)
+        {
+            return new HttpClientFactory(new InternetMessageHandlerFactory(aServer)).CreateClient();
+        }
+
         /// <summary>
-        /// Signs in on the login page as a browser would and gives the address it is sent back to.
+        /// Signs in on a TIDAL page as the user's browser would; the redirect back to the app is
+        /// read, not followed.
         /// </summary>
         internal static async Task<HttpResponseMessage> SignIn(InternetServer aServer, string aUrl, string aPassword)
         {
-            using (var browser = StandInHandler.Client(aServer))
+            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
+                var uri = new Uri(aUrl);
                 var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = kUser, ["password"] = aPassword });
-                return await browser.PostAsync(aUrl, form);
+                return await browser.PostAsync(aServer.Url(uri.Host) + uri.PathAndQuery.TrimStart('/'), form);
             }
         }
 
@@ -62,7 +69,7 @@ namespace AppTests.Tidal
 
         private static RestApi Api(InternetServer aServer)
         {
-            return new RestApi(TidalSessionOptions.kDefaultBaseUri, new ohLog.Log(), "TIDAL", StandInHandler.Client(aServer));
+            return new RestApi(TidalSessionOptions.kDefaultBaseUri, new ohLog.Log(), "TIDAL", Http(aServer));
         }
 
         /// <summary>

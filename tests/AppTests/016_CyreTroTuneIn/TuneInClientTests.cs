@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using AppTests.StandIns;
 using CyreTro.MediaEndpoint.Support;
+using CyreTro.Os.App.HttpClients;
 using CyreTro.TuneIn;
 using Internet;
 using Xunit;
@@ -24,7 +24,7 @@ namespace AppTests.TuneIn
         internal static TuneInClient Client(InternetServer aServer, string aUsername = null, string aPassword = null)
         {
             var options = new TuneInSessionOptions(string.Empty);
-            var api = new RestApi(options.BaseUri, new ohLog.Log(), "TuneIn", StandInHandler.Client(aServer));
+            var api = new RestApi(options.BaseUri, new ohLog.Log(), "TuneIn", new HttpClientFactory(new InternetMessageHandlerFactory(aServer)).CreateClient());
             return new TuneInClient(new TuneInSession(api, options), options) { Username = aUsername, Password = aPassword };
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Core.Common.Notifications;
 using Kazoo.Core.Presentation;
 using MvvmCross.Platform;
 using ohLog;

@@ -1,0 +1,40 @@
+using System;
+using MvvmCross.Core.ViewModels;
+
+namespace Kazoo.Core
+{
+    /// <summary>
+    /// A media server in the settings list: whether it is on the network now and whether it is
+    /// one of the servers My Music offers.
+    /// </summary>
+    public class MediaEndpointItem : MvxNotifyPropertyChanged
+    {
+        private readonly Action<bool> iSelect;
+        private bool iSelected;
+
+        public MediaEndpointItem(string aId, string aName, bool aAvailable, bool aSelected, Action<bool> aSelect)
+        {
+            Id = aId;
+            Name = aName;
+            Available = aAvailable;
+            iSelected = aSelected;
+            iSelect = aSelect;
+        }
+
+        public string Id { get; private set; }
+        public string Name { get; private set; }
+        public bool Available { get; private set; }
+
+        public bool Selected
+        {
+            get { return iSelected; }
+            set
+            {
+                if (SetProperty(ref iSelected, value))
+                {
+                    iSelect(value);
+                }
+            }
+        }
+    }
+}

@@ -128,12 +128,12 @@ namespace Kazoo.Core
             this.iBrowsableTiles = new TrulyObservableCollection<TileItem>(aModel.WatchableThread);
             this.iConfiguredInputTiles = new TrulyObservableCollection<TileItem>(aModel.WatchableThread);
             this.pinsState = null;
-            this.iTidalState = EStreamingServiceState.EOff;
-            this.iQobuzState = EStreamingServiceState.EOff;
-            this.iTuneInState = EStreamingServiceState.EOff;
-            this.iCalmRadioState = EStreamingServiceState.EOff;
-            this.iDeezerState = EStreamingServiceState.EOff;
-            this.iRalvivelRadioState = EStreamingServiceState.EOff;
+            this.iTidalState = EStreamingServiceState.Unknown;
+            this.iQobuzState = EStreamingServiceState.Unknown;
+            this.iTuneInState = EStreamingServiceState.Unknown;
+            this.iCalmRadioState = EStreamingServiceState.Unknown;
+            this.iDeezerState = EStreamingServiceState.Unknown;
+            this.iRalvivelRadioState = EStreamingServiceState.Unknown;
 
             // The toggle is read once at construction. A later change has no effect on this
             // instance.
@@ -153,7 +153,7 @@ namespace Kazoo.Core
             this.iTidalStateWatcher = iModel.Tidal.CombinedState.Select(x => x.State).Subscribe(x => iModel.WatchableThread.Schedule(() => UpdateTidalState(x)));
             
             // The Deezer and ralvivel watchers exist only when this toggle is on. Otherwise their
-            // states stay EOff, which maps to BusyViewModel, and Dispose reaches these two fields
+            // states stay Unknown, which maps to BusyViewModel, and Dispose reaches these two fields
             // with ?. because they may be null.
             if (Mvx.Resolve<FeatureToggles>().EnableRalvivel)
             {
@@ -1395,37 +1395,37 @@ namespace Kazoo.Core
         }
 
         /// <summary>
-        /// Maps the TIDAL state to a view model. Unlike the other services here, EStartFailed goes
+        /// Maps the TIDAL state to a view model. Unlike the other services here, OAuthLoginError goes
         /// to the error view rather than to login.
         /// </summary>
         private void ShowTidalEndpointViewModel()
         {
             switch (iTidalState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<TidalViewModel, NavigationParameters>(new NavigationParameters { Id = string.Format("Tile.{0}", "tidal") });
                     break;
 
-                case EStreamingServiceState.EError:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLoginError:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tidalhifi.com" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tidalhifi.com" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tidalhifi.com" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tidalhifi.com" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 
@@ -1437,33 +1437,33 @@ namespace Kazoo.Core
 
         private void ShowCalmRadioEndpointViewModel()
         {
-            // EStartFailed goes to login here, as it does for Qobuz, TuneIn, Deezer and ralvivel.
+            // OAuthLoginError goes to login here, as it does for Qobuz, TuneIn, Deezer and ralvivel.
             switch (iCalmRadioState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<CalmRadioViewModel, NavigationParameters>(new NavigationParameters { Id = string.Format("Tile.{0}", "calmradio") });
                     break;
 
-                case EStreamingServiceState.EError:
+                case EStreamingServiceState.UPLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "calmradio.com" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "calmradio.com" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "calmradio.com" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "calmradio.com" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 
@@ -1477,30 +1477,30 @@ namespace Kazoo.Core
         {
             switch (iQobuzState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<QobuzViewModel, NavigationParameters>(new NavigationParameters { Id = string.Format("Tile.{0}", "qobuz") });
                     break;
 
-                case EStreamingServiceState.EError:
+                case EStreamingServiceState.UPLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "qobuz.com" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "qobuz.com" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "qobuz.com" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "qobuz.com" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 
@@ -1514,7 +1514,7 @@ namespace Kazoo.Core
         {
             switch (iTuneInState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<MyMusicTrackViewModel, MediaEndpointNavigationParameters>(
                         new MediaEndpointNavigationParameters()
                         {
@@ -1525,26 +1525,26 @@ namespace Kazoo.Core
                         });
                     break;
 
-                case EStreamingServiceState.EError:
+                case EStreamingServiceState.UPLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tunein.com" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tunein.com" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tunein.com" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "tunein.com" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 
@@ -1558,7 +1558,7 @@ namespace Kazoo.Core
         {
             switch (iDeezerState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<MyMusicTrackViewModel, MediaEndpointNavigationParameters>(
                         new MediaEndpointNavigationParameters()
                         {
@@ -1569,26 +1569,26 @@ namespace Kazoo.Core
                         });
                     break;
 
-                case EStreamingServiceState.EError:
+                case EStreamingServiceState.UPLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "deezer.com" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "deezer.com" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "deezer.com" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "deezer.com" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 
@@ -1602,7 +1602,7 @@ namespace Kazoo.Core
         {
             switch (iRalvivelRadioState)
             {
-                case EStreamingServiceState.ERunning:
+                case EStreamingServiceState.Available:
                     this.ShowViewModel<MyMusicTrackViewModel, MediaEndpointNavigationParameters>(
                         new MediaEndpointNavigationParameters()
                         {
@@ -1613,26 +1613,26 @@ namespace Kazoo.Core
                         });
                     break;
 
-                case EStreamingServiceState.EError:
+                case EStreamingServiceState.UPLoginError:
                     this.ShowViewModel<ErrorViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "ralvivel.radio" });
                     break;
 
-                case EStreamingServiceState.ELoginReady:
-                case EStreamingServiceState.EStarting:
-                case EStreamingServiceState.EStartFailed:
+                case EStreamingServiceState.UPLogin:
+                case EStreamingServiceState.OAuthLogin:
+                case EStreamingServiceState.OAuthLoginError:
                     this.ShowViewModel<LoginViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "ralvivel.radio" });
                     break;
 
-                case EStreamingServiceState.EIncompatible:
+                case EStreamingServiceState.Unsupported:
                     this.ShowViewModel<UnsupportedViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "ralvivel.radio" });
                     break;
 
-                case EStreamingServiceState.EStopped:
+                case EStreamingServiceState.Disabled:
                     this.ShowViewModel<DisabledViewModel, StreamingServiceNavigationParameters>(new StreamingServiceNavigationParameters { ServiceId = "ralvivel.radio" });
                     break;
 
-                case EStreamingServiceState.EOff:
-                case EStreamingServiceState.ERemoting:
+                case EStreamingServiceState.Unknown:
+                case EStreamingServiceState.Busy:
                     this.ShowViewModel<BusyViewModel, NavigationParameters>(new NavigationParameters());
                     break;
 

@@ -224,7 +224,7 @@ namespace Kazoo.Core
 
         private void OnBannerPressed()
         {
-            ShowViewModel<RegisterNotificationViewModel>();
+            ShowViewModel<RegisterNotificationViewModel>(new { aUrl = iTidalRegistration?.Action.Value.Url });
         }
 
         public string BannerUrl
@@ -313,10 +313,10 @@ namespace Kazoo.Core
 
                 switch (loginMethod)
                 {
-                    case EPreferredLoginMethod.eWeb:
+                    case EPreferredLoginMethod.OAuth:
                         credentialsType = ECredentialsType.eOAuth;
                         break;
-                    case EPreferredLoginMethod.eUsernamePassword:
+                    case EPreferredLoginMethod.UsernamePassword:
                         credentialsType = ECredentialsType.eUsernamePassword;
                         break;
                     default:

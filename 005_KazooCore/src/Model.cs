@@ -18,7 +18,6 @@ using CyreTro.Os;
 using CyreTro.Os.App;
 using CyreTro.Os.App.HttpClients;
 using CyreTro.Os.Support;
-using CyreTro.Os.Topology;
 using CyreTro.Xen;
 
 namespace Kazoo.Core

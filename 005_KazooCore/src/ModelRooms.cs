@@ -78,7 +78,7 @@ namespace Kazoo.Core
             iRoomsWatcher = iHouse.Rooms.CreateWatcher(UpdateRooms);
             IMvxMessenger messenger = Mvx.Resolve<IMvxMessenger>();
             // A room selected directly by message wins over any name match.
-            iMessageTokenRoom = messenger.SubscribeOnMainThread<MessageRoomSet>((m) => { UpdateRoom(m.Room); });
+            iMessageTokenRoom = messenger.SubscribeOnMainThread<MessageRoomSet>((m) => { iThread.Schedule(() => UpdateRoom(m.Room)); });
             iMessageTokenRoomName = messenger.SubscribeOnMainThread<MessageRequestRoomName>((m) => 
             {
                 iThread.Schedule(() =>

@@ -63,12 +63,15 @@ namespace Kazoo.Core
                     if (!disposed)
                     {
                         iServiceState = combinedState.State;
-                        // Logout is offered in every state except LoggedOut, but it is only
-                        // enabled in the settled states Running, NotStarted and LoggedIn.
-                        SetHasLogout(iServiceState != EStreamingServiceState.LoggedOut);
-                        SetLogoutEnabled(iServiceState == EStreamingServiceState.Running ||
-                                         iServiceState == EStreamingServiceState.NotStarted ||
-                                         iServiceState == EStreamingServiceState.LoggedIn);
+                        // Logout is offered in every state except Unknown, but it is only
+                        // enabled in the settled states: available, waiting for a login, or
+                        // logged in with an error.
+                        SetHasLogout(iServiceState != EStreamingServiceState.Unknown);
+                        SetLogoutEnabled(iServiceState == EStreamingServiceState.Available ||
+                                         iServiceState == EStreamingServiceState.UPLogin ||
+                                         iServiceState == EStreamingServiceState.OAuthLogin ||
+                                         iServiceState == EStreamingServiceState.UPLoginError ||
+                                         iServiceState == EStreamingServiceState.OAuthLoginError);
                         UpdateBusyState();
                     }
                 });
@@ -109,8 +112,8 @@ namespace Kazoo.Core
         }
 
         /// <summary>
-        /// Flags are OR-ed together, so several reasons can hold at once. Starting maps to Loading,
-        /// and every other state that is not Running maps to StreamingServiceUnavailable.
+        /// Flags are OR-ed together, so several reasons can hold at once. Busy maps to Loading, and
+        /// every other state that is not Available maps to StreamingServiceUnavailable.
         /// </summary>
         protected virtual EBusyState GetBusyState()
         {
@@ -126,9 +129,9 @@ namespace Kazoo.Core
                 busyState |= EBusyState.PlaylistSourceUnavailable;
             }
 
-            if (iServiceState != EStreamingServiceState.Running)
+            if (iServiceState != EStreamingServiceState.Available)
             {
-                EBusyState state = (iServiceState == EStreamingServiceState.Starting) ? EBusyState.Loading : EBusyState.StreamingServiceUnavailable;
+                EBusyState state = (iServiceState == EStreamingServiceState.Busy) ? EBusyState.Loading : EBusyState.StreamingServiceUnavailable;
                 busyState |= state;
             }
 
@@ -159,15 +162,15 @@ namespace Kazoo.Core
         }
 
         /// <summary>
-        /// The tile stays enabled when the service alone is the blocker and the user is logged in
-        /// or not yet logged in, so tapping it can still reach the service. Any room or playlist
+        /// The tile stays enabled when the service alone is the blocker and its state is known
+        /// (logged in, not yet logged in, busy, disabled...), so tapping it can still reach the
+        /// service. Any room or playlist
         /// flag combined with it gives a different value, so the tile is disabled.
         /// </summary>
         private void UpdateEnabled(EBusyState aState)
         {
             bool enabled = ((aState == EBusyState.StreamingServiceUnavailable || aState == EBusyState.Loading)
-                            && iServiceState != EStreamingServiceState.LoggedOut
-                            && iServiceState != EStreamingServiceState.LoggingIn);
+                            && iServiceState != EStreamingServiceState.Unknown);
 
             SetEnabled(aState == EBusyState.None || enabled);
         }

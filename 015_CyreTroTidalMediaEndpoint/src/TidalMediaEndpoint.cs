@@ -85,7 +85,7 @@ namespace CyreTro.Tidal.MediaEndpoint
 
         public string ManufacturerName => "TIDAL";
 
-        public IEnumerable<string> Attributes => new[] { "Browse", "List", "Tabs" };
+        public IEnumerable<string> Attributes => new[] { "Browse", "List", "Search", "Tabs" };
 
         internal IFavouritesManager FavouritesManager => iFavouritesManager;
 

@@ -545,10 +545,20 @@ namespace CyreTro.TuneIn
 			TaskCompletionSource<ISnapshot<IBody>> tcs = new TaskCompletionSource<ISnapshot<IBody>>();
 			string[] strings = new string[] { "local stations", "shows", "stations", "all stations", "by genre" };
 			ISnapshot<IBody> snapshot = null;
-			// If the search task faults, task.Result throws inside this continuation, and tcs is
-			// never completed in that case.
+			// A faulted or cancelled search (a failed request cancels it) faults or cancels the
+			// returned task.
 			aSnapshotTask.ContinueWith(task =>
 			{
+				if (task.IsFaulted)
+				{
+					tcs.SetException(task.Exception.GetBaseException());
+					return;
+				}
+				if (task.IsCanceled)
+				{
+					tcs.SetCanceled();
+					return;
+				}
 				// Only the first five entries are examined to detect grouped output.
 				task.Result.Read(0, 5,
 					aCancellationToken,
@@ -598,7 +608,7 @@ namespace CyreTro.TuneIn
 					ex => tcs.SetException(ex),
 					() => tcs.SetException(new SnapshotModifiedException()));
 			}, aCancellationToken,
-						TaskContinuationOptions.NotOnCanceled,
+						TaskContinuationOptions.None,
 						TaskScheduler.Default);
 			return tcs.Task;
 		}

@@ -120,14 +120,15 @@ namespace CyreTro.TuneIn.MediaEndpoint
                 {
                     return;
                 }
-                if (t.IsFaulted)
+                // The client cancels a query whose request failed.
+                if (t.IsFaulted || t.IsCanceled)
                 {
-                    iErrorAction?.Invoke(t.Exception.GetBaseException());
+                    iErrorAction?.Invoke(t.IsFaulted ? t.Exception.GetBaseException() : new TaskCanceledException("TuneIn request failed"));
                     return;
                 }
                 iSnapshot = new WatchableSnapshot<T>(iThread, t.Result, aItem => CreateDatum(aItem, aLink), OnError, () => { });
                 aCallback();
-            })), TaskContinuationOptions.NotOnCanceled);
+            })));
         }
 
         private IMediaDatum CreateDatum(IBody aBody, string aLink)

@@ -42,6 +42,7 @@ namespace Kazoo.Core.Models
                 {
                     refreshTokens = feedOverrides.CloudAuthenticationEndpoint != v.CloudAuthenticationEndpoint ||
                                     feedOverrides.CloudAssociationsEndpoint != v.CloudAssociationsEndpoint ||
+                                    feedOverrides.CloudApiEndpointBase != v.CloudApiEndpointBase ||
                                     feedOverrides.CloudClientId != v.CloudClientId ||
                                     feedOverrides.CloudUserInfoEndpoint != v.CloudUserInfoEndpoint ||
                                     feedOverrides.CloudAuthenticationRedirectUrl != v.CloudAuthenticationRedirectUrl;

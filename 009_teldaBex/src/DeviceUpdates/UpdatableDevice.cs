@@ -11,12 +11,6 @@ using EUpdateStatus = teldaBex.DeviceUpdates.Components.EUpdateStatus;
 
 namespace teldaBex.DeviceUpdates
 {
-    internal interface IInternalUpdatableDevice
-    {
-        IProxyUpdate ProxyUpdate { get; }
-
-    }
-
     /// <summary>
     /// Tracks one product across main and fallback modes, running at most one update at a time and
     /// signalling when the product appears in a mode.
@@ -83,7 +77,7 @@ namespace teldaBex.DeviceUpdates
                 var t = Task.Run(() => updateWorker.Update(), CancellationToken);
                 // The worker is cleared on every outcome, which allows a new update to start
                 // afterwards.
-                return t.Unwrap().ContinueWith((tt) =>
+                return t.ContinueWith((tt) =>
                 {
                     lock (LockObject)
                     {

@@ -139,5 +139,106 @@ namespace AppTests.JalleNex
                 iThread.Execute(() => poller.Dispose());
             }
         }
+
+        // A player on the network with a cloud service, as the device layer hands them out (the
+        // stand-in players of stubs/Topology have no cloud service yet).
+        private sealed class Player : IProxyProduct, IDevice, IProxyCloud
+        {
+            private readonly IWatchableThread iThread;
+
+            public Player(IWatchableThread aThread, string aSerial, string aAssociationStatus)
+            {
+                iThread = aThread;
+                ProductId = aSerial;
+                AssociationStatus = new Watchable<string>(aThread, "AssociationStatus", aAssociationStatus);
+                AccountId = new Watchable<string>(aThread, "AccountId", string.Empty);
+                Connected = new Watchable<bool>(aThread, "Connected", true);
+            }
+
+            public string ProductId { get; }
+            public IDevice Device => this;
+            public string Udn => ProductId;
+            public IEnumerable<string> Attributes => new[] { "Info", "Volume", "Cloud" };
+            public string ModelName => "Stream Player";
+            public string ManufacturerName => "Vendor";
+            public string ProductImageUri => null;
+            public IWatchable<string> Room => null;
+            public IWatchable<string> Name => null;
+            public IWatchable<string> SourceXml => null;
+            public IWatchable<uint> SourceIndex => null;
+            public IWatchable<bool> Standby => null;
+            public Watchable<string> AssociationStatus { get; }
+            public Watchable<string> AccountId { get; }
+            public Watchable<bool> Connected { get; }
+            IWatchable<string> IProxyCloud.AssociationStatus => AssociationStatus;
+            IWatchable<string> IProxyCloud.AccountId => AccountId;
+            IWatchable<bool> IProxyCloud.Connected => Connected;
+            public Task SetSourceIndex(uint aValue) => throw new NotSupportedException();
+            public Task SetStandby(bool aValue) => throw new NotSupportedException();
+            public void Dispose() { }
+
+            public void Create<T>(Action<T> aCallback, CancellationToken aCancellationToken)
+            {
+                iThread.Schedule(() => { if (this is T proxy && !aCancellationToken.IsCancellationRequested) aCallback(proxy); });
+            }
+
+            public Task SetAssociated(string aBearerToken, bool aAssociated)
+            {
+                iThread.Schedule(() => AssociationStatus.Update(aAssociated ? "Associated" : "NotAssociated"));
+                return Task.CompletedTask;
+            }
+        }
+
+        // The account's players merged with those on the network: 1001 (associated, on the network),
+        // 2002 (on the network only, not associated), 4242 (in the account only).
+        private async Task<(AssociatedDevicesPoller, AssociatedDevicesWatcher)> AccountAndNetwork()
+        {
+            await SignIn();
+            AssociatedDevicesPoller poller = null;
+            AssociatedDevicesWatcher watcher = null;
+            iThread.Execute(() =>
+            {
+                var products = new WatchableUnordered<IProxyProduct>(iThread);
+                products.Add(new Player(iThread, "1001", "Associated"));
+                products.Add(new Player(iThread, "2002", "NotAssociated"));
+                poller = new AssociatedDevicesPoller(iThread, iHttp, iAuthentication, iServer.Url("api.vendor.example"), iLog);
+                watcher = new AssociatedDevicesWatcher(iThread, products, poller.Devices, iAuthentication.Status, iLog);
+            });
+            return (poller, watcher);
+        }
+
+        private ECloudAssociationState? State(AssociatedDevicesWatcher aWatcher, string aProductId)
+        {
+            return aWatcher.Devices.Value.FirstOrDefault(d => d.ProductId == aProductId)?.AssociationState.Value;
+        }
+
+        [Fact]
+        public async Task WatcherShowsTheAccountsPlayersAndThoseOnTheNetwork()
+        {
+            var (poller, watcher) = await AccountAndNetwork();
+
+            await Until(() => State(watcher, "1001") == (ECloudAssociationState.Associated | ECloudAssociationState.ToCurrentUser) &&
+                              State(watcher, "2002") == ECloudAssociationState.NotAssociated &&
+                              State(watcher, "4242") == ECloudAssociationState.NotPresent);
+            Assert.True(OnThread(() => State(watcher, "1001").Value.IsAssociatedWithCurrentUser() && !State(watcher, "4242").Value.IsDeviceAvailable()));
+
+            iThread.Execute(() => { watcher.Dispose(); poller.Dispose(); });
+        }
+
+        [Fact]
+        public async Task AssociatingAPlayerAndDisassociatingThroughTheAccountChangeWhatTheAppShows()
+        {
+            var (poller, watcher) = await AccountAndNetwork();
+            await Until(() => State(watcher, "2002") == ECloudAssociationState.NotAssociated && State(watcher, "4242") != null);
+
+            await OnThread(() => watcher.Devices.Value.First(d => d.ProductId == "2002")).Associate();
+            await Until(() => State(watcher, "2002").Value.IsAssociatedWithCurrentUser());
+
+            await OnThread(() => watcher.Devices.Value.First(d => d.ProductId == "4242")).Disassociate();
+            poller.CheckNow();
+            await Until(() => State(watcher, "4242") == null && poller.Devices.Value.All(d => d.SerialNumber != "4242"));
+
+            iThread.Execute(() => { watcher.Dispose(); poller.Dispose(); });
+        }
     }
 }

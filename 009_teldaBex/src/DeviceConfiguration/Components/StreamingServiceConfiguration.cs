@@ -85,12 +85,12 @@ namespace teldaBex.DeviceConfiguration.Components
 
         /// <summary>
         /// Unknown ids give a faulted task. The lookup is keyed by device key, e.g. "tidalEnabled",
-        /// not the original id.
+        /// so the id is turned into its key first.
         /// </summary>
         public Task<bool> SetServiceEnabled(string serviceId, bool isEnabled)
         {
             StreamingServiceConfigurationValue configValue = null;
-            if (!serviceConfigLookup.TryGetValue(serviceId, out configValue))
+            if (!serviceConfigLookup.TryGetValue($"{SanitizeStreamingServiceId(serviceId)}Enabled", out configValue))
             {
                 return Task.FromException<bool>(new Exception($"The service with id '{serviceId}' is not found."));
             }

@@ -321,7 +321,7 @@ namespace Kazoo.Core.Configuration.DeviceUpdates.ViewModels
         {
             bool deviceAvailable = deviceState.IsAvailable;
             bool supportsUpdating = deviceState.SupportsUpdating;
-            bool updateAvailable = deviceState.UpdateCheckStatus == EUpdateCheckStatus.eUpdateCheckStatus_updateAvailable;
+            bool updateAvailable = deviceState.UpdateCheckStatus == EUpdateCheckStatus.UpdateAvailable;
 
             bool updateInProgress = deviceState.UpdateWorkerStatus != EUpdateWorkerStatus.eUpdateWorkerStatus_none &&
                                     deviceState.UpdateWorkerStatus != EUpdateWorkerStatus.eUpdateWorkerStatus_success;

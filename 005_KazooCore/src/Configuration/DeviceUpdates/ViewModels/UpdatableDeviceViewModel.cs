@@ -139,7 +139,7 @@ namespace Kazoo.Core.Configuration.DeviceUpdates.ViewModels
         /// </summary>
         private void CalculateViewModelState(DeviceState deviceState)
         {
-            if (deviceState.UpdateCheckStatus == EUpdateCheckStatus.eUpdateCheckStatus_updateAvailable &&
+            if (deviceState.UpdateCheckStatus == EUpdateCheckStatus.UpdateAvailable &&
                 deviceState.UpdateWorkerStatus != EUpdateWorkerStatus.eUpdateWorkerStatus_updating)
             {
                 ViewModelState = EUpdatableDeviceViewModelState.UpdateAvailable;

@@ -15,7 +15,7 @@ namespace Ralvivel.MediaEndpoint
     /// playlists and favourites through the endpoint. The client belongs to the streaming service
     /// that made the endpoint and outlives it.
     /// </summary>
-    public class RalvivelMediaEndpoint : IProxyMediaEndpoint, IMediaEndpointPlaylists, IRalvivelFavouritesManager
+    public class RalvivelMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointPlaylists, IRalvivelFavouritesManager
     {
         private readonly IWatchableThread thread;
         private readonly IRalvivelClient client;

@@ -159,6 +159,8 @@ namespace Kazoo.Core
                     iModel.Settings.TidalDefaultCredentials = value;
                 else if (iServiceId == "qobuz.com")
                     iModel.Settings.QobuzDefaultCredentials = value;
+                else if (iServiceId == "tunein.com")
+                    iModel.Settings.TuneInDefaultCredentials = value;
                 else if (iServiceId == "calmradio.com")
                     iModel.Settings.CalmRadioDefaultCredentials = value;
                 else if (iServiceId == "deezer.com")

@@ -325,11 +325,11 @@ namespace Kazoo.Core
 
         public void OrderedRemove(IProxyMediaEndpoint aItem, uint aIndex)
         {
-            // Removal only acts on endpoints that are present in the selected lookup.
+            // Every endpoint leaves iEndpoints, so it keeps mirroring the source; only those in the
+            // selected lookup have more to undo.
+            iEndpoints.Remove(aItem);
             if (iWatchableSelectedMusicEndpointsLookup.ContainsKey(aItem.Id))
             {
-                iEndpoints.Remove(aItem);
-
                 iWatchableSelectedMusicEndpoints.Remove(iWatchableSelectedMusicEndpointsLookup[aItem.Id]);
                 iWatchableSelectedMusicEndpointsLookup[aItem.Id].Dispose();
                 iWatchableSelectedMusicEndpointsLookup.Remove(aItem.Id);

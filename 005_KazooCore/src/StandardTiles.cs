@@ -233,8 +233,17 @@ namespace Kazoo.Core
             foreach (var tile in iBrowsableTiles)
             {
                 {
+                    // Pins get their own section ahead of Standard. The order of ESectionIndex
+                    // decides the order of sections in the collection.
+                    var section = (uint)(tile.Id == "Pins" ? ESectionIndex.Pins : ESectionIndex.Standard);
+                    const bool kHideMyPlaylists = false;
+                    // Fixed tiles start disabled and are enabled by the watcher below.
+                    iOrderedTileCollections.Add(tile, false, section, kHideMyPlaylists);
+                }
+
+                {
                     // A Watcher is used to determine when the tile should be enabled/disabled and added/removed from the tile list
-                    // Because this watch triggers immediately, tiles will get added when the watch is created.
+                    // Because this watch triggers immediately, the tile added above is enabled as soon as the watch is created.
 
                     var watcher = tile.Enabled.CreateWatcher(
                         enabled =>
@@ -249,15 +258,6 @@ namespace Kazoo.Core
                         });
 
                     iTileWatchers.Add(watcher);
-                }
-
-                {
-                    // Pins get their own section ahead of Standard. The order of ESectionIndex
-                    // decides the order of sections in the collection.
-                    var section = (uint)(tile.Id == "Pins" ? ESectionIndex.Pins : ESectionIndex.Standard);
-                    const bool kHideMyPlaylists = false;
-                    // Fixed tiles start disabled and are enabled by the watcher above.
-                    iOrderedTileCollections.Add(tile, false, section, kHideMyPlaylists);
                 }
 
                 // Restores the selection highlight from settings without going through Select, so

@@ -54,7 +54,7 @@ namespace CyreTro.Tidal.MediaEndpoint
     /// The TIDAL service as a media endpoint: its sessions browse the five tabs (what's new,
     /// rising, genres, moods, my TIDAL) and search; its favourites are the user's TIDAL favourites.
     /// </summary>
-    internal class TidalMediaEndpoint : IProxyMediaEndpoint
+    internal class TidalMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointFavourites
     {
         private readonly ITagManager iTagManager;
         private readonly IWatchableThread iThread;

@@ -53,7 +53,7 @@ namespace CyreTro.TuneIn.MediaEndpoint
     /// stations, shows and the stations playing an artist. Favourites are the user's presets; they
     /// can be changed once the user's password has been verified and set.
     /// </summary>
-    internal class TuneInMediaEndpoint : ITuneInEndpoint, IFavouritingRequiresAuthenticationEndpoint
+    internal class TuneInMediaEndpoint : ITuneInEndpoint, IFavouritingRequiresAuthenticationEndpoint, IProxyMediaEndpointV1, IMediaEndpointFavourites
     {
         private readonly ITagManager iTagManager;
         private readonly IWatchableThread iThread;

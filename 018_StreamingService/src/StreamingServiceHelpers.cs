@@ -25,7 +25,7 @@ namespace StreamingService
                 case StreamingServiceTidal.kServiceId: return StreamingServiceTidal.kServiceName;
                 case StreamingServiceTuneIn.kServiceId: return StreamingServiceTuneIn.kServiceName;
                 case StreamingServiceDeezer.kServiceId: return StreamingServiceDeezer.kServiceName;
-                case StreamingServiceAiRadio.kServiceId: return StreamingServiceAiRadio.kServiceName;
+                case StreamingServiceRalvivelRadio.kServiceId: return StreamingServiceRalvivelRadio.kServiceName;
 
                 default: throw new Exception("No name could be found for the given serviceId: " + serviceId);
             }
@@ -40,7 +40,7 @@ namespace StreamingService
                 case StreamingServiceTidal.kServiceId: return StreamingServiceTidal.kSupportedFirmware;
                 case StreamingServiceTuneIn.kServiceId: return StreamingServiceTuneIn.kSupportedFirmware;
                 case StreamingServiceDeezer.kServiceId: return StreamingServiceDeezer.kSupportedFirmware;
-                case StreamingServiceAiRadio.kServiceId: return StreamingServiceAiRadio.kSupportedFirmware;
+                case StreamingServiceRalvivelRadio.kServiceId: return StreamingServiceRalvivelRadio.kSupportedFirmware;
 
                 default:
                     throw new Exception(

@@ -267,6 +267,12 @@ namespace CyreTro.Os
                         SetTransport("Receiver", "Playing");
                     }
                     break;
+                case "software": case "update": case "updater": case "needs": case "service":
+                    servicesChanged = ExecuteUpdate(aArgs[0], a);
+                    break;
+                case "internet": case "credentials": case "oauth": case "cloud":
+                    servicesChanged = ExecuteServices(aArgs[0], a);
+                    break;
                 default:
                     throw new NotSupportedException("Unknown player command " + aArgs[0]);
             }

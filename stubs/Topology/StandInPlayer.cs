@@ -121,6 +121,7 @@ namespace CyreTro.Os
         internal class SourceEntry
         {
             public string Name;
+            public string SystemName;
             public string Type;
             public bool Visible;
         }
@@ -162,6 +163,10 @@ namespace CyreTro.Os
 
         private string ServiceKind(Type aType)
         {
+            if (InFallback && !kFallbackServices.Contains(aType))
+            {
+                return null;
+            }
             if (aType == typeof(IProxyProduct))
             {
                 return "Product";
@@ -170,12 +175,18 @@ namespace CyreTro.Os
             {
                 { typeof(IProxyVolume), "Volume" }, { typeof(IProxyInfo), "Info" }, { typeof(IProxyTime), "Time" },
                 { typeof(IProxySender), "Sender" }, { typeof(IProxyPins), "Pins" }, { typeof(IProxyDebug), "Debug" },
-                { typeof(IProxyTransport), "Transport" }
+                { typeof(IProxyTransport), "Transport" }, { typeof(IProxyVolkano), "Volkano" },
+                { typeof(ohOs.Topology.Updates.IProxyUpdate), "Update" }, { typeof(IProxyConfigApp), "ConfigApp" },
+                { typeof(IProxyCredentials), "Credentials" }, { typeof(IProxyOAuth), "OAuth" }
             };
             var bySource = new Dictionary<Type, string>
             {
                 { typeof(IProxyPlaylist), "Playlist" }, { typeof(IProxyRadio), "Radio" }, { typeof(IProxyReceiver), "Receiver" }, { typeof(IProxySdp), "Disc" }
             };
+            if (aType == typeof(IProxyCloud))
+            {
+                return iAttributes.Contains("Cloud") || iAttributes.Contains("belbetix:Cloud") ? "Cloud" : null;
+            }
             string kind;
             if (byAttribute.TryGetValue(aType, out kind))
             {
@@ -203,6 +214,12 @@ namespace CyreTro.Os
                 case "Playlist": return new PlaylistProxy(this);
                 case "Radio": return new RadioProxy(this);
                 case "Receiver": return new ReceiverProxy(this);
+                case "Volkano": return new VolkanoProxy(this);
+                case "Update": return new UpdateProxy(this);
+                case "ConfigApp": return new ConfigAppProxy(this);
+                case "Credentials": return new CredentialsProxy(this);
+                case "OAuth": return new OAuthProxy(this);
+                case "Cloud": return new CloudProxy(this);
                 default: return new DiscProxy(this);
             }
         }
@@ -217,15 +234,21 @@ namespace CyreTro.Os
             iSources = aSources.Select(s => s.Split(':')).Select(p => new SourceEntry
             {
                 Name = p[0],
+                SystemName = p[0],
                 Type = p.Length > 1 ? p[1] : p[0],
                 Visible = p.Length < 3 || p[2] != "hidden"
             }).ToList();
-            SourceXml.Update(new XElement("SourceList", iSources.Select(s => new XElement("Source",
-                new XElement("Name", s.Name), new XElement("SystemName", s.Name), new XElement("Type", s.Type), new XElement("Visible", s.Visible)))).ToString());
+            PublishSources();
             if (SourceIndex.Value >= iSources.Count)
             {
                 SourceIndex.Update(0);
             }
+        }
+
+        private void PublishSources()
+        {
+            SourceXml.Update(new XElement("SourceList", iSources.Select(s => new XElement("Source",
+                new XElement("Name", s.Name), new XElement("SystemName", s.SystemName), new XElement("Type", s.Type), new XElement("Visible", s.Visible)))).ToString());
         }
 
         /// <summary>

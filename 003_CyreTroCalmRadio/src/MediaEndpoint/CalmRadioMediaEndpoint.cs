@@ -9,7 +9,7 @@ namespace CyreTro.CalmRadio.MediaEndpoint
     /// Calm Radio as a media endpoint: two tabs, the categories and the user's favourite channels.
     /// It owns the client its sessions share.
     /// </summary>
-    class CalmRadioMediaEndpoint : IProxyMediaEndpoint
+    class CalmRadioMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1
     {
         internal const string kId = "calmradio";
 

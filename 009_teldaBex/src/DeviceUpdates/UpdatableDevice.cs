@@ -81,7 +81,8 @@ namespace teldaBex.DeviceUpdates
                 {
                     lock (LockObject)
                     {
-                        updateWorker.Dispose();
+                        // Disposed on the watchable thread, which owns the watchables it watches.
+                        Thread.Schedule(updateWorker.Dispose);
                         updateWorker = null;
                     }
 

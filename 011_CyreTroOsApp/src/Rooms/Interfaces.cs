@@ -57,6 +57,11 @@ namespace CyreTro.Os.App
         Task Play(string aUri, IMediaMetadata aMetadata);
         Task PlayMix(string aUri);
 
+        /// <summary>
+        /// The radio presets of the room's radio source follow this TuneIn account.
+        /// </summary>
+        Task SetRadioPresetAccount(string aAccount);
+
         IStandardRoomController CreateController();
         IStandardRoomInfo CreateInfoController();
         IStandardRoomTime CreateTimeController();

@@ -212,6 +212,20 @@ namespace CyreTro.Os.App
             return Play(aUri, null);
         }
 
+        /// <summary>
+        /// Sets the player's "RadioTuneInUserName" key; a room without a radio source on a player with
+        /// the config service has no presets to change.
+        /// </summary>
+        public Task SetRadioPresetAccount(string aAccount)
+        {
+            var radio = iRoom.Sources.Value.FirstOrDefault(s => s.IsRadioSource() && s.Group.Attributes.Contains("ConfigApp"));
+            if (radio == null)
+            {
+                return Task.CompletedTask;
+            }
+            return DeviceProxy.Run<IProxyConfigApp>(iThread, radio.Device, proxy => proxy.SetValue("RadioTuneInUserName", aAccount));
+        }
+
         public IStandardRoomController CreateController()
         {
             return new StandardRoomController(this);

@@ -9,7 +9,7 @@ namespace CyreTro.Qobuz.MediaEndpoint
     /// The Qobuz service as a media endpoint: three tabs (Discover, Purchased, My Qobuz) and search.
     /// It owns the client its sessions share.
     /// </summary>
-    class QobuzMediaEndpoint : IProxyMediaEndpoint
+    class QobuzMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1
     {
         internal const string kId = "qobuz";
 

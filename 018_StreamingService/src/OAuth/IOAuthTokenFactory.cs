@@ -7,7 +7,7 @@ namespace StreamingService.OAuth
     /// </summary>
     public interface IOAuthTokenFactory
     {
-        IOAuthToken Create(OAuthToken token, string tokenId, string username);
+        IOAuthToken Create(CyreTro.MediaEndpoint.Support.OAuthToken token, string tokenId, string username);
         IOAuthToken Create(OAuthTokenDetails details);
     }
 }

@@ -140,8 +140,8 @@ namespace StreamingService.OAuth
                 .SingleOrDefault(s => s.Id == this.serviceId)?
                 .Tokens?
                 .Where(t => t.IsLongLived)
-                .Where(t => this.availableTokens.Any(availableToken => t.Id == availableToken.TokenId))
-                .Select(token => token.Id)
+                .Where(t => this.availableTokens.Any(availableToken => t.Id == availableToken.TokenId + ":" + kAppId))
+                .Select(token => token.Id.Substring(0, token.Id.Length - kAppId.Length - 1))
                 .FirstOrDefault();
         }
 
@@ -164,7 +164,7 @@ namespace StreamingService.OAuth
                 this.tokenRegistry.Remove(this.token.ServiceId, this.token.TokenId);
             }
 
-            return this.proxyOAuth.ClearShortLivedToken(this.serviceId, tokenId);
+            return this.proxyOAuth.ClearShortLivedToken(this.serviceId, tokenId + ":" + kAppId);
         }
 
         public Task<string> GetAccessToken(CancellationToken cancellationToken)

@@ -213,8 +213,8 @@ namespace StreamingService.OAuth
 		{
 			ReportState(EOAuthTokenState.TokenRefreshInProgress);
 
-			// ContinueWith with an async lambda yields a Task<Task>, and the stored task completes
-			// when the outer lambda reaches its first await, not when the username lookup ends.
+			// ContinueWith with an async lambda yields a Task<Task>; unwrapped, the stored task
+			// completes when the username lookup and the token update end.
 			currentFetchTask = fetchTask.ContinueWith<Task>(async t => {
 
 				lock (lockObject)
@@ -242,7 +242,7 @@ namespace StreamingService.OAuth
 					log.With("OAuthToken", "GetNewToken").Write($"{ServiceId} => AccessToken correctly fetched, but unable to obtain username. Perhaps incorrect scopes have been requested?", e);
 					ReportState(EOAuthTokenState.TokenExpired);
 				}
-			}, cancellationTokenSource.Token);
+			}, cancellationTokenSource.Token).Unwrap();
 
 			return currentFetchTask;
 		}

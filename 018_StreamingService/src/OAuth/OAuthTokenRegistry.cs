@@ -105,6 +105,7 @@ namespace StreamingService.OAuth
 			readonly ILog log;
 			readonly IOAuthTokenFactory tokenFactory;
 			readonly IDictionary<string, TokenWatcher> tokenWatchers;
+			bool disposed;
 
 			public TokenStore(string serviceId, IOAuthTokenFactory tokenFactory, IOAuthTokenSecureStorage storage, ILog log)
 			{
@@ -217,6 +218,10 @@ namespace StreamingService.OAuth
 
 			void OnTokensUpdated()
 			{
+				if (disposed)
+				{
+					return;
+				}
 				var tokens = tokenWatchers.Values.Select(tw => new OAuthTokenDetails(tw.Token)).ToArray();
 				storage.SetTokens(serviceId, tokens);
 
@@ -238,8 +243,9 @@ namespace StreamingService.OAuth
 			{
 				if (disposing)
 				{
-					// Removing every token clears each one, publishes an empty list and writes
-					// that empty list to storage.
+					// Removing every token clears each one; the saved logins stay in storage for
+					// the next start.
+					disposed = true;
 					RemoveAll();
 				}
 			}

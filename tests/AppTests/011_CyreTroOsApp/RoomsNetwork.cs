@@ -29,6 +29,7 @@ namespace AppTests.Rooms
         {
             Thread = new WatchableThread(e => iErrors.Add(e));
             var support = new Support(Thread, Log);
+            NetworkSupport = support;
             Network = new TopologyNetwork(Thread, 100, support);
             var t1 = new Topology1(Network, support);
             var t2 = new Topology2(t1, support);
@@ -55,6 +56,7 @@ namespace AppTests.Rooms
 
         public WatchableThread Thread { get; }
         public TopologyNetwork Network { get; }
+        public ISupport NetworkSupport { get; }
         public ILog Log { get; } = new Log();
         public StandardHouse House { get; private set; }
         public StandardMedia Media { get; private set; }

@@ -8,6 +8,7 @@ using Kazoo.Core.Redux;
 using ohLog;
 using Redux;
 using teldaBex.DeviceUpdates;
+using ohOs.Topology.Updates;
 using CyreTro.Os.App;
 
 namespace Core.Common.Configuration.DeviceUpdates
@@ -77,8 +78,8 @@ namespace Core.Common.Configuration.DeviceUpdates
                         var status = EUpdateWorkerStatus.eUpdateWorkerStatus_failedInternalError;
                         if (t.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                         {
-                            status = t.Result == ohOs.Topology.Updates.EUpdateStatus.Success ? EUpdateWorkerStatus.eUpdateWorkerStatus_success
-                                   : t.Result == ohOs.Topology.Updates.EUpdateStatus.Timeout ? EUpdateWorkerStatus.eUpdateWorkerStatus_failedNetworkError
+                            status = t.Result == EUpdateStatus.Success ? EUpdateWorkerStatus.eUpdateWorkerStatus_success
+                                   : t.Result == EUpdateStatus.Timeout || t.Result == EUpdateStatus.TemporarilyUnavailable ? EUpdateWorkerStatus.eUpdateWorkerStatus_failedNetworkError
                                    : EUpdateWorkerStatus.eUpdateWorkerStatus_failedInternalError;
                         }
                         else

@@ -6,6 +6,8 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AppTests.Rooms;
+using CyreTro.Os;
 using CyreTro.Os.App;
 using CyreTro.Os.App.HttpClients;
 using CyreTro.Os.JalleNex.Authentication;
@@ -22,15 +24,17 @@ namespace AppTests.JalleNex
         private const string kEmail = "listener@vendor.example";
 
         private readonly InternetServer iServer = new InternetServer();
-        private readonly WatchableThread iThread = new WatchableThread(e => { });
+        private readonly RoomsNetwork iRooms = new RoomsNetwork();
         private readonly ohLog.ILog iLog = new ohLog.Log();
         private readonly IHttpClientFactory iHttp = new HttpClientFactory(new DefaultMessageHandlerFactory());
         private readonly string iCsrf = Guid.NewGuid().ToString("N");
+        private readonly IWatchableThread iThread;
         private JalleNexAuthentication iAuthentication;
 
         public CloudAccountTests()
         {
             // As ModelJalleNex builds it, with a token endpoint that refuses every call.
+            iThread = iRooms.Thread;
             var userInfo = new UserInfoEndpoint(new Uri(iServer.Url("www.vendor.example") + "auth/connect/userinfo"), iHttp, iLog);
             iThread.Execute(() => iAuthentication = new JalleNexAuthentication(iThread, new RefusingTokenEndpoint(), userInfo, new BearerTokenValidator(kScopes, iLog), iLog));
         }
@@ -38,7 +42,7 @@ namespace AppTests.JalleNex
         public void Dispose()
         {
             iThread.Execute(() => iAuthentication.Dispose());
-            iThread.Dispose();
+            iRooms.Dispose();
             iServer.Dispose();
         }
 
@@ -140,71 +144,23 @@ namespace AppTests.JalleNex
             }
         }
 
-        // A player on the network with a cloud service, as the device layer hands them out (the
-        // stand-in players of stubs/Topology have no cloud service yet).
-        private sealed class Player : IProxyProduct, IDevice, IProxyCloud
-        {
-            private readonly IWatchableThread iThread;
-
-            public Player(IWatchableThread aThread, string aSerial, string aAssociationStatus)
-            {
-                iThread = aThread;
-                ProductId = aSerial;
-                AssociationStatus = new Watchable<string>(aThread, "AssociationStatus", aAssociationStatus);
-                AccountId = new Watchable<string>(aThread, "AccountId", string.Empty);
-                Connected = new Watchable<bool>(aThread, "Connected", true);
-            }
-
-            public string ProductId { get; }
-            public IDevice Device => this;
-            public string Udn => ProductId;
-            public IEnumerable<string> Attributes => new[] { "Info", "Volume", "Cloud" };
-            public string ModelName => "Stream Player";
-            public string ManufacturerName => "Vendor";
-            public string ProductImageUri => null;
-            public IWatchable<string> Room => null;
-            public IWatchable<string> Name => null;
-            public IWatchable<string> SourceXml => null;
-            public IWatchable<uint> SourceIndex => null;
-            public IWatchable<bool> Standby => null;
-            public Watchable<string> AssociationStatus { get; }
-            public Watchable<string> AccountId { get; }
-            public Watchable<bool> Connected { get; }
-            IWatchable<string> IProxyCloud.AssociationStatus => AssociationStatus;
-            IWatchable<string> IProxyCloud.AccountId => AccountId;
-            IWatchable<bool> IProxyCloud.Connected => Connected;
-            public Task SetSourceIndex(uint aValue) => throw new NotSupportedException();
-            public Task SetStandby(bool aValue) => throw new NotSupportedException();
-            public void Dispose() { }
-
-            public void Create<T>(Action<T> aCallback, CancellationToken aCancellationToken)
-            {
-                iThread.Schedule(() => { if (this is T proxy && !aCancellationToken.IsCancellationRequested) aCallback(proxy); });
-            }
-
-            public Task SetAssociated(string aBearerToken, bool aAssociated)
-            {
-                iThread.Schedule(() => AssociationStatus.Update(aAssociated ? "Associated" : "NotAssociated"));
-                return Task.CompletedTask;
-            }
-        }
-
-        // The account's players merged with those on the network: 1001 (associated, on the network),
-        // 2002 (on the network only, not associated), 4242 (in the account only).
-        private async Task<(AssociatedDevicesPoller, AssociatedDevicesWatcher)> AccountAndNetwork()
+        // The account's players merged with the stand-in players on the network: 1001 (associated with
+        // this account), 2002 (not associated, reaching the cloud through the Internet stand-in) and
+        // 4242 (in the account only).
+        private async Task<(AssociatedDevicesPoller, AssociatedDevicesWatcher, Topology1)> AccountAndNetwork()
         {
             await SignIn();
+            iRooms.Run("network add player 1001 Lounge Lounge\nnetwork 1001 attributes Info Volume Cloud\nnetwork 1001 cloud Associated " + iAuthentication.Status.Value.UserId +
+                       "\nnetwork add player 2002 Kitchen Kitchen\nnetwork 2002 attributes Info Volume Cloud\nnetwork 2002 internet " + iServer.BaseUrl + "\nwait");
+            var products = new Topology1(iRooms.Network, iLog);
             AssociatedDevicesPoller poller = null;
             AssociatedDevicesWatcher watcher = null;
             iThread.Execute(() =>
             {
-                var products = new WatchableUnordered<IProxyProduct>(iThread);
-                products.Add(new Player(iThread, "1001", "Associated"));
-                products.Add(new Player(iThread, "2002", "NotAssociated"));
                 poller = new AssociatedDevicesPoller(iThread, iHttp, iAuthentication, iServer.Url("api.vendor.example"), iLog);
-                watcher = new AssociatedDevicesWatcher(iThread, products, poller.Devices, iAuthentication.Status, iLog);
+                watcher = new AssociatedDevicesWatcher(iThread, products.Products, poller.Devices, iAuthentication.Status, iLog);
             });
-            return (poller, watcher);
+            return (poller, watcher, products);
         }
 
         private ECloudAssociationState? State(AssociatedDevicesWatcher aWatcher, string aProductId)
@@ -215,7 +171,7 @@ namespace AppTests.JalleNex
         [Fact]
         public async Task WatcherShowsTheAccountsPlayersAndThoseOnTheNetwork()
         {
-            var (poller, watcher) = await AccountAndNetwork();
+            var (poller, watcher, products) = await AccountAndNetwork();
 
             await Until(() => State(watcher, "1001") == (ECloudAssociationState.Associated | ECloudAssociationState.ToCurrentUser) &&
                               State(watcher, "2002") == ECloudAssociationState.NotAssociated &&
@@ -223,12 +179,13 @@ namespace AppTests.JalleNex
             Assert.True(OnThread(() => State(watcher, "1001").Value.IsAssociatedWithCurrentUser() && !State(watcher, "4242").Value.IsDeviceAvailable()));
 
             iThread.Execute(() => { watcher.Dispose(); poller.Dispose(); });
+            products.Dispose();
         }
 
         [Fact]
         public async Task AssociatingAPlayerAndDisassociatingThroughTheAccountChangeWhatTheAppShows()
         {
-            var (poller, watcher) = await AccountAndNetwork();
+            var (poller, watcher, products) = await AccountAndNetwork();
             await Until(() => State(watcher, "2002") == ECloudAssociationState.NotAssociated && State(watcher, "4242") != null);
 
             await OnThread(() => watcher.Devices.Value.First(d => d.ProductId == "2002")).Associate();
@@ -239,6 +196,7 @@ namespace AppTests.JalleNex
             await Until(() => State(watcher, "4242") == null && poller.Devices.Value.All(d => d.SerialNumber != "4242"));
 
             iThread.Execute(() => { watcher.Dispose(); poller.Dispose(); });
+            products.Dispose();
         }
     }
 }

@@ -8,7 +8,7 @@ using Kazoo.Core.Redux;
 using ohLog;
 using Redux;
 using teldaBex.DeviceUpdates;
-using ohOs.Topology.Updates;
+using teldaBex.DeviceUpdates.Components;
 using CyreTro.Os.App;
 
 namespace Core.Common.Configuration.DeviceUpdates

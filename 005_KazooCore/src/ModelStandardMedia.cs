@@ -127,12 +127,12 @@ namespace Kazoo.Core
                     iSettings.SelectedMediaServer = new SelectedMediaServerSetting(aEndpoint);
                 }
 
-                iMedia.SetLocal(aEndpoint.Id);
-
                 // The active endpoint is registered under the fixed key "music" and under its own
-                // id.
+                // id, before SetLocal, whose change can come straight back here.
                 iMediaEndpointManager.Register("music", aEndpoint);
                 iMediaEndpointManager.Register(aEndpoint.Id, aEndpoint);
+
+                iMedia.SetLocal(aEndpoint.Id);
             }
         }
 

@@ -55,7 +55,12 @@ namespace CyreTro.Os
                     var calmRadio = await Web("https://api.calmradio.com/get_token?user=" + Esc(aUsername) + "&pass=" + Esc(aPassword));
                     return Tuple.Create((string)calmRadio["token"], new JObject { ["membership"] = calmRadio["membership"] }.ToString(Formatting.None));
                 default:
-                    await Web("https://opml.radiotime.com/Account.ashx?c=auth&render=json&partnerId=" + kPlayerAppId + user);
+                    // TuneIn answers a refusal in its reply's head.
+                    var head = (await Web("https://opml.radiotime.com/Account.ashx?c=auth&render=json&partnerId=" + kPlayerAppId + user))["head"];
+                    if ((string)head["status"] != "200")
+                    {
+                        throw Refused((string)head["status"], (string)head["fault"]);
+                    }
                     return Tuple.Create(string.Empty, new JObject { ["partnerId"] = kPlayerAppId, ["username"] = aUsername }.ToString());
             }
         }
@@ -105,8 +110,7 @@ namespace CyreTro.Os
                         CloudConnected.Update(Bool(a[1]));
                         break;
                     }
-                    CloudAssociation.Update(a[0]);
-                    CloudAccountId.Update(Arg(a, 1) ?? string.Empty);
+                    SetCloudAccount(a[0], Arg(a, 1) ?? string.Empty);
                     break;
             }
             return false;
@@ -188,10 +192,15 @@ namespace CyreTro.Os
                 var body = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
-                    throw new HttpRequestException(new JObject { ["code"] = (int)response.StatusCode, ["message"] = body }.ToString(Formatting.None));
+                    throw Refused(((int)response.StatusCode).ToString(), body);
                 }
                 return JObject.Parse(body);
             }
+        }
+
+        private static Exception Refused(string aCode, string aMessage)
+        {
+            return new HttpRequestException(new JObject { ["code"] = int.Parse(aCode), ["message"] = aMessage }.ToString(Formatting.None));
         }
 
         private static string Esc(string aValue)
@@ -263,11 +272,25 @@ namespace CyreTro.Os
                     account = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["sub"];
                 }
             }
-            await Invoke(() =>
+            await Invoke(() => SetCloudAccount(aAssociated ? "Associated" : "NotAssociated", account));
+        }
+
+        /// <summary>
+        /// An associated player has its account id by the time it says so; a disassociated one says
+        /// so before it drops the id.
+        /// </summary>
+        private void SetCloudAccount(string aAssociation, string aAccountId)
+        {
+            if (aAssociation == "Associated")
             {
-                CloudAccountId.Update(account);
-                CloudAssociation.Update(aAssociated ? "Associated" : "NotAssociated");
-            });
+                CloudAccountId.Update(aAccountId);
+                CloudAssociation.Update(aAssociation);
+            }
+            else
+            {
+                CloudAssociation.Update(aAssociation);
+                CloudAccountId.Update(aAccountId);
+            }
         }
 
         private class PasswordCredentials : IPasswordCredentials

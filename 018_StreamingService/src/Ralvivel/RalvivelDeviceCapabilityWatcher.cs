@@ -6,18 +6,14 @@ using CyreTro.Os.App;
 
 namespace StreamingService.Ralvivel
 {
-    internal class RalvivelDeviceCapabilityWatcher : DeviceCapabilityWatcher
+    internal class RalvivelDeviceCapabilityWatcher(ILog log,
+                                                  IObservable<IStandardRoom> observableRoom,
+                                                  SourceSelectionPolicyDelegate sourceSelectionPolicy,
+                                                  string ralvivelServiceId)
+        : DeviceCapabilityWatcher(log, observableRoom, sourceSelectionPolicy)
     {
-        readonly string ralvivelServiceId;
-
-        public RalvivelDeviceCapabilityWatcher(ILog log,
-                                              IObservable<IStandardRoom> observableRoom,
-                                              SourceSelectionPolicyDelegate sourceSelectionPolicy,
-                                              string ralvivelServiceId)
-            : base(log, observableRoom, sourceSelectionPolicy)
-        {
-            this.ralvivelServiceId = ralvivelServiceId;
-        }
+        // Set before the base constructor runs, as that already checks the current room's device.
+        readonly string ralvivelServiceId = ralvivelServiceId;
 
         /// <summary>
         /// Both the generic "ralvivel" attribute and the service id must be present, compared

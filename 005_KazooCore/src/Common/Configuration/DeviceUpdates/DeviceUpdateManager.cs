@@ -41,6 +41,7 @@ namespace Core.Common.Configuration.DeviceUpdates
         private readonly List<IDisposable> deviceSubscriptions = new List<IDisposable>();
         private readonly IDisposable updatesAvailableSubscription;
         private IDisposable devicesWatcher;
+        private bool updatesNotified;
 
         public DeviceUpdateManager(IUpdatableDeviceWatcher watcher, IWatchableThread thread, ILog log, IStore<AppState> store,
             ILocalisedTextProvider textProvider, INotificationManager notificationManager, Action navigateToUpdates)
@@ -114,10 +115,12 @@ namespace Core.Common.Configuration.DeviceUpdates
                 notificationManager.ShowNotification(new Notification(kUpdatesAvailableNotificationId, this, ENotificationPriority.Information,
                     textProvider.Text("device_updates_available", "Firmware updates are available for your players"),
                     ENotificationOptions.Dismissable, TimeSpan.FromSeconds(10), n => navigateToUpdates()));
+                updatesNotified = true;
             }
-            else
+            else if (updatesNotified)
             {
                 notificationManager.DismissNotification(kUpdatesAvailableNotificationId);
+                updatesNotified = false;
             }
         }
 

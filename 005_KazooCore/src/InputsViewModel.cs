@@ -15,7 +15,6 @@ namespace Kazoo.Core
         public InputsViewModel(IModel aModel)
 			: base(aModel)
 		{
-			MediaPresetItems = new List<MediaPresetItem>();
 		}
 
 		protected override void Dispose(bool disposing)
@@ -43,7 +42,8 @@ namespace Kazoo.Core
 			}
 		}
 
-		private readonly List<MediaPresetItem> MediaPresetItems;
+		// Set before the base constructor, whose room watcher already builds the items.
+		private readonly List<MediaPresetItem> MediaPresetItems = new List<MediaPresetItem>();
 
 		public IList<MediaPresetItem> Items { get { return iSnapshot; } }
 

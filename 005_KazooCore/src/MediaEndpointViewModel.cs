@@ -317,14 +317,14 @@ namespace Kazoo.Core
                 iEndpointWatcher.Dispose();
             }
 
+            // The datum is read first: the watcher below builds the session for it at once.
+            iDatum = iTagManager.DeserializeDatum(Parameters.DatumJson);
+            RaisePropertyChanged(() => Metadata);
+
             // The endpoint watcher is created here rather than in the constructor because the
             // endpoint id only arrives with the navigation parameters. Any watcher from an earlier
             // initialisation is disposed first.
             iEndpointWatcher = iModel.MediaEndpointManager.MediaEndpoint(iMediaEndpointId).CreateWatcher(UpdateMediaEndpoint);
-
-
-            iDatum = iTagManager.DeserializeDatum(Parameters.DatumJson);
-            RaisePropertyChanged(() => Metadata);
 
             iSelected = iTagManager.DeserializeDatum(Parameters.SelectedDatumJson);
             RaisePropertyChanged(() => Selected);

@@ -186,8 +186,10 @@ namespace Kazoo.Core
                         {
                             // The messenger delivers on the main thread, but the tile collections
                             // belong to iThread, so the lookup is rescheduled there. The iDisposed
-                            // check covers requests that were queued before Dispose ran.
-                            var tile = iOrderedTileCollections.Find(t => t.SettingsId.ToLowerInvariant() == message.Tile.ToLowerInvariant());
+                            // check covers requests that were queued before Dispose ran. Of the My
+                            // Music tiles (one per selected server) the current server's is meant.
+                            var tile = iOrderedTileCollections.Find(t => t.SettingsId.ToLowerInvariant() == message.Tile.ToLowerInvariant()
+                                && (!(t is IMyMusicTile) || t.Id == iModelMedia.MusicEndpoint.Value.Endpoint?.Id));
                             if (tile != null)
                             {
                                 Select(tile);

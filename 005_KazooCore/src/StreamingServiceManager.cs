@@ -112,6 +112,7 @@ namespace Kazoo.Core
             }
             iRalvivelApi.Dispose();
             iCredentials.Dispose();
+            iTokenRegistry.Dispose();
         }
     }
 }

@@ -34,8 +34,8 @@ namespace Kazoo.Core
         {
             
             iLog = aModel.Log;
-            iWatcher = aModel.Room.CreateWatcher(UpdateRoom);
             roomWatchers = new CompositeDisposable(10);
+            iWatcher = aModel.Room.CreateWatcher(UpdateRoom);
         }
 
         public void Dispose()

@@ -79,8 +79,8 @@ namespace Kazoo.Core
                                }
                                else
                                {
-                                   iPasswordVerificationFailed = true;
                                    Password = String.Empty;
+                                   iPasswordVerificationFailed = true;
                                    RaisePropertyChanged(() => PasswordVerificationFailed);
                                    RaisePropertyChanged(() => Password);
                                    RaisePropertyChanged(() => CanLogin);

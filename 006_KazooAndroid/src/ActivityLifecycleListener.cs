@@ -5,16 +5,24 @@ namespace KazooAndroid
 {
     /// <summary>
     /// Registers with the application for its activities' lifecycle callbacks and keeps the activity
-    /// last created, started or resumed; that activity's destruction clears it. Dispose unregisters.
+    /// last created, started or resumed; that activity's destruction clears it. When the last started
+    /// activity stops the app has left the foreground (aBackground); when one starts again it has
+    /// returned (aForeground). Dispose unregisters.
     /// </summary>
     public class ActivityLifecycleListener : Application.IActivityLifecycleCallbacks, IDisposable
     {
         private readonly Application application;
+        private readonly Action background;
+        private readonly Action foreground;
+        private int started;
+        private bool inBackground;
         private bool disposed;
 
-        public ActivityLifecycleListener(Application application)
+        public ActivityLifecycleListener(Application application, Action aBackground, Action aForeground)
         {
             this.application = application;
+            background = aBackground;
+            foreground = aForeground;
             application.RegisterActivityLifecycleCallbacks(this);
         }
 
@@ -28,6 +36,11 @@ namespace KazooAndroid
         public void OnActivityStarted(Activity activity)
         {
             CurrentActivity = activity;
+            if (started++ == 0 && inBackground)
+            {
+                inBackground = false;
+                foreground();
+            }
         }
 
         public void OnActivityResumed(Activity activity)
@@ -41,6 +54,11 @@ namespace KazooAndroid
 
         public void OnActivityStopped(Activity activity)
         {
+            if (--started == 0)
+            {
+                inBackground = true;
+                background();
+            }
         }
 
         public void OnActivitySaveInstanceState(Activity activity, Android.OS.Bundle outState)

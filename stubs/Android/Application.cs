@@ -1,5 +1,6 @@
 // Stand-in for Android.App.Application (Xamarin.Android): the process-wide application object. Here it
-// keeps the registered activity lifecycle callbacks and hands them each lifecycle step of an Activity.
+// keeps the registered activity lifecycle callbacks and hands them each lifecycle step of an Activity;
+// the host sets its storage folder (FilesDir) and manifest meta-data before calling OnCreate.
 using System;
 using System.Collections.Generic;
 
@@ -14,6 +15,20 @@ namespace Android.App
         }
 
         public Application(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer)
+        {
+        }
+
+        /// <summary>
+        /// The app's private storage folder (Context.FilesDir).
+        /// </summary>
+        public string FilesDir { get; set; }
+
+        public Android.Content.PM.ApplicationInfo ApplicationInfo { get; } = new Android.Content.PM.ApplicationInfo();
+
+        /// <summary>
+        /// Called by the host once, when the application starts and before any activity.
+        /// </summary>
+        public virtual void OnCreate()
         {
         }
 
@@ -69,5 +84,16 @@ namespace Android.App
             void OnActivitySaveInstanceState(Activity activity, Android.OS.Bundle outState);
             void OnActivityDestroyed(Activity activity);
         }
+    }
+}
+
+namespace Android.Content.PM
+{
+    /// <summary>
+    /// The manifest's application entry; MetaData holds its meta-data values.
+    /// </summary>
+    public class ApplicationInfo
+    {
+        public Android.OS.Bundle MetaData { get; } = new Android.OS.Bundle();
     }
 }

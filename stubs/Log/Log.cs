@@ -201,14 +201,17 @@ namespace ohLog
         }
     }
 
-    // A memory log whose text Flush writes to a file.
+    // A memory log whose text is written to its file within a second of a change, or at once by Flush.
     public abstract class LogFileAppender : LogMemoryAppender
     {
         private readonly object iLock = new object();
+        private readonly System.Threading.Timer iTimer;
         private bool iDirty;
 
         protected LogFileAppender(int aMaxSize) : base(aMaxSize)
         {
+            // A file gone with its folder (the app's data removed) leaves the log in memory only.
+            iTimer = new System.Threading.Timer(s => { try { Flush(); } catch (AggregateException) { } });
         }
 
         protected abstract IFile File { get; }
@@ -216,7 +219,14 @@ namespace ohLog
         public override void Write(string aMessage)
         {
             base.Write(aMessage);
-            iDirty = true;
+            lock (iLock)
+            {
+                if (!iDirty)
+                {
+                    iDirty = true;
+                    iTimer.Change(1000, System.Threading.Timeout.Infinite);
+                }
+            }
         }
 
         public void Flush()

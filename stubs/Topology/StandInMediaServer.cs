@@ -1,5 +1,5 @@
 // Stand-in for a media server on the network (a host): a media endpoint over the small catalogue in
-// data/media-server.json (artists, their albums, the albums' tracks, the tracks' composers), which its
+// data/media-server.json (artists, their albums, the albums' tracks, the tracks' composers; no genres), which its
 // sessions browse, list, link, match and search.
 using System;
 using System.Collections.Generic;
@@ -101,6 +101,7 @@ namespace CyreTro.Os
                 if (aTag == kTags.Audio.Album) return Albums;
                 if (aTag == kTags.Audio.Track) return Tracks;
                 if (aTag == kTags.Audio.Composer) return Composers;
+                if (aTag == kTags.Audio.Genre) return Enumerable.Empty<MediaDatum>();
                 throw new NotSupportedException("Cannot list " + aTag.FullName);
             }
 
@@ -147,6 +148,9 @@ namespace CyreTro.Os
 
             public IEnumerable<MediaDatum> Match(ITag aTag, string aValue)
             {
+                // a match on a title finds tracks, on an album title albums
+                if (aTag == kTags.Audio.Title) return Tracks.Where(d => Contains(d, aTag, aValue));
+                if (aTag == kTags.Audio.AlbumTitle) return Albums.Where(d => Contains(d, aTag, aValue));
                 return Of(aTag).Where(d => Contains(d, aTag == kTags.Audio.Album || aTag == kTags.Audio.Track ? kTags.Audio.Title : aTag, aValue));
             }
 

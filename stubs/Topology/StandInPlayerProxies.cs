@@ -418,7 +418,7 @@ namespace CyreTro.Os
 
             public Task SendLog(string aData)
             {
-                return iPlayer.Invoke(() => iPlayer.Logs.Add(aData));
+                return iPlayer.SendLog(aData);
             }
         }
 

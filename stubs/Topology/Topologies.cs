@@ -144,8 +144,8 @@ namespace CyreTro.Os
         private readonly IProxyProduct iProduct;
         private readonly Watchable<IEnumerable<ITopologySource>> iSources;
         private readonly Watchable<ITopologySource> iSource;
-        private readonly IDisposable iSourceXmlWatcher;
-        private readonly IDisposable iSourceIndexWatcher;
+        private IDisposable iSourceXmlWatcher;
+        private IDisposable iSourceIndexWatcher;
         private readonly CancellationTokenSource iCancellation = new CancellationTokenSource();
 
         public TopologyGroup(IWatchableThread aThread, IProxyProduct aProduct)
@@ -154,12 +154,15 @@ namespace CyreTro.Os
             Sender = new Watchable<ITopologySender>(aThread, "Sender", new TopologySender(false, null));
             iSources = new Watchable<IEnumerable<ITopologySource>>(aThread, "Sources", new ITopologySource[0]);
             iSource = new Watchable<ITopologySource>(aThread, "Source", null);
-            iSourceXmlWatcher = aProduct.SourceXml.CreateWatcher(xml =>
+            Action watchSources = () =>
             {
-                iSources.Update(new SourceXmlParser().ParseSourceXml(xml, aProduct.Name.Value).Select(s => new TopologySource(s, this)).ToList());
-                UpdateSource();
-            });
-            iSourceIndexWatcher = aProduct.SourceIndex.CreateWatcher(i => UpdateSource());
+                iSourceXmlWatcher = aProduct.SourceXml.CreateWatcher(xml =>
+                {
+                    iSources.Update(new SourceXmlParser().ParseSourceXml(xml, aProduct.Name.Value).Select(s => new TopologySource(s, this)).ToList());
+                    UpdateSource();
+                });
+                iSourceIndexWatcher = aProduct.SourceIndex.CreateWatcher(i => UpdateSource());
+            };
             if (HasCredentialsService)
             {
                 Device.Create<IProxyCredentials>(p => CredentialsService = p, iCancellation.Token);
@@ -167,6 +170,16 @@ namespace CyreTro.Os
             if (HasOAuthService)
             {
                 Device.Create<IProxyOAuth>(p => OAuthService = p, iCancellation.Token);
+            }
+            if (HasCredentialsService || HasOAuthService)
+            {
+                // The sources come once the proxies above are made (the same thread, in order), so
+                // whoever finds the group's sources also finds its credentials and OAuth services.
+                aThread.Schedule(() => { if (!iCancellation.IsCancellationRequested) watchSources(); });
+            }
+            else
+            {
+                watchSources();
             }
         }
 
@@ -203,8 +216,8 @@ namespace CyreTro.Os
         public void Dispose()
         {
             iCancellation.Cancel();
-            iSourceXmlWatcher.Dispose();
-            iSourceIndexWatcher.Dispose();
+            iSourceXmlWatcher?.Dispose();
+            iSourceIndexWatcher?.Dispose();
             Sender.Dispose();
             iSources.Dispose();
             iSource.Dispose();

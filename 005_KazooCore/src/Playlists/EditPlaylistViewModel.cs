@@ -193,8 +193,9 @@ namespace Kazoo.Core.Playlists
             iSnapshotItems.Clear();
 
             // Any previous watcher is disposed first so only one snapshot feeds iSnapshotItems;
-            // each change rereads every item from 0 to Total.
-            iSnapshotReaderWatcher = iSnapshotReader.Snapshot.CreateWatcher((s) =>
+            // each change rereads every item from 0 to Total. The reader's first call comes while
+            // it is being made, before iSnapshotReader is set.
+            iSnapshotReaderWatcher = iSnapshotReader?.Snapshot.CreateWatcher((s) =>
             {
                 if (s.Value != null && s.Value.Total > 0)
                 {

@@ -67,7 +67,7 @@ namespace CyreTro.Os.App
 
         public static IMediaDatum Deserialize(ITagManager aTagManager, string aJson)
         {
-            return FromJson(aTagManager, JToken.Parse(aJson));
+            return string.IsNullOrEmpty(aJson) ? null : FromJson(aTagManager, JToken.Parse(aJson));
         }
 
         public static IList<IMediaDatum> DeserializeList(ITagManager aTagManager, string aJson)

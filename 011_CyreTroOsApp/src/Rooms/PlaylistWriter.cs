@@ -151,6 +151,7 @@ namespace CyreTro.Os.App
         public void Read(uint aIndex, uint aCount, CancellationToken aCancellationToken, Action<IWatchableFragment<IMediaPreset>> aCallback)
         {
             var ids = iIds.Skip((int)aIndex).Take((int)aCount).ToList();
+            // Each reply is scheduled on the thread as it comes, so reads call back in order.
             iRead(ids.Where(id => id != 0)).ContinueWith(t => iThread.Schedule(() =>
             {
                 if (aCancellationToken.IsCancellationRequested)
@@ -171,7 +172,30 @@ namespace CyreTro.Os.App
                     presets.Add(iCreate(aIndex + (uint)i, ids[i], metadata));
                 }
                 aCallback(new WatchableFragment<IMediaPreset>(aIndex, presets));
-            }));
+            }), CancellationToken.None, TaskContinuationOptions.None, InlineScheduler.Instance);
+        }
+    }
+
+    /// <summary>
+    /// Runs each continuation as soon as its task completes, on the thread that completes it.
+    /// </summary>
+    internal class InlineScheduler : TaskScheduler
+    {
+        public static readonly InlineScheduler Instance = new InlineScheduler();
+
+        protected override void QueueTask(Task aTask)
+        {
+            TryExecuteTask(aTask);
+        }
+
+        protected override bool TryExecuteTaskInline(Task aTask, bool aTaskWasPreviouslyQueued)
+        {
+            return TryExecuteTask(aTask);
+        }
+
+        protected override IEnumerable<Task> GetScheduledTasks()
+        {
+            return Enumerable.Empty<Task>();
         }
     }
 }

@@ -154,6 +154,11 @@ namespace CyreTro.Os.App
         protected override void OnSources(IEnumerable<ITopologySource> aSources)
         {
             var source = aSources.FirstOrDefault(s => s.Visible && s.Type == "Spotify");
+            // Watchers hear the room is off before its source goes, and get the source before it is on.
+            if (source == null)
+            {
+                SetEnabled(false);
+            }
             iSource.Update(source);
             iName.Update(source == null ? string.Empty : source.Name);
             SetEnabled(source != null);
@@ -262,8 +267,9 @@ namespace CyreTro.Os.App
                 var current = aProxy.Id.Value;
                 var playing = aProxy.TransportState.Value != "Stopped";
                 iInfoCurrentIndex.Update(ids.IndexOf(current));
+                // A queued track's index is its track number, counted from 1.
                 iSnapshot.Update(new IdArraySnapshot(iThread, ids, aProxy.ReadList,
-                    (index, id, metadata) => new MediaPreset(index, id, metadata, playing && id == current, aProxy.SeekId), iLog));
+                    (index, id, metadata) => new MediaPreset(index + 1, id, metadata, playing && id == current, aProxy.SeekId), iLog));
             };
             return new DisposeActions(
                 aProxy.Shuffle.CreateWatcher(v => iShuffle.Update(v)).Dispose,

@@ -6,10 +6,10 @@ using CyreTro.Os.App;
 namespace CyreTro.Qobuz.MediaEndpoint
 {
     /// <summary>
-    /// The Qobuz service as a media endpoint: three tabs (Discover, Purchased, My Qobuz) and search.
-    /// It owns the client its sessions share.
+    /// The Qobuz service as a media endpoint: three tabs (Discover, Purchased, My Qobuz), search and
+    /// the user's favourites. It owns the client its sessions share.
     /// </summary>
-    class QobuzMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1
+    class QobuzMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointFavourites
     {
         internal const string kId = "qobuz";
 
@@ -17,6 +17,7 @@ namespace CyreTro.Qobuz.MediaEndpoint
         readonly IWatchableThread iWatchableThread;
         readonly QobuzClient iClient;
         readonly Func<string[], ILocalisation> iLocalisation;
+        readonly QobuzFavourites iFavourites;
 
         public QobuzMediaEndpoint(ITagManager aTagManager, IWatchableThread aWatchableThread, QobuzClient aClient, Func<string[], ILocalisation> aLocalisation)
         {
@@ -24,7 +25,19 @@ namespace CyreTro.Qobuz.MediaEndpoint
             iWatchableThread = aWatchableThread;
             iClient = aClient;
             iLocalisation = aLocalisation;
+            iFavourites = new QobuzFavourites(aWatchableThread, aClient, new QobuzMediaDatumFactory(kId, aTagManager).Support, () => EventFavouritesChanged?.Invoke(this, EventArgs.Empty));
         }
+
+        public event EventHandler EventFavouritesChanged;
+
+        public bool CanFavourite(IMediaDatum aDatum) => iFavourites.CanFavourite(aDatum);
+
+        public bool IsFavourited(IMediaDatum aDatum) => iFavourites.IsFavourited(aDatum);
+
+        /// <summary>
+        /// The callback runs on the watchable thread once the service has answered.
+        /// </summary>
+        public void ToggleFavourited(IMediaDatum aDatum, bool aState, Action aCallback) => iFavourites.Toggle(aDatum, aState, aCallback);
 
         public string Id => kId;
         public string Name => "Qobuz";

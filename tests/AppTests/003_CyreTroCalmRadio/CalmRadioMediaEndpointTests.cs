@@ -86,6 +86,15 @@ namespace AppTests.CalmRadio
 
                 var favourites = session.Query(iThread, done => session.List(iTagManager.Browse.Favourites, done)).Read(0, 10);
                 Assert.Equal(new[] { "Bach" }, favourites.Select(d => d[iTagManager.Audio.Title].Value));
+
+                // a channel, not a category, is favouritable; unfavourited, it leaves the favourites
+                var toggle = (IMediaEndpointFavourites)endpoint;
+                Assert.False(toggle.CanFavourite(categories[1]));
+                var removed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                iThread.Execute(() => toggle.ToggleFavourited(channels[0], false, () => removed.SetResult(true)));
+                await removed.Task;
+                Assert.False(toggle.IsFavourited(channels[0]));
+                Assert.Equal(0u, session.Query(iThread, done => session.List(iTagManager.Browse.Favourites, done)).Total);
                 iThread.Execute(session.Dispose);
             }
         }

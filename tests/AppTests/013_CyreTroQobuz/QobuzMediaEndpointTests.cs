@@ -113,6 +113,43 @@ namespace AppTests.Qobuz
             }
         }
 
+        // Albums, artists and tracks are favourited and unfavourited, and read back from the
+        // service; the lists themselves are not favouritable.
+        [Fact]
+        public async Task FavouritesOfEachKindAreToggledAndReadBack()
+        {
+            await iPlayer.Set("qobuzfan", "hires24");
+            await iPlayer.Login();
+            using (var endpoint = CreateEndpoint())
+            {
+                var favourites = (IMediaEndpointFavourites)endpoint;
+                Func<IMediaDatum, bool> favourited = d => { var f = false; iThread.Execute(() => f = favourites.IsFavourited(d)); return f; };
+                string[] tabs = null;
+                endpoint.FetchTabs(t => tabs = t.ToArray(), new[] { "en" });
+                var session = endpoint.Session(iThread);
+                var lists = session.Query(iThread, done => session.List(iTagManager[uint.Parse(tabs[2].Split(',')[1])], done)).Read(0, 4);
+                var album = session.Query(iThread, done => session.Browse(lists[0], done)).Read(0, 1).Single();
+                var artist = session.Query(iThread, done => session.Browse(lists[1], done)).Read(0, 1).Single();
+                var track = session.Query(iThread, done => session.Browse(album, done)).Read(1, 1).Single();
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!favourited(album) && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(20);
+                }
+                Assert.Equal(new[] { true, true, false }, new[] { album, artist, track }.Select(favourited));
+                Assert.False(favourites.CanFavourite(lists[0]));
+
+                foreach (var change in new[] { Tuple.Create(album, false), Tuple.Create(artist, false), Tuple.Create(track, true) })
+                {
+                    var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    iThread.Execute(() => favourites.ToggleFavourited(change.Item1, change.Item2, () => done.SetResult(true)));
+                    await done.Task;
+                }
+                Assert.Equal(new[] { false, false, true }, new[] { album, artist, track }.Select(favourited));
+                iThread.Execute(session.Dispose);
+            }
+        }
+
         [Fact]
         public void EndpointIsNotCreatedBeforeThePlayerHasSignedIn()
         {

@@ -355,8 +355,9 @@ namespace Kazoo.Core.Pins.ViewModels
         private void WhenPinsSelectedChanges()
         {
             RaisePropertyChanged(() => NumberToDelete);
-            CommandDeleteSelected.RaiseCanExecuteChanged();
-            CommandSwapSelected.RaiseCanExecuteChanged();
+            // The state watcher in the constructor runs this before the commands exist.
+            CommandDeleteSelected?.RaiseCanExecuteChanged();
+            CommandSwapSelected?.RaiseCanExecuteChanged();
         }
 
         private void SubscribeToManager(bool isEditMode, bool isAvailable)

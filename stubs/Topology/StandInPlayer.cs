@@ -382,7 +382,8 @@ namespace CyreTro.Os
         }
 
         /// <summary>
-        /// A pin plays the source its uri names ("&lt;mode&gt;://&lt;source type&gt;?..."), from where it stopped.
+        /// A pin plays the source its uri names ("&lt;mode&gt;://&lt;source type&gt;?..."), from where it stopped;
+        /// a radio pin ("&lt;provider&gt;://radio?id=&lt;preset id&gt;&amp;...") plays that preset.
         /// </summary>
         internal void InvokePin(uint aId)
         {
@@ -399,6 +400,14 @@ namespace CyreTro.Os
             if (type == "Playlist")
             {
                 PlaylistPlay();
+            }
+            else if (type == "Radio" && pin.Mode != "source")
+            {
+                // a radio pin names the preset it plays
+                var id = uint.Parse(Lri.ParseQuery(new Uri(pin.Uri).Query.TrimStart('?'))["id"]);
+                Channel = Presets.Values.FirstOrDefault(p => p.Id == id) ?? throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
+                RadioId.Update(id);
+                SetTransport(type, "Playing");
             }
             else
             {

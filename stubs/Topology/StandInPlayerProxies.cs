@@ -360,7 +360,7 @@ namespace CyreTro.Os
             public PinsProxy(StandInPlayer aPlayer) : base(aPlayer) { }
 
             public uint DeviceMax { get { return StandInPlayer.kPinsMax; } }
-            public IEnumerable<string> Modes { get { return new[] { "source" }; } }
+            public IEnumerable<string> Modes { get { return new[] { "source", iPlayer.ProviderName.Value.ToLowerInvariant() }; } }
             public IWatchable<IEnumerable<uint>> IdArray { get { return iPlayer.PinIds; } }
             public IWatchable<bool> CloudConnected { get { return iPlayer.CloudConnected; } }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using CyreTro.Os.App.Pins;
 
 namespace CyreTro.Os.App
 {
@@ -350,14 +351,27 @@ namespace CyreTro.Os.App
                 var current = aProxy.Id.Value;
                 var playing = aProxy.TransportState.Value != "Stopped";
                 var filled = slots.Select((id, index) => new { id, index }).Where(s => s.id != 0).ToList();
+                var mode = aProxy.ProviderName.Value.ToLowerInvariant();
                 iSnapshot.Update(new IdArraySnapshot(iThread, filled.Select(s => s.id), aProxy.ReadList, (index, id, metadata) =>
-                    new MediaPreset((uint)filled[(int)index].index, id, metadata, playing && id == current, presetId => Play(aProxy, presetId, metadata)), iLog));
+                    Pinnable(new MediaPreset((uint)filled[(int)index].index, id, metadata, playing && id == current, presetId => Play(aProxy, presetId, metadata)), mode, id), iLog));
             };
             return new DisposeActions(
-                aProxy.ProviderName.CreateWatcher(v => iProviderName.Update(v)).Dispose,
+                aProxy.ProviderName.CreateWatcher(v => { iProviderName.Update(v); refresh(); }).Dispose,
                 aProxy.IdArray.CreateWatcher(v => refresh()).Dispose,
                 aProxy.Id.CreateWatcher(v => refresh()).Dispose,
                 aProxy.TransportState.CreateWatcher(v => refresh()).Dispose);
+        }
+
+        /// <summary>
+        /// A preset's pin plays it again: its mode is the provider (lower case), its type radio, its
+        /// uri names the preset's id.
+        /// </summary>
+        private IMediaPreset Pinnable(MediaPreset aPreset, string aMode, uint aId)
+        {
+            aPreset.Add(iTagManager.Pins.Mode, aMode);
+            aPreset.Add(iTagManager.Pins.Type, EPinType.Radio.ToTypeString());
+            aPreset.Add(iTagManager.Pins.Uri, PinHelpers.BuildPinUri(aMode, EPinType.Radio, aId.ToString()));
+            return aPreset;
         }
 
         private async Task Play(IProxyRadio aProxy, uint aId, IMediaMetadata aMetadata)

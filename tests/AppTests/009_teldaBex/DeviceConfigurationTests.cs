@@ -28,8 +28,8 @@ namespace AppTests.Players
         {
             using (var net = new VolkanoNetwork())
             {
-                var watcher = new ConfigurableDeviceWatcher(net.Net.Log, net.Net.Thread, net.Topology, new[] { "calm-radio", "TIDAL" });
                 net.Net.Run(VolkanoNetwork.kPlayer + "network kitchen sources Playlist:Playlist Radio:Radio \"Analog (1):Analog\"\nnetwork kitchen service calmradio false\nwait");
+                var watcher = new ConfigurableDeviceWatcher(net.Net.Log, net.Net.Thread, net.Topology, new[] { "calm-radio", "TIDAL" });
                 var device = Configurable(net, watcher);
                 net.Net.Until(() => device.Sources.Values.Select(s => s.Name.CurrentValue.Value).OrderBy(n => n).SequenceEqual(new[] { "Analog (1)", "Playlist", "Radio" }));
                 net.Net.Until(() => device.StreamingServices.Values.Any(s => s.Visibility.AllowedValues.Value.Any()));

@@ -117,9 +117,10 @@ namespace AppTests.App
             }
         }
 
-        // A10: the radio screen lists the room's presets and their provider; one plays.
+        // A10: the radio screen lists the room's presets and their provider; one plays, and one is pinned
+        // and then played by its pin.
         [Fact]
-        public void TheRadioScreenListsAndPlaysAPreset()
+        public void TheRadioScreenListsPlaysAndPinsAPreset()
         {
             using (var run = new AppRun())
             {
@@ -132,6 +133,13 @@ namespace AppTests.App
                 run.On(() => radio.CommandSet.Execute(radio.Items[1]));
                 run.Until(() => radio.Items[1].Playing && !radio.Items[0].Playing, "Radio Four playing");
 
+                Pin(run, run.On(() => radio.Items[0]), 1);
+                var pins = Select<PinsViewModel>(run, main, "Pins");
+                run.Until(() => Pins(pins).Count == 1 && PinTitle(run, Pins(pins)[0]) == "Radio One", "Radio One pinned");
+                Assert.StartsWith("tunein://radio?id=", run.On(() => Pins(pins)[0][run.Model.TagManager.Pins.Uri].Value));
+                run.On(() => pins.CommandSelectPin.Execute(Pins(pins)[0]));
+                radio = Select<RadioViewModel>(run, main, "Radio");
+                run.Until(() => radio.Items.Count == 2 && radio.Items[0].Playing && !radio.Items[1].Playing, "the pin plays Radio One");
             }
         }
 

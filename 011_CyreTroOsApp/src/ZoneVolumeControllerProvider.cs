@@ -26,7 +26,6 @@ namespace CyreTro.Os.App
         IZoneSender sender;
         bool isWatchingListeners;
         Dictionary<string, IVolumeController> listenerVolumeControllers;
-        bool disposed;
 
         public ZoneVolumeControllerProvider(IWatchableThread thread, IStandardRoom room)
         {
@@ -46,11 +45,7 @@ namespace CyreTro.Os.App
 
             // The room controller is added on the watchable thread before the sender is watched, so
             // a master put at 0 leaves it at 1 and listeners follow from 2.
-            thread.Execute(() =>
-            {
-                if (!disposed)
-                    watchableVolumeControllers.Add(roomVolumeController, 0);
-            });
+            thread.Execute(() => watchableVolumeControllers.Add(roomVolumeController, 0));
 
             // When the sender changes, the old sender's listener watch is removed before
             // switching, because RemoveWatcher must be called on the sender that was watched.
@@ -223,7 +218,6 @@ namespace CyreTro.Os.App
             {
                 thread.Assert();
 
-                disposed = true;
                 if (isWatchingListeners)
                 {
                     sender.Listeners.RemoveWatcher(this);
@@ -241,9 +235,7 @@ namespace CyreTro.Os.App
                     masterVolumeController.Dispose();
                 }     
 
-                // The room controller is removed only if it is in the list.
-                if (watchableVolumeControllers.Values.Contains(roomVolumeController))
-                    watchableVolumeControllers.Remove(roomVolumeController);
+                watchableVolumeControllers.Remove(roomVolumeController);
 
                 roomVolumeController.Dispose();
                 senderWatcher.Dispose();

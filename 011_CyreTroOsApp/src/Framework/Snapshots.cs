@@ -226,7 +226,6 @@ namespace CyreTro.Os.App
     /// </summary>
     public class VirtualSnapshot<T> : IVirtualSnapshot<T>, IDisposable
     {
-        private readonly IWatchableThread iThread;
         private readonly SnapshotPager<T> iPager;
         private readonly ohLog.ILog iLog;
         private readonly Action<Exception> iErrorCallback;
@@ -235,7 +234,6 @@ namespace CyreTro.Os.App
 
         public VirtualSnapshot(IWatchableThread aThread, SnapshotPager<T> aPager, ohLog.ILog aLog, Action<Exception> aErrorCallback)
         {
-            iThread = aThread;
             iPager = aPager;
             iLog = aLog;
             iErrorCallback = aErrorCallback;

@@ -212,11 +212,6 @@ namespace CyreTro.Os.App
             }));
         }
 
-        public static IObservable<IEnumerable<R>> SwitchSafe<S, R>(this IObservable<S> aSource, Func<S, IWatchable<IEnumerable<R>>> aSelect, IEnumerable<R> aDefault)
-        {
-            return SwitchSafe<S, IEnumerable<R>>(aSource, aSelect, aDefault);
-        }
-
         public static IObservable<IEnumerable<R>> SwitchSafe<S, R>(this IObservable<S> aSource, Func<S, IWatchableOrdered<R>> aSelect, IEnumerable<R> aDefault)
         {
             return System.Reactive.Linq.Observable.Switch(System.Reactive.Linq.Observable.Select(aSource, s =>

@@ -195,12 +195,12 @@ namespace CyreTro.Os.App
         /// </summary>
         public static IDisposable CreateWatcher<T>(this IWatchableOrdered<T> aWatchable, Action<IEnumerable<T>> aAction)
         {
-            return new OrderedActionWatcher<T>(aWatchable, aAction);
+            return new ActionWatcher<T>(aWatchable, aAction);
         }
 
         public static IDisposable CreateWatcher<T>(this IWatchableUnordered<T> aWatchable, Action<IEnumerable<T>> aAction)
         {
-            return new UnorderedActionWatcher<T>(aWatchable, aAction);
+            return new ActionWatcher<T>(aWatchable, aAction);
         }
 
         public static IObservable<IEnumerable<T>> ToObservable<T>(this IWatchableOrdered<T> aWatchable)
@@ -213,17 +213,38 @@ namespace CyreTro.Os.App
             return new WatchableObservable<IEnumerable<T>>(aWatchable, a => aWatchable.CreateWatcher(a));
         }
 
-        private class OrderedActionWatcher<T> : IOrderedWatcher<T>, IDisposable
+        /// <summary>
+        /// Adds the item after every item whose name is ordinally less than or equal to its own.
+        /// </summary>
+        internal static void AddByName<T>(this WatchableOrdered<T> aList, T aItem, Func<T, string> aName)
         {
-            private readonly IWatchableOrdered<T> iWatchable;
+            aList.Add(aItem, (uint)aList.Values.Count(i => string.CompareOrdinal(aName(i), aName(aItem)) <= 0));
+        }
+
+        /// <summary>
+        /// The collection has already applied a change when it tells the watcher, so each call
+        /// passes its current items (Values is a fresh array).
+        /// </summary>
+        private class ActionWatcher<T> : IOrderedWatcher<T>, IUnorderedWatcher<T>, IDisposable
+        {
+            private readonly Func<IEnumerable<T>> iValues;
+            private readonly Action iRemove;
             private readonly Action<IEnumerable<T>> iAction;
-            private readonly List<T> iItems = new List<T>();
             private bool iInitialised;
             private bool iDisposed;
 
-            public OrderedActionWatcher(IWatchableOrdered<T> aWatchable, Action<IEnumerable<T>> aAction)
+            public ActionWatcher(IWatchableOrdered<T> aWatchable, Action<IEnumerable<T>> aAction)
             {
-                iWatchable = aWatchable;
+                iValues = () => aWatchable.Values;
+                iRemove = () => aWatchable.RemoveWatcher(this);
+                iAction = aAction;
+                aWatchable.AddWatcher(this);
+            }
+
+            public ActionWatcher(IWatchableUnordered<T> aWatchable, Action<IEnumerable<T>> aAction)
+            {
+                iValues = () => aWatchable.Values;
+                iRemove = () => aWatchable.RemoveWatcher(this);
                 iAction = aAction;
                 aWatchable.AddWatcher(this);
             }
@@ -240,58 +261,21 @@ namespace CyreTro.Os.App
 
             public void OrderedAdd(T aItem, uint aIndex)
             {
-                iItems.Insert((int)aIndex, aItem);
                 Changed();
             }
 
             public void OrderedMove(T aItem, uint aFrom, uint aTo)
             {
-                iItems.RemoveAt((int)aFrom);
-                iItems.Insert((int)aTo, aItem);
                 Changed();
             }
 
             public void OrderedRemove(T aItem, uint aIndex)
             {
-                iItems.RemoveAt((int)aIndex);
                 Changed();
             }
 
             public void OrderedClose()
             {
-            }
-
-            private void Changed()
-            {
-                if (iInitialised)
-                {
-                    iAction(iItems.ToArray());
-                }
-            }
-
-            public void Dispose()
-            {
-                if (!iDisposed)
-                {
-                    iDisposed = true;
-                    iWatchable.RemoveWatcher(this);
-                }
-            }
-        }
-
-        private class UnorderedActionWatcher<T> : IUnorderedWatcher<T>, IDisposable
-        {
-            private readonly IWatchableUnordered<T> iWatchable;
-            private readonly Action<IEnumerable<T>> iAction;
-            private readonly List<T> iItems = new List<T>();
-            private bool iInitialised;
-            private bool iDisposed;
-
-            public UnorderedActionWatcher(IWatchableUnordered<T> aWatchable, Action<IEnumerable<T>> aAction)
-            {
-                iWatchable = aWatchable;
-                iAction = aAction;
-                aWatchable.AddWatcher(this);
             }
 
             public void UnorderedOpen()
@@ -306,13 +290,11 @@ namespace CyreTro.Os.App
 
             public void UnorderedAdd(T aItem)
             {
-                iItems.Add(aItem);
                 Changed();
             }
 
             public void UnorderedRemove(T aItem)
             {
-                iItems.Remove(aItem);
                 Changed();
             }
 
@@ -324,7 +306,7 @@ namespace CyreTro.Os.App
             {
                 if (iInitialised)
                 {
-                    iAction(iItems.ToArray());
+                    iAction(iValues());
                 }
             }
 
@@ -333,7 +315,7 @@ namespace CyreTro.Os.App
                 if (!iDisposed)
                 {
                     iDisposed = true;
-                    iWatchable.RemoveWatcher(this);
+                    iRemove();
                 }
             }
         }

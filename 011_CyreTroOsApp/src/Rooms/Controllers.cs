@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Threading.Tasks;
 
 namespace CyreTro.Os.App
@@ -86,8 +87,14 @@ namespace CyreTro.Os.App
 
         private void WatchNext(IProxyPlaylist aPlaylist)
         {
+            // The watchers call refresh as they are created; it runs only once both are there.
+            var opened = false;
             Action refresh = () =>
             {
+                if (!opened)
+                {
+                    return;
+                }
                 var ids = aPlaylist.IdArray.Value.ToList();
                 var index = ids.IndexOf(aPlaylist.Id.Value);
                 var hasNext = index >= 0 && index + 1 < ids.Count;
@@ -105,7 +112,9 @@ namespace CyreTro.Os.App
             };
             var idWatcher = aPlaylist.Id.CreateWatcher(id => refresh());
             var idArrayWatcher = aPlaylist.IdArray.CreateWatcher(ids => refresh());
-            iNextWatcher = new DisposeActions(idWatcher.Dispose, idArrayWatcher.Dispose);
+            iNextWatcher = new CompositeDisposable(idWatcher, idArrayWatcher);
+            opened = true;
+            refresh();
         }
 
         private void DisposeSource()
@@ -151,24 +160,6 @@ namespace CyreTro.Os.App
         }
     }
 
-    internal class DisposeActions : IDisposable
-    {
-        private readonly Action[] iActions;
-
-        public DisposeActions(params Action[] aActions)
-        {
-            iActions = aActions;
-        }
-
-        public void Dispose()
-        {
-            foreach (var action in iActions)
-            {
-                action();
-            }
-        }
-    }
-
     /// <summary>
     /// What the room plays: the channel is its source; metadata, metatext and details come from
     /// the info service of that source's product, and are disabled until it is there.
@@ -199,7 +190,7 @@ namespace CyreTro.Os.App
                 var metadata = info.Metadata.CreateWatcher(v => iMetadata.Update(v));
                 var metatext = info.Metatext.CreateWatcher(v => iMetatext.Update(v));
                 var details = info.Details.CreateWatcher(v => iDetails.Update(v));
-                iInfoWatchers = new DisposeActions(metadata.Dispose, metatext.Dispose, details.Dispose);
+                iInfoWatchers = new CompositeDisposable(metadata, metatext, details);
                 iActive.Update(true);
             }, () =>
             {
@@ -249,7 +240,7 @@ namespace CyreTro.Os.App
             {
                 var seconds = time.Seconds.CreateWatcher(v => iSeconds.Update(v));
                 var duration = time.Duration.CreateWatcher(v => iDuration.Update(v));
-                iTimeWatchers = new DisposeActions(seconds.Dispose, duration.Dispose);
+                iTimeWatchers = new CompositeDisposable(seconds, duration);
                 iActive.Update(true);
             }, () =>
             {
@@ -299,7 +290,7 @@ namespace CyreTro.Os.App
                 var mute = proxy.Mute.CreateWatcher(v => iMute.Update(v));
                 var volume = proxy.Volume.CreateWatcher(v => iVolume.Update(v));
                 var limit = proxy.VolumeLimit.CreateWatcher(v => iVolumeLimit.Update(v));
-                iWatchers = new DisposeActions(mute.Dispose, volume.Dispose, limit.Dispose);
+                iWatchers = new CompositeDisposable(mute, volume, limit);
                 iHasVolume.Update(true);
             }, () =>
             {
@@ -414,14 +405,14 @@ namespace CyreTro.Os.App
             {
                 Do.Assert(!iDisposed, "disposed in callback");
                 iProxy = transport;
-                iWatchers = new DisposeActions(
-                    transport.TransportState.CreateWatcher(v => iState.TransportState.Update(v)).Dispose,
-                    transport.CanPause.CreateWatcher(v => iState.CanPause.Update(v)).Dispose,
-                    transport.CanSeek.CreateWatcher(v => iState.CanSeek.Update(v)).Dispose,
-                    transport.CanSkipNext.CreateWatcher(v => iState.CanNext.Update(v)).Dispose,
-                    transport.CanSkipPrevious.CreateWatcher(v => iState.CanPrev.Update(v)).Dispose,
-                    transport.Shuffle.CreateWatcher(v => iState.Shuffle.Update(v)).Dispose,
-                    transport.Repeat.CreateWatcher(v => iState.Repeat.Update(v)).Dispose);
+                iWatchers = new CompositeDisposable(
+                    transport.TransportState.CreateWatcher(v => iState.TransportState.Update(v)),
+                    transport.CanPause.CreateWatcher(v => iState.CanPause.Update(v)),
+                    transport.CanSeek.CreateWatcher(v => iState.CanSeek.Update(v)),
+                    transport.CanSkipNext.CreateWatcher(v => iState.CanNext.Update(v)),
+                    transport.CanSkipPrevious.CreateWatcher(v => iState.CanPrev.Update(v)),
+                    transport.Shuffle.CreateWatcher(v => iState.Shuffle.Update(v)),
+                    transport.Repeat.CreateWatcher(v => iState.Repeat.Update(v)));
                 iState.HasPlayMode.Update(true);
                 iState.HasTransportControl.Update(true);
             }, cancellationTokenSource.Token);

@@ -97,7 +97,7 @@ namespace CyreTro.Os.App
             {
                 watcher.RoomAdded(room);
             }
-            iRoomsAvailable.Add(room, (uint)iRoomsAvailable.Values.Count(r => string.CompareOrdinal(r.Name, room.Name) <= 0));
+            iRoomsAvailable.AddByName(room, r => r.Name);
             iStaticWatchers.Add(room, new StaticZoneReceiversWatcher(iNetwork, this, room, iLookup.Values.ToArray()));
             UpdateZones();
         }

@@ -11,7 +11,6 @@ namespace CyreTro.Os.App
     public class StandardMedia : IStandardMedia, IUnorderedWatcher<IDevice>
     {
         private readonly ITopologyNetwork iNetwork;
-        private readonly ohLog.ILog iLog;
         private readonly WatchableOrdered<IProxyMediaEndpoint> iEndpoints;
         private readonly Watchable<IMusicEndpoint> iMusicEndpoint;
         private readonly Dictionary<IDevice, IProxyMediaEndpoint> iLookup = new Dictionary<IDevice, IProxyMediaEndpoint>();
@@ -22,7 +21,6 @@ namespace CyreTro.Os.App
         public StandardMedia(ITopologyNetwork aNetwork, ohLog.ILog aLog)
         {
             iNetwork = aNetwork;
-            iLog = aLog;
             iEndpoints = new WatchableOrdered<IProxyMediaEndpoint>(aNetwork);
             iMusicEndpoint = new Watchable<IMusicEndpoint>(aNetwork, "MusicEndpoint", new LocalEndpoint(null));
             aNetwork.Execute(() =>
@@ -72,7 +70,7 @@ namespace CyreTro.Os.App
             {
                 iPending.TryRemove(aItem, true);
                 iLookup.Add(aItem, endpoint);
-                iEndpoints.Add(endpoint, (uint)iEndpoints.Values.Count(e => string.CompareOrdinal(e.Name, endpoint.Name) <= 0));
+                iEndpoints.AddByName(endpoint, e => e.Name);
                 UpdateLocal();
             }, iPending.Register(aItem));
         }

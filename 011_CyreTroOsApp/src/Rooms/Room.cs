@@ -135,7 +135,7 @@ namespace CyreTro.Os.App
             }
             foreach (var room in listeners.Except(iListeners.Values).OrderBy(r => r.Name, StringComparer.Ordinal))
             {
-                iListeners.Add(room, (uint)iListeners.Values.Count(r => string.CompareOrdinal(r.Name, room.Name) <= 0));
+                iListeners.AddByName(room, r => r.Name);
             }
             iHasListeners.Update(listeners.Any());
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using CyreTro.Os.App.Pins;
 
@@ -201,6 +202,11 @@ namespace CyreTro.Os.App
 
         protected T Proxy { get { return iProxy.Proxy; } }
 
+        /// <summary>
+        /// The device last set, whose proxy Open is given.
+        /// </summary>
+        protected IDevice Device { get { return iProxy.Device; } }
+
         protected void SetDevice(IDevice aDevice)
         {
             iDevice.Update(aDevice);
@@ -262,8 +268,14 @@ namespace CyreTro.Os.App
         protected override IDisposable Open(IProxyPlaylist aProxy)
         {
             PlaylistWriter = new StandardPlaylistWriter(iTagManager, new PlaylistWriter(aProxy), iLog);
+            // The watchers call refresh as they are created; it runs only once they all are there.
+            var opened = false;
             Action refresh = () =>
             {
+                if (!opened)
+                {
+                    return;
+                }
                 var ids = aProxy.IdArray.Value.ToList();
                 var current = aProxy.Id.Value;
                 var playing = aProxy.TransportState.Value != "Stopped";
@@ -272,12 +284,15 @@ namespace CyreTro.Os.App
                 iSnapshot.Update(new IdArraySnapshot(iThread, ids, aProxy.ReadList,
                     (index, id, metadata) => new MediaPreset(index + 1, id, metadata, playing && id == current, aProxy.SeekId), iLog));
             };
-            return new DisposeActions(
-                aProxy.Shuffle.CreateWatcher(v => iShuffle.Update(v)).Dispose,
-                aProxy.Repeat.CreateWatcher(v => iRepeat.Update(v)).Dispose,
-                aProxy.IdArray.CreateWatcher(v => refresh()).Dispose,
-                aProxy.Id.CreateWatcher(v => refresh()).Dispose,
-                aProxy.TransportState.CreateWatcher(v => refresh()).Dispose);
+            var watchers = new CompositeDisposable(
+                aProxy.Shuffle.CreateWatcher(v => iShuffle.Update(v)),
+                aProxy.Repeat.CreateWatcher(v => iRepeat.Update(v)),
+                aProxy.IdArray.CreateWatcher(v => refresh()),
+                aProxy.Id.CreateWatcher(v => refresh()),
+                aProxy.TransportState.CreateWatcher(v => refresh()));
+            opened = true;
+            refresh();
+            return watchers;
         }
 
         protected override void Close()
@@ -345,8 +360,14 @@ namespace CyreTro.Os.App
 
         protected override IDisposable Open(IProxyRadio aProxy)
         {
+            // The watchers call refresh as they are created; it runs only once they all are there.
+            var opened = false;
             Action refresh = () =>
             {
+                if (!opened)
+                {
+                    return;
+                }
                 var slots = aProxy.IdArray.Value.ToList();
                 var current = aProxy.Id.Value;
                 var playing = aProxy.TransportState.Value != "Stopped";
@@ -355,11 +376,14 @@ namespace CyreTro.Os.App
                 iSnapshot.Update(new IdArraySnapshot(iThread, filled.Select(s => s.id), aProxy.ReadList, (index, id, metadata) =>
                     Pinnable(new MediaPreset((uint)filled[(int)index].index, id, metadata, playing && id == current, presetId => Play(aProxy, presetId, metadata)), mode, id), iLog));
             };
-            return new DisposeActions(
-                aProxy.ProviderName.CreateWatcher(v => { iProviderName.Update(v); refresh(); }).Dispose,
-                aProxy.IdArray.CreateWatcher(v => refresh()).Dispose,
-                aProxy.Id.CreateWatcher(v => refresh()).Dispose,
-                aProxy.TransportState.CreateWatcher(v => refresh()).Dispose);
+            var watchers = new CompositeDisposable(
+                aProxy.ProviderName.CreateWatcher(v => { iProviderName.Update(v); refresh(); }),
+                aProxy.IdArray.CreateWatcher(v => refresh()),
+                aProxy.Id.CreateWatcher(v => refresh()),
+                aProxy.TransportState.CreateWatcher(v => refresh()));
+            opened = true;
+            refresh();
+            return watchers;
         }
 
         /// <summary>
@@ -452,11 +476,11 @@ namespace CyreTro.Os.App
         {
             DeviceMaxCount = aProxy.DeviceMax;
             SupportedModes = aProxy.Modes.ToList();
-            iSubscribedUdn.Update(iRoom.Groups.Value.Where(g => g.Attributes.Contains("Pins")).Select(g => g.Device.Udn).FirstOrDefault() ?? string.Empty);
+            iSubscribedUdn.Update(Device.Udn ?? string.Empty);
             Func<IEnumerable<uint>, Task<IEnumerable<IMediaMetadata>>> read = async ids => (await aProxy.ReadList(ids)).Select(ToMetadata).ToList();
             Func<uint, uint, IMediaMetadata, IMediaPreset> create = (index, id, metadata) => new MediaPreset(index, id, metadata, false, aProxy.InvokeId);
-            var watchers = new DisposeActions(
-                aProxy.CloudConnected.CreateWatcher(v => iCloudConnected.Update(v)).Dispose,
+            var watchers = new CompositeDisposable(
+                aProxy.CloudConnected.CreateWatcher(v => iCloudConnected.Update(v)),
                 aProxy.IdArray.CreateWatcher(slots =>
                 {
                     var filled = slots.Select((id, index) => new { id, index }).Where(s => s.id != 0).ToList();
@@ -464,7 +488,7 @@ namespace CyreTro.Os.App
                     iSnapshot.Update(new IdArraySnapshot(iThread, slots, read, create, iLog));
                     iSnapshotSparse.Update(new IdArraySnapshot(iThread, filled.Select(s => s.id), read,
                         (index, id, metadata) => create((uint)filled[(int)index].index, id, metadata), iLog));
-                }).Dispose);
+                }));
             iActive.Update(true);
             return watchers;
         }

@@ -189,7 +189,7 @@ namespace CyreTro.Http
 
         public IEnumerable<string> Path
         {
-            get { return ((string)this[HttpKeys.kRequestPath] ?? string.Empty).Split('/').Where(s => s.Length > 0).Select(Uri.UnescapeDataString); }
+            get { return CyreTro.Os.App.Lri.ParsePath((string)this[HttpKeys.kRequestPath]); }
         }
 
         public object this[string aKey]

@@ -52,7 +52,6 @@ namespace CyreTro.Net.Core
         private readonly object iLock = new object();
         private bool iSuspended;
         private bool iDisposed;
-        private uint iSubnet;
 
         public static void SetDebugLevel(DebugLevel aLevel)
         {
@@ -81,19 +80,11 @@ namespace CyreTro.Net.Core
 
         public void StartCp(uint aSubnet)
         {
-            lock (iLock)
-            {
-                iSubnet = aSubnet;
-            }
             Log(DebugSeverity.Info, "Control point started on subnet " + aSubnet);
         }
 
         public void SetCurrentSubnet(NetworkAdapter aAdapter)
         {
-            lock (iLock)
-            {
-                iSubnet = aAdapter.Subnet();
-            }
             Log(DebugSeverity.Info, "Current subnet set to " + aAdapter.Name());
         }
 

@@ -74,7 +74,6 @@ namespace CyreTro.Os
     public class InjectorMock : IMockable
     {
         private readonly TopologyNetwork iNetwork;
-        private readonly IHttpFrameworkFactory iHttpFrameworkFactory;
         private readonly Action<IInjectorDevice> iAdd;
         private readonly Action<IInjectorDevice> iRemove;
         private readonly ILog iLog;
@@ -83,7 +82,6 @@ namespace CyreTro.Os
         public InjectorMock(TopologyNetwork aNetwork, IHttpFrameworkFactory aHttpFrameworkFactory, Action<IInjectorDevice> aAdd, Action<IInjectorDevice> aRemove, ILog aLog)
         {
             iNetwork = aNetwork;
-            iHttpFrameworkFactory = aHttpFrameworkFactory;
             iAdd = aAdd;
             iRemove = aRemove;
             iLog = aLog;
@@ -236,9 +234,7 @@ namespace CyreTro.Os
                     }
                     else if (a[0] == "clear")
                     {
-                        Tracks.Clear();
-                        PlaylistId.Update(0);
-                        TransportStates["Playlist"].Update("Stopped");
+                        PlaylistClear();
                     }
                     else if (a[0] == "max")
                     {

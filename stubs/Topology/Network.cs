@@ -14,9 +14,8 @@ namespace CyreTro.Os
     /// <summary>
     /// Devices come and go on the thread given; while suspended, comings and goings wait for Resume.
     /// </summary>
-    public class TopologyNetwork : ITopologyNetwork, IDisposable
+    public class TopologyNetwork : WatchableBase, ITopologyNetwork, IDisposable
     {
-        private readonly IWatchableThread iThread;
         private readonly ILog iLog;
         private readonly List<IInjectorDevice> iDevices = new List<IInjectorDevice>();
         private readonly Dictionary<Type, WatchableUnordered<IDevice>> iServices = new Dictionary<Type, WatchableUnordered<IDevice>>();
@@ -24,8 +23,8 @@ namespace CyreTro.Os
         private bool iSuspended;
 
         public TopologyNetwork(IWatchableThread aThread, int aMaxCacheEntries, ISupport aSupport)
+            : base(aThread)
         {
-            iThread = aThread;
             iLog = aSupport;
             MaxCacheEntries = aMaxCacheEntries;
             TagManager = new TagManager();
@@ -35,28 +34,13 @@ namespace CyreTro.Os
 
         public ITagManager TagManager { get; }
 
-        public void Assert()
-        {
-            iThread.Assert();
-        }
-
-        public void Schedule(Action aAction)
-        {
-            iThread.Schedule(aAction);
-        }
-
-        public void Execute(Action aAction)
-        {
-            iThread.Execute(aAction);
-        }
-
         public IWatchableUnordered<IDevice> Create<T>()
         {
             Assert();
             WatchableUnordered<IDevice> devices;
             if (!iServices.TryGetValue(typeof(T), out devices))
             {
-                devices = new WatchableUnordered<IDevice>(iThread);
+                devices = new WatchableUnordered<IDevice>(WatchableThread);
                 foreach (var device in iDevices.Where(d => d.HasService(typeof(T))))
                 {
                     devices.Add(device);
@@ -146,15 +130,11 @@ namespace CyreTro.Os
     /// </summary>
     public abstract class Injector : IDisposable
     {
-        protected readonly Action<IInjectorDevice> iAdd;
-        protected readonly Action<IInjectorDevice> iRemove;
         protected readonly ILog iLog;
 
         protected Injector(string aKind, Action<IInjectorDevice> aAdd, Action<IInjectorDevice> aRemove, ILog aLog)
         {
             Kind = aKind;
-            iAdd = aAdd;
-            iRemove = aRemove;
             iLog = aLog;
         }
 
@@ -174,21 +154,18 @@ namespace CyreTro.Os
     }
 
     /// <summary>
-    /// Players (products); aUdnFilter, when given, says which are wanted.
+    /// Players (products); aUdnFilter would say which are wanted, but none are found to filter.
     /// </summary>
     public class InjectorProduct : Injector
     {
         public InjectorProduct(Action<IInjectorDevice> aAdd, Action<IInjectorDevice> aRemove, ILog aLog, Func<string, bool> aUdnFilter, bool aRefreshOnStart)
             : base("product", aAdd, aRemove, aLog)
         {
-            UdnFilter = aUdnFilter;
             if (aRefreshOnStart)
             {
                 Refresh(false);
             }
         }
-
-        public Func<string, bool> UdnFilter { get; }
     }
 
     /// <summary>

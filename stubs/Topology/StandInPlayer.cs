@@ -8,6 +8,7 @@ using System.Linq;
 using System.Xml.Linq;
 using CyreTro.Net.ControlPoint;
 using CyreTro.Os.App;
+using ohOs.Topology.Updates;
 
 namespace CyreTro.Os
 {
@@ -16,6 +17,20 @@ namespace CyreTro.Os
         internal const uint kErrorIdNotFound = 800;
         internal const uint kErrorPlaylistFull = 801;
         private static readonly ITagManager kTags = new TagManager();
+        // the kind of service of each proxy type offered when the player has that attribute, or a
+        // source of that type
+        private static readonly Dictionary<Type, string> kKindByAttribute = new Dictionary<Type, string>
+        {
+            { typeof(IProxyVolume), "Volume" }, { typeof(IProxyInfo), "Info" }, { typeof(IProxyTime), "Time" },
+            { typeof(IProxySender), "Sender" }, { typeof(IProxyPins), "Pins" }, { typeof(IProxyDebug), "Debug" },
+            { typeof(IProxyTransport), "Transport" }, { typeof(IProxyVolkano), "Volkano" },
+            { typeof(ohOs.Topology.Updates.IProxyUpdate), "Update" }, { typeof(IProxyConfigApp), "ConfigApp" },
+            { typeof(IProxyCredentials), "Credentials" }, { typeof(IProxyOAuth), "OAuth" }
+        };
+        private static readonly Dictionary<Type, string> kKindBySource = new Dictionary<Type, string>
+        {
+            { typeof(IProxyPlaylist), "Playlist" }, { typeof(IProxyRadio), "Radio" }, { typeof(IProxyReceiver), "Receiver" }, { typeof(IProxySdp), "Disc" }
+        };
 
         private readonly TopologyNetwork iNetwork;
         private List<string> iAttributes;
@@ -115,6 +130,11 @@ namespace CyreTro.Os
             PlayRepeat = new Watchable<bool>(aNetwork, "Repeat", false);
             PinIds = new Watchable<IEnumerable<uint>>(aNetwork, "IdArray", new uint[kPinsMax]);
             CloudConnected = new Watchable<bool>(aNetwork, "CloudConnected", false);
+            CloudAssociation = new Watchable<string>(aNetwork, "AssociationStatus", "NotAssociated");
+            CloudAccountId = new Watchable<string>(aNetwork, "AccountId", string.Empty);
+            SoftwareStatus = new Watchable<ISoftwareStatus>(aNetwork, "SoftwareStatus", NewSoftwareStatus());
+            ExecutorStatus = new Watchable<IExecutorStatus>(aNetwork, "ExecutorStatus", new ExecutorState(EExecutorStatus.eIdle));
+            JobStatus = new Watchable<IJobStatus>(aNetwork, "JobStatus", new JobList(new IJob[0]));
             aNetwork.Execute(() => SetSources(new[] { "Playlist:Playlist", "Radio:Radio", "Songcast:Receiver" }));
         }
 
@@ -171,28 +191,16 @@ namespace CyreTro.Os
             {
                 return "Product";
             }
-            var byAttribute = new Dictionary<Type, string>
-            {
-                { typeof(IProxyVolume), "Volume" }, { typeof(IProxyInfo), "Info" }, { typeof(IProxyTime), "Time" },
-                { typeof(IProxySender), "Sender" }, { typeof(IProxyPins), "Pins" }, { typeof(IProxyDebug), "Debug" },
-                { typeof(IProxyTransport), "Transport" }, { typeof(IProxyVolkano), "Volkano" },
-                { typeof(ohOs.Topology.Updates.IProxyUpdate), "Update" }, { typeof(IProxyConfigApp), "ConfigApp" },
-                { typeof(IProxyCredentials), "Credentials" }, { typeof(IProxyOAuth), "OAuth" }
-            };
-            var bySource = new Dictionary<Type, string>
-            {
-                { typeof(IProxyPlaylist), "Playlist" }, { typeof(IProxyRadio), "Radio" }, { typeof(IProxyReceiver), "Receiver" }, { typeof(IProxySdp), "Disc" }
-            };
             if (aType == typeof(IProxyCloud))
             {
                 return iAttributes.Contains("Cloud") || iAttributes.Contains("belbetix:Cloud") ? "Cloud" : null;
             }
             string kind;
-            if (byAttribute.TryGetValue(aType, out kind))
+            if (kKindByAttribute.TryGetValue(aType, out kind))
             {
                 return iAttributes.Contains(kind) ? kind : null;
             }
-            if (bySource.TryGetValue(aType, out kind))
+            if (kKindBySource.TryGetValue(aType, out kind))
             {
                 return iSources.Any(s => s.Type == kind) ? kind : null;
             }
@@ -201,7 +209,8 @@ namespace CyreTro.Os
 
         protected override object CreateProxy(Type aServiceType)
         {
-            switch (ServiceKind(aServiceType))
+            var kind = ServiceKind(aServiceType);
+            switch (kind)
             {
                 case "Product": return new ProductProxy(this);
                 case "Volume": return new VolumeProxy(this);
@@ -211,16 +220,28 @@ namespace CyreTro.Os
                 case "Pins": return new PinsProxy(this);
                 case "Debug": return new DebugProxy(this);
                 case "Transport": return new TransportProxy(this);
-                case "Playlist": return new PlaylistProxy(this);
-                case "Radio": return new RadioProxy(this);
-                case "Receiver": return new ReceiverProxy(this);
                 case "Volkano": return new VolkanoProxy(this);
                 case "Update": return new UpdateProxy(this);
                 case "ConfigApp": return new ConfigAppProxy(this);
                 case "Credentials": return new CredentialsProxy(this);
                 case "OAuth": return new OAuthProxy(this);
                 case "Cloud": return new CloudProxy(this);
-                default: return new DiscProxy(this);
+                default: return NewSourceProxy(kind);
+            }
+        }
+
+        /// <summary>
+        /// The proxy of the source type given (null for another kind).
+        /// </summary>
+        private SourceProxy NewSourceProxy(string aType)
+        {
+            switch (aType)
+            {
+                case "Playlist": return new PlaylistProxy(this);
+                case "Radio": return new RadioProxy(this);
+                case "Receiver": return new ReceiverProxy(this);
+                case "Disc": return new DiscProxy(this);
+                default: return null;
             }
         }
 
@@ -289,7 +310,15 @@ namespace CyreTro.Os
 
         internal void PublishPresets()
         {
-            RadioIds.Update(Enumerable.Range(0, (int)kChannelsMax).Select(i => Presets.Where(p => p.Key == i).Select(p => p.Value.Id).FirstOrDefault()).ToList());
+            RadioIds.Update(Enumerable.Range(0, (int)kChannelsMax).Select(i => Presets.TryGetValue((uint)i, out var preset) ? preset.Id : 0).ToList());
+        }
+
+        /// <summary>
+        /// The radio preset with the id given, or null.
+        /// </summary>
+        internal Entry PresetWithId(uint aId)
+        {
+            return Presets.Values.FirstOrDefault(p => p.Id == aId);
         }
 
         internal void PublishPins(IList<uint> aSlots)
@@ -352,6 +381,16 @@ namespace CyreTro.Os
         }
 
         /// <summary>
+        /// Empties the playlist and stops it (the caller publishes the tracks).
+        /// </summary>
+        internal void PlaylistClear()
+        {
+            Tracks.Clear();
+            PlaylistId.Update(0);
+            SetTransport("Playlist", "Stopped");
+        }
+
+        /// <summary>
         /// Moves by aStep tracks; past either end it wraps with repeat on, else it stops.
         /// </summary>
         internal void PlaylistSkip(int aStep)
@@ -405,7 +444,7 @@ namespace CyreTro.Os
             {
                 // a radio pin names the preset it plays
                 var id = uint.Parse(Lri.ParseQuery(new Uri(pin.Uri).Query.TrimStart('?'))["id"]);
-                Channel = Presets.Values.FirstOrDefault(p => p.Id == id) ?? throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
+                Channel = PresetWithId(id) ?? throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
                 RadioId.Update(id);
                 SetTransport(type, "Playing");
             }

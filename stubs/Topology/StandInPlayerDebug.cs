@@ -19,15 +19,11 @@ namespace CyreTro.Os
                 return Name.Value + " in " + Room.Value + ", firmware " + iSoftwareVersion + "\n" + string.Join("\n", Logs);
             });
             var request = JObject.Parse(aData);
-            var uri = new Uri((string)request["uri"]);
-            if (iInternet == null)
-            {
-                throw new HttpRequestException("No connection to " + uri.Host);
-            }
+            var url = InternetUrl(new Uri((string)request["uri"]));
             using (var client = new HttpClient())
             {
                 var body = new JObject { ["id"] = request["id"], ["udn"] = Udn, ["log"] = log };
-                var response = await client.PostAsync(iInternet + uri.Host + uri.PathAndQuery, new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+                var response = await client.PostAsync(url, new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
                 response.EnsureSuccessStatusCode();
             }
         }

@@ -208,9 +208,7 @@ namespace CyreTro.Os
             {
                 return iPlayer.Invoke(() =>
                 {
-                    iPlayer.Tracks.Clear();
-                    iPlayer.PlaylistId.Update(0);
-                    iPlayer.SetTransport("Playlist", "Stopped");
+                    iPlayer.PlaylistClear();
                     iPlayer.PublishTracks();
                 });
             }
@@ -254,14 +252,14 @@ namespace CyreTro.Os
 
             public Task<IEnumerable<IMediaMetadata>> ReadList(IEnumerable<uint> aIds)
             {
-                return iPlayer.Invoke(() => aIds.Select(id => iPlayer.Presets.Values.FirstOrDefault(p => p.Id == id)?.Metadata).ToList().AsEnumerable());
+                return iPlayer.Invoke(() => aIds.Select(id => iPlayer.PresetWithId(id)?.Metadata).ToList().AsEnumerable());
             }
 
             public Task SetId(uint aId, string aUri)
             {
                 return iPlayer.Invoke(() =>
                 {
-                    var preset = iPlayer.Presets.Values.FirstOrDefault(p => p.Id == aId);
+                    var preset = iPlayer.PresetWithId(aId);
                     if (preset == null)
                     {
                         throw new ProxyError(StandInPlayer.kErrorIdNotFound, "Id not found");
@@ -319,17 +317,7 @@ namespace CyreTro.Os
 
             private SourceProxy Current
             {
-                get
-                {
-                    switch (iPlayer.CurrentType)
-                    {
-                        case "Playlist": return new PlaylistProxy(iPlayer);
-                        case "Radio": return new RadioProxy(iPlayer);
-                        case "Receiver": return new ReceiverProxy(iPlayer);
-                        case "Disc": return new DiscProxy(iPlayer);
-                        default: throw new ProxyError(StandInPlayer.kErrorIdNotFound, "No transport for this source");
-                    }
-                }
+                get { return iPlayer.NewSourceProxy(iPlayer.CurrentType) ?? throw new ProxyError(StandInPlayer.kErrorIdNotFound, "No transport for this source"); }
             }
 
             public Task Play() { return Current.Play(); }

@@ -29,8 +29,8 @@ namespace CyreTro.Os
         private readonly Dictionary<string, List<ServiceToken>> iTokens = new Dictionary<string, List<ServiceToken>>();
         private List<string> iOAuthServiceIds = new List<string> { "tidalhifi.com" };
         private Watchable<IServiceStatus> iServiceStatus;
-        private Watchable<string> iCloudAssociation;
-        private Watchable<string> iCloudAccountId;
+        internal readonly Watchable<string> CloudAssociation;
+        internal readonly Watchable<string> CloudAccountId;
         private string iInternet;
         private string iRadioAccount = "defaultpresetsuser";
 
@@ -68,16 +68,6 @@ namespace CyreTro.Os
         internal Watchable<IServiceStatus> ServiceStatus
         {
             get { return iServiceStatus ?? (iServiceStatus = new Watchable<IServiceStatus>(iNetwork, "ServiceStatus", NewServiceStatus())); }
-        }
-
-        internal Watchable<string> CloudAssociation
-        {
-            get { return iCloudAssociation ?? (iCloudAssociation = new Watchable<string>(iNetwork, "AssociationStatus", "NotAssociated")); }
-        }
-
-        internal Watchable<string> CloudAccountId
-        {
-            get { return iCloudAccountId ?? (iCloudAccountId = new Watchable<string>(iNetwork, "AccountId", string.Empty)); }
         }
 
         /// <summary>
@@ -181,14 +171,10 @@ namespace CyreTro.Os
         /// </summary>
         private async Task<JObject> Web(string aUrl)
         {
-            var uri = new Uri(aUrl);
-            if (iInternet == null)
-            {
-                throw new HttpRequestException("No connection to " + uri.Host);
-            }
+            var url = InternetUrl(new Uri(aUrl));
             using (var client = new HttpClient())
             {
-                var response = await client.GetAsync(iInternet + uri.Host + uri.PathAndQuery);
+                var response = await client.GetAsync(url);
                 var body = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
@@ -196,6 +182,18 @@ namespace CyreTro.Os
                 }
                 return JObject.Parse(body);
             }
+        }
+
+        /// <summary>
+        /// Where the Internet stand-in serves aUri; without one there is no connection.
+        /// </summary>
+        private string InternetUrl(Uri aUri)
+        {
+            if (iInternet == null)
+            {
+                throw new HttpRequestException("No connection to " + aUri.Host);
+            }
+            return iInternet + aUri.Host + aUri.PathAndQuery;
         }
 
         private static Exception Refused(string aCode, string aMessage)

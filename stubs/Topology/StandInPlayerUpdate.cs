@@ -26,9 +26,9 @@ namespace CyreTro.Os
         private ISoftwareUpdate iUpdate;
         private bool iUpdaterV1;
         private string iUpdateNeeds;
-        private Watchable<ISoftwareStatus> iSoftwareStatus;
-        private Watchable<IExecutorStatus> iExecutorStatus;
-        private Watchable<IJobStatus> iJobStatus;
+        internal readonly Watchable<ISoftwareStatus> SoftwareStatus;
+        internal readonly Watchable<IExecutorStatus> ExecutorStatus;
+        internal readonly Watchable<IJobStatus> JobStatus;
 
         /// <summary>
         /// In fallback mode a player offers only its volkano and update services.
@@ -36,21 +36,6 @@ namespace CyreTro.Os
         internal bool InFallback { get; private set; }
 
         private string Mode { get { return InFallback ? "fallback" : "main"; } }
-
-        internal Watchable<ISoftwareStatus> SoftwareStatus
-        {
-            get { return iSoftwareStatus ?? (iSoftwareStatus = new Watchable<ISoftwareStatus>(iNetwork, "SoftwareStatus", NewSoftwareStatus())); }
-        }
-
-        internal Watchable<IExecutorStatus> ExecutorStatus
-        {
-            get { return iExecutorStatus ?? (iExecutorStatus = new Watchable<IExecutorStatus>(iNetwork, "ExecutorStatus", new ExecutorState(EExecutorStatus.eIdle))); }
-        }
-
-        internal Watchable<IJobStatus> JobStatus
-        {
-            get { return iJobStatus ?? (iJobStatus = new Watchable<IJobStatus>(iNetwork, "JobStatus", new JobList(new IJob[0]))); }
-        }
 
         private ISoftwareStatus NewSoftwareStatus()
         {

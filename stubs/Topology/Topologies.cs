@@ -61,47 +61,69 @@ namespace CyreTro.Os
     }
 
     /// <summary>
-    /// The product proxy of each player on the network.
+    /// Makes an item of each device of a collection (aCreate calls back with it once made, unless
+    /// the token is cancelled first) and lists it in Values; a device that goes cancels its item's
+    /// making or removes and disposes its item.
     /// </summary>
-    public class Topology1 : IDisposable
+    internal class DeviceMap<T> : IDisposable where T : class, IDisposable
     {
-        private readonly WatchableUnordered<IProxyProduct> iProducts;
-        private readonly Dictionary<IDevice, IProxyProduct> iLookup = new Dictionary<IDevice, IProxyProduct>();
+        private readonly WatchableUnordered<T> iValues;
+        private readonly Dictionary<IDevice, T> iLookup = new Dictionary<IDevice, T>();
         private readonly CancellationTokenTracker<IDevice> iPending = new CancellationTokenTracker<IDevice>();
         private readonly UnorderedMap<IDevice> iDevices;
 
-        public Topology1(ITopologyNetwork aNetwork, ILog aLog)
+        public DeviceMap(IWatchableThread aThread, IWatchableUnordered<IDevice> aDevices, Action<IDevice, CancellationToken, Action<T>> aCreate)
         {
-            Network = aNetwork;
-            iProducts = new WatchableUnordered<IProxyProduct>(aNetwork);
-            IWatchableUnordered<IDevice> devices = null;
-            aNetwork.Execute(() => devices = aNetwork.Create<IProxyProduct>());
-            iDevices = new UnorderedMap<IDevice>(devices, d => d.Create<IProxyProduct>(p =>
+            iValues = new WatchableUnordered<T>(aThread);
+            iDevices = new UnorderedMap<IDevice>(aDevices, d => aCreate(d, iPending.Register(d), v =>
             {
                 iPending.TryRemove(d, true);
-                iLookup.Add(d, p);
-                iProducts.Add(p);
-            }, iPending.Register(d)), d =>
+                iLookup.Add(d, v);
+                iValues.Add(v);
+            }), d =>
             {
                 iPending.TryRemove(d, true);
-                IProxyProduct product;
-                if (iLookup.TryGetValue(d, out product))
+                T value;
+                if (iLookup.TryGetValue(d, out value))
                 {
                     iLookup.Remove(d);
-                    iProducts.Remove(product);
-                    product.Dispose();
+                    iValues.Remove(value);
+                    value.Dispose();
                 }
             });
         }
 
-        internal ITopologyNetwork Network { get; }
-
-        public IWatchableUnordered<IProxyProduct> Products { get { return iProducts; } }
+        public IWatchableUnordered<T> Values { get { return iValues; } }
 
         public void Dispose()
         {
             iDevices.Dispose();
             iPending.Dispose();
+            iValues.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The product proxy of each player on the network.
+    /// </summary>
+    public class Topology1 : IDisposable
+    {
+        private readonly DeviceMap<IProxyProduct> iProducts;
+
+        public Topology1(ITopologyNetwork aNetwork, ILog aLog)
+        {
+            Network = aNetwork;
+            IWatchableUnordered<IDevice> devices = null;
+            aNetwork.Execute(() => devices = aNetwork.Create<IProxyProduct>());
+            iProducts = new DeviceMap<IProxyProduct>(aNetwork, devices, (d, t, made) => d.Create<IProxyProduct>(made, t));
+        }
+
+        internal ITopologyNetwork Network { get; }
+
+        public IWatchableUnordered<IProxyProduct> Products { get { return iProducts.Values; } }
+
+        public void Dispose()
+        {
             iProducts.Dispose();
         }
     }
@@ -313,12 +335,17 @@ namespace CyreTro.Os
         internal void AddGroup(TopologyGroup aGroup)
         {
             iGroupList.Add(aGroup);
-            iGroups.Update(iGroupList.OrderBy(g => g.Device.Udn, StringComparer.Ordinal).ToList());
+            PublishGroups();
         }
 
         internal void RemoveGroup(TopologyGroup aGroup)
         {
             iGroupList.Remove(aGroup);
+            PublishGroups();
+        }
+
+        private void PublishGroups()
+        {
             iGroups.Update(iGroupList.OrderBy(g => g.Device.Udn, StringComparer.Ordinal).ToList());
         }
 
@@ -417,7 +444,7 @@ namespace CyreTro.Os
     /// </summary>
     public class Topology5 : IDisposable
     {
-        private readonly Dictionary<TopologyRoom, IDisposable> iWatchers = new Dictionary<TopologyRoom, IDisposable>();
+        private readonly Dictionary<TopologyRoom, Action> iWatchers = new Dictionary<TopologyRoom, Action>();
         private readonly UnorderedMap<TopologyRoom> iRooms;
 
         public Topology5(Topology4 aTopology4, ILog aLog)
@@ -447,14 +474,14 @@ namespace CyreTro.Os
                     }
                     update();
                 });
-                iWatchers.Add(r, new DisposeAll(() =>
+                iWatchers.Add(r, () =>
                 {
                     roomWatcher.Dispose();
                     groupWatchers.ForEach(w => w.Dispose());
-                }));
+                });
             }, r =>
             {
-                iWatchers[r].Dispose();
+                iWatchers[r]();
                 iWatchers.Remove(r);
             });
         }
@@ -466,21 +493,6 @@ namespace CyreTro.Os
         public void Dispose()
         {
             iRooms.Dispose();
-        }
-
-        private class DisposeAll : IDisposable
-        {
-            private readonly Action iAction;
-
-            public DisposeAll(Action aAction)
-            {
-                iAction = aAction;
-            }
-
-            public void Dispose()
-            {
-                iAction();
-            }
         }
     }
 

@@ -44,41 +44,20 @@ namespace CyreTro.Os
     public class TopologyVolkano : ITopologyVolkano, IDisposable
     {
         private readonly InjectorVolkano iInjector;
-        private readonly WatchableUnordered<IVolkanoDevice> iDevices;
-        private readonly Dictionary<IDevice, VolkanoDevice> iLookup = new Dictionary<IDevice, VolkanoDevice>();
-        private readonly CancellationTokenTracker<IDevice> iPending = new CancellationTokenTracker<IDevice>();
-        private readonly UnorderedMap<IDevice> iNetworkDevices;
+        private readonly DeviceMap<IVolkanoDevice> iDevices;
 
         public TopologyVolkano(ISupport aSupport, IWatchableThread aThread, TopologyNetwork aNetwork, InjectorVolkanoFactory aFactory)
         {
-            iDevices = new WatchableUnordered<IVolkanoDevice>(aThread);
             iInjector = aFactory.Create(aNetwork.Add, aNetwork.Remove, aSupport);
             IWatchableUnordered<IDevice> devices = null;
             aNetwork.Execute(() => devices = aNetwork.Create<IProxyVolkano>());
-            iNetworkDevices = new UnorderedMap<IDevice>(devices, d => new VolkanoDevice((IInjectorDevice)d, iPending.Register(d), v =>
-            {
-                iPending.TryRemove(d, true);
-                iLookup.Add(d, v);
-                iDevices.Add(v);
-            }), d =>
-            {
-                iPending.TryRemove(d, true);
-                VolkanoDevice device;
-                if (iLookup.TryGetValue(d, out device))
-                {
-                    iLookup.Remove(d);
-                    iDevices.Remove(device);
-                    device.Dispose();
-                }
-            });
+            iDevices = new DeviceMap<IVolkanoDevice>(aThread, devices, (d, t, made) => new VolkanoDevice((IInjectorDevice)d, t, made));
         }
 
-        public IWatchableUnordered<IVolkanoDevice> Devices { get { return iDevices; } }
+        public IWatchableUnordered<IVolkanoDevice> Devices { get { return iDevices.Values; } }
 
         public void Dispose()
         {
-            iNetworkDevices.Dispose();
-            iPending.Dispose();
             iDevices.Dispose();
             iInjector.Dispose();
         }

@@ -59,12 +59,12 @@ namespace Internet
                     }
                     if (!iSignedIn.TryGetValue(session, out user))
                     {
-                        return Reply(LoginForm(service));
+                        return WebReply.Json(LoginForm(service));
                     }
                     if (path.Length == 1 && path[0] == "logout")
                     {
                         iSignedIn.Remove(session);
-                        return Reply(LoginForm(service));
+                        return WebReply.Json(LoginForm(service));
                     }
                     account = AccountOf(service, user);
                 }
@@ -72,7 +72,7 @@ namespace Internet
                 {
                     account = AccountOf(service, "device:" + device);
                 }
-                return Reply(Serve(service, account, user, path, aRequest) ?? Error(service, "notfound", "No such item"));
+                return WebReply.Json(Serve(service, account, user, path, aRequest) ?? Error(service, "notfound", "No such item"));
             }
         }
 
@@ -110,10 +110,10 @@ namespace Internet
             var user = aService["users"].FirstOrDefault(u => (string)u["username"] == aUsername && (string)u["password"] == aPassword);
             if (user == null)
             {
-                return Reply(Error(aService, "authentication", "Wrong e-mail address or password"));
+                return WebReply.Json(Error(aService, "authentication", "Wrong e-mail address or password"));
             }
             iSignedIn[aSession] = aUsername;
-            return Reply(Root(aService, AccountOf(aService, aUsername), aUsername));
+            return WebReply.Json(Root(aService, AccountOf(aService, aUsername), aUsername));
         }
 
         private Account AccountOf(JObject aService, string aName)
@@ -431,11 +431,6 @@ namespace Internet
         private static JArray Id(JObject aService, string aType, string aItem)
         {
             return new JArray(aService["id"], aType, aItem);
-        }
-
-        private static WebReply Reply(JObject aJson)
-        {
-            return WebReply.Json(aJson);
         }
     }
 }

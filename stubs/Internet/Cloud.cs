@@ -50,8 +50,7 @@ namespace Internet
             var user = iData["users"].Cast<JObject>().FirstOrDefault(u => (string)u["email"] == aRequest["username"] && (string)u["password"] == aRequest["password"]);
             if (user == null)
             {
-                return WebReply.Text("<html><body><form method=\"post\"><input name=\"username\"/><input name=\"password\" type=\"password\"/>" +
-                                     "<button type=\"submit\">Sign in</button></form></body></html>", "text/html");
+                return WebReply.SignInForm();
             }
             var scope = aRequest["scope"] ?? string.Empty;
             var token = Encode(new JObject { ["alg"] = "none", ["typ"] = "JWT" }) + "." +
@@ -92,13 +91,12 @@ namespace Internet
 
         private JObject User(WebRequest aRequest)
         {
-            aRequest.Headers.TryGetValue("Authorization", out var header);
-            return header != null && header.StartsWith("Bearer ") && iTokens.TryGetValue(header.Substring(7), out var user) ? user : null;
+            return iTokens.TryGetValue(aRequest.BearerToken ?? string.Empty, out var user) ? user : null;
         }
 
         private static string Encode(JObject aValue)
         {
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(aValue.ToString(Newtonsoft.Json.Formatting.None))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return Base64Url(Encoding.UTF8.GetBytes(aValue.ToString(Newtonsoft.Json.Formatting.None)));
         }
     }
 }

@@ -2,7 +2,6 @@
 // POST /api/report stores the posted JSON report; GET /api/report lists the stored reports and
 // GET /api/report/<id> shows one. Reports are kept in memory while the server runs.
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Internet
@@ -19,15 +18,7 @@ namespace Internet
             {
                 if (aRequest.Path == "/api/report" && aRequest.Method == "POST")
                 {
-                    JToken report;
-                    try
-                    {
-                        report = aRequest.Json;
-                    }
-                    catch (JsonException)
-                    {
-                        report = null;
-                    }
+                    var report = aRequest.TryJson();
                     if (report == null || report.Type != JTokenType.Object)
                     {
                         return WebReply.Status(400, "a report is a JSON object");

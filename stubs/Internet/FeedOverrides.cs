@@ -24,8 +24,7 @@ namespace Internet
             var reply = (JObject)overrides.DeepClone();
             foreach (var value in reply.Properties().Select(p => p.Value).OfType<JValue>().Where(v => v.Value is string s && s.StartsWith("https://")))
             {
-                var uri = new Uri((string)value.Value);
-                value.Value = Server.Url(uri.Host) + uri.PathAndQuery.TrimStart('/');
+                value.Value = Server.Url(new Uri((string)value.Value));
             }
             return WebReply.Json(reply);
         }

@@ -51,6 +51,9 @@ namespace Internet
         /// <summary>The stand-in's address for a real host: https://host/a/b is served at Url(host) + "a/b".</summary>
         public string Url(string host) => BaseUrl + host + "/";
 
+        /// <summary>The stand-in's address for a real address: Url(uri.Host) followed by its path and query.</summary>
+        public string Url(Uri uri) => Url(uri.Host) + uri.PathAndQuery.TrimStart('/');
+
         public T Service<T>() where T : WebService => services.Values.SelectMany(s => s).OfType<T>().First();
 
         private async Task Loop()
@@ -113,6 +116,18 @@ namespace Internet
         {
             return JToken.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name)));
         }
+
+        /// <summary>The bytes in base64url: '-' and '_' for '+' and '/', without '=' padding.</summary>
+        protected static string Base64Url(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        /// <summary>Whether the field's text contains the query, ignoring case (both lower-cased invariantly); a missing field is empty.</summary>
+        protected static bool Matches(JToken field, string query)
+        {
+            return ((string)field ?? string.Empty).ToLowerInvariant().Contains(query.ToLowerInvariant());
+        }
     }
 
     public sealed class WebRequest
@@ -144,10 +159,34 @@ namespace Internet
 
         public string Body { get; }
 
+        /// <summary>The token of an "Authorization: Bearer &lt;token&gt;" header, else null.</summary>
+        public string BearerToken => Headers.TryGetValue("Authorization", out var header) && header != null && header.StartsWith("Bearer ") ? header.Substring(7) : null;
+
         /// <summary>A value from the query, else from the form, else null.</summary>
         public string this[string key] => Query.TryGetValue(key, out var v) ? v : Form.TryGetValue(key, out v) ? v : null;
 
+        /// <summary>The window of a paged list: "offset" (default 0) and "limit" (default the given one), neither below 0.</summary>
+        public (int Offset, int Limit) Window(int defaultLimit)
+        {
+            var offset = int.TryParse(this["offset"], out var o) ? Math.Max(0, o) : 0;
+            var limit = int.TryParse(this["limit"], out var l) ? Math.Max(0, l) : defaultLimit;
+            return (offset, limit);
+        }
+
         public JToken Json => string.IsNullOrEmpty(Body) ? null : JToken.Parse(Body);
+
+        /// <summary>The body as JSON, or null when it is empty or not JSON.</summary>
+        public JToken TryJson()
+        {
+            try
+            {
+                return Json;
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
 
         private static Dictionary<string, string> Parse(string text)
         {
@@ -181,6 +220,14 @@ namespace Internet
         public static WebReply Text(string text, string contentType = "text/plain", int status = 200)
         {
             return new WebReply { StatusCode = status, ContentType = contentType, Body = text };
+        }
+
+        /// <summary>A sign-in page: a form posting back a username and a password, under the title if one is given.</summary>
+        public static WebReply SignInForm(string title = null, int status = 200)
+        {
+            var heading = title == null ? string.Empty : "<h1>" + WebUtility.HtmlEncode(title) + "</h1>";
+            return Text("<html><body>" + heading + "<form method=\"post\"><input name=\"username\"/><input name=\"password\" type=\"password\"/>" +
+                        "<button type=\"submit\">Sign in</button></form></body></html>", "text/html", status);
         }
 
         public static WebReply Status(int status, string message = "")

@@ -165,14 +165,5 @@ namespace Internet
             var close = aClose ? "<p><a href=\"close\">Close</a></p>" : string.Empty;
             return WebReply.Text("<!DOCTYPE html><html><body>" + aBody + close + "</body></html>", "text/html");
         }
-
-        /// <summary>The e-mail a product (by udn) is registered to, or null.</summary>
-        public string Owner(string aUdn)
-        {
-            lock (iLock)
-            {
-                return iOwners.TryGetValue(aUdn, out var owner) ? owner : null;
-            }
-        }
     }
 }

@@ -113,29 +113,28 @@ namespace Internet
 
         private WebReply Search(WebRequest aRequest)
         {
-            var query = (aRequest["query"] ?? string.Empty).ToLowerInvariant();
+            var query = aRequest["query"] ?? string.Empty;
             if (query.Length == 0)
             {
                 return Error(400, "query is required");
             }
-            Func<JToken[], bool> matches = aFields => aFields.Any(f => ((string)f ?? string.Empty).ToLowerInvariant().Contains(query));
             var type = aRequest["type"];
             var result = new JObject { ["query"] = aRequest["query"] };
             if (type == null || type == "albums")
             {
-                result["albums"] = Page(Albums.Where(a => matches(new[] { a["title"], ArtistOf(a)["name"] })).Select(AlbumJson), aRequest);
+                result["albums"] = Page(Albums.Where(a => Matches(a["title"], query) || Matches(ArtistOf(a)["name"], query)).Select(AlbumJson), aRequest);
             }
             if (type == null || type == "artists")
             {
-                result["artists"] = Page(Artists.Where(a => matches(new[] { a["name"] })), aRequest);
+                result["artists"] = Page(Artists.Where(a => Matches(a["name"], query)), aRequest);
             }
             if (type == null || type == "tracks")
             {
-                result["tracks"] = Page(Tracks.Where(t => matches(new[] { t.Track["title"], ArtistOf(t.Album)["name"] })).Select(t => TrackJson(t.Track, t.Album)), aRequest);
+                result["tracks"] = Page(Tracks.Where(t => Matches(t.Track["title"], query) || Matches(ArtistOf(t.Album)["name"], query)).Select(t => TrackJson(t.Track, t.Album)), aRequest);
             }
             if (type == null || type == "playlists")
             {
-                result["playlists"] = Page(iPlaylists.Where(p => (bool)p["is_public"] && matches(new[] { p["name"], p["description"] })).Select(PlaylistJson), aRequest);
+                result["playlists"] = Page(iPlaylists.Where(p => (bool)p["is_public"] && (Matches(p["name"], query) || Matches(p["description"], query))).Select(PlaylistJson), aRequest);
             }
             return WebReply.Json(result);
         }
@@ -312,8 +311,7 @@ namespace Internet
         private static JObject Page(IEnumerable<JObject> aItems, WebRequest aRequest)
         {
             var items = aItems.ToList();
-            var offset = int.TryParse(aRequest["offset"], out var o) ? Math.Max(0, o) : 0;
-            var limit = int.TryParse(aRequest["limit"], out var l) ? Math.Max(0, l) : 50;
+            var (offset, limit) = aRequest.Window(50);
             return new JObject
             {
                 ["total"] = items.Count, ["limit"] = limit, ["offset"] = offset,

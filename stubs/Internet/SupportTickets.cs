@@ -49,7 +49,7 @@ namespace Internet
 
         private WebReply Create(WebRequest aRequest)
         {
-            var ticket = TryJson(aRequest) as JObject;
+            var ticket = aRequest.TryJson() as JObject;
             foreach (var field in new[] { "installId", "email", "comments" })
             {
                 if (string.IsNullOrWhiteSpace((string)ticket?[field]))
@@ -69,7 +69,7 @@ namespace Internet
 
         private WebReply DeviceLog(WebRequest aRequest)
         {
-            var json = TryJson(aRequest) as JObject;
+            var json = aRequest.TryJson() as JObject;
             var ticketId = aRequest.Query.TryGetValue("id", out var id) ? id : (string)json?["id"];
             if (ticketId == null || !iTickets.TryGetValue(ticketId, out var ticket))
             {
@@ -83,18 +83,6 @@ namespace Internet
                 ["log"] = json?["log"] ?? aRequest.Body,
             });
             return WebReply.Json(new JObject { ["id"] = logId, ["ticket"] = ticketId }, 201);
-        }
-
-        private static JToken TryJson(WebRequest aRequest)
-        {
-            try
-            {
-                return aRequest.Json;
-            }
-            catch (Newtonsoft.Json.JsonException)
-            {
-                return null;
-            }
         }
     }
 }

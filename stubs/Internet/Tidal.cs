@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -25,28 +24,21 @@ namespace Internet
         private readonly Dictionary<string, (JObject User, DateTime Expiry)> iAccessTokens = new Dictionary<string, (JObject, DateTime)>();
         private readonly Dictionary<string, JObject> iRefreshTokens = new Dictionary<string, JObject>();
         private readonly List<JObject> iPlaylists;
+        private readonly TimeSpan iTokenLifetime;
         private int iNextId = 100;
 
         public Tidal()
         {
             iPlaylists = iData["playlists"].Cast<JObject>().ToList();
+            iTokenLifetime = TimeSpan.FromSeconds((int)iData["tokenLifetime"]);
         }
 
         public override IEnumerable<string> Hosts => new[] { "api.tidal.com", "auth.tidal.com", "login.tidal.com", "link.tidal.com" };
-
-        /// <summary>
-        /// Every access token handed out ends after this time; tests may shorten it.
-        /// </summary>
-        public TimeSpan TokenLifetime { get; set; }
 
         public override WebReply Handle(WebRequest aRequest)
         {
             lock (iLock)
             {
-                if (TokenLifetime == TimeSpan.Zero)
-                {
-                    TokenLifetime = TimeSpan.FromSeconds((int)iData["tokenLifetime"]);
-                }
                 var path = aRequest.Path;
                 if (path == "/v1/oauth2/token" && aRequest.Method == "POST")
                 {
@@ -84,12 +76,12 @@ namespace Internet
             }
             if (aRequest.Method != "POST")
             {
-                return Form("Sign in to TIDAL");
+                return WebReply.SignInForm("Sign in to TIDAL");
             }
             var user = SignIn(aRequest);
             if (user == null)
             {
-                return Form("Wrong user name or password", 401);
+                return WebReply.SignInForm("Wrong user name or password", 401);
             }
             var code = NewSecret();
             iCodes[code] = new JObject
@@ -124,12 +116,12 @@ namespace Internet
         {
             if (aRequest.Method != "POST")
             {
-                return Form("Sign in to link your device");
+                return WebReply.SignInForm("Sign in to link your device");
             }
             var user = SignIn(aRequest);
             if (user == null)
             {
-                return Form("Wrong user name or password", 401);
+                return WebReply.SignInForm("Wrong user name or password", 401);
             }
             aDevice["user"] = user["id"];
             return WebReply.Text("<html><body>Your device is linked.</body></html>", "text/html");
@@ -146,8 +138,7 @@ namespace Internet
                         return OAuthError("invalid_grant", "Unknown or used code");
                     }
                     iCodes.Remove(aRequest["code"]);
-                    var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(aRequest["code_verifier"] ?? string.Empty)))
-                        .Split('=')[0].Replace('+', '-').Replace('/', '_');
+                    var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(aRequest["code_verifier"] ?? string.Empty)));
                     if ((string)code["client_id"] != aRequest["client_id"] || (string)code["redirect_uri"] != aRequest["redirect_uri"] || (string)code["challenge"] != challenge)
                     {
                         return OAuthError("invalid_grant", "The code does not belong to this request");
@@ -182,11 +173,11 @@ namespace Internet
         private WebReply Tokens(JObject aUser, string aRefreshToken)
         {
             var access = NewSecret();
-            iAccessTokens[access] = (aUser, DateTime.UtcNow + TokenLifetime);
+            iAccessTokens[access] = (aUser, DateTime.UtcNow + iTokenLifetime);
             iRefreshTokens[aRefreshToken] = aUser;
             return WebReply.Json(new JObject
             {
-                ["access_token"] = access, ["refresh_token"] = aRefreshToken, ["token_type"] = "Bearer", ["expires_in"] = (int)TokenLifetime.TotalSeconds,
+                ["access_token"] = access, ["refresh_token"] = aRefreshToken, ["token_type"] = "Bearer", ["expires_in"] = (int)iTokenLifetime.TotalSeconds,
                 ["user"] = new JObject { ["userId"] = aUser["id"], ["username"] = aUser["username"], ["countryCode"] = aUser["countryCode"] }
             });
         }
@@ -194,8 +185,7 @@ namespace Internet
         private bool Bearer(WebRequest aRequest, out JObject aUser)
         {
             aUser = null;
-            aRequest.Headers.TryGetValue("Authorization", out var header);
-            if (header == null || !header.StartsWith("Bearer ") || !iAccessTokens.TryGetValue(header.Substring(7), out var token) || token.Expiry < DateTime.UtcNow)
+            if (!iAccessTokens.TryGetValue(aRequest.BearerToken ?? string.Empty, out var token) || token.Expiry < DateTime.UtcNow)
             {
                 return false;
             }
@@ -206,12 +196,6 @@ namespace Internet
         private JObject SignIn(WebRequest aRequest)
         {
             return iData["users"].Cast<JObject>().FirstOrDefault(u => (string)u["username"] == aRequest["username"] && (string)u["password"] == aRequest["password"]);
-        }
-
-        private static WebReply Form(string aTitle, int aStatus = 200)
-        {
-            return WebReply.Text("<html><body><h1>" + WebUtility.HtmlEncode(aTitle) + "</h1><form method=\"post\">" +
-                "<input name=\"username\"/><input name=\"password\" type=\"password\"/><button type=\"submit\">Sign in</button></form></body></html>", "text/html", aStatus);
         }
 
         private static string NewSecret()
@@ -278,14 +262,13 @@ namespace Internet
                 case "playlists":
                     return PlaylistCall(aRequest, id, aPath.Skip(2).ToArray(), aUser);
                 case "search" when get:
-                    var query = (aRequest["query"] ?? string.Empty).ToLowerInvariant();
-                    Func<JToken, bool> matches = f => ((string)f ?? string.Empty).ToLowerInvariant().Contains(query);
+                    var query = aRequest["query"] ?? string.Empty;
                     switch (id)
                     {
-                        case "albums": return Page(Albums.Where(a => matches(a["title"]) || matches(ArtistOf(a)["name"])).Select(AlbumJson), aRequest);
-                        case "artists": return Page(Artists.Where(a => matches(a["name"])).Select(ArtistJson), aRequest);
-                        case "tracks": return Page(Albums.SelectMany(a => TracksOf(a)).Where(t => matches(t["title"]) || matches(t["artist"]["name"])), aRequest);
-                        case "playlists": return Page(iPlaylists.Where(p => p["owner"] == null && (matches(p["title"]) || matches(p["description"]))).Select(PlaylistJson), aRequest);
+                        case "albums": return Page(Albums.Where(a => Matches(a["title"], query) || Matches(ArtistOf(a)["name"], query)).Select(AlbumJson), aRequest);
+                        case "artists": return Page(Artists.Where(a => Matches(a["name"], query)).Select(ArtistJson), aRequest);
+                        case "tracks": return Page(Albums.SelectMany(a => TracksOf(a)).Where(t => Matches(t["title"], query) || Matches(t["artist"]["name"], query)), aRequest);
+                        case "playlists": return Page(iPlaylists.Where(p => p["owner"] == null && (Matches(p["title"], query) || Matches(p["description"], query))).Select(PlaylistJson), aRequest);
                     }
                     return null;
             }
@@ -514,8 +497,7 @@ namespace Internet
         private static WebReply Page(IEnumerable<JObject> aItems, WebRequest aRequest)
         {
             var items = aItems.ToList();
-            var offset = int.TryParse(aRequest["offset"], out var o) ? Math.Max(0, o) : 0;
-            var limit = int.TryParse(aRequest["limit"], out var l) ? Math.Max(0, l) : 10;
+            var (offset, limit) = aRequest.Window(10);
             return WebReply.Json(new JObject
             {
                 ["limit"] = limit, ["offset"] = offset, ["totalNumberOfItems"] = items.Count,

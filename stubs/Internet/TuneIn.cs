@@ -6,7 +6,6 @@
 // folders; the changes need the user's password). Answered from data/tunein.json; the links it hands out
 // are TuneIn's own addresses. Outlines a signed-in user has among the presets say is_preset.
 // Presets and folders change in memory. A refused call says so in the head's status and fault.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -131,21 +130,20 @@ namespace Internet
 
         private WebReply Search(WebRequest aRequest, JObject aUser)
         {
-            var query = (aRequest["query"] ?? string.Empty).ToLowerInvariant();
+            var query = aRequest["query"] ?? string.Empty;
             if (query.Length == 0)
             {
                 return Reply(400, new JArray(), "query is required");
             }
-            Func<JToken, bool> matches = f => ((string)f ?? string.Empty).ToLowerInvariant().Contains(query);
             IEnumerable<JObject> found;
             if (aRequest["c"] == "artist")
             {
-                found = iData["stations"].Where(s => s["artists"].Any(matches)).Select(s => Outline((string)s["id"], aUser));
+                found = iData["stations"].Where(s => s["artists"].Any(a => Matches(a, query))).Select(s => Outline((string)s["id"], aUser));
             }
             else
             {
                 var kind = aRequest["types"] == "show" ? "shows" : "stations";
-                found = iData[kind].Where(s => matches(s["text"]) || matches(s["subtext"])).Select(s => Outline((string)s["id"], aUser));
+                found = iData[kind].Where(s => Matches(s["text"], query) || Matches(s["subtext"], query)).Select(s => Outline((string)s["id"], aUser));
             }
             var results = new JArray(found);
             if (results.Count == 0)

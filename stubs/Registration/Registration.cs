@@ -230,16 +230,11 @@ namespace peldevioRegistration
         }
 
         /// <summary>
-        /// A string member's text, or null; the parser gives a date string as a literal.
+        /// A string member's text, or null.
         /// </summary>
         private static string Text(JsonValue aValue)
         {
-            if (aValue is JsonString text)
-            {
-                return text.Value;
-            }
-            var literal = aValue as JsonLiteral;
-            return literal == null || literal.Text == "null" ? null : literal.Text.Trim('"');
+            return (aValue as JsonString)?.Value;
         }
 
         public void Dispose()

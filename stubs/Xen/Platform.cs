@@ -116,19 +116,7 @@ namespace CyreTro.Xen
     {
         public IEnumerable<INetworkInfoModel> GetAllNetworkInterfaces()
         {
-            var models = new List<INetworkInfoModel>();
-            foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
-            {
-                var address = adapter.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
-                models.Add(new NetworkInfoModel
-                {
-                    Name = adapter.Name,
-                    IPAddress = address?.Address.ToString(),
-                    SubnetMask = address?.IPv4Mask.ToString(),
-                    MacAddress = adapter.GetPhysicalAddress().ToString(),
-                });
-            }
-            return models;
+            return NetworkInterface.GetAllNetworkInterfaces().Select(Model).ToList<INetworkInfoModel>();
         }
 
         // The first adapter that is up, is not the loopback and has an IPv4 address.
@@ -136,9 +124,21 @@ namespace CyreTro.Xen
         {
             get
             {
-                var up = NetworkInterface.GetAllNetworkInterfaces().Where(a => a.OperationalStatus == OperationalStatus.Up && a.NetworkInterfaceType != NetworkInterfaceType.Loopback).Select(a => a.Name).ToList();
-                return GetAllNetworkInterfaces().FirstOrDefault(m => m.IPAddress != null && up.Contains(m.Name));
+                return NetworkInterface.GetAllNetworkInterfaces().Where(a => a.OperationalStatus == OperationalStatus.Up && a.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                    .Select(Model).FirstOrDefault(m => m.IPAddress != null);
             }
+        }
+
+        private static NetworkInfoModel Model(NetworkInterface aAdapter)
+        {
+            var address = aAdapter.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+            return new NetworkInfoModel
+            {
+                Name = aAdapter.Name,
+                IPAddress = address?.Address.ToString(),
+                SubnetMask = address?.IPv4Mask.ToString(),
+                MacAddress = aAdapter.GetPhysicalAddress().ToString(),
+            };
         }
     }
 

@@ -217,9 +217,20 @@ namespace CyreTro.Os.App
 
     public static class JsonParser
     {
+        /// <summary>
+        /// Parses as JToken.Parse does, but text that looks like a date stays a string.
+        /// </summary>
         public static JsonValue Parse(string aJson)
         {
-            return JsonValue.FromToken(JToken.Parse(aJson));
+            using (var reader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(aJson)) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })
+            {
+                var token = JToken.ReadFrom(reader);
+                while (reader.Read())
+                {
+                    // Only comments may follow the value; other text makes the reader throw.
+                }
+                return JsonValue.FromToken(token);
+            }
         }
     }
 }

@@ -47,7 +47,7 @@ namespace AppTests.Tidal
             {
                 var uri = new Uri(aUrl);
                 var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = kUser, ["password"] = aPassword });
-                return await browser.PostAsync(aServer.Url(uri.Host) + uri.PathAndQuery.TrimStart('/'), form);
+                return await browser.PostAsync(aServer.Url(uri), form);
             }
         }
 

@@ -36,7 +36,7 @@ namespace AppTests
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage aRequest, CancellationToken aCancellationToken)
             {
-                aRequest.RequestUri = new Uri(iServer.Url(aRequest.RequestUri.Host) + aRequest.RequestUri.PathAndQuery.TrimStart('/'));
+                aRequest.RequestUri = new Uri(iServer.Url(aRequest.RequestUri));
                 return base.SendAsync(aRequest, aCancellationToken);
             }
         }

@@ -14,32 +14,18 @@ namespace Ralvivel.MediaEndpoint
     /// page by page as the snapshot is read. Each query cancels the one before it; its snapshot
     /// replaces Snapshot on the watchable thread before the caller is called back.
     /// </summary>
-    internal class RalvivelMediaEndpointSession : IMediaEndpointSession
+    internal class RalvivelMediaEndpointSession : MediaEndpointSessionBase, IMediaEndpointSession
     {
         private readonly ITagManager tagManager;
-        private readonly IWatchableThread thread;
         private readonly IRalvivelClient client;
         private readonly RalvivelMediaDatumFactory datumFactory;
-        private readonly DisposeHandler disposeHandler;
-
-        private System.Action<Exception> errorAction;
-        private IWatchableSnapshot<IMediaDatum> snapshot;
-        private CancellationTokenSource cancellationTokenSource;
 
         public RalvivelMediaEndpointSession(ITagManager tagManager, IWatchableThread thread, IRalvivelClient client, RalvivelMediaDatumFactory datumFactory)
+            : base(thread)
         {
             this.tagManager = tagManager;
-            this.thread = thread;
             this.client = client;
             this.datumFactory = datumFactory;
-            this.disposeHandler = new DisposeHandler();
-        }
-
-        public IWatchableSnapshot<IMediaDatum> Snapshot => this.snapshot;
-
-        public System.Action<Exception> Error
-        {
-            set { this.errorAction = value; }
         }
 
         /// <summary>
@@ -48,11 +34,11 @@ namespace Ralvivel.MediaEndpoint
         public void List(ITag aTag, System.Action aCallback)
         {
             var token = this.Restart();
-            this.Show(async () =>
+            this.Show<IMediaDatum>(async () =>
             {
                 var entries = await this.client.GetRootBrowseTree(token);
                 return new ListSnapshot<IMediaDatum>(entries.Select(this.datumFactory.CreateContainer).ToList());
-            }, token, aCallback);
+            }, d => d, token, aCallback);
         }
 
         public void Browse(IMediaDatum aDatum, System.Action aCallback)
@@ -104,19 +90,12 @@ namespace Ralvivel.MediaEndpoint
             throw new NotSupportedException();
         }
 
-        public void Dispose()
-        {
-            this.disposeHandler.Dispose();
-            this.cancellationTokenSource?.Cancel();
-            this.cancellationTokenSource = null;
-        }
-
         /// <summary>
         /// A container's entries; one that can page is fetched a range at a time as it is read.
         /// </summary>
         private void ShowContents(Task<IRalvivelObject> aFetch, CancellationToken aToken, System.Action aCallback)
         {
-            this.Show(async () =>
+            this.Show<IMediaDatum>(async () =>
             {
                 var container = (await aFetch).AsBrowsable();
                 if (container?.BrowseContent == null)
@@ -127,51 +106,7 @@ namespace Ralvivel.MediaEndpoint
                 return contents.CanPage
                     ? new PagingRalvivelSnapshot(this.client, contents, this.datumFactory.CreateContainer)
                     : (ISnapshot<IMediaDatum>)new ListSnapshot<IMediaDatum>(contents.Entries.Select(this.datumFactory.CreateContainer).ToList());
-            }, aToken, aCallback);
-        }
-
-        private CancellationToken Restart()
-        {
-            this.thread.Assert();
-
-            this.cancellationTokenSource?.Cancel();
-            this.cancellationTokenSource = new CancellationTokenSource();
-            return this.cancellationTokenSource.Token;
-        }
-
-        /// <summary>
-        /// Back on the watchable thread, unless superseded or disposed, the fetched snapshot becomes
-        /// the session's and the caller is called back; a failure goes to Error instead.
-        /// </summary>
-        private void Show(Func<Task<ISnapshot<IMediaDatum>>> aFetch, CancellationToken aToken, System.Action aCallback)
-        {
-            aFetch().ContinueWith(t => this.thread.Schedule(() =>
-            {
-                if (aToken.IsCancellationRequested)
-                {
-                    return;
-                }
-
-                if (!t.IsCompletedSuccessfully)
-                {
-                    this.OnError(t.Exception?.GetBaseException() ?? new TaskCanceledException());
-                    return;
-                }
-
-                this.disposeHandler.WhenNotDisposed(() =>
-                {
-                    this.snapshot = new WatchableSnapshot<IMediaDatum>(this.thread, t.Result, d => d, this.OnError, () => { });
-                    aCallback();
-                });
-            }), TaskScheduler.Default);
-        }
-
-        private void OnError(Exception aException)
-        {
-            this.thread.Schedule(() =>
-            {
-                this.disposeHandler.WhenNotDisposed(() => this.errorAction?.Invoke(aException.GetBaseException()));
-            });
+            }, d => d, aToken, aCallback);
         }
     }
 }

@@ -37,7 +37,6 @@ namespace CyreTro.MediaEndpoint.Support
     /// </summary>
     public class WatchableSnapshot<T> : IWatchableSnapshot<IMediaDatum>
     {
-        private readonly IWatchableThread iThread;
         private readonly ISnapshot<T> iSnapshot;
         private readonly Func<T, IMediaDatum> iFactory;
         private readonly Action<Exception> iErrorCallback;
@@ -45,7 +44,6 @@ namespace CyreTro.MediaEndpoint.Support
 
         public WatchableSnapshot(IWatchableThread aThread, ISnapshot<T> aSnapshot, Func<T, IMediaDatum> aFactory, Action<Exception> aErrorCallback, Action aModifiedCallback)
         {
-            iThread = aThread;
             iSnapshot = aSnapshot;
             iFactory = aFactory;
             iErrorCallback = aErrorCallback;

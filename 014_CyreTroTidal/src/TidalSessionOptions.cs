@@ -7,8 +7,7 @@ namespace CyreTro.Tidal
 
     /// <summary>
     /// BaseUri starts at the address of the chosen API version; the REST client is built on it and
-    /// every request URL is relative to it. SessionId names this session, TokenId the stored token
-    /// it signs in with.
+    /// every request URL is relative to it.
     /// </summary>
     public class TidalSessionOptions
     {
@@ -16,14 +15,10 @@ namespace CyreTro.Tidal
         {
             BaseUri = kDefaultBaseUri;
             ImageResourcesBaseUri = kImageResourcesBaseUri;
-            SessionId = aSessionId;
-            TokenId = aTokenId;
         }
 
         public string BaseUri { get; set; }
         public string ImageResourcesBaseUri { get; set; }
-        public string SessionId { get; }
-        public string TokenId { get; }
 
         /// <summary>
         /// The two API bases must end with "/" because paths are appended by plain concatenation;

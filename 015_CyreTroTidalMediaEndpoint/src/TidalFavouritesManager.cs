@@ -42,7 +42,7 @@ namespace CyreTro.Tidal.MediaEndpoint
         /// </summary>
         public override bool CanFavourite(IMediaDatum datum)
         {
-            return datum != null && iSupport.Supports(datum) && iSupport.GetDatumType(datum) != EDatumType.container && GetTypeFromDatum(datum) != null;
+            return datum != null && iSupport.Supports(datum) && GetTypeFromDatum(datum) != null;
         }
 
         public override bool IsFavourited(IMediaDatum datum)

@@ -16,7 +16,6 @@ namespace CyreTro.TuneIn.MediaEndpoint
         private readonly IStreamingServiceAuthenticator<TuneInCredentials> iAuthenticator;
         private readonly ITagManager iTagManager;
         private readonly IWatchableThread iThread;
-        private readonly ohLog.ILog iLog;
         private readonly IRestApi iRestApi;
         private readonly TuneInSessionOptions iOptions;
 
@@ -26,7 +25,6 @@ namespace CyreTro.TuneIn.MediaEndpoint
             iAuthenticator = aAuthenticator;
             iTagManager = aTagManager;
             iThread = aThread;
-            iLog = aLog;
             iRestApi = aRestApi;
             iOptions = aOptions;
         }
@@ -83,8 +81,6 @@ namespace CyreTro.TuneIn.MediaEndpoint
         public bool IsAuthenticated => iClient.IsAuthenticated;
 
         internal ITuneInFavouritesManager FavouritesManager => iFavouritesManager;
-
-        internal IFolderProvider FolderProvider => iFavouritesManager;
 
         public string Username
         {

@@ -76,7 +76,7 @@ namespace CyreTro.CalmRadio.MediaEndpoint
 
         public void CreateSession(string aId, Action<IMediaEndpointSession> aCallback, string[] aLocale)
         {
-            var session = new CalmRadioMediaEndpointSession(iTagManager, iWatchableThread, iClient, kId);
+            var session = new CalmRadioMediaEndpointSession(iTagManager, iWatchableThread, iClient, iSupport);
             iWatchableThread.Schedule(() => aCallback(session));
         }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 using CyreTro.MediaEndpoint.Support;
 using CyreTro.Os.App;
@@ -15,34 +13,20 @@ namespace CyreTro.CalmRadio.MediaEndpoint
     /// cancels the one before it; its snapshot replaces Snapshot on the watchable thread before the
     /// caller is called back.
     /// </summary>
-    class CalmRadioMediaEndpointSession : IMediaEndpointSession
+    class CalmRadioMediaEndpointSession : MediaEndpointSessionBase, IMediaEndpointSession
     {
         internal const string kCategory = "category";
 
         readonly ITagManager iTagManager;
-        readonly IWatchableThread iWatchableThread;
         readonly CalmRadioClient iClient;
         readonly IBrowseTreeSupport iSupport;
-        readonly DisposeHandler iDisposeHandler;
 
-        Action<Exception> iErrorAction;
-        IWatchableSnapshot<IMediaDatum> iSnapshot;
-        CancellationTokenSource iCancellationTokenSource;
-
-        public CalmRadioMediaEndpointSession(ITagManager aTagManager, IWatchableThread aWatchableThread, CalmRadioClient aClient, string aRootId)
+        public CalmRadioMediaEndpointSession(ITagManager aTagManager, IWatchableThread aWatchableThread, CalmRadioClient aClient, IBrowseTreeSupport aSupport)
+            : base(aWatchableThread)
         {
             iTagManager = aTagManager;
-            iWatchableThread = aWatchableThread;
             iClient = aClient;
-            iSupport = new BrowseTreeSupport(aRootId, aTagManager);
-            iDisposeHandler = new DisposeHandler();
-        }
-
-        public IWatchableSnapshot<IMediaDatum> Snapshot => iSnapshot;
-
-        public Action<Exception> Error
-        {
-            set { iErrorAction = value; }
+            iSupport = aSupport;
         }
 
         /// <summary>
@@ -90,13 +74,6 @@ namespace CyreTro.CalmRadio.MediaEndpoint
             throw new NotSupportedException();
         }
 
-        public void Dispose()
-        {
-            iDisposeHandler.Dispose();
-            iCancellationTokenSource?.Cancel();
-            iCancellationTokenSource = null;
-        }
-
         IMediaDatum CreateCategory(ICategory aCategory)
         {
             var datum = iSupport.CreateContainer(null, kCategory, aCategory.Id, iTagManager.Container.Title);
@@ -132,50 +109,6 @@ namespace CyreTro.CalmRadio.MediaEndpoint
                 return aPath ?? string.Empty;
             }
             return iClient.ArtworkServer.TrimEnd('/') + "/" + aPath.TrimStart('/');
-        }
-
-        CancellationToken Restart()
-        {
-            iWatchableThread.Assert();
-
-            iCancellationTokenSource?.Cancel();
-            iCancellationTokenSource = new CancellationTokenSource();
-            return iCancellationTokenSource.Token;
-        }
-
-        /// <summary>
-        /// Fetches the snapshot and, back on the watchable thread and unless superseded or disposed,
-        /// makes it the session's snapshot and calls back; a failure goes to Error instead.
-        /// </summary>
-        void Show<T>(Func<Task<ISnapshot<T>>> aFetch, Func<T, IMediaDatum> aCreate, CancellationToken aToken, Action aCallback)
-        {
-            aFetch().ContinueWith(t => iWatchableThread.Schedule(() =>
-            {
-                if (aToken.IsCancellationRequested)
-                {
-                    return;
-                }
-
-                if (!t.IsCompletedSuccessfully)
-                {
-                    OnError(t.Exception?.GetBaseException() ?? new TaskCanceledException());
-                    return;
-                }
-
-                iDisposeHandler.WhenNotDisposed(() =>
-                {
-                    iSnapshot = new WatchableSnapshot<T>(iWatchableThread, t.Result, aCreate, OnError, () => { });
-                    aCallback();
-                });
-            }), TaskScheduler.Default);
-        }
-
-        void OnError(Exception aException)
-        {
-            iWatchableThread.Schedule(() =>
-            {
-                iDisposeHandler.WhenNotDisposed(() => iErrorAction?.Invoke(aException.GetBaseException()));
-            });
         }
     }
 }

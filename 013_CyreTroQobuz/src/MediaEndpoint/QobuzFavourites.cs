@@ -78,19 +78,8 @@ namespace CyreTro.Qobuz.MediaEndpoint
 
         static Task<HashSet<string>> Ids<T>(Task<ISnapshot<T>> aSnapshot, Func<T, string> aId)
         {
-            return aSnapshot.ContinueWith(t =>
-            {
-                var ids = new TaskCompletionSource<HashSet<string>>();
-                if (t.Result.Total == 0)
-                {
-                    ids.SetResult(new HashSet<string>());
-                }
-                else
-                {
-                    t.Result.Read(0, t.Result.Total, CancellationToken.None, f => ids.TrySetResult(new HashSet<string>(f.Data.Select(aId))), e => ids.TrySetException(e), () => { });
-                }
-                return ids.Task;
-            }, TaskScheduler.Default).Unwrap();
+            return aSnapshot.ContinueWith(t => t.Result.ReadChunked(t.Result.Total, CancellationToken.None), TaskScheduler.Default).Unwrap()
+                .ContinueWith(t => new HashSet<string>(t.Result.Select(aId)), TaskScheduler.Default);
         }
     }
 }

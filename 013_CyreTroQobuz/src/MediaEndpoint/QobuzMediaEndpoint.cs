@@ -17,6 +17,7 @@ namespace CyreTro.Qobuz.MediaEndpoint
         readonly IWatchableThread iWatchableThread;
         readonly QobuzClient iClient;
         readonly Func<string[], ILocalisation> iLocalisation;
+        readonly QobuzMediaDatumFactory iFactory;
         readonly QobuzFavourites iFavourites;
 
         public QobuzMediaEndpoint(ITagManager aTagManager, IWatchableThread aWatchableThread, QobuzClient aClient, Func<string[], ILocalisation> aLocalisation)
@@ -25,7 +26,8 @@ namespace CyreTro.Qobuz.MediaEndpoint
             iWatchableThread = aWatchableThread;
             iClient = aClient;
             iLocalisation = aLocalisation;
-            iFavourites = new QobuzFavourites(aWatchableThread, aClient, new QobuzMediaDatumFactory(kId, aTagManager).Support, () => EventFavouritesChanged?.Invoke(this, EventArgs.Empty));
+            iFactory = new QobuzMediaDatumFactory(kId, aTagManager);
+            iFavourites = new QobuzFavourites(aWatchableThread, aClient, iFactory.Support, () => EventFavouritesChanged?.Invoke(this, EventArgs.Empty));
         }
 
         public event EventHandler EventFavouritesChanged;
@@ -46,7 +48,7 @@ namespace CyreTro.Qobuz.MediaEndpoint
 
         public void CreateSession(string aId, Action<IMediaEndpointSession> aCallback, string[] aLocale)
         {
-            var session = new QobuzMediaEndpointSession(iTagManager, iWatchableThread, iClient, new QobuzMediaDatumFactory(kId, iTagManager), iLocalisation(aLocale));
+            var session = new QobuzMediaEndpointSession(iTagManager, iWatchableThread, iClient, iFactory, iLocalisation(aLocale));
             iWatchableThread.Schedule(() => aCallback(session));
         }
 

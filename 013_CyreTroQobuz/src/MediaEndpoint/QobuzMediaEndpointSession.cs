@@ -12,7 +12,7 @@ namespace CyreTro.Qobuz.MediaEndpoint
     /// Browses Qobuz through a QobuzClient. Each query cancels the one before it; its snapshot
     /// replaces Snapshot on the watchable thread before the caller is called back.
     /// </summary>
-    class QobuzMediaEndpointSession : IMediaEndpointSession
+    class QobuzMediaEndpointSession : MediaEndpointSessionBase, IMediaEndpointSession
     {
         // Featured album lists are keyed by the service's own slug.
         internal const string kNewReleases = "new-releases";
@@ -29,32 +29,18 @@ namespace CyreTro.Qobuz.MediaEndpoint
         internal const string kPurchasedTracks = "purchased-tracks";
 
         readonly ITagManager iTagManager;
-        readonly IWatchableThread iWatchableThread;
         readonly QobuzClient iClient;
         readonly QobuzMediaDatumFactory iFactory;
         readonly ILocalisation iLocalisation;
-        readonly DisposeHandler iDisposeHandler;
-
-        Action<Exception> iErrorAction;
-        IWatchableSnapshot<IMediaDatum> iSnapshot;
-        CancellationTokenSource iCancellationTokenSource;
 
         public QobuzMediaEndpointSession(ITagManager aTagManager, IWatchableThread aWatchableThread, QobuzClient aClient,
                                          QobuzMediaDatumFactory aFactory, ILocalisation aLocalisation)
+            : base(aWatchableThread)
         {
             iTagManager = aTagManager;
-            iWatchableThread = aWatchableThread;
             iClient = aClient;
             iFactory = aFactory;
             iLocalisation = aLocalisation;
-            iDisposeHandler = new DisposeHandler();
-        }
-
-        public IWatchableSnapshot<IMediaDatum> Snapshot => iSnapshot;
-
-        public Action<Exception> Error
-        {
-            set { iErrorAction = value; }
         }
 
         /// <summary>
@@ -152,13 +138,6 @@ namespace CyreTro.Qobuz.MediaEndpoint
             throw new NotSupportedException();
         }
 
-        public void Dispose()
-        {
-            iDisposeHandler.Dispose();
-            iCancellationTokenSource?.Cancel();
-            iCancellationTokenSource = null;
-        }
-
         void BrowseList(IMediaDatum aDatum, string aList, CancellationToken aToken, Action aCallback)
         {
             switch (aList)
@@ -195,61 +174,6 @@ namespace CyreTro.Qobuz.MediaEndpoint
                     Do.Assert(false, "Unknown Qobuz list " + aList);
                     break;
             }
-        }
-
-        CancellationToken Restart()
-        {
-            iWatchableThread.Assert();
-
-            iCancellationTokenSource?.Cancel();
-            iCancellationTokenSource = new CancellationTokenSource();
-            return iCancellationTokenSource.Token;
-        }
-
-        /// <summary>
-        /// Fetches the snapshot and, back on the watchable thread and unless superseded or disposed,
-        /// makes it the session's snapshot and calls back; a failure goes to Error instead.
-        /// </summary>
-        void Show<T>(Func<Task<ISnapshot<T>>> aFetch, Func<T, IMediaDatum> aCreate, CancellationToken aToken, Action aCallback)
-        {
-            Task<ISnapshot<T>> task;
-            try
-            {
-                // The user's lists throw at once when the session is not signed in.
-                task = aFetch();
-            }
-            catch (Exception e)
-            {
-                task = Task.FromException<ISnapshot<T>>(e);
-            }
-
-            task.ContinueWith(t => iWatchableThread.Schedule(() =>
-            {
-                if (aToken.IsCancellationRequested)
-                {
-                    return;
-                }
-
-                if (!t.IsCompletedSuccessfully)
-                {
-                    OnError(t.Exception?.GetBaseException() ?? new TaskCanceledException());
-                    return;
-                }
-
-                iDisposeHandler.WhenNotDisposed(() =>
-                {
-                    iSnapshot = new WatchableSnapshot<T>(iWatchableThread, t.Result, aCreate, OnError, () => { });
-                    aCallback();
-                });
-            }), TaskScheduler.Default);
-        }
-
-        void OnError(Exception aException)
-        {
-            iWatchableThread.Schedule(() =>
-            {
-                iDisposeHandler.WhenNotDisposed(() => iErrorAction?.Invoke(aException.GetBaseException()));
-            });
         }
     }
 }

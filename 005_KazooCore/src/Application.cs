@@ -178,9 +178,8 @@ namespace Kazoo.Core
             topology1?.Dispose();
             topologyNetwork?.Dispose();
 
-            // iSupport is disposed after the model and topologies that were built from it. The model
-            // was built on the watchable thread and is taken down there too.
-            iThread.Execute(() => iModel?.Dispose());
+            // iSupport is disposed after the model and topologies that were built from it.
+            iModel?.Dispose();
             iSupport.Dispose();
 
             iSendAnonymousStatisticsWatcher.Dispose();

@@ -1,4 +1,3 @@
-using System;
 using Kazoo.Core.Controllers;
 using Kazoo.Core.Models;
 using MvvmCross.Platform;
@@ -12,12 +11,6 @@ namespace Kazoo.Core
     /// </summary>
     public abstract class MediaEndpointBrowseViewModel : MediaEndpointViewModel<MediaEndpointNavigationParameters>
     {
-        /// <summary>
-        /// A watcher a subclass keeps while the screen lives; disposed with it.
-        /// </summary>
-        protected IDisposable iEndpointWatcher;
-        private bool disposed;
-
         protected MediaEndpointBrowseViewModel(IModel aModel)
             : base(aModel)
         {
@@ -26,18 +19,6 @@ namespace Kazoo.Core
         protected override SessionController CreateSessionController(IUpdateableSessionModel<IMediaDatum> aUpdatableSessionModel, IProxyMediaEndpoint aMediaEndpoint)
         {
             return new SessionBrowseController(iId, aUpdatableSessionModel, aMediaEndpoint, iDatum, new string[] { Mvx.Resolve<ILocalisedTextProvider>().Language }, SessionError);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-
-            if (disposing && !disposed)
-            {
-                disposed = true;
-                iEndpointWatcher?.Dispose();
-                iEndpointWatcher = null;
-            }
         }
     }
 }

@@ -3,18 +3,21 @@ using CyreTro.Os.App;
 namespace Kazoo.Core
 {
     /// <summary>
-    /// The TIDAL endpoint's tab and list titles, from the app's localised texts.
+    /// The tab and list titles the streaming endpoints share, from the app's localised texts; each
+    /// key is the service's prefix followed by the property name.
     /// </summary>
-    internal class TidalLocalisation : CyreTro.Tidal.MediaEndpoint.ILocalisation
+    internal abstract class ServiceLocalisation
     {
         private readonly ILocalisedTextProvider iText;
+        private readonly string iPrefix;
 
-        public TidalLocalisation(ILocalisedTextProvider aText)
+        protected ServiceLocalisation(ILocalisedTextProvider aText, string aPrefix)
         {
             iText = aText;
+            iPrefix = aPrefix;
         }
 
-        private string Text(string aKey, string aFallback) => iText?.Text("Tidal." + aKey, aFallback) ?? aFallback;
+        protected string Text(string aKey, string aFallback) => iText?.Text(iPrefix + aKey, aFallback) ?? aFallback;
 
         public string ArtistTab => Text(nameof(ArtistTab), "Artists");
         public string AlbumTab => Text(nameof(AlbumTab), "Albums");
@@ -25,6 +28,18 @@ namespace Kazoo.Core
         public string FavouritePlaylists => Text(nameof(FavouritePlaylists), "Favourite playlists");
         public string FavouriteTracks => Text(nameof(FavouriteTracks), "Favourite tracks");
         public string UserPlaylists => Text(nameof(UserPlaylists), "My playlists");
+    }
+
+    /// <summary>
+    /// The TIDAL endpoint's tab and list titles, from the app's localised texts.
+    /// </summary>
+    internal class TidalLocalisation : ServiceLocalisation, CyreTro.Tidal.MediaEndpoint.ILocalisation
+    {
+        public TidalLocalisation(ILocalisedTextProvider aText)
+            : base(aText, "Tidal.")
+        {
+        }
+
         public string NewAlbums => Text(nameof(NewAlbums), "New albums");
         public string NewPlaylists => Text(nameof(NewPlaylists), "New playlists");
         public string NewTracks => Text(nameof(NewTracks), "New tracks");
@@ -46,28 +61,15 @@ namespace Kazoo.Core
     /// <summary>
     /// The Qobuz endpoint's tab and list titles, from the app's localised texts.
     /// </summary>
-    internal class QobuzLocalisation : CyreTro.Qobuz.MediaEndpoint.ILocalisation
+    internal class QobuzLocalisation : ServiceLocalisation, CyreTro.Qobuz.MediaEndpoint.ILocalisation
     {
-        private readonly ILocalisedTextProvider iText;
-
         public QobuzLocalisation(ILocalisedTextProvider aText)
+            : base(aText, "Qobuz.")
         {
-            iText = aText;
         }
 
-        private string Text(string aKey, string aFallback) => iText?.Text("Qobuz." + aKey, aFallback) ?? aFallback;
-
-        public string ArtistTab => Text(nameof(ArtistTab), "Artists");
-        public string AlbumTab => Text(nameof(AlbumTab), "Albums");
-        public string PlaylistTab => Text(nameof(PlaylistTab), "Playlists");
-        public string TrackTab => Text(nameof(TrackTab), "Tracks");
-        public string FavouriteArtists => Text(nameof(FavouriteArtists), "Favourite artists");
-        public string FavouriteAlbums => Text(nameof(FavouriteAlbums), "Favourite albums");
-        public string FavouritePlaylists => Text(nameof(FavouritePlaylists), "Favourite playlists");
-        public string FavouriteTracks => Text(nameof(FavouriteTracks), "Favourite tracks");
         public string PurchasedAlbums => Text(nameof(PurchasedAlbums), "Purchased albums");
         public string PurchasedTracks => Text(nameof(PurchasedTracks), "Purchased tracks");
-        public string UserPlaylists => Text(nameof(UserPlaylists), "My playlists");
         public string DiscoverTab => Text(nameof(DiscoverTab), "Discover");
         public string PurchasedTab => Text(nameof(PurchasedTab), "Purchased");
         public string MyQobuzTab => Text(nameof(MyQobuzTab), "My Qobuz");

@@ -140,9 +140,17 @@ namespace StreamingService.OAuth
                 .SingleOrDefault(s => s.Id == this.serviceId)?
                 .Tokens?
                 .Where(t => t.IsLongLived)
-                .Where(t => this.availableTokens.Any(availableToken => t.Id == availableToken.TokenId + ":" + kAppId))
+                .Where(t => this.availableTokens.Any(availableToken => t.Id == PlayerTokenId(availableToken.TokenId)))
                 .Select(token => token.Id.Substring(0, token.Id.Length - kAppId.Length - 1))
                 .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The id the player knows a token by: the token's id followed by ":" and the app id.
+        /// </summary>
+        private static string PlayerTokenId(string tokenId)
+        {
+            return tokenId + ":" + kAppId;
         }
 
         public ECredentialsType Type => ECredentialsType.eOAuth;
@@ -164,7 +172,7 @@ namespace StreamingService.OAuth
                 this.tokenRegistry.Remove(this.token.ServiceId, this.token.TokenId);
             }
 
-            return this.proxyOAuth.ClearShortLivedToken(this.serviceId, tokenId + ":" + kAppId);
+            return this.proxyOAuth.ClearShortLivedToken(this.serviceId, PlayerTokenId(tokenId));
         }
 
         public Task<string> GetAccessToken(CancellationToken cancellationToken)

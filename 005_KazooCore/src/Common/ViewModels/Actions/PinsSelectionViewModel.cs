@@ -38,14 +38,10 @@ namespace Kazoo.Core.Common.ViewModels.Actions
     /// </summary>
     public class PinsSelectionViewModel : SnapshotViewModel<IMediaPreset, PinsSelectionViewModelParams>, IModalViewModel
     {
-        private const uint kPageSize = 20;
-        private const int kCacheSize = 5;
-
         private readonly IPinsController iPinsController;
         private readonly IDisposable iStateWatcher;
+        private ISnapshotReader<IMediaPreset> iReader;
         private IDisposable iSnapshotWatcher;
-        private SnapshotPager<IMediaPreset> iPager;
-        private VirtualSnapshot<IMediaPreset> iVirtualSnapshot;
         private PinsState iState;
         private bool iShuffle;
 
@@ -80,6 +76,13 @@ namespace Kazoo.Core.Common.ViewModels.Actions
         public IMvxCommand<int> CommandSelectSlot { get; private set; }
         public IMvxCommand CommandCancel { get; private set; }
 
+        protected override uint SnapshotPageSize => 20;
+
+        /// <summary>
+        /// A slot whose page is not read yet shows as null, like an empty slot.
+        /// </summary>
+        protected override IMediaPreset CreateDefaultItem() => null;
+
         protected override void OnInitialised()
         {
             base.OnInitialised();
@@ -88,8 +91,8 @@ namespace Kazoo.Core.Common.ViewModels.Actions
             RaisePropertyChanged(() => Metadata);
             RaisePropertyChanged(() => CanShuffle);
 
-            iSnapshotWatcher?.Dispose();
-            iSnapshotWatcher = iModel.PinsManager.Snapshot.CreateWatcher(SnapshotChanged);
+            iReader = CreateReader();
+            iSnapshotWatcher = iModel.PinsManager.Snapshot.CreateWatcher(iReader.UpdateSnapshot);
         }
 
         /// <summary>
@@ -113,25 +116,14 @@ namespace Kazoo.Core.Common.ViewModels.Actions
             }
         }
 
-        private void SnapshotChanged(IWatchableSnapshot<IMediaPreset> aSnapshot)
-        {
-            iVirtualSnapshot?.Dispose();
-            iPager?.Dispose();
-            iPager = new SnapshotPager<IMediaPreset>(iModel.WatchableThread, aSnapshot, kPageSize, kCacheSize, () => null, _ => { });
-            iVirtualSnapshot = new VirtualSnapshot<IMediaPreset>(iModel.WatchableThread, iPager, iModel.Log, _ => { });
-            UpdateSnapshot(iVirtualSnapshot, null);
-        }
-
         protected override void Dispose(bool aDisposing)
         {
             if (aDisposing)
             {
                 iSnapshotWatcher?.Dispose();
                 iSnapshotWatcher = null;
-                iVirtualSnapshot?.Dispose();
-                iVirtualSnapshot = null;
-                iPager?.Dispose();
-                iPager = null;
+                iReader?.Dispose();
+                iReader = null;
                 iStateWatcher.Dispose();
                 iPinsController.Dispose();
             }

@@ -65,10 +65,8 @@ namespace AppTests.CalmRadio
             // As the Calm Radio service builds it once the player reports its credentials.
             var authenticator = new CalmRadioCredentialsServiceAuthenticator(iThread, iPlayer, "calmlistener");
             var factory = new CalmRadioMediaEndpointFactory(authenticator, iTagManager, iThread, aLocale => null, iLog, Api(kBaseUri), Api("https://calmradio.com/player/"), "https://arts.calmradio.com");
-            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
-            factory.Create(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
 
-            using (var endpoint = SessionQueries.Wait(created.Task))
+            using (var endpoint = SessionQueries.Created(factory.Create))
             {
                 string[] tabs = null;
                 endpoint.FetchTabs(t => tabs = t.ToArray(), new[] { "en" });

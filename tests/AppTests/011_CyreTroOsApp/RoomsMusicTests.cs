@@ -18,19 +18,9 @@ namespace AppTests.Rooms
 network add server nas ""Stand-in NAS""
 wait";
 
-        private static Task<IMediaEndpointSession> Session(RoomsNetwork aNet, IProxyMediaEndpoint aEndpoint)
+        private static Task<List<IMediaDatum>> Query(RoomsNetwork aNet, IMediaEndpointSession aSession, Action<IMediaEndpointSession, Action> aQuery)
         {
-            var tcs = new TaskCompletionSource<IMediaEndpointSession>();
-            aNet.Do(() => aEndpoint.CreateSession("test", s => tcs.SetResult(s), new[] { "en" }));
-            return tcs.Task;
-        }
-
-        private static async Task<List<IMediaDatum>> Query(RoomsNetwork aNet, IMediaEndpointSession aSession, Action<IMediaEndpointSession, Action> aQuery)
-        {
-            var done = new TaskCompletionSource<bool>();
-            aNet.Do(() => aQuery(aSession, () => done.SetResult(true)));
-            await done.Task;
-            return await aNet.ReadAll(aSession.Snapshot);
+            return aNet.ReadAll(aSession.Query(aNet.Thread, c => aQuery(aSession, c)));
         }
 
         private static IProxyMediaEndpoint Endpoint(RoomsNetwork aNet)
@@ -53,7 +43,7 @@ wait";
 
         private static async Task<IEnumerable<IMediaDatum>> Album(RoomsNetwork aNet, IProxyMediaEndpoint aEndpoint, string aTitle)
         {
-            var session = await Session(aNet, aEndpoint);
+            var session = aEndpoint.Session(aNet.Thread);
             var album = (await Query(aNet, session, (s, c) => s.Match(aNet.Tags.Audio.Album, aTitle, c))).Single();
             using (var collector = new TrackCollector(aNet.Thread, new StandardTrackCollectorPolicy(aNet.Tags, 1000)))
             {
@@ -213,7 +203,7 @@ wait");
                 var endpoint = Endpoint(net);
                 net.Do(() => net.Media.SetLocal(endpoint.Id));
                 Assert.True(net.Read(() => net.Media.MusicEndpoint.Value.Enabled));
-                var session = await Session(net, endpoint);
+                var session = endpoint.Session(net.Thread);
                 var tags = net.Tags;
 
                 var artists = await Query(net, session, (s, c) => s.List(tags.Audio.Artist, c));

@@ -12,6 +12,17 @@ namespace AppTests
     /// </summary>
     public static class SessionQueries
     {
+        /// <summary>
+        /// The endpoint a factory's Create makes, waited for as a query is; its failure is thrown
+        /// (wrapped in an AggregateException).
+        /// </summary>
+        public static IProxyMediaEndpoint Created(Action<CancellationToken, Action<IProxyMediaEndpoint>, Action<Exception>> aCreate)
+        {
+            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
+            aCreate(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
+            return Wait(created.Task);
+        }
+
         public static IMediaEndpointSession Session(this IProxyMediaEndpoint aEndpoint, IWatchableThread aThread)
         {
             var done = new TaskCompletionSource<IMediaEndpointSession>();

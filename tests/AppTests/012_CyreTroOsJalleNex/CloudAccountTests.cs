@@ -58,10 +58,16 @@ namespace AppTests.JalleNex
         {
             var url = AuthenticationEndpointHelper.CreateAuthEndpointUrl(iServer.Url("www.vendor.example") + "auth/connect/authorize", iCsrf,
                                                                          "YOUR_CLIENT_ID", kRedirect, false, Guid.NewGuid(), aScopes ?? kScopes);
+            return await PostSignIn(url, aUser, aPassword);
+        }
+
+        // The web view's part: the sign-in page at aUrl, its form posted, the address it redirects to.
+        internal static async Task<Uri> PostSignIn(string aUrl, string aUser, string aPassword)
+        {
             using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
-                Assert.Contains("<form", await client.GetStringAsync(url));
-                var reply = await client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { { "username", aUser }, { "password", aPassword } }));
+                Assert.Contains("<form", await client.GetStringAsync(aUrl));
+                var reply = await client.PostAsync(aUrl, new FormUrlEncodedContent(new Dictionary<string, string> { { "username", aUser }, { "password", aPassword } }));
                 Assert.Equal(HttpStatusCode.Found, reply.StatusCode);
                 return reply.Headers.Location;
             }
@@ -73,20 +79,13 @@ namespace AppTests.JalleNex
             await Until(() => iAuthentication.Status.Value.IsLoggedIn);
         }
 
-        private T OnThread<T>(Func<T> aRead)
-        {
-            T value = default(T);
-            iThread.Execute(() => value = aRead());
-            return value;
-        }
-
         private async Task Until(Func<bool> aCondition)
         {
-            for (int i = 0; i < 250 && !OnThread(aCondition); i++)
+            for (int i = 0; i < 250 && !iRooms.Read(aCondition); i++)
             {
                 await Task.Delay(20);
             }
-            Assert.True(OnThread(aCondition));
+            Assert.True(iRooms.Read(aCondition));
         }
 
         [Fact]
@@ -114,7 +113,7 @@ namespace AppTests.JalleNex
             iAuthentication.Login(token);
             await Until(() => iAuthentication.Status.Value.IsLoggedIn);
 
-            Assert.Equal(new[] { token }, OnThread(() => seen.Where(s => s.IsLoggedIn).Select(s => s.BearerToken).ToArray()));
+            Assert.Equal(new[] { token }, iRooms.Read(() => seen.Where(s => s.IsLoggedIn).Select(s => s.BearerToken).ToArray()));
         }
 
         [Fact]
@@ -176,7 +175,7 @@ namespace AppTests.JalleNex
             await Until(() => State(watcher, "1001") == (ECloudAssociationState.Associated | ECloudAssociationState.ToCurrentUser) &&
                               State(watcher, "2002") == ECloudAssociationState.NotAssociated &&
                               State(watcher, "4242") == ECloudAssociationState.NotPresent);
-            Assert.True(OnThread(() => State(watcher, "1001").Value.IsAssociatedWithCurrentUser() && !State(watcher, "4242").Value.IsDeviceAvailable()));
+            Assert.True(iRooms.Read(() => State(watcher, "1001").Value.IsAssociatedWithCurrentUser() && !State(watcher, "4242").Value.IsDeviceAvailable()));
 
             iThread.Execute(() => { watcher.Dispose(); poller.Dispose(); });
             products.Dispose();
@@ -188,10 +187,10 @@ namespace AppTests.JalleNex
             var (poller, watcher, products) = await AccountAndNetwork();
             await Until(() => State(watcher, "2002") == ECloudAssociationState.NotAssociated && State(watcher, "4242") != null);
 
-            await OnThread(() => watcher.Devices.Value.First(d => d.ProductId == "2002")).Associate();
+            await iRooms.Read(() => watcher.Devices.Value.First(d => d.ProductId == "2002")).Associate();
             await Until(() => State(watcher, "2002").Value.IsAssociatedWithCurrentUser());
 
-            await OnThread(() => watcher.Devices.Value.First(d => d.ProductId == "4242")).Disassociate();
+            await iRooms.Read(() => watcher.Devices.Value.First(d => d.ProductId == "4242")).Disassociate();
             poller.CheckNow();
             await Until(() => State(watcher, "4242") == null && poller.Devices.Value.All(d => d.SerialNumber != "4242"));
 

@@ -60,9 +60,7 @@ namespace AppTests.Qobuz
             var api = Api();
             var options = new QobuzSessionOptions(((IPasswordCredentials)iPlayer.Credentials.Value).Data);
             var factory = new QobuzMediaEndpointFactory(new QobuzCredentialsServiceAuthenticator(iThread, api, iPlayer), iTagManager, iThread, aLocale => new Localisation(), iLog, api, options);
-            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
-            factory.Create(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
-            return SessionQueries.Wait(created.Task);
+            return SessionQueries.Created(factory.Create);
         }
 
         private static string Title(IMediaDatum aDatum, ITag aTag)

@@ -52,14 +52,22 @@ namespace AppTests.Tidal
         }
 
         /// <summary>
-        /// Signs in through the web login and looks the session up, as the app's authenticator does.
+        /// Signs in through the web login; the redirect's code is exchanged for the user's token.
         /// </summary>
-        internal static async Task<TidalCredentials> Credentials(InternetServer aServer)
+        internal static async Task<OAuthToken> Token(InternetServer aServer)
         {
             var handler = Handler(aServer);
             var redirect = await SignIn(aServer, handler.GetLoginUrl(), kPassword);
             Assert.True(handler.TryParseRedirectUrl(redirect.Headers.Location, out var code));
-            var token = await handler.GetInitialToken(code, CancellationToken.None);
+            return await handler.GetInitialToken(code, CancellationToken.None);
+        }
+
+        /// <summary>
+        /// Signs in through the web login and looks the session up, as the app's authenticator does.
+        /// </summary>
+        internal static async Task<TidalCredentials> Credentials(InternetServer aServer)
+        {
+            var token = await Token(aServer);
             using (var api = Api(aServer))
             {
                 var session = await api.Execute<JObject>(RestRequest.Get().WithUrl("sessions").AddHeader("Authorization", "Bearer " + token.AccessToken), CancellationToken.None);

@@ -64,15 +64,11 @@ namespace AppTests.TidalMediaEndpoint
         private async Task<IProxyMediaEndpoint> CreateEndpoint()
         {
             // As the TIDAL service builds it once the player holds a token.
-            var handler = TidalClientTests.Handler(iServer);
-            Assert.True(handler.TryParseRedirectUrl((await TidalClientTests.SignIn(iServer, handler.GetLoginUrl(), TidalClientTests.kPassword)).Headers.Location, out var code));
-            var token = await handler.GetInitialToken(code, CancellationToken.None);
+            var token = await TidalClientTests.Token(iServer);
             var options = new TidalSessionOptions(ETidalApi.V1, Guid.NewGuid().ToString(), "token");
             var api = new RestApi(options.BaseUri, new ohLog.Log(), "TIDAL", TidalClientTests.Http(iServer));
             var factory = new TidalMediaEndpointFactory(new TidalOAuthAuthenticator(api, new PlayerToken(token.AccessToken)), iTagManager, iThread, aLocale => new Texts(), new ohLog.Log(), api, options);
-            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
-            factory.Create(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
-            return await created.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            return SessionQueries.Created(factory.Create);
         }
 
         private string Title(IMediaDatum aDatum)

@@ -1,8 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
+using AppTests.JalleNex;
 using CyreTro.Os.JalleNex.DeviceAssociation;
 using Kazoo.Core;
 using Xunit;
@@ -11,18 +8,6 @@ namespace AppTests.App
 {
     public class AccountTests
     {
-        // The tab's web view: the sign-in page, the form posted, the address it is sent to.
-        private static Uri SignIn(string aLoginUrl, string aEmail, string aPassword)
-        {
-            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                Assert.Contains("<form", client.GetStringAsync(aLoginUrl).Result);
-                var reply = client.PostAsync(aLoginUrl, new FormUrlEncodedContent(new Dictionary<string, string> { { "username", aEmail }, { "password", aPassword } })).Result;
-                Assert.Equal(HttpStatusCode.Found, reply.StatusCode);
-                return reply.Headers.Location;
-            }
-        }
-
         private static ECloudAssociationState? State(SettingsLinnLabsTabViewModel aTab, string aProductId)
         {
             return aTab.Devices.FirstOrDefault(d => d.ProductId == aProductId)?.AssociationState.Value;
@@ -36,15 +21,12 @@ namespace AppTests.App
         {
             using (var run = new AppRun())
             {
-                var main = run.Shown<KazooViewModel>();
+                run.Shown<KazooViewModel>();
                 run.Mock("network add player 2002 Kitchen Kitchen\nnetwork 2002 attributes Info Volume Cloud\nnetwork 2002 internet " + run.Internet.BaseUrl + "\nwait");
-                run.On(() => main.CommandSettings.Execute(null));
-                var settings = run.Shown<SettingsTabbedViewModel>();
-                run.Until(() => settings.Tabs.OfType<SettingsLinnLabsTabViewModel>().Any(), "services tab");
-                var tab = run.On(() => settings.Tabs.OfType<SettingsLinnLabsTabViewModel>().Single());
+                var tab = SupportTests.SettingsTab<SettingsLinnLabsTabViewModel>(run);
                 run.Until(() => !tab.IsLoggedIn && !string.IsNullOrEmpty(tab.LoginUrl), "sign-in page");
 
-                var redirect = SignIn(run.On(() => tab.LoginUrl), "listener@vendor.example", "hifi");
+                var redirect = CloudAccountTests.PostSignIn(run.On(() => tab.LoginUrl), "listener@vendor.example", "hifi").Result;
                 Assert.True(run.On(() => tab.Finish(redirect)));
                 run.Until(() => tab.IsLoggedIn && tab.Email == "listener@vendor.example", "signed in");
                 run.Until(() => State(tab, "1001") == ECloudAssociationState.NotPresent && State(tab, "4242") == ECloudAssociationState.NotPresent

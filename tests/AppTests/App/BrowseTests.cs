@@ -36,6 +36,15 @@ namespace AppTests.App
         }
 
         /// <summary>
+        /// All the items of a list screen, as many as its snapshot holds once it has one.
+        /// </summary>
+        internal static List<IMediaDatum> Items(AppRun aRun, ISnapshotViewModel<IMediaDatum> aViewModel)
+        {
+            aRun.Until(() => aViewModel.Snapshot != null, aViewModel.GetType().Name + " listed");
+            return Items(aRun, aViewModel, aRun.On(() => aViewModel.Snapshot.Count));
+        }
+
+        /// <summary>
         /// The latest T shown, once its view is up (the view resumes its view model).
         /// </summary>
         internal static T Screen<T>(AppRun aRun, Func<T, bool> aWhere = null) where T : SuspendableMvxViewModel
@@ -222,13 +231,11 @@ namespace AppTests.App
             var myTidal = aRun.On(() => aTidal.Tabs.OfType<MyMusicListViewModel>().Single(t => t.Title == "My TIDAL"));
             aRun.On(() => aTidal.Select(myTidal));
             Screen<MyMusicListViewModel>(aRun, t => t == myTidal);
-            aRun.Until(() => myTidal.Snapshot != null, "My TIDAL listed");
-            var albums = Items(aRun, myTidal, aRun.On(() => myTidal.Snapshot.Count)).First();
+            var albums = Items(aRun, myTidal).First();
             var before = aRun.Host.Presenter.Shown.ToList();
             aRun.On(() => myTidal.CommandSet.Execute(albums));
             var list = Screen<MediaEndpointBrowseViewModel>(aRun, v => !before.Contains(v));
-            aRun.Until(() => list.Snapshot != null, "favourite albums listed");
-            return Items(aRun, list, aRun.On(() => list.Snapshot.Count)).Select(a => a.Id.Substring(a.Id.LastIndexOf('/') + 1)).ToArray();
+            return Items(aRun, list).Select(a => a.Id.Substring(a.Id.LastIndexOf('/') + 1)).ToArray();
         }
 
         // A18: signed in to TIDAL on the web, an album browsed is favourited and unfavourited
@@ -254,12 +261,10 @@ namespace AppTests.App
                 var whatsNew = run.On(() => tidal.Tabs.OfType<MyMusicListViewModel>().First());
                 run.On(() => tidal.Select(whatsNew));
                 Screen<MyMusicListViewModel>(run, t => t == whatsNew);
-                run.Until(() => whatsNew.Snapshot != null, "what's new listed");
-                var newAlbums = Items(run, whatsNew, run.On(() => whatsNew.Snapshot.Count)).First();
+                var newAlbums = Items(run, whatsNew).First();
                 run.On(() => whatsNew.CommandSet.Execute(newAlbums));
                 var albums = Screen<MediaEndpointBrowseViewModel>(run);
-                run.Until(() => albums.Snapshot != null, "albums listed");
-                var album = Items(run, albums, run.On(() => albums.Snapshot.Count)).First(a => a.Id.Contains("/albumId/7104?"));
+                var album = Items(run, albums).First(a => a.Id.Contains("/albumId/7104?"));
                 Func<IList<EActions>> actions = () => albums.AvailableActions(new List<IMediaDatum> { album });
                 Assert.Contains(EActions.EA_Favourite, run.On(actions));
 

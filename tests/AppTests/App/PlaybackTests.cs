@@ -27,7 +27,7 @@ namespace AppTests.App
             return aRun.Shown<T>();
         }
 
-        private static AppRun Start(string aScript = kKitchen)
+        internal static AppRun Start(string aScript = kKitchen)
         {
             var run = new AppRun();
             try

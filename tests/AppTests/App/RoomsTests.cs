@@ -23,11 +23,9 @@ namespace AppTests.App
         [Fact]
         public void TheRoomsScreenListsTheRoomsAndChoosesTheCurrentOne()
         {
-            using (var run = new AppRun())
+            using (var run = PlaybackTests.Start(kTwoPlayers))
             {
                 var main = run.Shown<KazooViewModel>();
-                run.Mock(kTwoPlayers);
-                run.Until(() => main.RoomNameAndListenerCount == "Kitchen", "Kitchen current");
 
                 run.On(() => main.CommandRooms.Execute(null));
                 var rooms = run.Shown<RoomsViewModel>();
@@ -48,11 +46,9 @@ namespace AppTests.App
         [Fact]
         public void RoomsGoToStandbyAndWake()
         {
-            using (var run = new AppRun())
+            using (var run = PlaybackTests.Start(kTwoPlayers))
             {
                 var main = run.Shown<KazooViewModel>();
-                run.Mock(kTwoPlayers);
-                run.Until(() => main.RoomNameAndListenerCount == "Kitchen", "Kitchen current");
 
                 run.On(() => main.CommandStandby.Execute(null));
                 run.Until(() => main.RoomStatus.IsStandby, "Kitchen in standby");
@@ -84,11 +80,9 @@ namespace AppTests.App
         [Fact]
         public void ARoomGroupsWithAnotherAndItsListenerUngroups()
         {
-            using (var run = new AppRun())
+            using (var run = PlaybackTests.Start(kTwoPlayers))
             {
                 var main = run.Shown<KazooViewModel>();
-                run.Mock(kTwoPlayers);
-                run.Until(() => main.RoomNameAndListenerCount == "Kitchen", "Kitchen current");
                 run.On(() => main.CommandRooms.Execute(null));
                 var rooms = run.Shown<RoomsViewModel>();
                 run.Until(() => rooms.RoomCount == 2, "both rooms listed");

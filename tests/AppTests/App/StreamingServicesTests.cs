@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
@@ -70,20 +69,9 @@ namespace AppTests.App
         }
 
         // The titles of a list screen's items, once its snapshot's pages have arrived.
-        private static List<IMediaDatum> Items(AppRun aRun, ISnapshotViewModel<IMediaDatum> aList)
-        {
-            List<IMediaDatum> items = null;
-            aRun.Until(() =>
-            {
-                items = aList.Snapshot?.ToList();
-                return items != null && !items.Any(i => i is UnavailableMediaDatum);
-            }, "items");
-            return items;
-        }
-
         private static string[] Titles(AppRun aRun, ISnapshotViewModel<IMediaDatum> aList)
         {
-            return Items(aRun, aList).Select(i => Title(aRun, i)).ToArray();
+            return BrowseTests.Items(aRun, aList).Select(i => Title(aRun, i)).ToArray();
         }
 
         // A service screen's tab chosen, its view on screen.
@@ -103,7 +91,7 @@ namespace AppTests.App
         private static MediaEndpointViewModel<MediaEndpointNavigationParameters> Open<T>(AppRun aRun, MediaEndpointViewModel<T> aList, string aTitle)
             where T : MediaEndpointNavigationParameters
         {
-            var item = Items(aRun, aList).Single(i => Title(aRun, i) == aTitle);
+            var item = BrowseTests.Items(aRun, aList).Single(i => Title(aRun, i) == aTitle);
             var before = aRun.Host.Presenter.Shown;
             aRun.On(() => aList.CommandSet.Execute(item));
             var opened = aRun.Shown<MediaEndpointViewModel<MediaEndpointNavigationParameters>>(v => !before.Contains(v));
@@ -113,7 +101,7 @@ namespace AppTests.App
 
         private static void Favourite<T>(AppRun aRun, MediaEndpointViewModel<T> aList, string aTitle) where T : MediaEndpointNavigationParameters
         {
-            var item = Items(aRun, aList).Single(i => Title(aRun, i) == aTitle);
+            var item = BrowseTests.Items(aRun, aList).Single(i => Title(aRun, i) == aTitle);
             aRun.On(() => aList.ExecuteCommand(EActions.EA_Favourite, new[] { item }));
         }
 

@@ -12,18 +12,19 @@ namespace AppTests.App
 {
     public class SupportTests
     {
-        private static SettingsAppTabViewModel AppTab(AppRun aRun)
+        // The settings screen opened from the main screen, once it has its tab of type T.
+        internal static T SettingsTab<T>(AppRun aRun)
         {
             var main = aRun.Shown<KazooViewModel>();
             aRun.On(() => main.CommandSettings.Execute(null));
             var settings = aRun.Shown<SettingsTabbedViewModel>();
-            aRun.Until(() => settings.Tabs.OfType<SettingsAppTabViewModel>().Any(), "app settings tab");
-            return aRun.On(() => settings.Tabs.OfType<SettingsAppTabViewModel>().Single());
+            aRun.Until(() => settings.Tabs.OfType<T>().Any(), typeof(T).Name + " tab");
+            return aRun.On(() => settings.Tabs.OfType<T>().Single());
         }
 
         private static RequestTicketViewModel RequestTicket(AppRun aRun)
         {
-            var tab = AppTab(aRun);
+            var tab = SettingsTab<SettingsAppTabViewModel>(aRun);
             aRun.On(() => tab.CommandRequestTicket.Execute(null));
             return aRun.Shown<RequestTicketViewModel>();
         }
@@ -164,7 +165,7 @@ namespace AppTests.App
                                     && !run.Host.Presenter.Shown.Contains(prompt), "reminded later");
 
                     run.Mock("registration post {\"url\":\"" + kPage + "8\",\"nextContact\":\"2030-01-01T00:00:00Z\"}");
-                    var tab = AppTab(run);
+                    var tab = SettingsTab<SettingsAppTabViewModel>(run);
                     run.On(() => tab.CommandRegister.Execute(null));
                     var page = run.Shown<RegisterViewModel>();
                     run.Until(() => page.Url == kPage + "8", "register page");

@@ -21,15 +21,6 @@ namespace AppTests.App
             return string.Format(kUpdatable, aUdn, aRoom);
         }
 
-        private static DeviceUpdateViewModel UpdatesTab(AppRun aRun)
-        {
-            var main = aRun.Shown<KazooViewModel>();
-            aRun.On(() => main.CommandSettings.Execute(null));
-            var settings = aRun.Shown<SettingsTabbedViewModel>();
-            aRun.Until(() => settings.Tabs.OfType<DeviceUpdateViewModel>().Any(), "firmware updates tab");
-            return aRun.On(() => settings.Tabs.OfType<DeviceUpdateViewModel>().Single());
-        }
-
         private static string Firmware(string aMac)
         {
             var devices = Mvx.Resolve<IStore<AppState>>().GetState().DeviceUpdates.Devices;
@@ -44,7 +35,7 @@ namespace AppTests.App
             using (var run = new AppRun())
             {
                 run.Mock(Player("p1", "Kitchen") + Player("p2", "Lounge") + "wait");
-                var updates = UpdatesTab(run);
+                var updates = SupportTests.SettingsTab<DeviceUpdateViewModel>(run);
                 run.Until(() => updates.DeviceList.Select(d => d.RoomName + ":" + d.NewFirmwareVersion + ":" + d.ViewModelState).SequenceEqual(
                     new[] { "Kitchen:4.90.2:UpdateAvailable", "Lounge:4.90.2:UpdateAvailable" }) && updates.CommandUpdateAll.CanExecute(null), "both listed");
                 Assert.Equal("1.0.0", run.On(() => Firmware("p1")));

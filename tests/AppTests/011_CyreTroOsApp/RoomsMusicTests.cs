@@ -18,9 +18,19 @@ namespace AppTests.Rooms
 network add server nas ""Stand-in NAS""
 wait";
 
-        private static Task<List<IMediaDatum>> Query(RoomsNetwork aNet, IMediaEndpointSession aSession, Action<IMediaEndpointSession, Action> aQuery)
+        private static Task<IMediaEndpointSession> Session(RoomsNetwork aNet, IProxyMediaEndpoint aEndpoint)
         {
-            return aNet.ReadAll(aSession.Query(aNet.Thread, c => aQuery(aSession, c)));
+            var tcs = new TaskCompletionSource<IMediaEndpointSession>();
+            aNet.Do(() => aEndpoint.CreateSession("test", s => tcs.SetResult(s), new[] { "en" }));
+            return tcs.Task;
+        }
+
+        private static async Task<List<IMediaDatum>> Query(RoomsNetwork aNet, IMediaEndpointSession aSession, Action<IMediaEndpointSession, Action> aQuery)
+        {
+            var done = new TaskCompletionSource<bool>();
+            aNet.Do(() => aQuery(aSession, () => done.SetResult(true)));
+            await done.Task;
+            return await aNet.ReadAll(aSession.Snapshot);
         }
 
         private static IProxyMediaEndpoint Endpoint(RoomsNetwork aNet)
@@ -43,7 +53,7 @@ wait";
 
         private static async Task<IEnumerable<IMediaDatum>> Album(RoomsNetwork aNet, IProxyMediaEndpoint aEndpoint, string aTitle)
         {
-            var session = aEndpoint.Session(aNet.Thread);
+            var session = await Session(aNet, aEndpoint);
             var album = (await Query(aNet, session, (s, c) => s.Match(aNet.Tags.Audio.Album, aTitle, c))).Single();
             using (var collector = new TrackCollector(aNet.Thread, new StandardTrackCollectorPolicy(aNet.Tags, 1000)))
             {
@@ -203,7 +213,7 @@ wait");
                 var endpoint = Endpoint(net);
                 net.Do(() => net.Media.SetLocal(endpoint.Id));
                 Assert.True(net.Read(() => net.Media.MusicEndpoint.Value.Enabled));
-                var session = endpoint.Session(net.Thread);
+                var session = await Session(net, endpoint);
                 var tags = net.Tags;
 
                 var artists = await Query(net, session, (s, c) => s.List(tags.Audio.Artist, c));

@@ -68,7 +68,9 @@ namespace AppTests.TidalMediaEndpoint
             var options = new TidalSessionOptions(ETidalApi.V1, Guid.NewGuid().ToString(), "token");
             var api = new RestApi(options.BaseUri, new ohLog.Log(), "TIDAL", TidalClientTests.Http(iServer));
             var factory = new TidalMediaEndpointFactory(new TidalOAuthAuthenticator(api, new PlayerToken(token.AccessToken)), iTagManager, iThread, aLocale => new Texts(), new ohLog.Log(), api, options);
-            return SessionQueries.Created(factory.Create);
+            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
+            factory.Create(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
+            return await created.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         private string Title(IMediaDatum aDatum)

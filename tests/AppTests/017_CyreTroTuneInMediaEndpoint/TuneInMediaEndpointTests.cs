@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AppTests.TuneIn;
 using CyreTro.Os.App;
@@ -59,7 +60,9 @@ namespace AppTests.TuneInMediaEndpoint
             var api = new CyreTro.MediaEndpoint.Support.RestApi(options.BaseUri, new ohLog.Log(), "TuneIn", new CyreTro.Os.App.HttpClients.HttpClientFactory(new InternetMessageHandlerFactory(iServer)).CreateClient());
             TuneInCredentialsServiceAuthenticator authenticator = null;
             iThread.Execute(() => authenticator = new TuneInCredentialsServiceAuthenticator(iThread, iPlayer));
-            var endpoint = SessionQueries.Created(new TuneInMediaEndpointFactory(authenticator, iTagManager, iThread, new ohLog.Log(), api, options).Create);
+            var created = new TaskCompletionSource<IProxyMediaEndpoint>();
+            new TuneInMediaEndpointFactory(authenticator, iTagManager, iThread, new ohLog.Log(), api, options).Create(CancellationToken.None, e => created.TrySetResult(e), e => created.TrySetException(e));
+            var endpoint = await created.Task.WaitAsync(TimeSpan.FromSeconds(10));
             ((IFavouritingRequiresAuthenticationEndpoint)endpoint).Username = TuneInClientTests.kUser;
             return endpoint;
         }

@@ -74,32 +74,39 @@ namespace AppTests.App
             }
         }
 
-        // A4: the group screen offers the other rooms; choosing one makes it listen to this room (it
-        // leaves the offer, the rooms screen shows it as a listener, the caption counts it), and the
-        // listener ungroups.
+        // A4: the group screen lists the other rooms; choosing one groups it (shown as in the group,
+        // listed as a listener, counted in the caption) and choosing it again ungroups it; group all
+        // and ungroup all act on every room listed, listeners included; a listener row ungroups its room.
         [Fact]
-        public void ARoomGroupsWithAnotherAndItsListenerUngroups()
+        public void TheGroupScreenGroupsAndUngroupsRooms()
         {
-            using (var run = PlaybackTests.Start(kTwoPlayers))
+            using (var run = PlaybackTests.Start(kTwoPlayers.Replace("wait", "network add player nook Nook \"Nook DS\"\nwait")))
             {
                 var main = run.Shown<KazooViewModel>();
                 run.On(() => main.CommandRooms.Execute(null));
                 var rooms = run.Shown<RoomsViewModel>();
-                run.Until(() => rooms.RoomCount == 2, "both rooms listed");
+                run.Until(() => rooms.RoomCount == 3, "three rooms listed");
 
                 var kitchen = run.On(() => rooms.Rooms.Single(r => r.Room.Name == "Kitchen"));
                 run.On(() => kitchen.CommandGroup.Execute(null));
                 var group = run.Shown<GroupViewModel>();
-                run.Until(() => group.Rooms.Any(r => r.Room.Name == "Lounge"), "Lounge offered");
-                run.On(() => group.CommandSet.Execute(group.Rooms.Single(r => r.Room.Name == "Lounge")));
+                RoomItemInGroup Lounge() => group.Rooms.SingleOrDefault(r => r.Room.Name == "Lounge");
+                run.Until(() => group.Rooms.Count == 2 && Lounge() != null, "Lounge and Nook offered");
 
-                run.Until(() => group.Rooms.Count == 0, "Lounge no longer offered");
+                run.On(() => group.CommandSet.Execute(Lounge()));
+                run.Until(() => Lounge()?.InGroup == true, "Lounge shown in the group");
                 run.Until(() => kitchen.Listeners != null && kitchen.Listeners.Select(l => l.Name).SequenceEqual(new[] { "Lounge" }), "Lounge listens");
                 run.Until(() => main.RoomNameAndListenerCount == "Kitchen +1", "caption counts the listener");
 
-                run.On(() => kitchen.Listeners.Single().CommandUnGroup.Execute(null));
-                run.Until(() => kitchen.ListenerCount == 0 && main.RoomNameAndListenerCount == "Kitchen", "Lounge ungrouped");
-                run.Until(() => group.Rooms.Any(r => r.Room.Name == "Lounge"), "Lounge offered again");
+                run.On(() => group.CommandSet.Execute(Lounge()));
+                run.Until(() => Lounge()?.InGroup == false && kitchen.ListenerCount == 0 && main.RoomNameAndListenerCount == "Kitchen", "Lounge ungrouped");
+
+                run.On(() => group.CommandGroupAll.Execute(null));
+                run.Until(() => group.Rooms.Count == 2 && group.Rooms.All(r => r.InGroup) && main.RoomNameAndListenerCount == "Kitchen +2", "all grouped");
+                run.On(() => kitchen.Listeners.Single(l => l.Name == "Nook").CommandUnGroup.Execute(null));
+                run.Until(() => main.RoomNameAndListenerCount == "Kitchen +1", "Nook ungrouped from its listener row");
+                run.On(() => group.CommandUnGroupAll.Execute(null));
+                run.Until(() => kitchen.ListenerCount == 0 && main.RoomNameAndListenerCount == "Kitchen" && !group.Rooms.Any(r => r.InGroup), "all ungrouped");
             }
         }
     }

@@ -273,11 +273,11 @@ namespace CyreTro.Os
         }
 
         /// <summary>
-        /// Makes the first source of the type current and the only one playing.
+        /// Makes the source given (else the first source of the type) current and the only one playing.
         /// </summary>
-        internal void Select(string aType)
+        internal void Select(string aType, SourceEntry aSource = null)
         {
-            var index = iSources.FindIndex(s => s.Type == aType);
+            var index = aSource == null ? iSources.FindIndex(s => s.Type == aType) : iSources.IndexOf(aSource);
             if (index < 0)
             {
                 throw new ProxyError(kErrorIdNotFound, "No " + aType + " source");
@@ -289,11 +289,11 @@ namespace CyreTro.Os
             }
         }
 
-        internal void SetTransport(string aType, string aState)
+        internal void SetTransport(string aType, string aState, SourceEntry aSource = null)
         {
             if (aState != "Stopped")
             {
-                Select(aType);
+                Select(aType, aSource);
             }
             TransportStates[aType].Update(aState);
         }
@@ -421,7 +421,8 @@ namespace CyreTro.Os
         }
 
         /// <summary>
-        /// A pin plays the source its uri names ("&lt;mode&gt;://&lt;source type&gt;?..."), from where it stopped;
+        /// A pin plays the source its uri names ("&lt;mode&gt;://&lt;source type&gt;?...", a source pin's
+        /// "systemName=" choosing among sources of that type), from where it stopped;
         /// a radio pin ("&lt;provider&gt;://radio?id=&lt;preset id&gt;&amp;...") plays that preset.
         /// </summary>
         internal void InvokePin(uint aId)
@@ -431,11 +432,18 @@ namespace CyreTro.Os
             {
                 throw new ProxyError(kErrorIdNotFound, "Pin not found");
             }
-            var type = iSources.Select(s => s.Type).FirstOrDefault(t => string.Equals(t, new Uri(pin.Uri).Host, StringComparison.OrdinalIgnoreCase));
-            if (type == null)
+            var uri = new Uri(pin.Uri);
+            string systemName = null;
+            if (pin.Mode == "source")
+            {
+                Lri.ParseQuery(uri.Query.TrimStart('?')).TryGetValue("systemName", out systemName);
+            }
+            var source = iSources.FirstOrDefault(s => string.Equals(s.Type, uri.Host, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(systemName) || s.SystemName == systemName));
+            if (source == null)
             {
                 throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
             }
+            var type = source.Type;
             if (type == "Playlist")
             {
                 PlaylistPlay();
@@ -443,14 +451,14 @@ namespace CyreTro.Os
             else if (type == "Radio" && pin.Mode != "source")
             {
                 // a radio pin names the preset it plays
-                var id = uint.Parse(Lri.ParseQuery(new Uri(pin.Uri).Query.TrimStart('?'))["id"]);
+                var id = uint.Parse(Lri.ParseQuery(uri.Query.TrimStart('?'))["id"]);
                 Channel = PresetWithId(id) ?? throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
                 RadioId.Update(id);
                 SetTransport(type, "Playing");
             }
             else
             {
-                SetTransport(type, "Playing");
+                SetTransport(type, "Playing", source);
             }
         }
     }

@@ -427,7 +427,7 @@ namespace CyreTro.Os.App
     }
 
     /// <summary>
-    /// The pins of the room's product: Snapshot has every slot (empty ones without metadata),
+    /// The pins of the room's product: Snapshot has every slot (an empty one null),
     /// SnapshotSparse only the set ones. Pins kept in the cloud account are not reached here, so
     /// their counts stay 0.
     /// </summary>
@@ -485,7 +485,7 @@ namespace CyreTro.Os.App
                 {
                     var filled = slots.Select((id, index) => new { id, index }).Where(s => s.id != 0).ToList();
                     iDevicePinCountSparse.Update((uint)filled.Count);
-                    iSnapshot.Update(new IdArraySnapshot(iThread, slots, read, create, iLog));
+                    iSnapshot.Update(new IdArraySnapshot(iThread, slots, read, (index, id, metadata) => id == 0 ? null : create(index, id, metadata), iLog));
                     iSnapshotSparse.Update(new IdArraySnapshot(iThread, filled.Select(s => s.id), read,
                         (index, id, metadata) => create((uint)filled[(int)index].index, id, metadata), iLog));
                 }));

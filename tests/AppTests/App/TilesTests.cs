@@ -144,28 +144,37 @@ namespace AppTests.App
         }
 
         // A11: the pins screen lists the pins; an input's tile sets one in a chosen slot, which then
-        // plays the input when invoked; in edit mode two pins are swapped and one is deleted.
+        // plays that input (the second of its type) when invoked; in edit mode two empty slots can be
+        // neither swapped nor deleted, two pins are swapped and one is deleted.
         [Fact]
         public void ThePinsScreenListsSetsInvokesSwapsAndDeletesPins()
         {
             using (var run = new AppRun())
             {
                 var main = Start(run);
-                run.Mock("network kitchen pin 0 source Radio source://Radio Wireless\nnetwork kitchen pin 4 source Analog source://Analog Turntable\nwait");
+                run.Mock("network kitchen sources Playlist:Playlist Radio:Radio \"Front Aux:Analog\" \"Vinyl Deck:Analog\"\n"
+                    + "network kitchen pin 0 source Radio source://Radio Wireless\nnetwork kitchen pin 4 source Analog source://Analog Turntable\nwait");
                 var pins = Select<PinsViewModel>(run, main, "Pins");
                 run.Until(() => Pins(pins).Select(p => PinTitle(run, p)).SequenceEqual(new[] { "Wireless", "Turntable" }) && pins.DevicePinCount == 2, "pins listed");
 
                 // the input's tile (a new one each time the input's state changes)
-                Func<KazooViewModel.PresetTileItem> input = () => main.ConfiguredInputTiles.OfType<KazooViewModel.PresetTileItem>().Single();
-                Pin(run, run.On(input), 5);
-                run.Until(() => Pins(pins).Select(p => PinTitle(run, p)).SequenceEqual(new[] { "Wireless", "Turntable", "Front Aux" }), "Front Aux set in slot 5");
+                Func<string, KazooViewModel.PresetTileItem> input = aTitle => main.ConfiguredInputTiles.OfType<KazooViewModel.PresetTileItem>().Single(t => t.Title == aTitle);
+                run.Until(() => main.ConfiguredInputTiles.Count() == 2, "both inputs' tiles");
+                Pin(run, run.On(() => input("Vinyl Deck")), 5);
+                run.Until(() => Pins(pins).Select(p => PinTitle(run, p)).SequenceEqual(new[] { "Wireless", "Turntable", "Vinyl Deck" }), "Vinyl Deck set in slot 5");
                 Assert.StartsWith("source://Analog?udn=kitchen&", run.On(() => Pins(pins)[2][run.Model.TagManager.Pins.Uri].Value));
-                Assert.False(run.On(() => input().Playing));
+                Assert.False(run.On(() => input("Vinyl Deck").Playing));
                 run.On(() => pins.CommandSelectPin.Execute(Pins(pins)[2]));
-                run.Until(() => input().Playing, "the pin plays Front Aux");
+                run.Until(() => input("Vinyl Deck").Playing && !input("Front Aux").Playing, "the pin plays Vinyl Deck");
 
                 run.On(() => pins.CommandSetEditMode.Execute(true));
-                run.Until(() => pins.EditMode && Pins(pins).Count == 6 && Pins(pins).All(p => p != null), "every slot listed");
+                run.Until(() => pins.EditMode && Pins(pins).Count == 6 && PinTitle(run, Pins(pins)[5]) == "Vinyl Deck", "every slot listed");
+                Assert.Null(run.On(() => Pins(pins)[1]));
+                run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(1, Pins(pins)[1])));
+                run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(2, Pins(pins)[2])));
+                Assert.False(run.On(() => pins.CommandSwapSelected.CanExecute(null) || pins.CommandDeleteSelected.CanExecute(null)));
+                run.On(() => pins.CommandIndexDeselected.Execute(new PinSwapEntry(1, null)));
+                run.On(() => pins.CommandIndexDeselected.Execute(new PinSwapEntry(2, null)));
                 run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(0, Pins(pins)[0])));
                 run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(4, Pins(pins)[4])));
                 Assert.True(run.On(() => pins.CommandSwapSelected.CanExecute(null)));
@@ -176,7 +185,7 @@ namespace AppTests.App
                 Assert.Equal(1, run.On(() => pins.NumberToDelete));
                 run.On(() => pins.CommandDeleteSelected.Execute(null));
                 run.On(() => pins.CommandSetEditMode.Execute(false));
-                run.Until(() => !pins.EditMode && Pins(pins).Select(p => PinTitle(run, p)).SequenceEqual(new[] { "Turntable", "Front Aux" }), "Wireless deleted");
+                run.Until(() => !pins.EditMode && Pins(pins).Select(p => PinTitle(run, p)).SequenceEqual(new[] { "Turntable", "Vinyl Deck" }), "Wireless deleted");
             }
         }
     }

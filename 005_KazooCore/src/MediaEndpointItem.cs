@@ -5,14 +5,15 @@ namespace Kazoo.Core
 {
     /// <summary>
     /// A media server in the settings list: whether it is on the network now and whether it is
-    /// one of the servers My Music offers.
+    /// one of the servers My Music offers. A choice the model does not take (aSelect gives false)
+    /// is put back.
     /// </summary>
     public class MediaEndpointItem : MvxNotifyPropertyChanged
     {
-        private readonly Action<bool> iSelect;
+        private readonly Func<bool, bool> iSelect;
         private bool iSelected;
 
-        public MediaEndpointItem(string aId, string aName, bool aAvailable, bool aSelected, Action<bool> aSelect)
+        public MediaEndpointItem(string aId, string aName, bool aAvailable, bool aSelected, Func<bool, bool> aSelect)
         {
             Id = aId;
             Name = aName;
@@ -30,9 +31,9 @@ namespace Kazoo.Core
             get { return iSelected; }
             set
             {
-                if (SetProperty(ref iSelected, value))
+                if (SetProperty(ref iSelected, value) && !iSelect(value))
                 {
-                    iSelect(value);
+                    SetProperty(ref iSelected, !value);
                 }
             }
         }

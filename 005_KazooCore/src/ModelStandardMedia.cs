@@ -185,8 +185,8 @@ namespace Kazoo.Core
                     // This branch handles an endpoint that is not currently present: its entry is
                     // removed from the saved settings only.
                     var temp = iSettings.SelectedMediaServers;
-                    iSelectedEndpoints.Remove(iSettings.SelectedMediaServers.First(x => x.Id == aId));
-                    temp.Remove(iSettings.SelectedMediaServers.First(x => x.Id == aId));
+                    iSelectedEndpoints.Remove(iSelectedEndpoints.First(x => x.Id == aId));
+                    temp.Remove(temp.First(x => x.Id == aId));
                     iSettings.SelectedMediaServers = temp;
                 }
             }

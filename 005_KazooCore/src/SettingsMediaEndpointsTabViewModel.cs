@@ -36,6 +36,7 @@ namespace Kazoo.Core
                 {
                     iModel.Media.RemoveSelected(s.Id);
                 }
+                return !selected || available.Contains(s.Id);
             })).ToList();
             RaisePropertyChanged(() => MediaEndpoints);
         }

@@ -103,7 +103,7 @@ namespace CyreTro.Os
                         }
                         else if (args[1] == "server")
                         {
-                            device = new StandInMediaServer(iNetwork, args[2], args[3]);
+                            device = new StandInMediaServer(iNetwork, args[2], args[3], args.Skip(4));
                         }
                         else
                         {

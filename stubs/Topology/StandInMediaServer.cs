@@ -16,14 +16,17 @@ namespace CyreTro.Os
         private static readonly ITagManager kTags = new TagManager();
         private readonly Catalogue iCatalogue;
 
-        public StandInMediaServer(IWatchableThread aThread, string aUdn, string aName)
+        public StandInMediaServer(IWatchableThread aThread, string aUdn, string aName, IEnumerable<string> aAttributes)
             : base(aThread, aUdn)
         {
             Name = aName;
+            Attributes = aAttributes.Any() ? aAttributes.ToList() : new List<string> { "Browse", "List", "Search" };
             iCatalogue = new Catalogue(Path.Combine(AppContext.BaseDirectory, "data", "media-server.json"), aUdn);
         }
 
         public string Name { get; }
+
+        public IEnumerable<string> Attributes { get; }
 
         public override bool HasService(Type aServiceType)
         {
@@ -172,7 +175,7 @@ namespace CyreTro.Os
             public string Id { get { return iServer.Udn; } }
             public string Name { get { return iServer.Name; } }
             public string ManufacturerName { get { return "Stand-in"; } }
-            public IEnumerable<string> Attributes { get { return new[] { "Browse", "List", "Search" }; } }
+            public IEnumerable<string> Attributes { get { return iServer.Attributes; } }
 
             public void CreateSession(string aId, Action<IMediaEndpointSession> aCallback, string[] aLocale)
             {

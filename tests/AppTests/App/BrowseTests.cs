@@ -125,6 +125,52 @@ namespace AppTests.App
             }
         }
 
+        // A13: a server without the List attribute opens at its root in the list screens (the browse
+        // view set to list); an artist opens in the artist list screen with its albums.
+        [Fact]
+        public void AServerWithoutListIsBrowsedInTheListScreens()
+        {
+            using (var run = new AppRun())
+            {
+                var main = Screen<KazooViewModel>(run);
+                run.On(() => run.Model.Settings.BrowseView = EBrowseView.List);
+                run.Mock("network add player p1 Kitchen Kazoo\nnetwork add server s1 Music Browse Search\nwait");
+                run.Until(() => main.Tiles.Any(t => t.Tile is MyMusicTile), "My Music tile");
+                run.On(() => main.CommandSet.Execute(main.Tiles.First(t => t.Tile is MyMusicTile)));
+                var root = Screen<MyMusicTrackViewModel>(run);
+                var mira = Find(Items(run, root, 3), "Mira Okafor");
+                run.On(() => root.CommandSet.Execute(mira));
+                var artist = Screen<MyMusicArtistListViewModel>(run);
+                Assert.Equal("Mira Okafor", Items(run, artist, 1).Single()[run.Model.TagManager.Audio.Artist].Value);
+            }
+        }
+
+        // A13: a server off the network, unticked in the media servers settings, leaves My Music's
+        // servers and the saved setting; ticked while away, it shows unticked again.
+        [Fact]
+        public void AnAbsentServerUntickedLeavesTheSavedServers()
+        {
+            using (var run = new AppRun())
+            {
+                var main = Screen<KazooViewModel>(run);
+                run.Mock("network add player p1 Kitchen Kazoo\nnetwork add server s1 Music\nnetwork add server s2 Vinyl\nwait");
+                run.Until(() => main.Tiles.Any(t => t.Tile.Id == "s2"), "Vinyl's tile");
+                run.Mock("network remove s2\nwait");
+                run.On(() => main.CommandSettings.Execute(null));
+                var settings = run.Shown<SettingsTabbedViewModel>();
+                var servers = (SettingsMediaEndpointsTabViewModel)run.On(() => settings.Tabs.Single(t => t.Title == "Media Servers"));
+                MediaEndpointItem Vinyl() => servers.MediaEndpoints.SingleOrDefault(s => s.Name == "Vinyl");
+                run.Until(() => Vinyl()?.Available == false && Vinyl().Selected, "Vinyl listed, away");
+
+                run.On(() => Vinyl().Selected = false);
+                Assert.DoesNotContain(run.On(() => run.Model.Settings.SelectedMediaServers), s => s.Id == "s2");
+                Assert.DoesNotContain(run.On(() => run.Model.Media.SelectedEndpoints), s => s.Id == "s2");
+                run.On(() => Vinyl().Selected = true);
+                Assert.False(run.On(() => Vinyl().Selected));
+                Assert.DoesNotContain(run.On(() => run.Model.Settings.SelectedMediaServers), s => s.Id == "s2");
+            }
+        }
+
         // A14: search on the My Music tile shows a tab for each kind of item found, only those with
         // results; a term that finds nothing shows the no-results page.
         [Fact]

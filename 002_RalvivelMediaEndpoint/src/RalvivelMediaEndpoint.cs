@@ -12,10 +12,10 @@ namespace Ralvivel.MediaEndpoint
     /// <summary>
     /// A catalogue service as a media endpoint. It builds the datum factory, favourites manager and
     /// playlist manager over the client once, and answers for them: the app finds the service's
-    /// playlists and favourites through the endpoint. The client belongs to the streaming service
+    /// playlists and favourites through the endpoint (IMediaEndpointFavourites for the app's favourites manager). The client belongs to the streaming service
     /// that made the endpoint and outlives it.
     /// </summary>
-    public class RalvivelMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointPlaylists, IRalvivelFavouritesManager
+    public class RalvivelMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointPlaylists, IRalvivelFavouritesManager, IMediaEndpointFavourites
     {
         private readonly IWatchableThread thread;
         private readonly IRalvivelClient client;
@@ -23,6 +23,7 @@ namespace Ralvivel.MediaEndpoint
         private readonly RalvivelMediaDatumFactory datumFactory;
         private readonly RalvivelFavouritesManager favouritesManager;
         private readonly RalvivelPlaylistManager playlistManager;
+        private readonly IDisposable favouritesWatcher;
 
         public RalvivelMediaEndpoint(ILog log, string serviceId, string serviceName, IWatchableThread thread, IRalvivelClient client, ERalvivelEndpointOptions options)
         {
@@ -37,6 +38,7 @@ namespace Ralvivel.MediaEndpoint
                                                              options.HasFlag(ERalvivelEndpointOptions.DisableContainerPins));
             this.favouritesManager = new RalvivelFavouritesManager(log, this.tagManager, client, browseTreeSupport);
             this.playlistManager = new RalvivelPlaylistManager(serviceId, client, this.tagManager);
+            this.favouritesWatcher = this.favouritesManager.WhenFavouritesChange.Subscribe(_ => this.EventFavouritesChanged?.Invoke(this, EventArgs.Empty));
         }
 
         public string Id { get; }
@@ -97,10 +99,22 @@ namespace Ralvivel.MediaEndpoint
 
         public Task ToggleFavourited(IMediaDatum datum, bool shouldFavourite) => this.favouritesManager.ToggleFavourited(datum, shouldFavourite);
 
+        public event EventHandler EventFavouritesChanged;
+
+        /// <summary>
+        /// The app's favourites manager toggles through here; the callback runs on the app's thread
+        /// once the catalogue has answered.
+        /// </summary>
+        public void ToggleFavourited(IMediaDatum datum, bool shouldFavourite, Action callback)
+        {
+            this.favouritesManager.ToggleFavourited(datum, shouldFavourite).ContinueWith(t => this.thread.Schedule(callback));
+        }
+
         #endregion
 
         public void Dispose()
         {
+            this.favouritesWatcher.Dispose();
             this.favouritesManager.Dispose();
             this.playlistManager.Dispose();
         }

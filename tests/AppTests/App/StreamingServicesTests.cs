@@ -289,8 +289,9 @@ namespace AppTests.App
         }
 
         // A24: Deezer and internet radio are built with the other services but have no tiles; Deezer
-        // signs in at the catalogue service and internet radio, once the player is associated with a
-        // cloud account, browses the catalogue's stations for that account.
+        // signs in at the catalogue service, and its album favourited and unfavourited through the
+        // app's favourites manager joins and leaves the catalogue's favourites; internet radio, once
+        // the player is associated with a cloud account, browses the catalogue's stations for that account.
         [Fact]
         public void DeezerAndInternetRadioAreBuiltAndReachTheCatalogue()
         {
@@ -303,15 +304,38 @@ namespace AppTests.App
                 SessionQueries.Wait(deezer.CombinedState.FirstAsync(s => s.State == EStreamingServiceState.UPLogin).ToTask());
                 Assert.True(SessionQueries.Wait(deezer.UsernamePasswordHandler.Login("listener@example.com", "harbour")));
                 run.Until(() => run.Model.MediaEndpointManager.MediaEndpoint(MediaEndpointManager.kDeezer).Value.Value != null, "Deezer endpoint");
+                var thread = run.Model.WatchableThread;
+                var tags = run.Model.TagManager;
+                var deezerSession = run.On(() => run.Model.MediaEndpointManager.MediaEndpoint(MediaEndpointManager.kDeezer).Value.Value).Session(thread);
+                IMediaDatum[] Open(string aTitle)
+                {
+                    var root = deezerSession.Query(thread, done => deezerSession.List(tags.Browse.Link, done));
+                    var container = root.Read(0, root.Total).Single(d => d[tags.Container.Title]?.Value == aTitle);
+                    var items = deezerSession.Query(thread, done => deezerSession.Browse(container, done));
+                    return items.Read(0, items.Total);
+                }
+                void Favourite(IMediaDatum aAlbum, bool aState)
+                {
+                    var toggled = new TaskCompletionSource<bool>();
+                    run.On(() => run.Model.FavouritesManager.SetFavourited(aAlbum, aState, () => toggled.TrySetResult(true)));
+                    SessionQueries.Wait(toggled.Task);
+                    Assert.Equal(aState, run.On(() => run.Model.FavouritesManager.IsFavourited(aAlbum)));
+                }
+                var album = Open("New releases").Single(d => d[tags.Audio.AlbumTitle].Value == "Harbour Lights");
+                Assert.True(run.On(() => run.Model.FavouritesManager.CanFavourite(album)));
+                Favourite(album, true);
+                Assert.Equal(new[] { "Night Ferry", "Harbour Lights" }, Open("Favourites").Select(d => d[tags.Audio.AlbumTitle].Value));
+                Favourite(album, false);
+                Assert.Equal(new[] { "Night Ferry" }, Open("Favourites").Select(d => d[tags.Audio.AlbumTitle].Value));
+                run.On(deezerSession.Dispose);
 
                 SessionQueries.Wait(radio.CombinedState.FirstAsync(s => s.State == EStreamingServiceState.NotAssociated).ToTask());
                 run.Mock("network p1 cloud Associated account-7\nwait");
                 run.Until(() => run.Model.MediaEndpointManager.MediaEndpoint(MediaEndpointManager.kRalvivelRadio).Value.Value != null, "radio endpoint");
                 var endpoint = run.On(() => run.Model.MediaEndpointManager.MediaEndpoint(MediaEndpointManager.kRalvivelRadio).Value.Value);
-                var thread = run.Model.WatchableThread;
                 var session = endpoint.Session(thread);
-                var station = session.Query(thread, done => session.Match(run.Model.TagManager.Radio.Station, "jazz", done)).Read(0, 1).Single();
-                Assert.EndsWith("deviceId=account-7", station[run.Model.TagManager.Audio.Uri].Value);
+                var station = session.Query(thread, done => session.Match(tags.Radio.Station, "jazz", done)).Read(0, 1).Single();
+                Assert.EndsWith("deviceId=account-7", station[tags.Audio.Uri].Value);
                 run.On(session.Dispose);
             }
         }

@@ -12,8 +12,9 @@ namespace Ralvivel.MediaEndpoint
     /// <summary>
     /// A catalogue service as a media endpoint. It builds the datum factory, favourites manager and
     /// playlist manager over the client once, and answers for them: the app finds the service's
-    /// playlists and favourites through the endpoint (IMediaEndpointFavourites for the app's favourites manager). The client belongs to the streaming service
-    /// that made the endpoint and outlives it.
+    /// playlists and favourites through the endpoint (IMediaEndpointFavourites for the app's
+    /// favourites manager). The client belongs to the streaming service that made the endpoint and
+    /// outlives it.
     /// </summary>
     public class RalvivelMediaEndpoint : IProxyMediaEndpoint, IProxyMediaEndpointV1, IMediaEndpointPlaylists, IRalvivelFavouritesManager, IMediaEndpointFavourites
     {

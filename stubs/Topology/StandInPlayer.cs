@@ -433,10 +433,11 @@ namespace CyreTro.Os
                 throw new ProxyError(kErrorIdNotFound, "Pin not found");
             }
             var uri = new Uri(pin.Uri);
+            var query = Lri.ParseQuery(uri.Query.TrimStart('?'));
             string systemName = null;
             if (pin.Mode == "source")
             {
-                Lri.ParseQuery(uri.Query.TrimStart('?')).TryGetValue("systemName", out systemName);
+                query.TryGetValue("systemName", out systemName);
             }
             var source = iSources.FirstOrDefault(s => string.Equals(s.Type, uri.Host, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(systemName) || s.SystemName == systemName));
             if (source == null)
@@ -451,7 +452,7 @@ namespace CyreTro.Os
             else if (type == "Radio" && pin.Mode != "source")
             {
                 // a radio pin names the preset it plays
-                var id = uint.Parse(Lri.ParseQuery(uri.Query.TrimStart('?'))["id"]);
+                var id = uint.Parse(query["id"]);
                 Channel = PresetWithId(id) ?? throw new ProxyError(kErrorIdNotFound, "Nothing plays " + pin.Uri);
                 RadioId.Update(id);
                 SetTransport(type, "Playing");

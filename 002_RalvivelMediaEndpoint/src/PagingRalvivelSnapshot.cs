@@ -141,7 +141,7 @@ namespace Ralvivel.MediaEndpoint
         /// </summary>
         private async void ReadFromPages(uint index, uint count, CancellationToken cancellationToken, Action<IFragment<IMediaDatum>> callback, Action<Exception> errorCallback, Action modifiedCallback) {
             var pagesRequired = new HashSet<uint>();
-            uint pageStartIndex = index;
+            uint pageStartIndex = index - (index % RalvivelPageSize);
             uint pageEndIndex = index + count;
 
             while (pageStartIndex < pageEndIndex) {
@@ -174,7 +174,7 @@ namespace Ralvivel.MediaEndpoint
                 }
 
                 // ... Take the values required for this request and convert to datums
-                callback.Invoke(new Fragment<IMediaDatum>(index, collatedResults.Take((int)count).Select((x, i) => {
+                callback.Invoke(new Fragment<IMediaDatum>(index, collatedResults.Skip((int)(index % RalvivelPageSize)).Take((int)count).Select((x, i) => {
                     int actualIndex = i + (int)index;
                     return itemFactory.Invoke(x, actualIndex);
                 })));

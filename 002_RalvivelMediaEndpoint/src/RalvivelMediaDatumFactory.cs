@@ -132,8 +132,11 @@ namespace Ralvivel.MediaEndpoint
             datum.AddImageUrls(this.tagManager.Container.Artwork, program.Images, kMinArtworkSizeCutoff);
             datum.AddFavouritingInformation(this.tagManager, program.Actions);
             // Unlike tracks and radios, a program is played by its catalogue URL, not its id. The
-            // URI is added even when Url is empty; a null Url would throw in the Base64 encoding.
-            datum.Add(this.tagManager.Audio.Uri, CreateMixUrlV1(program.ServiceId, program.Url, this.deviceId));
+            // URI is added even when Url is empty; a null Url adds no URI.
+            if (program.Url != null)
+            {
+                datum.Add(this.tagManager.Audio.Uri, CreateMixUrlV1(program.ServiceId, program.Url, this.deviceId));
+            }
 
             if (!string.IsNullOrEmpty(program.Url))
             {

@@ -244,9 +244,8 @@ namespace Kazoo.Core
             {
                 try
                 {
-                    // If the collection faulted or was cancelled, t.Result throws. The callback,
-                    // the reset of Saving and Close are then skipped, and only the collector is
-                    // disposed.
+                    // If the collection faulted or was cancelled, t.Result throws. The callback is
+                    // then skipped; Saving is reset, an error is published and the view closes.
                     foreach (var datum in t.Result)
                     {
                         // Unavailable items are matched by reference to the one shared instance
@@ -263,6 +262,15 @@ namespace Kazoo.Core
                     this.RaisePropertyChanged(() => this.CanSave);
                     // The view closes as soon as the callback returns. Success or failure is
                     // reported only through the messenger.
+                    this.Close(this);
+                }
+                catch (Exception exc)
+                {
+                    var error = exc.InnerException ?? exc;
+                    this.iSaving = false;
+                    this.RaisePropertyChanged(() => this.Saving);
+                    this.RaisePropertyChanged(() => this.CanSave);
+                    Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Error, EMessageNotification.CreatePlaylistFailed, error.Message));
                     this.Close(this);
                 }
                 finally

@@ -206,7 +206,7 @@ namespace Kazoo.Core.Configuration.DeviceUpdates.ViewModels
 
                     // Legacy means available, not updatable here, and with a room name other than
                     // its MAC key.
-                    var legacyDevices = state.Devices.Where(d => d.Value.IsAvailable && !d.Value.SupportsUpdating && d.Value.ProductInformation.RoomName != d.Key);
+                    var legacyDevices = state.Devices.Where(d => d.Value.IsAvailable && !d.Value.SupportsUpdating && d.Value.ProductInformation != null && d.Value.ProductInformation.RoomName != d.Key);
                     hasLegacyDevices = legacyDevices.Any();
                     // Compares against every device, including unavailable ones, so one
                     // unavailable device keeps this false.
@@ -219,9 +219,9 @@ namespace Kazoo.Core.Configuration.DeviceUpdates.ViewModels
                     {
                         Version version;
                         // An unparseable version is logged and treated as not flagged.
-                        if (!Version.TryParse(d.Value.ProductInformation.CurrentFirmwareVersion, out version))
+                        if (!Version.TryParse(d.Value.ProductInformation?.CurrentFirmwareVersion, out version))
                         {
-                            log.Write("Failed to parse firmware version for device with udn: " + d.Value.ProductInformation.Udn);
+                            log.Write("Failed to parse firmware version for device with udn: " + d.Value.ProductInformation?.Udn);
 
                             return false;
                         }

@@ -335,8 +335,8 @@ namespace Kazoo.Core.Controllers
 
         protected void ShowViewModel(Type aVMType, INavigationParameters aParameters, bool aIsReplayed, INavigableViewModel aViewModel)
         {
-            // The loading flag is raised before any early return below. An aborted show therefore
-            // leaves its id in the loading list until ViewModelLoaded runs for that id.
+            // The loading flag is raised before any early return below. An aborted show clears
+            // its id from the loading list again before returning.
             SetLoading(true, aParameters);
             Log(string.Format("NavigationController.ShowViewModel: {0}, {1}, Replayed:{2}", aVMType, aParameters, aIsReplayed));
             var futureActiveChildStack = Enumerable.Empty<ViewStateEntry>();
@@ -352,6 +352,7 @@ namespace Kazoo.Core.Controllers
                 {
                     // Abort.
                     // When backing out of a pane via backswiping, a requested replay would lead to ViewStack parents not being found.
+                    SetLoading(false, aParameters);
                     return;
                 }
 

@@ -75,6 +75,7 @@ namespace Kazoo.Core
                     DisposeWatchers();
                     ClearRoomViewModels();
                     iRoom = null;
+                    RaisePropertyChanged(() => Room);
                     return;
                 }
 

@@ -72,7 +72,7 @@ namespace Kazoo.Core
 
             extensions = extensions.Skip(1);
 
-            var extendedTags = extensions.TakeWhile(ValidExtendedTag);
+            var extendedTags = extensions.TakeWhile(tag => ValidExtendedTag(tag) && !tag.All(char.IsDigit));
             // Two or more consecutive tags of the same kind make the whole code invalid.
             if (extendedTags.Count() > kMaxTagCountDefault)
                 return false;

@@ -102,11 +102,22 @@ namespace Kazoo.Core
                 iAutoUpdate.EventUpdateProgress += UpdateProgress;
                 iAutoUpdate.EventUpdateFailed += UpdateFailed;
 
-                // The apply runs even if the download task faulted, because the continuation does
-                // not check the task's state. A failure can then reach the callback twice, once
-                // from EventUpdateFailed and once as a false result.
+                // The apply runs only if the download completed. A failed or cancelled download
+                // reports false, and the callback runs at most once because it disposes this updater.
                 iAutoUpdate.DownloadUpdate(iUpdateInfo).ContinueWith(t =>
                 {
+                    if (t.IsFaulted || t.IsCanceled || iCancellationTokenSource.IsCancellationRequested)
+                    {
+                        iWatchableThread.Schedule(() =>
+                        {
+                            if (!iCancellationTokenSource.IsCancellationRequested)
+                            {
+                                iCallback(false);
+                            }
+                        });
+                        return;
+                    }
+
                     var result = iAutoUpdate.ApplyUpdate(iUpdateInfo, iCancellationTokenSource.Token);
 
                     // The result is moved to the watchable thread and dropped once Dispose has
@@ -299,8 +310,8 @@ namespace Kazoo.Core
             {
                 iWatchableThread.Assert();
                 // UpdateAvailable is true exactly when the details are not null.
-                iUpdateAvailable.Update(value != null);
                 iAvailableUpdateDetails = value;
+                iUpdateAvailable.Update(value != null);
             }
         }
 

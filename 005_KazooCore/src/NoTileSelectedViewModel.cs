@@ -71,6 +71,9 @@ namespace Kazoo.Core
                     isProblemState => ShowNetworkIssuePrompt = isProblemState
                 );
 
+            // Watchers may already have reported before the subscription above, so push the current state.
+            iBusyStateSubject.OnNext(iBusyState);
+
             iCompositeDisposable = new CompositeDisposable
             {
                 watchRooms,

@@ -109,7 +109,7 @@ namespace Kazoo.Core.Pins.ViewModels
 
             CommandDeleteSelected = new MvxCommand(() =>
             {
-                var notNullPins = pinsSelected.Select(x => x.Pin);
+                var notNullPins = pinsSelected.Where(x => x.Pin != null).Select(x => x.Pin);
 
                 pinsController.DeletePins(new List<IMediaPreset>(notNullPins.ToArray()));
                 pinsSelected.Clear();
@@ -422,6 +422,10 @@ namespace Kazoo.Core.Pins.ViewModels
             RaisePropertyChanged(() => DevicePinCount);
 
             RaisePropertyChanged(() => AccountPinCount);
+
+            RaisePropertyChanged(() => DevicePinsMax);
+
+            RaisePropertyChanged(() => AccountPinsMax);
         }
 
 

@@ -92,7 +92,7 @@ namespace Kazoo.Core
                     () => { lock (reflock) { if (refcount++ == 0 && !iDisposed) { insertAvailable.Update(false); } } });
 
                 return task().ContinueWith(
-                    (t) => { thread.Schedule(() => { lock (reflock) { if (--refcount == 0 && !iDisposed) { insertAvailable.Update(true); } } }); });
+                    (t) => { thread.Schedule(() => { lock (reflock) { if (--refcount == 0 && !iDisposed) { insertAvailable.Update(true); } } }); return t; }).Unwrap();
             }
 
             public Task Play(IMediaDatum datum) { return RefCount(() => iPlaylistWriter.Play(datum)); }
@@ -162,10 +162,11 @@ namespace Kazoo.Core
         private void DisposeCalled(string aRoomName)
         {
             bool dispose = false;
-            KazooPlaylistWriter lWriter = iPlaylistWriters[aRoomName];
+            KazooPlaylistWriter lWriter;
 
             lock (iLock)
             {
+                lWriter = iPlaylistWriters[aRoomName];
                 --iReferenceCounts[aRoomName];
 
                 // When the count reaches zero the entry is removed under the lock, but the

@@ -167,6 +167,8 @@ namespace Kazoo.Core.Playlists
                         iPlaylist = p;
                     }, (e) =>
                     {
+                        IsBusy = false;
+                        RaisePropertyChanged(() => IsBusy);
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Error, EMessageNotification.ReorderPlaylistTrackFailed));
                     });
 
@@ -269,6 +271,9 @@ namespace Kazoo.Core.Playlists
                     iIndexByGroup = null;
                     iGroupByIndex = null;
 
+                    IsBusy = false;
+                    RaisePropertyChanged(() => IsBusy);
+
                     return new List<IPlaylistItem>();
                 }
 
@@ -349,6 +354,8 @@ namespace Kazoo.Core.Playlists
                         ShowViewModel<BlankViewModel, NavigationParameters>(new NavigationParameters(), Parameters.ParentId);
                     }, (e) =>
                     {
+                        IsBusy = false;
+                        RaisePropertyChanged(() => IsBusy);
                         Mvx.Resolve<IMvxMessenger>().Publish(new MessageNotification(this, EMessageNotificationType.Error, EMessageNotification.DeletePlaylistFailed));
                     });
 
@@ -438,6 +445,8 @@ namespace Kazoo.Core.Playlists
 
                     }, (e) =>
                    {
+                       IsBusy = false;
+                       RaisePropertyChanged(() => IsBusy);
                        var msgr = Mvx.Resolve<IMvxMessenger>();
                        if (tracks.Count() > 1)
                        {

@@ -89,9 +89,9 @@ namespace Kazoo.Core.Playlists
 
                                 RaisePropertyChanged(() => Snapshot);
                                 RaisePropertyChanged(() => PlaylistSnapshot);
-                                // IsBusy is cleared only here and in the empty branch. A reorder
-                                // or delete stays busy until the next moderated snapshot update
-                                // arrives.
+                                // IsBusy is cleared here, in the empty branch and when a reorder
+                                // or delete fails. A reorder or delete otherwise stays busy until
+                                // the next moderated snapshot update arrives.
                                 IsBusy = false;
                                 RaisePropertyChanged(() => IsBusy);
                                 RefreshSelectedIndex();
@@ -480,7 +480,13 @@ namespace Kazoo.Core.Playlists
                     insertAfter = editMediaPresets[insertAfterItem.Track];
                 }
 
-                iPlaylistWriter.Reorder(insertAfter, mediaPresets);
+                iPlaylistWriter.Reorder(insertAfter, mediaPresets).ContinueWith(t =>
+                {
+                    if (t.IsFaulted)
+                    {
+                        ClearBusy();
+                    }
+                });
             });
 
             iModel.Track("PlaylistAction", new Dictionary<string, string>() { { "Action", "Reorder" } });
@@ -537,6 +543,10 @@ namespace Kazoo.Core.Playlists
                             {
                                 messenger.Publish<MessageNotification>(new MessageNotification(this, EMessageNotificationType.Success, EMessageNotification.DeleteAllDsTracksSuccess));
                             }
+                            else
+                            {
+                                ClearBusy();
+                            }
                         });
 
                         iModel.Track("PlaylistAction", new Dictionary<string, string>() { { "Action", "DeleteAll" } });
@@ -577,6 +587,11 @@ namespace Kazoo.Core.Playlists
 
                     iRoomWatcherMusic.PlaylistWriter.Delete(mediaPreset).ContinueWith(t =>
                     {
+                        if (t.IsFaulted)
+                        {
+                            ClearBusy();
+                        }
+
                         // Only handle the last track that's being deleted.
 
                         if (i == aList.LastOrDefault())
@@ -671,6 +686,18 @@ namespace Kazoo.Core.Playlists
         {
             iLoading = false;
             RaisePropertyChanged(() => Loading);
+        }
+
+        private void ClearBusy()
+        {
+            iModel.WatchableThread.Schedule(() =>
+            {
+                if (!disposed)
+                {
+                    IsBusy = false;
+                    RaisePropertyChanged(() => IsBusy);
+                }
+            });
         }
 
         protected void UpdateRoom(IModelRoom aModelRoom)

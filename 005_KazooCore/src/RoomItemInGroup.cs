@@ -30,6 +30,14 @@ namespace Kazoo.Core
                     iListenersWatcher = null;
                 }
 
+                if (s == null)
+                {
+                    // No zone sender, so there are no listeners and the room is not in the group.
+                    inGroup = false;
+                    RaisePropertyChanged("InGroup");
+                    return;
+                }
+
                 iListenersWatcher = s.Listeners.CreateWatcher(rooms =>
                 {
                     // Recomputed from scratch each time. The room is in the group only if it

@@ -54,12 +54,11 @@ namespace Kazoo.Core
         {
             try
             {
-                // The token cancels after 500 ms, but the task is never awaited, so this method
-                // returns at once and the catch blocks only see exceptions thrown while starting
-                // the task.
-                var source = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+                // The task is waited on, so this method returns when the migration ends and the
+                // catch blocks see exceptions thrown by the migration.
+                var source = new CancellationTokenSource();
                 var cancellationToken = source.Token;
-                Task.Run(() => WinRTSettingsMigrationV1(cancellationToken), cancellationToken);
+                Task.Run(() => WinRTSettingsMigrationV1(cancellationToken), cancellationToken).Wait();
             }
             catch (AggregateException ex)
             {

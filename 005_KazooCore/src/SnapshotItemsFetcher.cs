@@ -54,7 +54,7 @@ namespace Kazoo.Core
         {
             if (e.PropertyName == "Snapshot")
             {
-                HookupSnapshot();
+                iThread.Schedule(HookupSnapshot);
             }
         }
 

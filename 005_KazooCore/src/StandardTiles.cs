@@ -302,6 +302,8 @@ namespace Kazoo.Core
             Do.Assert(!iDisposed);
             iDisposed = true;
 
+            iModelMedia.SelectedMusicEndpoints.RemoveWatcher(this);
+
             // Remove and dispose the Spotify tile before disposing its watcher. Watchers are
             // disposed before the tiles they feed, and the collection goes only after every tile
             // has been removed from it or released.

@@ -33,6 +33,16 @@ namespace Kazoo.Core
             UpdatedItems.Clear();
         }
 
+        protected override void ClearItems()
+        {
+            // Clear raises a Reset without OldItems, so the items are unhooked here first.
+            foreach(T item in this)
+            {
+                item.PropertyChanged -= HandleItemPropertyChanged;
+            }
+            base.ClearItems();
+        }
+
         private void HandleCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if(e.NewItems != null)

@@ -13,7 +13,9 @@ namespace Kazoo.Core.ValueConverters
         {
             int indexOffset = 0;
             // An optional int parameter shifts the shown index, e.g. index 1 with offset 1 shows
-            // "0". A null preset throws here.
+            // "0". A null preset shows an empty string.
+            if (preset == null)
+                return string.Empty;
             if (parameter is int)
                 indexOffset = (int)parameter;
             return (preset.Index - indexOffset).ToString();

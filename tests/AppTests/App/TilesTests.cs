@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using CyreTro.Os.App;
 using Kazoo.Core;
 using Kazoo.Core.Common.ViewModels.Actions;
 using Kazoo.Core.Pins;
 using Kazoo.Core.Pins.ViewModels;
+using Kazoo.Core.ValueConverters;
 using MvvmCross.Core.ViewModels;
 using Xunit;
 
@@ -169,7 +171,9 @@ namespace AppTests.App
 
                 run.On(() => pins.CommandSetEditMode.Execute(true));
                 run.Until(() => pins.EditMode && Pins(pins).Count == 6 && PinTitle(run, Pins(pins)[5]) == "Vinyl Deck", "every slot listed");
-                Assert.Null(run.On(() => Pins(pins)[1]));
+                var emptySlot = run.On(() => Pins(pins)[1]);
+                Assert.Null(emptySlot);
+                Assert.Equal(string.Empty, new PinIndexValueConverter().Convert(emptySlot, typeof(string), null, CultureInfo.InvariantCulture));
                 run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(1, Pins(pins)[1])));
                 run.On(() => pins.CommandIndexSelected.Execute(new PinSwapEntry(2, Pins(pins)[2])));
                 Assert.False(run.On(() => pins.CommandSwapSelected.CanExecute(null) || pins.CommandDeleteSelected.CanExecute(null)));

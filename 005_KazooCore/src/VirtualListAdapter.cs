@@ -113,10 +113,15 @@ namespace Kazoo.Core
             // actions pass through unchanged.
             if (args.Action == NotifyCollectionChangedAction.Replace)
             {
+                int offset = iDefaultList.Length;
+                foreach (int k in Enumerable.Range(args.NewStartingIndex + offset, args.NewItems.Count))
+                {
+                    iCache.Remove(k);
+                }
                 args = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace,
-                                                            (from i in Enumerable.Range(args.NewStartingIndex, args.NewItems.Count) select this[i]).ToList(),
+                                                            (from i in Enumerable.Range(args.NewStartingIndex + offset, args.NewItems.Count) select this[i]).ToList(),
                                                             (from i in Enumerable.Range(args.OldStartingIndex, args.OldItems.Count) select default(TDest)).ToList(),
-                                                                                            args.NewStartingIndex);
+                                                                                            args.NewStartingIndex + offset);
             }
 
             if (CollectionChanged != null)

@@ -135,10 +135,9 @@ namespace telreRen
                 Task prev = null;
                 foreach (Action action in aActions)
                 {
-                    // Compares by reference, so if the same action instance appears twice, every
-                    // copy after the first also becomes an unstarted root task that is never
-                    // started.
-                    if (action == aActions.First())
+                    // Only the first action becomes the root task; every later one, even the same
+                    // action instance again, chains on the previous task.
+                    if (prev == null)
                     {
                         prev = new Task(action, src.Token);
                         iTasks.Add(prev);

@@ -63,7 +63,7 @@ namespace teldaBex
         }
 
         /// <summary>
-        /// Identity fields keep the earlier value once it is non-empty, so a fallback device
+        /// Identity fields keep the earlier value once it is a real value, so a fallback device
         /// reporting empty model or image cannot wipe what main mode supplied. Room, name and
         /// software version always come from the current device.
         /// </summary>
@@ -85,8 +85,8 @@ namespace teldaBex
 
         private static string ChooseNewIfExistingIsBlank(string existingValue, string newValue)
         {
-            // Both null and empty count as blank.
-            return string.IsNullOrEmpty(existingValue) ? newValue : existingValue;
+            // Null, empty and the kUnknown placeholder count as blank.
+            return string.IsNullOrEmpty(existingValue) || existingValue == kUnknown ? newValue : existingValue;
         }
 
         private static IProductInformation CreateFromMain(IVolkanoDevice device)

@@ -56,11 +56,11 @@ namespace CyreTro.MediaEndpoint.Support
     {
         public RestConcurrencyViolationError(IRestResponse<T> response) : base(response)
         {
+            TypedResponse = response;
         }
 
         /// <summary>
-        /// This is never assigned in the constructor shown and stays null; the response is only in
-        /// Response.
+        /// The typed response; the same response is also in Response.
         /// </summary>
         public IRestResponse<T> TypedResponse { get; private set; }
 

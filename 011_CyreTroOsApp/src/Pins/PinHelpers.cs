@@ -57,7 +57,7 @@ namespace CyreTro.Os.App.Pins
         static string BuildUri(string mode, string type, string itemId, string tokenId, Dictionary<string, string> additionalQuery)
         {
             var idString = type == EPinType.Track.ToTypeString() ? "trackId" : "id";
-            var query = additionalQuery == null ? new Dictionary<string, string>() : additionalQuery;
+            var query = additionalQuery == null ? new Dictionary<string, string>() : new Dictionary<string, string>(additionalQuery, additionalQuery.Comparer);
 
             if (itemId != null)
             {

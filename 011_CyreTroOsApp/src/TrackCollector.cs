@@ -151,6 +151,7 @@ namespace CyreTro.Os.App
             // token fires.
             if (token.IsCancellationRequested)
             {
+                session.Dispose();
                 tcs.SetCanceled();
                 return;
             }
@@ -183,6 +184,10 @@ namespace CyreTro.Os.App
                 session.Browse(datum, () => {
                     // session can become cancelled between calls to browse
                     // if it has, setting the result again will throw
+                    if (linked == null)
+                    {
+                        return;
+                    }
                     if (linked.Token.IsCancellationRequested)
                     {
                         // only set the result to cancelled if the browsing cancellation wasn't the original cause
@@ -232,6 +237,7 @@ namespace CyreTro.Os.App
                                 if ( linked != null )
                                 {
                                     linked.Dispose();
+                                    linked = null;
                                 }
                                 // The container's contents are expanded first; only if that did
                                 // not hit the track limit does expansion continue with the
@@ -259,6 +265,7 @@ namespace CyreTro.Os.App
                 {
                     if (token.IsCancellationRequested)
                     {
+                        session.Dispose();
                         tcs.SetCanceled();
                         return;
                     }
@@ -321,7 +328,7 @@ namespace CyreTro.Os.App
                 {
                     callback(new WatchableFragment<IMediaDatum>(0, contents));
                 });
-            }, token);
+            });
         }
     }
 }

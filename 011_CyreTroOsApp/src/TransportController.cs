@@ -116,8 +116,8 @@ namespace CyreTro.Os.App
                 {
                     // A zero duration is treated as a stream that can be neither paused nor
                     // seeked.
-                    iState.CanPause.Update(state.Duration != 0);
-                    iState.CanSeek.Update(state.Duration != 0);
+                    iState.CanPause.Update(state.Duration != 0 && !(this is TransportControllerReceiver));
+                    iState.CanSeek.Update(state.Duration != 0 && !(this is TransportControllerReceiver));
                 });
             }, cancellationTokenSource.Token);
         }
@@ -505,8 +505,8 @@ namespace CyreTro.Os.App
     }
 
     /// <summary>
-    /// Receiver source: only play and stop are supported; pause and seek are forced off here even
-    /// though the info watcher may have set them from duration.
+    /// Receiver source: only play and stop are supported; pause and seek are forced off here and
+    /// the info watcher never turns them on.
     /// </summary>
     internal class TransportControllerReceiver : TransportControllerSource
     {
@@ -530,8 +530,7 @@ namespace CyreTro.Os.App
                 {
                     iState.TransportState.Update(state);
                 });
-                // These updates may race the info watcher's duration updates, which can turn pause
-                // and seek back on.
+                // The info watcher's duration updates leave pause and seek off for this source.
                 iState.CanPause.Update(false);
                 iState.CanSeek.Update(false);
                 iState.CanNext.Update(false);

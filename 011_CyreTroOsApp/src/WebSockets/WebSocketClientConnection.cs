@@ -265,7 +265,7 @@ namespace CyreTro.Os.App.WebSockets
                                 tcs.SetResult(true);
                             }
                             linkedTokenSource.Dispose();
-                        });
+                        }, TaskScheduler.Default).Wait();
             });
 
             return tcs.Task;

@@ -407,7 +407,10 @@ namespace CyreTro.Os.JalleNex.DeviceAssociation
                             thread.Schedule(() =>
                             {
                                 if (disposed)
+                                {
+                                    tcs.SetCanceled();
                                     return;
+                                }
 
                                 if (associated)
                                 {
@@ -460,7 +463,10 @@ namespace CyreTro.Os.JalleNex.DeviceAssociation
                             thread.Schedule(() =>
                             {
                                 if (disposed)
+                                {
+                                    tcs.SetCanceled();
                                     return;
+                                }
 
                                 cloudProxyAssociationState = EAssociationState.NotAssociated;
                                 AssociatedDevice = null;

@@ -92,16 +92,28 @@ namespace CyreTro.Os.JalleNex.Socket
                 
                 // The returned task is cold until a connection is made. If no connection ever
                 // succeeds, it never completes.
-                var pendingTask = new Task(() =>
+                var pendingTask = new Task<Task>(() =>
                 {
                     // Reads iSocketClient when the task runs, not now, so the message goes out on
                     // whichever client is current at that moment.
-                    iSocketClient.Send(aMessage, aToken);
+                    WebSocketClientConnection client;
+
+                    lock (iLockObject)
+                    {
+                        client = iSocketClient;
+                    }
+
+                    if (client == null)
+                    {
+                        throw new InvalidOperationException("Socket connection is not available.");
+                    }
+
+                    return client.Send(aMessage, aToken);
                 });
 
                 iPendingMessages.Add(pendingTask);
 
-                return pendingTask;
+                return pendingTask.Unwrap();
             }
         }
 
@@ -168,7 +180,7 @@ namespace CyreTro.Os.JalleNex.Socket
             // the same lock, cannot deadlock.
             oldClient?.Dispose();
 
-            if (!String.IsNullOrEmpty(iSessionEndpoint))
+            if (!String.IsNullOrEmpty(sessionEndpoint))
             {
                 CancellationToken token = CreateConnectToken().Token;
 
@@ -236,14 +248,24 @@ namespace CyreTro.Os.JalleNex.Socket
                     }
                     else
                     {
+                        bool cancelled;
+
                         lock (iLockObject)
                         {
-                            // The state stays Failed until the session manager supplies a new
-                            // endpoint after NotifyFailed.
-                            iState = EConnectionState.Failed;        // We failed, wait for refresh.
+                            cancelled = token.IsCancellationRequested;
+
+                            if (!cancelled)
+                            {
+                                // The state stays Failed until the session manager supplies a new
+                                // endpoint after NotifyFailed.
+                                iState = EConnectionState.Failed;        // We failed, wait for refresh.
+                            }
                         }
 
-                        iSessionManager.NotifyFailed();
+                        if (!cancelled)
+                        {
+                            iSessionManager.NotifyFailed();
+                        }
                     }
                 }
 
@@ -256,18 +278,18 @@ namespace CyreTro.Os.JalleNex.Socket
         }
 
         /// <summary>
-        /// The token source is swapped outside the lock here, unlike in CreateConnectToken.
+        /// The token source is swapped under the lock here, as in CreateConnectToken.
         /// </summary>
         private void Disconnect()
         { // Disconnect any connected socket, and cancel any in progress.
-            iConnectTokenSource?.Cancel();      // Cancel outstanding connect attempts.
-            iConnectTokenSource?.Dispose();
-            iConnectTokenSource = null;
-
             WebSocketClientConnection client;
 
             lock (iLockObject)
             { // Get client connection and poke it under a rock.
+                iConnectTokenSource?.Cancel();      // Cancel outstanding connect attempts.
+                iConnectTokenSource?.Dispose();
+                iConnectTokenSource = null;
+
                 client = iSocketClient;
                 iSocketClient = null;
                 iState = EConnectionState.Disconnected;

@@ -269,6 +269,11 @@ namespace CyreTro.Os.JalleNex.Socket
             }
             catch(Exception e)
             {
+                if (token2.IsCancellationRequested)
+                { // Cancelled by suspend, dispose or a newer connect/renew; leave the state to that caller.
+                    return;
+                }
+
                 iLog.Write($"Failed to renew session: {e}");
 
                 // A rejected token triggers a token refresh, and Connect below also runs. The new

@@ -497,7 +497,8 @@ namespace CyreTro.Qobuz
 
                     foreach (var actual in fragment.Items)
                     {
-                        actual.Deserialize(this);
+                        if (actual != null)
+                            actual.Deserialize(this);
                         deserialised.Add(actual);
                     }
 

@@ -106,10 +106,13 @@ namespace CyreTro.Qobuz
                 {
                     iReauthenticateTask = iAuthenticator.Login(aCancellationToken);
                 }
-                // The Login task is not awaited here. task.Result below blocks, and rethrows
-                // wrapped if the login failed.
+                // The Login task is not awaited here. The wait below blocks, and task.Result
+                // rethrows wrapped if the login failed.
                 task = iReauthenticateTask;
             }
+
+            // Wait outside the lock, without throwing, so the completed task can be cleared below.
+            ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
 
             lock (iLock)
             {

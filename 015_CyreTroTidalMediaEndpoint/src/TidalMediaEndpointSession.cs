@@ -840,6 +840,14 @@ namespace CyreTro.Tidal.MediaEndpoint
                     // re-checked for cancellation before delivery.
                     aSnapshot.Sort(aComparer, aCancellationToken).ContinueWith((Task<IWatchableSnapshot<IMediaDatum>> task) =>
                     {
+                        if (task.IsFaulted)
+                        {
+                            if (!aCancellationToken.IsCancellationRequested)
+                            {
+                                this.OnError(task.Exception);
+                            }
+                            return;
+                        }
                         // Perform the callback on the correct thread.
                         iWatchableThread.Schedule(() =>
                         {

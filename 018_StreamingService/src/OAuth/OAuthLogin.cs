@@ -35,7 +35,7 @@ namespace StreamingService.OAuth
 
 			disposables = new CompositeDisposable();
 			cancellationTokenSource = new CancellationTokenSource();
-			disposables.Add(cancellationTokenSource);
+			disposables.Add(Disposable.Create(() => cancellationTokenSource.Cancel()));
 		}
 
 		public IEnumerable<string> CookieDomains { get { return loginHandler.CookieDomains; } }

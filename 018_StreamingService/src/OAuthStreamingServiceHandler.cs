@@ -233,6 +233,7 @@ namespace StreamingService
                 cancellationTokenSource.Dispose();
 
                 subscriptionWatcher.Dispose();
+                verboseLoggingWatcher?.Dispose();
 
                 credentialsWatcher?.Dispose();
                 credentialsWatcher = null;

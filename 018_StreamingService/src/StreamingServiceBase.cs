@@ -135,6 +135,7 @@ namespace StreamingService
         /// </summary>
         protected void CancelEndpointCreation()
         {
+            CancelRetryTimer();
             endpointCreationTokenSource.Reset();
         }
 

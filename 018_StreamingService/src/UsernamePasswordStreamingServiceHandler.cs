@@ -96,11 +96,14 @@ namespace StreamingService
                 return Verify(username, password)
                     .ContinueWith(t =>
                     {
-                        // A faulted or cancelled verification returns false but leaves the state
-                        // at LoggingIn.
+                        // A faulted or cancelled verification returns false and reports LoginError.
                         if (t.IsFaulted || t.IsCanceled)
                         {
-                            log.With(nameof(UsernamePasswordStreamingServiceHandler), nameof(Login)).Write("Failed to verify credentials for service.");
+                            observableState.OnNext(EUsernamePasswordLoginState.LoginError);
+                            if (t.IsFaulted)
+                                log.With(nameof(UsernamePasswordStreamingServiceHandler), nameof(Login)).Write("Failed to verify credentials for service.", t.Exception.GetBaseException());
+                            else
+                                log.With(nameof(UsernamePasswordStreamingServiceHandler), nameof(Login)).Write("Failed to verify credentials for service.");
                             return Task.FromResult(false);
                         }
 

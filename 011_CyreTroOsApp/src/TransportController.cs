@@ -511,7 +511,7 @@ namespace CyreTro.Os.App
     internal class TransportControllerReceiver : TransportControllerSource
     {
         private IProxyReceiver iProxyReceiver;
-        private IDisposable IWatcherTransportState;
+        private IDisposable iWatcherTransportState;
 
         public TransportControllerReceiver(ITopologySource aSource, IWatchableTransportState aState, ohLog.ILog aLog)
             : base(aSource, aState, aLog)
@@ -526,7 +526,7 @@ namespace CyreTro.Os.App
                 Do.Assert(!iDisposed, "disposed in callback");
                 Do.Assert(iProxyReceiver == null, "iProxyReceiver != null in callback");
                 iProxyReceiver = receiver;
-                IWatcherTransportState = iProxyReceiver.TransportState.CreateWatcher((state) =>
+                iWatcherTransportState = iProxyReceiver.TransportState.CreateWatcher((state) =>
                 {
                     iState.TransportState.Update(state);
                 });
@@ -544,7 +544,7 @@ namespace CyreTro.Os.App
             base.Unsubscribe();
             if (iProxyReceiver != null)
             {
-                IWatcherTransportState.Dispose();
+                iWatcherTransportState.Dispose();
                 iProxyReceiver.Dispose();
                 iProxyReceiver = null;
             }

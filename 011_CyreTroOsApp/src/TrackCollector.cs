@@ -323,7 +323,7 @@ namespace CyreTro.Os.App
             {
                 // Results are combined in the order of the task list, which matches ascending read
                 // index, not completion order.
-                var contents = tasks.SelectMany(x => x.Result.Data).ToArray() as IEnumerable<IMediaDatum>;
+                var contents = tasks.SelectMany(x => x.Result.Data).ToArray();
                 thread.Schedule(() =>
                 {
                     callback(new WatchableFragment<IMediaDatum>(0, contents));

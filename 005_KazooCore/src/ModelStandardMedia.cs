@@ -184,10 +184,10 @@ namespace Kazoo.Core
                 {
                     // This branch handles an endpoint that is not currently present: its entry is
                     // removed from the saved settings only.
-                    var temp = iSettings.SelectedMediaServers;
+                    var savedServers = iSettings.SelectedMediaServers;
                     iSelectedEndpoints.Remove(iSelectedEndpoints.First(x => x.Id == aId));
-                    temp.Remove(temp.First(x => x.Id == aId));
-                    iSettings.SelectedMediaServers = temp;
+                    savedServers.Remove(savedServers.First(x => x.Id == aId));
+                    iSettings.SelectedMediaServers = savedServers;
                 }
             }
         }

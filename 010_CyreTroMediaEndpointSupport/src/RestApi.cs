@@ -69,8 +69,8 @@ namespace CyreTro.MediaEndpoint.Support
         }
 
         /// <summary>
-        /// Returns only status and reason; the body is disposed unread. A canceled request gives a
-        /// null message, and Result then throws.
+        /// Returns only status and reason; the body is disposed unread. A send canceled by the
+        /// client's timeout faults the result with a TimeoutException.
         /// </summary>
         public Task<IRestResponse> Execute(IRestRequest request, CancellationToken cancellationToken, bool checkResponseStatus = true)
         {
@@ -83,8 +83,12 @@ namespace CyreTro.MediaEndpoint.Support
                         throw task.Exception.GetBaseException();
                     }
 
-                    // task.Result is null when the send was canceled, so this dereference throws
-                    // inside the continuation.
+                    // task.Result is null when the send was canceled by the client's timeout.
+                    if (task.Result == null)
+                    {
+                        throw new TimeoutException($"{serviceName} : RestApi request timed out: {request.Url}");
+                    }
+
                     using (var responseMessage = task.Result)
                     {
                         return new RestResponse(responseMessage.StatusCode, responseMessage.ReasonPhrase) as IRestResponse;
@@ -105,9 +109,9 @@ namespace CyreTro.MediaEndpoint.Support
                     {
                         if (t.IsFaulted)
                         {
-                            // Rethrowing the AggregateException itself nests it inside another
-                            // aggregate on the outer task.
-                            throw t.Exception;
+                            // The base exception is rethrown so awaiting callers see the request
+                            // error and not an AggregateException.
+                            throw t.Exception.GetBaseException();
                         }
 
                         var response = t.Result;
@@ -141,7 +145,7 @@ namespace CyreTro.MediaEndpoint.Support
                 {
                     if (t.IsFaulted)
                     {
-                        throw t.Exception;
+                        throw t.Exception.GetBaseException();
                     }
 
                     var rawResponse = t.Result;

@@ -24,11 +24,28 @@ namespace AppTests.MediaEndpointSupport
 
                 await Assert.ThrowsAsync<RestAuthenticationError>(() => api.Execute(request("favorite/getUserFavorites"), CancellationToken.None));
                 await Assert.ThrowsAsync<NotFoundError>(() => api.Execute(request("album/get"), CancellationToken.None));
+                await Assert.ThrowsAsync<RestAuthenticationError>(() => api.Execute<object>(request("favorite/getUserFavorites"), CancellationToken.None));
+                await Assert.ThrowsAsync<NotFoundError>(() => api.ExecuteRaw(request("album/get"), CancellationToken.None));
                 var unchecked404 = await api.Execute(request("album/get"), CancellationToken.None, checkResponseStatus: false);
 
                 Assert.Equal(HttpStatusCode.NotFound, unchecked404.StatusCode);
                 Assert.False(unchecked404.WasSuccess);
             }
+        }
+
+        [Fact]
+        public async Task RestApiReportsATimeout()
+        {
+            // A server that takes the request and never answers.
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var httpClient = new HttpClient();
+            using (var api = new RestApi("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", new ohLog.Log(), "Silent", httpClient))
+            {
+                httpClient.Timeout = TimeSpan.FromMilliseconds(300);
+                await Assert.ThrowsAsync<TimeoutException>(() => api.Execute(RestRequest.Get().WithUrl("anything"), CancellationToken.None));
+            }
+            listener.Stop();
         }
 
         [Fact]

@@ -166,7 +166,8 @@ namespace CyreTro.Os.App.WebSockets
 
         /// <summary>
         /// Requires a prior successful Connect. The loop runs until the connection token is
-        /// cancelled, and receive errors go to errorHandler without stopping it.
+        /// cancelled, a close message is handled or an error has gone to errorHandler, since the
+        /// socket then takes no more receives.
         /// </summary>
         public void Listen(Action<WebSocketMessage> handler, Action<Exception> errorHandler)
         {
@@ -190,10 +191,15 @@ namespace CyreTro.Os.App.WebSockets
                     {
                         var message = await Receive(theSocket, theCancellationToken);
                         handler(message);
+                        if (message.MessageType == EWebSocketMessageType.Close)
+                        {
+                            break;
+                        }
                     }
                     catch (Exception e)
                     {
                         errorHandler(e);
+                        break;
                     }
                 }
             });

@@ -138,5 +138,32 @@ namespace AppTests.CyreTroOsApp
             }
             listener.Close();
         }
+
+        [Fact]
+        public async Task WebSocketClientConnectionStopsListeningWhenTheServerCloses()
+        {
+            var port = FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            var server = Task.Run(async () =>
+            {
+                var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+            });
+
+            var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var errors = 0;
+            using (var connection = new WebSocketClientConnection(new ClientWebSocketFactory(), true, new ohLog.Log()))
+            {
+                await connection.Connect(new Uri(string.Format("ws://127.0.0.1:{0}/", port)), CancellationToken.None);
+                connection.Listen(m => closed.TrySetResult(m.MessageType == EWebSocketMessageType.Close), e => Interlocked.Increment(ref errors));
+                await server;
+                Assert.True(await Task.WhenAny(closed.Task, Task.Delay(5000)) == closed.Task && closed.Task.Result);
+                await Task.Delay(500);
+                Assert.True(errors <= 1, errors + " receive errors");
+            }
+            listener.Close();
+        }
     }
 }

@@ -48,13 +48,15 @@ namespace CyreTro.Os.App
             thread.Execute(() => watchableVolumeControllers.Add(roomVolumeController, 0));
 
             // When the sender changes, the old sender's listener watch is removed before
-            // switching, because RemoveWatcher must be called on the sender that was watched.
+            // switching, because RemoveWatcher must be called on the sender that was watched; its
+            // listener controllers and master go with it.
             senderWatcher = this.room.ZoneSender.CreateWatcher(sender =>
                 {
                     if (isWatchingListeners)
                     {
                         this.sender.Listeners.RemoveWatcher(this);
                         isWatchingListeners = false;
+                        UpdateWhenNoListeners();
                     }
 
                     this.sender = sender;

@@ -158,6 +158,12 @@ wait");
                 Assert.Equal(new[] { "Kitchen", "Kitchen", "Lounge" }, net.Read(() => provider.VolumeControllers.Values.Select(c => c.Name).ToArray()));
                 Assert.Same(net.Read(() => provider.MasterVolumeController.Value), net.Read(() => provider.VolumeControllers.Values.First()));
                 Assert.Equal("Lounge", net.Read(() => provider.VolumeControllerForRoom("Lounge").Name));
+                // the kitchen's sender changes (its player leaves and comes back, the room kept by a
+                // second one) while the lounge listens: its controllers are made anew
+                net.Run("network add player sub Kitchen Sub\nnetwork sub attributes Info Time\nnetwork kitchen attributes Info Time Volume Sender Pins Debug\nwait");
+                net.Until(() => kitchen.ZoneSender.Value.HasListeners.Value);
+                Assert.Equal(new[] { "Kitchen", "Kitchen", "Lounge" }, net.Read(() => provider.VolumeControllers.Values.Select(c => c.Name).ToArray()));
+                Assert.Same(net.Read(() => provider.MasterVolumeController.Value), net.Read(() => provider.VolumeControllers.Values.First()));
                 net.Do(provider.Dispose);
                 net.Do(zone.Dispose);
                 net.Do(lounge.Dispose);

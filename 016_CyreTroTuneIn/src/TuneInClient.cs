@@ -559,6 +559,12 @@ namespace CyreTro.TuneIn
 					tcs.SetCanceled();
 					return;
 				}
+				// A 304 with no existing snapshot gives no snapshot; it becomes an empty list.
+				if (task.Result == null)
+				{
+					tcs.SetResult(new ListSnapshot<IBody>(new IBody[0]));
+					return;
+				}
 				// Only the first five entries are examined to detect grouped output.
 				task.Result.Read(0, 5,
 					aCancellationToken,
@@ -598,8 +604,8 @@ namespace CyreTro.TuneIn
 							snapshot = task.Result;
 						}
 							
-						// A null snapshot, from a 304 with no existing snapshot, becomes an empty
-						// list so callers always get a non-null result.
+						// A null snapshot becomes an empty list so callers always get a non-null
+						// result.
 						if(snapshot != null)
 							tcs.SetResult(snapshot);
 						else
@@ -607,7 +613,7 @@ namespace CyreTro.TuneIn
 					},
 					ex => tcs.SetException(ex),
 					() => tcs.SetException(new SnapshotModifiedException()));
-			}, aCancellationToken,
+			}, CancellationToken.None,
 						TaskContinuationOptions.None,
 						TaskScheduler.Default);
 			return tcs.Task;

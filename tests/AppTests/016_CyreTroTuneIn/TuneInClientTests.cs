@@ -61,6 +61,10 @@ namespace AppTests.TuneIn
                 Assert.Equal(new[] { "Harbour Talk" }, Read(await client.SearchShows("talk", CancellationToken.None), b => b.Text));
                 Assert.Equal(new[] { "Harbour FM" }, Read(await client.SearchByArtist("juno", CancellationToken.None), b => b.Text));
                 Assert.Empty(Read(await client.SearchStations("nothing like this", CancellationToken.None), b => b.Text));
+                // a search given up on ends cancelled
+                var search = client.SearchShows("talk", new CancellationToken(true));
+                Assert.Same(search, await Task.WhenAny(search, Task.Delay(5000)));
+                Assert.True(search.IsCanceled);
             }
         }
 

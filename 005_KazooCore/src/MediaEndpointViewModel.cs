@@ -936,7 +936,7 @@ namespace Kazoo.Core
                         messenger.Publish(new MessageNotification(this, EMessageNotificationType.Success,
                                         aState ?
                                             EMessageNotification.AppendYourFavouritesListSuccess :
-                                            EMessageNotification.RemoveYourFavouritesListFailed,
+                                            EMessageNotification.RemovedFromFavourites,
                                             aList.Count));
                     }
                     else
@@ -944,7 +944,7 @@ namespace Kazoo.Core
                         messenger.Publish(new MessageNotification(this, EMessageNotificationType.Success,
                                         aState ?
                                             EMessageNotification.AppendYourFavouritesSuccess :
-                                            EMessageNotification.RemoveYourFavouritesFailed));
+                                            EMessageNotification.RemovedFromFavourites));
                     }
                 });
             }

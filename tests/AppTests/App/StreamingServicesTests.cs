@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
@@ -9,6 +10,8 @@ using Kazoo.Core;
 using Kazoo.Core.Common.ViewModels.Actions;
 using Kazoo.Core.Models;
 using Kazoo.Core.ViewModels.Types;
+using MvvmCross.Platform;
+using MvvmCross.Plugins.Messenger;
 using StreamingService;
 using Xunit;
 
@@ -99,10 +102,10 @@ namespace AppTests.App
             return opened;
         }
 
-        private static void Favourite<T>(AppRun aRun, MediaEndpointViewModel<T> aList, string aTitle) where T : MediaEndpointNavigationParameters
+        private static void Favourite<T>(AppRun aRun, MediaEndpointViewModel<T> aList, string aTitle, EActions aAction = EActions.EA_Favourite) where T : MediaEndpointNavigationParameters
         {
             var item = BrowseTests.Items(aRun, aList).Single(i => Title(aRun, i) == aTitle);
-            aRun.On(() => aList.ExecuteCommand(EActions.EA_Favourite, new[] { item }));
+            aRun.On(() => aList.ExecuteCommand(aAction, new[] { item }));
         }
 
         private static bool Favourited(AppRun aRun, ISnapshotViewModel<IMediaDatum> aList, string aTitle)
@@ -223,7 +226,8 @@ namespace AppTests.App
         }
 
         // A22: Calm Radio signs in; its categories list their channels; a channel favourited joins
-        // the favourites of My Calm Radio; signing out asks to sign in again.
+        // the favourites of My Calm Radio, and unfavourited is told as removed; signing out asks to
+        // sign in again.
         [Fact]
         public void CalmRadioSignsInBrowsesCategoriesAndChannelsAndFavourites()
         {
@@ -244,7 +248,15 @@ namespace AppTests.App
                 Choose(run, main, "TuneIn");
                 Choose(run, main, "CalmRadio");
                 var again = run.Shown<CalmRadioViewModel>(v => v != calm);
-                Assert.Equal(new[] { "Bach", "Handel" }, Titles(run, Tab(run, again, "My Calm Radio")));
+                var mine = Tab(run, again, "My Calm Radio");
+                Assert.Equal(new[] { "Bach", "Handel" }, Titles(run, mine));
+                var notices = new List<MessageNotification>();
+                using (Mvx.Resolve<IMvxMessenger>().Subscribe<MessageNotification>(m => { lock (notices) notices.Add(m); }))
+                {
+                    Favourite(run, mine, "Handel", EActions.EA_UnFavourite);
+                    run.Until(() => { lock (notices) return notices.Any(); }, "notice");
+                    Assert.Equal(EMessageNotification.RemovedFromFavourites, notices.Single().Message);
+                }
 
                 SignOut(run, main, "calmlistener");
                 run.Shown<LoginViewModel>();

@@ -125,8 +125,9 @@ namespace Kazoo.Core
 
                     if (enabled)
                     {
-                        // This watcher is kept in snapshotWatcher and released by
-                        // DisposeExistingReader, which also runs on every room change.
+                        // This watcher is kept in snapshotWatcher and released when the next one
+                        // is made or by DisposeExistingReader, which also runs on every room change.
+                        if (snapshotWatcher != null) snapshotWatcher.Dispose();
                         snapshotWatcher = roomWatcher.Snapshot.CreateWatcher(WhenSnapshotChanges);
                         UpdateSnapshot(roomWatcher.Snapshot);
                     }
@@ -143,11 +144,15 @@ namespace Kazoo.Core
             if (newSnapshot.Total > 0)
             {
                 newSnapshot.Read(0, newSnapshot.Total, fragment => {
-                    // A null fragment leaves items null, and both branches below index or
-                    // enumerate it.
+                    // A null fragment leaves items null, and the list is then left as it is.
                     var items = fragment != null ? fragment.Data.Select(x => new PinnableMediaPresetItem(x, iModel.PinsManager, preset => {
                         ShowViewModel<PinsSelectionViewModel, PinsSelectionViewModelParams>(new PinsSelectionViewModelParams(preset));
                     })).ToArray() : null;
+
+                    if (items == null)
+                    {
+                        return;
+                    }
 
                     // A change in count rebuilds the whole list; an equal count replaces only the
                     // rows that differ, so the view keeps unchanged cells.
@@ -176,6 +181,11 @@ namespace Kazoo.Core
                             if (!comparer.Equals(presetItem, newItem))
                             {
                                 indexesToUpdate.Add(i);
+                            }
+                            else
+                            {
+                                // The row is kept, so the item built for it is not used.
+                                newItem.Dispose();
                             }
                         }
 

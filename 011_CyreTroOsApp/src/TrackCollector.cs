@@ -308,10 +308,14 @@ namespace CyreTro.Os.App
                 uint toGo = Math.Min(remaining, maxChunkSize);
                     snapshot.Read(index, toGo, token, (frag) =>
                     {
-                        // only set a result is none of the read datums are null ( null later in the collection implies we've iterated past the end )
+                        // null later in the collection implies we've iterated past the end, so only the datums before it are kept
                         if (!frag.Data.Any( (x) => { return x == null;} ))
                         {
                             tcs.SetResult(frag);
+                        }
+                        else
+                        {
+                            tcs.SetResult(new WatchableFragment<IMediaDatum>(frag.Index, frag.Data.TakeWhile(x => x != null)));
                         }
                     });
                 tasks.Add(tcs.Task);

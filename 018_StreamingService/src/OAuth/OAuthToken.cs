@@ -250,6 +250,10 @@ namespace StreamingService.OAuth
 		void OnTimerExpired()
 		{
 			log.With("OAuthToken", "OnTimerExpired").Write($"{ServiceId} => Token has expired. Fetching a new one.");
+			lock (lockObject)
+			{
+				TokenExpired = true;
+			}
 			DoRefreshToken();
 		}
 

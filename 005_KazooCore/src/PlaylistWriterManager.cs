@@ -119,7 +119,8 @@ namespace Kazoo.Core
 
             public Task DeleteAll() { return RefCount(() => iPlaylistWriter.DeleteAll()); }
 
-            public uint TracksMax { get { return iPlaylistWriter.TracksMax; } }
+            // With no writer, while the room is disabled, no tracks can be added.
+            public uint TracksMax { get { return iPlaylistWriter?.TracksMax ?? 0; } }
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using MvvmCross.Core.ViewModels;
 using CyreTro.MediaEndpoint.Support;
 using CyreTro.Os.App;
@@ -67,12 +68,14 @@ namespace Kazoo.Core
             {
                 return new MvvmCross.Core.ViewModels.MvxCommand(() =>
                 {
-                    (endpoint as IFavouritingRequiresAuthenticationEndpoint).Verify(Password)
+                    // With no authenticating endpoint there is nothing to verify against.
+                    (endpoint as IFavouritingRequiresAuthenticationEndpoint)?.Verify(Password)
                         .ContinueWith(
                             t =>
                                 iModel.WatchableThread.Schedule(() =>
                            {
-                               if (t.Result)
+                               // A verify that faulted or was cancelled counts as failed.
+                               if (t.Status == TaskStatus.RanToCompletion && t.Result)
                                {
                                    (endpoint as IFavouritingRequiresAuthenticationEndpoint).Password = this.iModel.Settings.TuneInPassword;
                                    Close(this);
